@@ -1,0 +1,39 @@
+using System;
+using System.Collections.Generic;
+using System.Linq.Expressions;
+using EB_CORE;
+
+
+namespace MibeLix
+{
+    public class BI_Division
+    {
+        string dimensionId; List<MemoryCondition> conditions; string description; object fromValue; object toValue;
+        public string EB_DIMENSION_ID { get => dimensionId; set => dimensionId = value; }
+        public List<MemoryCondition> EB_CONDITION { get => conditions; set => conditions = value; }
+        public string EB_DESC { get => description; set => description = value; }
+        public object FromValue { get => fromValue; set => fromValue = value; }
+        public object ToValue { get => toValue; set => toValue = value; }
+
+        public Func<Dictionary<string, object>, bool> GetFun()
+        {
+            if (pFun == null)
+            {
+                pFun = ((Expression<Func<Dictionary<string, object>, bool>>)ORMCommon.DynamicExp(EB_CONDITION)).Compile();
+            }
+            return pFun as Func<Dictionary<string, object>, bool>;
+        }
+
+        public Expression<Func<Dictionary<string, object>, bool>> GetExp()
+        {
+            if (pExp == null)
+            {
+                pExp = (Expression<Func<Dictionary<string, object>, bool>>)ORMCommon.DynamicExp(EB_CONDITION);
+            }
+            return pExp as Expression<Func<Dictionary<string, object>, bool>>;
+        }
+
+        Delegate pFun = null; Expression pExp = null;
+       
+    }
+}

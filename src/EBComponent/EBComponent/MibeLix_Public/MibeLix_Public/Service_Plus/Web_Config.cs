@@ -1,0 +1,26 @@
+using System.Collections.Generic;
+using EB_CORE.Transform;
+
+namespace MibeLix.Installation
+{
+    public class Web_Config
+    {
+        private string sitename;
+        private List<WebConfigSetting> wc_LL;
+
+        /// <summary>
+        /// 站点编号
+        /// </summary>
+        public string SiteName
+        {
+            get { return sitename; }
+            set { sitename = value; }
+        }
+
+        public List<WebConfigSetting> wcs_li
+        {
+            get { return wc_LL; }
+            set { wc_LL = value; }
+        }
+    }
+}

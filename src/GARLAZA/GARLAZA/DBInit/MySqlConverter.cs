@@ -1,0 +1,66 @@
+using System;
+using System.Linq;
+namespace MibeLix.DBInit
+{
+    public class MysqlConverter : IDBConverter
+    {
+        /// <summary>
+        /// 列类型转目标数据库
+        /// </summary>
+        /// <param name="CT"></param>
+        /// <returns></returns>
+        public  string GetTypeFromCT(ColType CT)
+        {
+            if (CT == ColType.NVARCHAR)
+            {
+                return "NVARCHAR";
+            }
+            else if (CT == ColType.VARCHAR)
+            {
+                return "NVARCHAR";
+            }
+            else if (CT == ColType.DATETIME)
+            {
+                return "DATETIME";
+            }
+            else if (CT == ColType.NUMBER)
+            {
+                return "DOUBLE";
+            }
+            else if (CT == ColType.CLOB)
+            {
+                return "TEXT(65535)";
+            }
+            else
+            {
+                return "NVARCHAR";
+            }
+        }
+        /// <summary>
+        /// 获取目标数据库的默认值
+        /// </summary>
+        /// <param name="str"></param>
+        /// <param name="CT"></param>
+        /// <returns></returns>
+        public string GetDef(string str, ColType CT)
+        {
+            str = str.ToUpper().Trim();
+            if (string.IsNullOrEmpty(str) || str == "NULL")
+            {
+                return "";
+            }else if(CT == ColType.DATETIME){
+                if(str == "SYSDATE") {
+                    return "CURRENT_TIMESTAMP";
+                }
+                else if(str.Contains("TO_DATE")) {
+                    return "'"+str.Split('\'')[1]+"'";
+                }
+                else{
+                    return "";
+                }
+            }else{
+                return str;
+            }
+        }
+    }
+}

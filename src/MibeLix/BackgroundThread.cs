@@ -1,0 +1,81 @@
+using System;
+using System.Collections.Generic;
+using System.Data.OleDb;
+using System.Data.SqlClient;
+using System.Linq;
+using System.Threading;
+using EB_CORE;
+
+namespace MibeLix
+{
+    public class BackgroundThread
+    {
+        public Delegate dg;//要执行的逻辑
+        private Thread thread;
+        private object[] Args;//带参执行时用
+
+        private DateTime startupTime;
+        public DateTime StartupTime
+        {
+            get { return startupTime; }
+        }
+        public int RunSpan = 10000;
+
+        public BackgroundThread(string key)
+        {
+            if (!thread_dic.Keys.Contains(key))
+            {
+                startupTime = DateTime.Now;
+                Thread new_thread = new Thread(new ThreadStart(this.task));
+                new_thread.Name = key;
+                new_thread.IsBackground = true;
+                thread_dic.Add(key, new_thread);
+            }
+            thread = thread_dic[key];
+        }
+
+        private void task()
+        {
+            while (true)
+            {
+                try
+                {
+                    dg.DynamicInvoke(Args);
+                    Thread.Sleep(RunSpan);
+                }
+                catch (Exception ex)
+                {
+                    EX ex2 = ex as EX ?? EX.Error(ex);
+                    string curpath = NH.GetFilePath("Log/BgThread/");
+                    common.WriteLog(curpath, thread.Name, ex2.Message + "|" + ex2.Func + "|" + ex2.Line);
+                }
+            }
+        }
+
+        public void set_arg(params object[] args)
+        {
+            this.Args = args;
+        }
+
+        public void trigger()
+        {
+            if (dg != null)
+            {
+                if (!thread.IsAlive)
+                {
+                    thread.IsBackground = true;
+                    thread.Start();
+                }
+
+            }
+        }
+        public static bool ContainsThread(string key)
+        {
+            return thread_dic.Keys.Contains(key);
+        }
+
+        //关联后台线程和线程名称
+        static Dictionary<string, Thread> thread_dic = new Dictionary<string, Thread>();
+
+    }
+}

@@ -1,0 +1,6 @@
+using System.Web;
+
+namespace MibeLix.DIYReport
+{
+    public enum AddDirection{ RIGHT, DOWN }
+}

@@ -1,0 +1,10 @@
+using System.Web;
+
+namespace MibeLix.Framework
+{
+    public enum TestEM
+    {
+        First,
+        Second
+    }
+}

@@ -1,0 +1,6 @@
+namespace MibeLix
+{
+    class UnitTest
+    {
+    }
+}
