@@ -1,0 +1,1 @@
+-- MariaDB schema of the tables MibeLix reads and writes (loaded by db/with-mariadb.sh).
