@@ -31,7 +31,6 @@ sql() { mariadb --no-defaults -S "$tmp/mariadb.sock" -uroot "$@"; }
 sql -e "select 1" >/dev/null || { cat "$tmp/error.log"; exit 1; }
 sql <<'SQL'
 create database mibelix character set utf8mb4;
-create database mibelix_copy character set utf8mb4;
 create user 'mibelix'@'127.0.0.1' identified by 'mibelix';
 create user 'mibelix'@'localhost' identified by 'mibelix';
 grant all on *.* to 'mibelix'@'127.0.0.1';

@@ -70,6 +70,25 @@ namespace MibeLix.SqlParse
         }
     }
 
+    class SqlParseByOracle : SqlParseIntro
+    {
+        public bool HasColumn(string TableName, string ColumnName)
+        {
+            var sql = "select column_name from user_tab_columns where table_name=? and column_name=?";
+            return !DBHelper.dataaccess.GetStringValue(sql, NH.getParam(TableName.ToUpper(), ColumnName.ToUpper()), CommandType.Text).IsEmpty();
+        }
+
+        public string ContactStr(params string[] ary)
+        {
+            return string.Join("||", ary);
+        }
+
+        public List<string> GetColumns(string tableName)
+        {
+            return DBHelper.GetOneDimArray("select COLUMN_NAME from USER_TAB_COLUMNS where TABLE_NAME=?", NH.getParam(tableName.ToUpper()));
+        }
+    }
+
     public static class SqlTool
     {
         internal static string CheckTableOrColumnName(string name)

@@ -1,6 +1,6 @@
 using MibeLix.SqlParse;
-using GARLAZA;
-using GARLAZA.Transform;
+using EB_CORE;
+using EB_CORE.Transform;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -154,8 +154,8 @@ namespace MibeLix.DBInit
                       var old_index = cur_index_li.Where(r => r.INDEX_NAME == n.Key).ToList();
                         if (old_index.Count == 0)
                         {
-                            var source_index = GARLAZA.Transform.Transform.ObjectToJsonString(n.OrderBy(x => x.COLUMN_POSITION).Select(c => c.COLUMN_NAME).ToList());
-                            var old_index_info = cur_index_li.GroupBy(k => k.INDEX_NAME).ToList().Where(i => GARLAZA.Transform.Transform.ObjectToJsonString(i.OrderBy(x => x.COLUMN_POSITION).Select(c => c.COLUMN_NAME).ToList()) == source_index).FirstOrDefault();
+                            var source_index = EB_CORE.Transform.Transform.ObjectToJsonString(n.OrderBy(x => x.COLUMN_POSITION).Select(c => c.COLUMN_NAME).ToList());
+                            var old_index_info = cur_index_li.GroupBy(k => k.INDEX_NAME).ToList().Where(i => EB_CORE.Transform.Transform.ObjectToJsonString(i.OrderBy(x => x.COLUMN_POSITION).Select(c => c.COLUMN_NAME).ToList()) == source_index).FirstOrDefault();
                             if (old_index_info == null)
                             {
                                 var index_col = n.FirstOrDefault();
@@ -174,7 +174,7 @@ namespace MibeLix.DBInit
                             }
                         }
                     });
-                    var jsonstr = GARLAZA.Transform.Transform.ObjectToJsonString(sql_li);
+                    var jsonstr = EB_CORE.Transform.Transform.ObjectToJsonString(sql_li);
                     ds.TransRunQuery(sql_li);
                     if (dic_col_li.Count == 0)
                     {
