@@ -6,3 +6,73 @@ create table EB_TEMPDATA (
   EB_DATA varchar(200),
   EB_EXPIRE_TIME datetime
 );
+
+-- 自定义接口（DynamicMethod），EB_VERSION/EB_ACTIVE 为多版本模式
+create table EB_JSONMODEL_H (
+  EB_ID varchar(100) not null,
+  EB_VERSION decimal(10,0) not null default 1000,
+  EB_ACTIVE int default 1,
+  EB_LOGICDELETE int default 0,
+  EB_TYPE varchar(20),
+  EB_DESC varchar(200),
+  EB_DATA_MODEL longtext,
+  EB_INPUT_TMP longtext,
+  EB_MODEL_INFO longtext,
+  EB_LASTMODIFY_DATETIME datetime default current_timestamp,
+  primary key (EB_ID, EB_VERSION)
+);
+create table EB_JSONMODEL_D (
+  EB_ID varchar(100) not null,
+  EB_VERSION decimal(10,0) not null default 1000,
+  EB_SQL_ID varchar(100) not null,
+  EB_PROPERTY varchar(100),
+  EB_SQL longtext,
+  EB_VALUE varchar(200),
+  primary key (EB_SQL_ID, EB_VERSION)
+);
+create table EB_JSONMODEL_PARAM (
+  EB_SQL_ID varchar(100) not null,
+  EB_PARAM_KEY varchar(100) not null,
+  EB_LEVEL int default 0,
+  EB_PROPERTY varchar(100)
+);
+create table EB_JSONMODEL_EXP (
+  EB_SQL_ID varchar(100) not null,
+  EB_EXP_KEY varchar(100) not null,
+  EB_EXP_CONTENT varchar(2000),
+  EB_PARAM_KEY varchar(100)
+);
+create table EB_JSONMODEL_TABLE (
+  EB_ID varchar(100) not null,
+  EB_VERSION decimal(10,0) not null default 1000,
+  EB_TABLE varchar(100),
+  EB_PKEYS varchar(200),
+  EB_PROPERTY varchar(100),
+  EB_ACTIONTYPE varchar(20)
+);
+create table EB_MODULE_DYNAMIC (
+  EB_MODULE_CODE varchar(100) not null primary key,
+  EB_MODULE_DESC varchar(200),
+  EB_LISTCONFIG_JMID varchar(100),
+  EB_LISTDATA_JMID varchar(100),
+  EB_RECORDCONFIG_JMID varchar(100),
+  EB_RECORDDATA_JMID varchar(100),
+  EB_INSERT_JMID varchar(100),
+  EB_UPDATE_JMID varchar(100),
+  EB_DELETE_JMID varchar(100),
+  EB_MAIN_TABLE varchar(100),
+  EB_ISDELETE varchar(10)
+);
+-- 菜单/权限
+create table EB_PERMITINFO (
+  STR_PERMIT_CODE varchar(100) not null primary key,
+  STR_DESC varchar(200),
+  STR_PARENTCODE varchar(100),
+  INT_NODELEVEL varchar(10),
+  EB_LASTMODIFYBY varchar(50),
+  EB_ISDELETE varchar(10),
+  EB_URL varchar(500),
+  EB_ICON varchar(200),
+  EB_ISMOUDLUE varchar(10),
+  EB_ISDATAPERMIT varchar(10)
+);

@@ -22,7 +22,7 @@ mariadb-install-db --no-defaults --datadir="$tmp/data" --user="$me" \
 mariadbd --no-defaults --datadir="$tmp/data" --socket="$tmp/mariadb.sock" --pid-file="$tmp/mariadb.pid" \
     --bind-address=127.0.0.1 --port="$port" --user="$me" --lower-case-table-names=1 \
     --character-set-server=utf8mb4 --collation-server=utf8mb4_general_ci \
-    --skip-log-bin --log-error="$tmp/error.log" &
+    --skip-log-bin --log-error="$tmp/error.log" >"$tmp/stdout.log" 2>&1 &
 for _ in $(seq 1 120); do
     mariadb --no-defaults -S "$tmp/mariadb.sock" -uroot -e "select 1" >/dev/null 2>&1 && break
     sleep 0.5

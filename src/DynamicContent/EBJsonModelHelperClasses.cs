@@ -1,5 +1,3 @@
-using Accord.Math;
-using EB_CORE.Core;
 using MibeLix.DynamicContent;
 using Newtonsoft.Json;
 using System.Collections.Generic;
@@ -70,6 +68,39 @@ namespace MibeLix.DynamicContent
             get { return _EB_PROPERTY; }
             set { _EB_PROPERTY = value; }
         }
+    }
+
+    /// <summary>
+    /// 自定义接口头（EB_JSONMODEL_H），IN_/OUT_ 开头的属性为接口文档
+    /// </summary>
+    public class EB_JSONMODEL_H
+    {
+        public string EB_ID { get; set; }
+        public decimal EB_VERSION { get; set; }
+        public int EB_ACTIVE { get; set; }
+        public int EB_LOGICDELETE { get; set; }
+        public string EB_TYPE { get; set; }
+        public string EB_DESC { get; set; }
+        public string EB_DATA_MODEL { get; set; }
+        public string EB_INPUT_TMP { get; set; }
+        public string EB_MODEL_INFO { get; set; }
+        public string IN_JSON { get; set; }
+        public string OUT_JSON { get; set; }
+        public List<DOC_GROUP> IN_DOC { get; set; }
+        public List<DOC_GROUP> OUT_DOC { get; set; }
+    }
+
+    /// <summary>
+    /// 自定义操作接口的操作表（EB_JSONMODEL_TABLE）
+    /// </summary>
+    public class EB_JSONMODEL_TABLE
+    {
+        public string EB_ID { get; set; }
+        public decimal EB_VERSION { get; set; }
+        public string EB_TABLE { get; set; }
+        public string EB_PKEYS { get; set; }
+        public string EB_PROPERTY { get; set; }
+        public string EB_ACTIONTYPE { get; set; }
     }
 
     public class import_object

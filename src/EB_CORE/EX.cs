@@ -49,12 +49,17 @@ namespace EB_CORE
         /// <summary>
         /// 生成异常（由调用者抛出）
         /// </summary>
-        public static EX Error(string message, string code = null)
+        public static EX Error(string message)
         {
-            var ex = new EX(message);
-            if (code != null)
-                common.SetErrCode(ex, code);
-            return ex;
+            return new EX(message);
+        }
+
+        /// <summary>
+        /// 抛出带异常码的异常
+        /// </summary>
+        public static EX Error(string message, string code)
+        {
+            throw common.SetErrCode(new EX(message), code);
         }
 
         /// <summary>
@@ -72,7 +77,7 @@ namespace EB_CORE
         public static void Error(bool condition, string message, string code = null)
         {
             if (condition)
-                throw Error(message, code);
+                throw code == null ? Error(message) : Error(message, code);
         }
 
         /// <summary>

@@ -113,4 +113,16 @@ namespace EB_CORE
             return value ? text : "";
         }
     }
+
+    public static class Helper
+    {
+        /// <summary>
+        /// 唯一键（32位十六进制）
+        /// </summary>
+        public static string GetSingleUniqueKey(bool upper)
+        {
+            var key = Guid.NewGuid().ToString("N");
+            return upper ? key.ToUpper() : key;
+        }
+    }
 }

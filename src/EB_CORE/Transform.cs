@@ -121,7 +121,16 @@ namespace EB_CORE.Transform
             if (text != null && text.Trim() == "" && type.IsValueType)
                 return null;
             if (value is IConvertible && type.IsPrimitive || type == typeof(decimal) || type == typeof(DateTime))
-                return Convert.ChangeType(value, type);
+            {
+                try
+                {
+                    return Convert.ChangeType(value, type);
+                }
+                catch (OverflowException)
+                {
+                    return null;
+                }
+            }
             return text != null ? JsonConvert.DeserializeObject(text, type) : null;
         }
     }

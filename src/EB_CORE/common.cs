@@ -11,6 +11,15 @@ using Newtonsoft.Json;
 namespace MibeLix
 {
     /// <summary>
+    /// 结果集的列：列名与数据库类型名
+    /// </summary>
+    public class DataColumnInfo
+    {
+        public string Field { get; set; }
+        public string DBType { get; set; }
+    }
+
+    /// <summary>
     /// 公共帮助
     /// </summary>
     public static class common
@@ -89,5 +98,68 @@ namespace MibeLix
             cache[key] = Tuple.Create(DateTime.Now.AddMilliseconds(ttl), (object)value);
             return value;
         }
+    
+        /// <summary>
+        /// 复制同名属性到新类型的对象，再执行map
+        /// </summary>
+        public static List<T> ObjValueClone<T, F>(List<F> list, Action<T, F> map = null) where T : new()
+        {
+            var props = typeof(F).GetProperties();
+            return list.Select(f =>
+            {
+                var t = new T();
+                foreach (var p in props)
+                {
+                    var tp = typeof(T).GetProperty(p.Name);
+                    if (tp != null && tp.CanWrite && tp.PropertyType.IsAssignableFrom(p.PropertyType))
+                        tp.SetValue(t, p.GetValue(f, null), null);
+                }
+                if (map != null)
+                    map(t, f);
+                return t;
+            }).ToList();
+        }
+
+        /// <summary>
+        /// 结果集的列（默认连接）
+        /// </summary>
+        public static List<DataColumnInfo> GetDataColumnInfo(string sql)
+        {
+            return GetDataColumnInfo(DBHelper.dataaccess, sql);
+        }
+
+        /// <summary>
+        /// 结果集的列：sql可为表名；给出filter时只取在filter中出现的列
+        /// </summary>
+        public static List<DataColumnInfo> GetDataColumnInfo(DataAccess ds, string sql, string filter = null)
+        {
+            if (!sql.Trim().Contains(" "))
+                sql = "select * from " + sql;
+            using (var r = ds.FillReader("select * from (" + sql + ") t where 1 = 2"))
+            {
+                var li = new List<DataColumnInfo>();
+                for (int i = 0; i < r.FieldCount; i++)
+                    li.Add(new DataColumnInfo { Field = r.GetName(i), DBType = r.GetDataTypeName(i) });
+                return li.Where(o => filter == null || filter.Contains(o.Field)).ToList();
+            }
+        }
+
+        /// <summary>
+        /// 当前库所有表的列说明
+        /// </summary>
+        public static List<MibeLix.DynamicContent.SUB_DOC> GetTableInfo()
+        {
+            var ds = DBHelper.dataaccess;
+            return ds.GetTable(SqlParse.SqlParse.GetTableInfo(ds)).ToList<MibeLix.DynamicContent.SUB_DOC>();
+        }
+
+        /// <summary>
+        /// 数据库类型名分类（不分大小写）
+        /// </summary>
+        public static readonly HashSet<string> Text = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "VARCHAR", "VARCHAR2", "NVARCHAR", "NVARCHAR2", "CHAR", "NCHAR" };
+        public static readonly HashSet<string> Clob = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "CLOB", "NCLOB", "TEXT", "TINYTEXT", "MEDIUMTEXT", "LONGTEXT" };
+        public static readonly HashSet<string> Int = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "INT", "INTEGER", "SMALLINT", "TINYINT", "MEDIUMINT", "BIGINT" };
+        public static readonly HashSet<string> Float = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "NUMBER", "FLOAT", "DECIMAL", "DOUBLE" };
+        public static readonly HashSet<string> Date = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "DATE", "DATETIME", "TIME", "TIMESTAMP" };
     }
 }

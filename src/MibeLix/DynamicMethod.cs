@@ -1,4 +1,3 @@
-using Accord.Statistics.Distributions;
 using EB_CORE;
 using EB_CORE.Transform;
 using MibeLix.SqlParse;
@@ -288,7 +287,7 @@ namespace MibeLix.DynamicContent
                         catch (Exception ex)
                         {
                             EX e = EX.GetException(ex) as EX ?? EX.Error(ex);
-                            CustMethodState.Update(da.ID, d["EB_VERSION"].GetString(), true, true, e.Content);
+                            CustMethodState.Update(da.ID, d["EB_VERSION"].GetString(), false, true, e.Content);
                         }
                     }
                     return DyAction;
@@ -1080,7 +1079,7 @@ namespace MibeLix.DynamicContent
                 var cur = tmp.Where(o => o.replace != null).FirstOrDefault();
                 if (cur != null)
                 {
-                    res = cur.replace(reqjson, ID);
+                    res = cur.replace(reqjson, ID).ObjectToJson();
                 }
                 else
                 {
