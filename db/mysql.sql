@@ -76,3 +76,15 @@ create table EB_PERMITINFO (
   EB_ISMOUDLUE varchar(10),
   EB_ISDATAPERMIT varchar(10)
 );
+
+-- 日期维度表（DimensionTtable.DateRange）
+create table EB_DMTABLE_DATE (
+  EB_FROM datetime, EB_TO datetime,
+  EB_YEAR varchar(20), EB_HALFYEAR varchar(20), EB_SEASON varchar(20), EB_MONTH varchar(20),
+  EB_WEEKOFYEAR varchar(20), EB_WEEKOFMONTH varchar(30), EB_DATE varchar(20), EB_DAYOFWEEK varchar(40),
+  EB_DAYOFYEAR varchar(20), EB_XUN varchar(20),
+  EB_MONTH_INDEX int, EB_WEEKOFYEAR_INDEX int, EB_SEASON_INDEX int, EB_WEEKOFMONTH_INDEX int, EB_DAYOFWEEK_INDEX int,
+  EB_DAYOFMONTH_INDEX int, EB_DAYOFYEAR_INDEX int, EB_XUN_INDEX int, EB_DAYOFXUN_INDEX int,
+  EB_CN_YEAR int, EB_CN_MONTH int, EB_CN_DAY int, EB_ZODIAC varchar(10), EB_HOLIDAY varchar(20), EB_CN_HOLIDAY varchar(20),
+  EB_CN_JIAZI varchar(10), EB_CN_QIJIE varchar(10), EB_CN_DAY_DESC varchar(10)
+);

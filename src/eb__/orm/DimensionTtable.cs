@@ -225,14 +225,14 @@ namespace MibeLix
             if (birthday.Month == 1 && birthday.Day < 20)
             {
 
-                brithInt = float.Parse(string.Format("13.{0}", birthday.Day));
+                brithInt = float.Parse(string.Format("13.{0:00}", birthday.Day));
 
             }
 
             else
             {
 
-                brithInt = float.Parse(string.Format("{0}.{1}", birthday.Month, birthday.Day));
+                brithInt = float.Parse(string.Format("{0}.{1:00}", birthday.Month, birthday.Day));
 
             }
 
