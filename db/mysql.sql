@@ -88,3 +88,18 @@ create table EB_DMTABLE_DATE (
   EB_CN_YEAR int, EB_CN_MONTH int, EB_CN_DAY int, EB_ZODIAC varchar(10), EB_HOLIDAY varchar(20), EB_CN_HOLIDAY varchar(20),
   EB_CN_JIAZI varchar(10), EB_CN_QIJIE varchar(10), EB_CN_DAY_DESC varchar(10)
 );
+
+-- 公式（DynamicFormula）
+create table EB_FORMULA_H (
+  EB_FORMULA_ID varchar(50) not null primary key,
+  EB_FORMULA_SQL varchar(4000),
+  EB_FORMULA_DESCI varchar(200)
+);
+create table EB_FORMULA_D (
+  EB_FORMULA_ID varchar(50) not null,
+  EB_RULE_ID varchar(50) not null,
+  EB_CONDITION_EXP varchar(1000),
+  EB_ALGORITHM_EXP varchar(1000),
+  EB_RULE_DESCI varchar(200),
+  primary key (EB_FORMULA_ID, EB_RULE_ID)
+);
