@@ -103,3 +103,47 @@ create table EB_FORMULA_D (
   EB_RULE_DESCI varchar(200),
   primary key (EB_FORMULA_ID, EB_RULE_ID)
 );
+
+-- 工作流（数据驱动：FlowObject.ActionStep；委托驱动：FlowHelper）
+create table EB_WORKFLOW_H (
+  EB_FLOW_ID varchar(50) not null primary key,
+  EB_FLOW_DESC varchar(200),
+  EB_PK_FIELD varchar(50)
+);
+create table EB_WORKFLOW_D (
+  EB_FLOW_ID varchar(50) not null,
+  EB_STEP_ID varchar(50) not null,
+  EB_STEP_DESC varchar(200),
+  primary key (EB_FLOW_ID, EB_STEP_ID)
+);
+create table EB_WORKFLOW_DETAIL (
+  EB_FLOW_ID varchar(50) not null,
+  EB_RECORD_PK varchar(100) not null,
+  EB_CURRENT_STEP varchar(50),
+  EB_LASTMODIFY_DATE datetime default current_timestamp,
+  primary key (EB_FLOW_ID, EB_RECORD_PK)
+);
+create table EB_WORKFLOW_LEDGER (
+  EB_FLOW_ID varchar(50), EB_RECORD_PK varchar(100),
+  EB_ORIGINAL_STEP varchar(50), EB_ORIGINAL_VALUE varchar(200),
+  EB_TARGET_STEP varchar(50), EB_TARGET_VALUE varchar(200),
+  EB_CREATE_DATE datetime default current_timestamp
+);
+create table EB_WORKFLOW_OBJECT (EB_WORKFLOW_ID varchar(50), EB_FLOWCODE varchar(50), EB_DETAILMETHOD varchar(100));
+create table EB_WORKFLOW_ACTION (EB_WORKFLOW_ID varchar(50), EB_FLOWCODE varchar(50), EB_METHOD_CODE varchar(100));
+create table EB_WORKFLOW_RELA (EB_WORKFLOW_ID varchar(50), EB_FLOWCODE varchar(50), EB_METHOD_CODE varchar(100), EB_NEXTFLOW varchar(50));
+
+-- 树结构（dytree）
+create table EB_TREE (
+  EB_TREE_ID varchar(50) not null primary key,
+  EB_TABLE varchar(100),
+  EB_RECORD_ID varchar(100),
+  EB_PARENT_TREE_ID varchar(50),
+  EB_SEQ int default 0
+);
+create table EB_TREE_CONFIG (
+  EB_TABLE varchar(100) not null primary key,
+  EB_DESC varchar(200),
+  EB_ID_FIELD varchar(100),
+  EB_DESC_FIELD varchar(100)
+);

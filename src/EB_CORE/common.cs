@@ -4,6 +4,8 @@ using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Linq;
+using System.Runtime.Remoting.Messaging;
+using System.Web;
 using EB_CORE;
 using EB_CORE.Transform;
 using Newtonsoft.Json;
@@ -99,6 +101,16 @@ namespace MibeLix
             return value;
         }
     
+        /// <summary>
+        /// 宿主为当前请求（HttpContext.Items）或当前线程（CallContext）保存的项
+        /// </summary>
+        public static T GetTHitem<T>(string key)
+        {
+            var ctx = HttpContext.Current;
+            object item = ctx != null && ctx.Items.Contains(key) ? ctx.Items[key] : CallContext.LogicalGetData(key);
+            return item == null ? default(T) : (T)item;
+        }
+
         /// <summary>
         /// 复制同名属性到新类型的对象，再执行map
         /// </summary>

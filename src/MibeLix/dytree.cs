@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using EB_CORE;
 using System.Data;
 using EB_CORE.ORM;
-using EB_CORE.Expressions;
 using EB_CORE.Transform;
 namespace MibeLix
 {
@@ -53,6 +52,8 @@ namespace MibeLix
                 DataTable dtp = da.GetTable("select * from EB_TREE_CONFIG", null, null, CommandType.Text);
                 if (dtp.Rows.Count > 0)
                 {
+                    if (NH.IsIn(da.DBType, "MYSQL", "MARIADB"))
+                        return GetViewByCte(da, Root, dtp);
                     string sql = "(select EB_TREE.*,LEVEL,SYS_CONNECT_BY_PATH(('<' || EB_TABLE || '>' || EB_RECORD_ID || '<' || EB_TABLE || '>'),'|') as TREE_PATH from EB_TREE start with EB_TABLE = " + da.parsetext(Root) + " connect by PRIOR EB_TREE_ID = EB_PARENT_TREE_ID) TREE_TABLE";
                     string field = "";
                     for (int i = 0; i < dtp.Rows.Count; i++)
@@ -69,6 +70,23 @@ namespace MibeLix
                 }
             }
         }
+        /// <summary>
+        /// MySQL/MariaDB 没有 CONNECT BY：用递归 WITH 生成与 Oracle 版相同的行
+        /// </summary>
+        private static string GetViewByCte(DataAccess da, string Root, DataTable dtp)
+        {
+            string node = "concat('|<',{0}EB_TABLE,'>',{0}EB_RECORD_ID,'<',{0}EB_TABLE,'>')";
+            string sql = "with recursive TREE_TABLE as (select EB_TREE.*,1 as LEVEL,cast(" + string.Format(node, "") + " as char(4000)) as TREE_PATH from EB_TREE where EB_TABLE = " + da.parsetext(Root)
+                + " union all select c.*,p.LEVEL + 1,concat(p.TREE_PATH," + string.Format(node, "c.") + ") from EB_TREE c inner join TREE_TABLE p on c.EB_PARENT_TREE_ID = p.EB_TREE_ID)";
+            string field = "";
+            for (int i = 0; i < dtp.Rows.Count; i++)
+            {
+                string TABLE = "'<" + dtp.Rows[i]["EB_TABLE"].ToString() + ">'";
+                field = field + ",(case instr(TREE_PATH," + TABLE + ") when 0 then '' else substring_index(substring_index(TREE_PATH," + TABLE + ",2)," + TABLE + ",-1) end) as " + dtp.Rows[i]["EB_ID_FIELD"].ToString();
+            }
+            return sql + " select TREE_TABLE.* " + field + " from TREE_TABLE";
+        }
+
         public static List<T> GetChildrenAllByTreeID<T>(string ROOT)
         {
             return GetChildrenAll<T>("EB_TREE_ID", ROOT);
@@ -82,6 +100,8 @@ namespace MibeLix
             using (DataAccess da = new DataAccess())
             {
                 string sql = "select * from EB_TREE where EB_TABLE = '" + typeof(T).Name + "' start with " + Key + " = " + da.parsetext(ROOT) + " connect by prior EB_TREE_ID = EB_PARENT_TREE_ID";
+                if (NH.IsIn(da.DBType, "MYSQL", "MARIADB"))
+                    sql = "with recursive SUB as (select * from EB_TREE where " + Key + " = " + da.parsetext(ROOT) + " union all select c.* from EB_TREE c inner join SUB p on c.EB_PARENT_TREE_ID = p.EB_TREE_ID) select * from SUB where EB_TABLE = '" + typeof(T).Name + "'";
                 DataTable dtp = da.GetTable("select * from EB_TREE_CONFIG where EB_TABLE = '" + typeof(T).Name + "'", null, null, CommandType.Text);
                 if (dtp.Rows.Count > 0)
                 {
@@ -107,6 +127,8 @@ namespace MibeLix
             using (DataAccess da = new DataAccess())
             {
                 string sql = "select connect_by_root(EB_TREE_ID) from EB_TREE where " + Key + " = " + da.parsetext(ID) + " start with EB_TABLE = '" + typeof(T).Name + "' connect by prior EB_TREE_ID = EB_PARENT_TREE_ID";
+                if (NH.IsIn(da.DBType, "MYSQL", "MARIADB"))
+                    sql = "with recursive UP as (select EB_TREE_ID as ROOT_ID, EB_TREE.* from EB_TREE where EB_TABLE = '" + typeof(T).Name + "' union all select p.ROOT_ID, c.* from EB_TREE c inner join UP p on c.EB_PARENT_TREE_ID = p.EB_TREE_ID) select ROOT_ID from UP where " + Key + " = " + da.parsetext(ID);
                 DataTable fatherlist = da.GetTable("select a.*,b.* from EB_TREE a inner join EB_TREE_CONFIG b on a.EB_TABLE = b.EB_TABLE where a.EB_TREE_ID = (" + sql + ")", null, null, CommandType.Text);
                 if (fatherlist.Rows.Count > 0)
                 {

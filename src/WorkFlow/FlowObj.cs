@@ -39,7 +39,7 @@ namespace MibeLix.WorkFlow
         {
             using (DataAccess dbc = new DataAccess())
             {
-                sql = "select * from (" + (sql == "" ? typeof(T).Name : sql) + ") where EB_FlowCode = " + dbc.parsetext(FlowCode);
+                sql = "select * from (" + (sql == "" ? "select * from " + typeof(T).Name : sql) + ") t where EB_FlowCode = " + dbc.parsetext(FlowCode);
                 return EB_CORE.Transform.Transform.ToList<T>(dbc.GetTable(sql), null);
             }
         }

@@ -51,6 +51,7 @@ namespace MibeLix.WorkFlow
                                         new dsParams("EB_TARGET_VALUE",obj.EB_TARGET_VALUE) 
                                     },
                 false, "生成流程流水记录时失败！", CommandType.Text));
+            ds.TransRunQuery(li);
         }
 
         /// <summary>
@@ -60,7 +61,7 @@ namespace MibeLix.WorkFlow
         /// <returns></returns>
         public static string GetStepSqlPart(List<string> StepCode,string EB_FLOW_ID)
         {
-            return " (select EB_RECORD_PK from EB_WORKFLOW_DETAIL where EB_FLOW_ID = '" + EB_FLOW_ID.ToText() + "' and EB_CURRENT_STEP in " + StepCode.ToInSql() + ") ";
+            return " (select EB_RECORD_PK from EB_WORKFLOW_DETAIL where EB_FLOW_ID = " + EB_FLOW_ID.ToText() + " and EB_CURRENT_STEP in " + StepCode.ToInSql() + ") ";
         }
 
         /// <summary>
@@ -74,7 +75,7 @@ namespace MibeLix.WorkFlow
             //获得主键
             string PK = ds.GetStringValue("select EB_PK_FIELD from EB_WORKFLOW_H where EB_FLOW_ID = " + EB_FLOW_ID.ToText(), null, CommandType.Text);
 
-            return "select * from (" + BaseSql + ") where " + PK + " in (select EB_RECORD_PK from EB_WORKFLOW_DETAIL where EB_FLOW_ID = '" + EB_FLOW_ID.ToText() + "' and EB_CURRENT_STEP in " + StepCode.ToInSql() + ") ";
+            return "select * from (" + BaseSql + ") t where " + PK + " in (select EB_RECORD_PK from EB_WORKFLOW_DETAIL where EB_FLOW_ID = " + EB_FLOW_ID.ToText() + " and EB_CURRENT_STEP in " + StepCode.ToInSql() + ") ";
         }
     }
 
