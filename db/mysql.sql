@@ -147,3 +147,24 @@ create table EB_TREE_CONFIG (
   EB_ID_FIELD varchar(100),
   EB_DESC_FIELD varchar(100)
 );
+
+-- 云同步（Cloud）与接口日志（CloudApi）
+create table eb_app_user (
+  EB_USER_ID varchar(50) not null primary key,
+  EB_USER_KEY varchar(100),
+  EB_ISSTOP int default 0
+);
+create table EB_APP_INFO (
+  EB_USER_ID varchar(50),
+  EB_TT_APPID varchar(50),
+  EB_ISUNDERTT varchar(10),
+  EB_TYPE_ID varchar(50)
+);
+create table EB_TABLE_UPDATE (
+  EB_TABLENAME varchar(100) not null primary key,
+  EB_LASTUPDATE datetime
+);
+create table EB_CRM_LOG (
+  EB_USER varchar(50), EB_METHOD varchar(200), EB_REQUEST longtext, EB_RESPONSE longtext,
+  EB_STATUS varchar(20), EB_LOG_TIME datetime
+);

@@ -4,6 +4,9 @@ using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Security.Cryptography;
+using System.Text;
 using System.Runtime.Remoting.Messaging;
 using System.Web;
 using EB_CORE;
@@ -12,6 +15,19 @@ using Newtonsoft.Json;
 
 namespace MibeLix
 {
+    /// <summary>
+    /// 接口调用日志（CloudApi 的日志池写入 EB_CRM_LOG）
+    /// </summary>
+    public class CRMLogInfo
+    {
+        public string EB_USER { get; set; }
+        public string EB_METHOD { get; set; }
+        public string EB_REQUEST { get; set; }
+        public string EB_RESPONSE { get; set; }
+        public string EB_STATUS { get; set; }
+        public DateTime EB_LOG_TIME { get; set; } = DateTime.Now;
+    }
+
     /// <summary>
     /// 结果集的列：列名与数据库类型名
     /// </summary>
@@ -109,6 +125,65 @@ namespace MibeLix
             var ctx = HttpContext.Current;
             object item = ctx != null && ctx.Items.Contains(key) ? ctx.Items[key] : CallContext.LogicalGetData(key);
             return item == null ? default(T) : (T)item;
+        }
+
+        /// <summary>
+        /// 对称加密（AES，密钥取用户密钥的SHA256），结果为Base64：随机IV + 密文
+        /// </summary>
+        public static string Encrypt(string plain, string key)
+        {
+            using (var aes = Aes.Create())
+            {
+                aes.Key = SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(key ?? ""));
+                aes.GenerateIV();
+                var data = Encoding.UTF8.GetBytes(plain);
+                var cipher = aes.CreateEncryptor().TransformFinalBlock(data, 0, data.Length);
+                return Convert.ToBase64String(aes.IV.Concat(cipher).ToArray());
+            }
+        }
+
+        /// <summary>
+        /// 解密Encrypt的结果，密钥不对时抛出异常
+        /// </summary>
+        public static string Decrypt(string cipher, string key)
+        {
+            var all = Convert.FromBase64String(cipher);
+            using (var aes = Aes.Create())
+            {
+                aes.Key = SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(key ?? ""));
+                aes.IV = all.Take(16).ToArray();
+                return Encoding.UTF8.GetString(aes.CreateDecryptor().TransformFinalBlock(all, 16, all.Length - 16));
+            }
+        }
+
+        /// <summary>
+        /// POST JSON字符串，返回应答
+        /// </summary>
+        public static string webpost(string data, string url)
+        {
+            using (var client = new WebClient { Encoding = Encoding.UTF8 })
+            {
+                client.Headers[HttpRequestHeader.ContentType] = "application/json";
+                return client.UploadString(url, data);
+            }
+        }
+
+        /// <summary>
+        /// 日志写入数据库（表名为空时为EB_CRM_LOG）
+        /// </summary>
+        /// <param name="ignoreError">为true时写入失败不抛出</param>
+        public static void WriteDBLog(CRMLogInfo log, bool ignoreError, string tableName, DataAccess ds)
+        {
+            try
+            {
+                ds.RunQuery("insert into " + (tableName ?? "EB_CRM_LOG") + "(EB_USER,EB_METHOD,EB_REQUEST,EB_RESPONSE,EB_STATUS,EB_LOG_TIME)values(?,?,?,?,?,?)",
+                    NH.getParam(log.EB_USER, log.EB_METHOD, log.EB_REQUEST, log.EB_RESPONSE, log.EB_STATUS, log.EB_LOG_TIME));
+            }
+            catch
+            {
+                if (!ignoreError)
+                    throw;
+            }
         }
 
         /// <summary>

@@ -24,17 +24,8 @@ namespace MibeLix
         {
             if (UserList == null)
             {
-                //查询用户列表
-                Action act = () =>
-                {
-                    using (DataAccess ds = new DataAccess())
-                    {
-                        UserList = ds.GetTable("select * from eb_app_user").ToList<CloudUser>();
-                    }
-                };
-                BackgroundThread th = new BackgroundThread("UserList");
-                th.dg = act;
-                th.trigger();
+                //查询用户列表（与RefreshUserListData共用"UserList"后台线程）
+                RefreshUserListData();
 
                 while (UserList == null)
                 {
@@ -129,7 +120,7 @@ namespace MibeLix
                 {
                     if (Convert.ToDateTime(o.EB_LASTUPDATE) != Convert.ToDateTime(newlastupdate))
                     {
-                        New_TS_li.Add(new TableStatus() { EB_TABLENAME = o.EB_TABLENAME, EB_MAXTIME = Convert.ToDateTime(newlastupdate).ToString("yyyy-MM-dd HH:mm:ss") });
+                        New_TS_li.Add(new TableStatus() { EB_TABLENAME = o.EB_TABLENAME, EB_LASTUPDATE = o.EB_LASTUPDATE, EB_MAXTIME = Convert.ToDateTime(newlastupdate).ToString("yyyy-MM-dd HH:mm:ss") });
                     }
                 }
             });

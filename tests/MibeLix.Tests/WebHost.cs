@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using System.Web;
@@ -14,18 +15,21 @@ namespace MibeLix.Tests
     /// </summary>
     public class WebHost : MarshalByRefObject
     {
-        static WebHost host;
+        static readonly Dictionary<string, WebHost> hosts = new Dictionary<string, WebHost>();
 
-        public static string Run(Func<string> scenario)
+        /// <param name="database">the database of the site's default connection (the tests' one when null)</param>
+        public static string Run(Func<string> scenario, string database = null)
         {
-            if (host == null)
+            WebHost host;
+            if (!hosts.TryGetValue(database ?? "", out host))
             {
                 string dir = Path.Combine(Path.GetTempPath(), "mibelix_web_" + Guid.NewGuid().ToString("N"));
                 Directory.CreateDirectory(Path.Combine(dir, "bin"));
                 foreach (var f in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "*.dll"))
                     File.Copy(f, Path.Combine(dir, "bin", Path.GetFileName(f)));
-                File.Copy(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile, Path.Combine(dir, "web.config"));
-                host = (WebHost)ApplicationHost.CreateApplicationHost(typeof(WebHost), "/", dir);
+                string config = File.ReadAllText(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile);
+                File.WriteAllText(Path.Combine(dir, "web.config"), database == null ? config : config.Replace("Database=mibelix;", "Database=" + database + ";"));
+                hosts[database ?? ""] = host = (WebHost)ApplicationHost.CreateApplicationHost(typeof(WebHost), "/", dir);
             }
             return host.Invoke(scenario.Method.DeclaringType.AssemblyQualifiedName, scenario.Method.Name);
         }
