@@ -168,3 +168,11 @@ create table EB_CRM_LOG (
   EB_USER varchar(50), EB_METHOD varchar(200), EB_REQUEST longtext, EB_RESPONSE longtext,
   EB_STATUS varchar(20), EB_LOG_TIME datetime
 );
+
+-- 微信公众号（WS.getAccessTokenByDB）
+create table eb_wechat_services (
+  EB_ID varchar(50) not null primary key,
+  EB_APPID varchar(50),
+  EB_APPSECRET varchar(100),
+  EB_DESC varchar(200)
+);

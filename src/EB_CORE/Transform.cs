@@ -47,6 +47,24 @@ namespace EB_CORE.Transform
             }
         }
 
+        /// <summary>
+        /// 紧凑的JSON字符串
+        /// </summary>
+        public static string JsonToString(this JToken json)
+        {
+            return json == null ? null : json.ToString(Formatting.None);
+        }
+
+        /// <summary>
+        /// XML转为Json.NET的JSON形式（CDATA为#cdata-section）
+        /// </summary>
+        public static JToken XmlToJson(string xml)
+        {
+            var doc = new System.Xml.XmlDocument();
+            doc.LoadXml(xml);
+            return JToken.Parse(JsonConvert.SerializeXmlNode(doc));
+        }
+
         public static List<T> JsonToList<T>(this JToken json)
         {
             return json == null || json.Type == JTokenType.Null ? new List<T>() : json.ToObject<List<T>>();

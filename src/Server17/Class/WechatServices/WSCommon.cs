@@ -503,6 +503,7 @@ namespace MibeLix.WechatServices
                 nli["picurl"] = newsList[i]["picurl"];
                 articles.Add(nli);
             }
+            postData["touser"] = toUser;
             postData["news"]["articles"] = articles;
             string result = WS.Post("cgi-bin/message/custom/send", postData, token);
 
@@ -2017,12 +2018,12 @@ namespace MibeLix.WechatServices
         /// <param name="redPack"></param>
         /// <param name="path"></param>
         /// <returns></returns>
-        public static RedPackResponse RedPackSend(RedPack redPack, string path)
+        public static Wechat.RedPackResponse RedPackSend(Wechat.RedPack redPack, string path)
         {
             Encoding encoding = Encoding.UTF8;
 
             // 准备请求...
-            System.Net.HttpWebRequest newRequest = (System.Net.HttpWebRequest)System.Net.WebRequest.Create("https://api.mch.weixin.qq.com/mmpaymkttransfers/sendredpack");
+            System.Net.HttpWebRequest newRequest = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(WS.PayAddress + "mmpaymkttransfers/sendredpack");
             newRequest.Method = "post";
             newRequest.Accept = "text/html, application/xhtml+xml, */*";
             newRequest.ContentType = "application/x-www-form-urlencoded";
@@ -2040,7 +2041,7 @@ namespace MibeLix.WechatServices
 
                 JToken xd = Transform.XmlToJson(result)["xml"];
 
-                return Transform.JsonToObject<RedPackResponse>(Transform.ObjectToJson(xd.Select<JToken, JProperty>(p => p as JProperty).ToDictionary(p => p.Name, p =>
+                return Transform.JsonToObject<Wechat.RedPackResponse>(Transform.ObjectToJson(xd.Select<JToken, JProperty>(p => p as JProperty).ToDictionary(p => p.Name, p =>
                 {
                     if (p.Name.Equals("total_amount"))
                         return p.Value.Value<string>();

@@ -42,6 +42,6 @@ namespace MibeLix.WechatServices
     [Obsolete]
     public class WechatCardItemBase_G
     {
-        public WechatCardItemBaseInfo_G base_info = new WechatCardItemBaseInfo_G();
+        public WechatCardItemBaseInfo_C base_info = new WechatCardItemBaseInfo_C();
     }
 }
