@@ -176,3 +176,37 @@ create table eb_wechat_services (
   EB_APPSECRET varchar(100),
   EB_DESC varchar(200)
 );
+
+-- 客户标签（Tagging）与营销动作
+create table EB_TAG_DIMENSION (
+  EB_TAGKEY varchar(50) not null primary key,
+  EB_TAGTYPE varchar(10), EB_TAGDESC varchar(200), EB_TAGVIEW varchar(4000), EB_TAGVIEW_PK varchar(100),
+  EB_TAG_CYCLE varchar(10), EB_TAG_CYCLE_VECTOR int default 0,
+  EB_INTOTABLE varchar(100), EB_INTOFIELD varchar(100), EB_INTOKEY varchar(100),
+  EB_CAL_ONCE int default 0, EB_CREATEBY varchar(50), EB_LASTMODIFYBY varchar(50)
+);
+create table EB_TAG_DIMENSION_VALUE (
+  EB_TAGKEY varchar(50) not null, EB_VALUEKEY varchar(50) not null, EB_TAGTYPE varchar(10),
+  EB_VALUEDESC varchar(200), EB_VALUECLAUSE varchar(4000), EB_CREATEBY varchar(50), EB_LASTMODIFYBY varchar(50)
+);
+create table EB_TAG_SNAPSHOT (EB_PK varchar(100), EB_WEIGHTS varchar(50), EB_TAG_KEY varchar(50), EB_VALUE_KEY varchar(50), EB_LASTMODIFY_DATETIME datetime);
+create table EB_TAG_DYNAMIC (EB_PK varchar(100), EB_WEIGHTS varchar(50), EB_TAG_KEY varchar(50), EB_VALUE_KEY varchar(50), EB_LASTMODIFY_DATETIME datetime);
+create table EB_TAG_CUSTOM (EB_PK varchar(100), EB_TAG_DESCI varchar(200));
+create table EB_TAG_CUSTOM_DIC (EB_TAG_CUSTOM_DESCI varchar(200));
+create table EB_TAG_USER (EB_USERID varchar(50), EB_TAGKEY varchar(50));
+create table EB_BI_ACTION (
+  EB_ACTION_ID varchar(50) not null primary key, EB_ACTION_DESCI varchar(200), EB_ACTION_TYPE varchar(20),
+  EB_DATA_SOURCE_TYPE varchar(10), EB_DATA_SQL varchar(4000), EB_DATA_LIST longtext, EB_DATA_SNAPSHOT varchar(50),
+  EB_START_DATE datetime, EB_END_DATE datetime, EB_CYCLE varchar(10), EB_CYCLE_VECTOR int default 0, EB_ACTION_ONCE int default 0
+);
+create table EB_BI_ACTION_DETAIL (EB_ACTION_ID varchar(50), EB_ACTION_TYPE varchar(20), EB_ATTRIBUTE_FIELD varchar(50), EB_ATTRIBUTE_VALUE varchar(2000));
+create table EB_BI_ACTION_LEDGER (
+  EB_ACTION_ID varchar(50), EB_ACTION_PK varchar(100), EB_ACTION_TYPE varchar(20), EB_ACTION_BODY longtext,
+  EB_ACTION_STATUS varchar(10), EB_ACTION_REMARK longtext, EB_ACTION_DATE datetime default current_timestamp
+);
+-- 会员与会员的社交媒体账号
+create table xf_vip (
+  XF_VIPCODE varchar(50) not null primary key, XF_NAME varchar(100), XF_SEX varchar(10),
+  XF_GROUPID1 varchar(50), XF_GROUPID2 varchar(50), XF_GRADE varchar(50), XF_AMOUNT decimal(12,2) default 0
+);
+create table XF_VIPMEDIALIST (XF_VIPCODE varchar(50), EB_MEDIAID varchar(100), XF_TYPE varchar(10), XF_MEDIABUSINESSID varchar(100));

@@ -118,6 +118,27 @@ namespace MibeLix
         }
     
         /// <summary>
+        /// 夜间任务今天是否该执行：从未计算过（calOnce为0）时执行；否则按周期
+        /// D 每vector天（按一年中的第几天），W 每周第vector天（1为周一），M 每月第vector日（超过当月天数为月末），其他不执行
+        /// </summary>
+        public static bool NightJobCycle(string cycle, int vector, int calOnce)
+        {
+            if (calOnce == 0)
+                return true;
+            var today = DateTime.Today;
+            switch ((cycle ?? "").Trim().ToUpper())
+            {
+                case "D":
+                    return vector <= 1 || today.DayOfYear % vector == 0;
+                case "W":
+                    return ((int)today.DayOfWeek == 0 ? 7 : (int)today.DayOfWeek) == vector;
+                case "M":
+                    return today.Day == Math.Min(vector, DateTime.DaysInMonth(today.Year, today.Month));
+            }
+            return false;
+        }
+
+        /// <summary>
         /// 宿主为当前请求（HttpContext.Items）或当前线程（CallContext）保存的项
         /// </summary>
         public static T GetTHitem<T>(string key)

@@ -20,11 +20,11 @@ namespace MibeLix
             List<TransParams> transli = new List<TransParams>(); 
             if (TD.EB_TAGTYPE == "1")
             {
-                transli.Add(new TransParams("delete EB_TAG_SNAPSHOT where EB_TAG_KEY = " + TD.EB_TAGKEY.ToText(), null, false, "", CommandType.Text));
+                transli.Add(new TransParams("delete from EB_TAG_SNAPSHOT where EB_TAG_KEY = " + TD.EB_TAGKEY.ToText(), null, false, "", CommandType.Text));
             }
             else if (TD.EB_TAGTYPE == "4")
             {
-                transli.Add(new TransParams("delete EB_TAG_DYNAMIC where EB_TAG_KEY = " + TD.EB_TAGKEY.ToText(), null, false, "", CommandType.Text));
+                transli.Add(new TransParams("delete from EB_TAG_DYNAMIC where EB_TAG_KEY = " + TD.EB_TAGKEY.ToText(), null, false, "", CommandType.Text));
             }
             if (TD.IG == null)
             {
@@ -53,7 +53,7 @@ namespace MibeLix
                             }
                             else if (TD.EB_TAGTYPE == "3")  //标签库
                             {
-                                transli.Add(new TransParams("delete EB_TAG_CUSTOM where EB_PK = " + EB_PK + " and EB_TAG_DESCI = " + EB_VALUEKEY, null, false, "", CommandType.Text));
+                                transli.Add(new TransParams("delete from EB_TAG_CUSTOM where EB_PK = " + EB_PK + " and EB_TAG_DESCI = " + EB_VALUEKEY, null, false, "", CommandType.Text));
                                 transli.Add(new TransParams("insert into EB_TAG_CUSTOM(EB_PK,EB_TAG_DESCI)values(" + EB_PK + "," + EB_VALUEKEY + ")", null, false, "", CommandType.Text));
                             }
                             else if (TD.EB_TAGTYPE == "4") //动态标签
@@ -94,7 +94,7 @@ namespace MibeLix
                                 }
                                 else if (TD.EB_TAGTYPE == "3")  //标签库
                                 {
-                                    transli.Add(new TransParams("delete EB_TAG_CUSTOM where EB_PK = " + EB_PK + " and EB_TAG_DESCI = " + EB_VALUEKEY, null, false, "", CommandType.Text));
+                                    transli.Add(new TransParams("delete from EB_TAG_CUSTOM where EB_PK = " + EB_PK + " and EB_TAG_DESCI = " + EB_VALUEKEY, null, false, "", CommandType.Text));
                                     transli.Add(new TransParams("insert into EB_TAG_CUSTOM(EB_PK,EB_TAG_DESCI)values(" + EB_PK + "," + EB_VALUEKEY + ")", null, false, "", CommandType.Text));
                                 }
                             }
@@ -126,7 +126,7 @@ namespace MibeLix
                 {
                     transli.Add(new TransParams("insert into EB_TAG_CUSTOM_DIC(EB_TAG_CUSTOM_DESCI)values(" + EB_TAG_DESCI + ")", null, false, "", CommandType.Text));
                 }
-                transli.Add(new TransParams("delete EB_TAG_CUSTOM where EB_PK = " + text + " and EB_TAG_DESCI = " + EB_TAG_DESCI, null, false, "", CommandType.Text));
+                transli.Add(new TransParams("delete from EB_TAG_CUSTOM where EB_PK = " + text + " and EB_TAG_DESCI = " + EB_TAG_DESCI, null, false, "", CommandType.Text));
                 transli.Add(new TransParams("insert into EB_TAG_CUSTOM(EB_PK,EB_TAG_DESCI)values(" + text + "," + EB_TAG_DESCI + ")", null, false, "", CommandType.Text));
                 ds.TransRunQuery(transli, CommandType.Text);
             }
@@ -246,8 +246,8 @@ namespace MibeLix
                 throw new Exception("标签语句不存在！");
             }
 
-            DataTable dt = ds.GetTable("select * from (" + sql + ") where 1 = 2");
-            string result = "(select " + dt.Columns[0].ColumnName + " from (" + sql + "))";
+            DataTable dt = ds.GetTable("select * from (" + sql + ") t where 1 = 2");
+            string result = "(select " + dt.Columns[0].ColumnName + " from (" + sql + ") t)";
             return result;
         }
 
@@ -269,7 +269,7 @@ namespace MibeLix
         /// <returns></returns>
         public static string GetTagSubSql(DataAccess ds, string EB_VALUEKEY)
         {
-            string value = ds.GetStringValue("select b.eb_tagview || ' ' || a.eb_valueclause from eb_tag_dimension_value a inner join eb_tag_dimension b on a.eb_tagkey = b.eb_tagkey where a.eb_valuekey = " + EB_VALUEKEY.ToText());
+            string value = ds.GetStringValue("select " + SqlParse.SqlParse.ConcatString("b.eb_tagview", "' '", "a.eb_valueclause") + " from eb_tag_dimension_value a inner join eb_tag_dimension b on a.eb_tagkey = b.eb_tagkey where a.eb_valuekey = " + EB_VALUEKEY.ToText());
             return value;
         }
 
@@ -283,15 +283,15 @@ namespace MibeLix
         {
             if (EB_PK != null && EB_VALUEKEY != null)
             {
-                ds.RunQuery("delete EB_TAG_SNAPSHOT where EB_TAG_KEY = " + EB_TAGKEY.ToText() + " and EB_VALUE_KEY = " + EB_VALUEKEY.ToText() + " and EB_PK = " + EB_PK.ToText());
+                ds.RunQuery("delete from EB_TAG_SNAPSHOT where EB_TAG_KEY = " + EB_TAGKEY.ToText() + " and EB_VALUE_KEY = " + EB_VALUEKEY.ToText() + " and EB_PK = " + EB_PK.ToText());
             }
             else if(EB_VALUEKEY != null)
             {
-                ds.RunQuery("delete EB_TAG_SNAPSHOT where EB_TAG_KEY = " + EB_TAGKEY.ToText() + " and EB_VALUE_KEY = " + EB_VALUEKEY.ToText());
+                ds.RunQuery("delete from EB_TAG_SNAPSHOT where EB_TAG_KEY = " + EB_TAGKEY.ToText() + " and EB_VALUE_KEY = " + EB_VALUEKEY.ToText());
             }
             else
             {
-                ds.RunQuery("delete EB_TAG_SNAPSHOT where EB_TAG_KEY = " + EB_TAGKEY.ToText());
+                ds.RunQuery("delete from EB_TAG_SNAPSHOT where EB_TAG_KEY = " + EB_TAGKEY.ToText());
             }
         }
 
@@ -341,8 +341,8 @@ namespace MibeLix
                 var trs_li = new List<TransParams>();
                 TagData.tag.ForEach(delegate(EB_TAG_DIMENSION_BASE o)
                 {
-                    trs_li.Add(new TransParams("delete EB_TAG_DIMENSION where EB_TAGKEY = " + o.EB_TAGKEY.ToText(), null, false, "", CommandType.Text));
-                    trs_li.Add(new TransParams("delete EB_TAG_DIMENSION_VALUE where EB_TAGKEY = " + o.EB_TAGKEY.ToText(), null, false, "", CommandType.Text));
+                    trs_li.Add(new TransParams("delete from EB_TAG_DIMENSION where EB_TAGKEY = " + o.EB_TAGKEY.ToText(), null, false, "", CommandType.Text));
+                    trs_li.Add(new TransParams("delete from EB_TAG_DIMENSION_VALUE where EB_TAGKEY = " + o.EB_TAGKEY.ToText(), null, false, "", CommandType.Text));
                     List<dsParams> pall = new List<dsParams>();
                     pall.Add(new dsParams("EB_CAL_ONCE)", o.EB_CAL_ONCE));
                     pall.Add(new dsParams("EB_CREATEBY)", o.EB_CREATEBY));
@@ -423,7 +423,7 @@ namespace MibeLix
                     }
                     if (r.Key == "WECHAT") //微信群发
                     {
-                        var exist_obj = ds.GetStringValue("select EB_ACTION_ID from EB_BI_ACTION_LEDGER where EB_ACTION_DATE > " + SqlParse.SqlParse.GetToday() + " - 1 / 1.5 and EB_ACTION_TYPE = " + r.Key.ToText() + " and EB_ACTION_ID = " + o["EB_ACTION_ID"].ToString().ToText() + " and EB_ACTION_PK = " + ("|" + o["EB_ACTION_ID"].ToString() + "|").ToText() + " and EB_ACTION_STATUS = '1'");
+                        var exist_obj = ds.GetStringValue("select EB_ACTION_ID from EB_BI_ACTION_LEDGER where EB_ACTION_DATE > " + DateTime.Now.AddDays(-1 / 1.5).ToString().ToDateTime() + " and EB_ACTION_TYPE = " + r.Key.ToText() + " and EB_ACTION_ID = " + o["EB_ACTION_ID"].ToString().ToText() + " and EB_ACTION_PK = " + ("|" + o["EB_ACTION_ID"].ToString() + "|").ToText() + " and EB_ACTION_STATUS = '1'");
                         if (exist_obj == "")
                         {
                             //筛选合格vipli
@@ -481,7 +481,7 @@ namespace MibeLix
                         int i = 0;
                         data_li.ForEach(delegate(Dictionary<string, object> d)
                         {
-                            var exist_obj = ds.GetStringValue("select EB_ACTION_ID from EB_BI_ACTION_LEDGER where EB_ACTION_DATE > " + SqlParse.SqlParse.GetToday() + " - 1/1.5 and EB_ACTION_TYPE = " + r.Key.ToText() + " and EB_ACTION_ID = " + o["EB_ACTION_ID"].ToString().ToText() + " and EB_ACTION_PK = " + d["XF_VIPCODE"].ToString().ToText() + " and EB_ACTION_STATUS = '1'");
+                            var exist_obj = ds.GetStringValue("select EB_ACTION_ID from EB_BI_ACTION_LEDGER where EB_ACTION_DATE > " + DateTime.Now.AddDays(-1 / 1.5).ToString().ToDateTime() + " and EB_ACTION_TYPE = " + r.Key.ToText() + " and EB_ACTION_ID = " + o["EB_ACTION_ID"].ToString().ToText() + " and EB_ACTION_PK = " + d["XF_VIPCODE"].ToString().ToText() + " and EB_ACTION_STATUS = '1'");
                             if (exist_obj == "")
                             {
                                 Dictionary<string, object> action_item_data = args.ObjectToJsonString().JsonToObject<Dictionary<string, object>>();
@@ -550,7 +550,7 @@ namespace MibeLix
         /// </summary>
         public void ActionSchedule2(DataAccess ds, string basesql, Action<string, Dictionary<string, object>> func, string EB_ACTION_ID = null)
         {
-            string EB_ACTION_ID_sql = "select * from EB_BI_ACTION where EB_START_DATE <= " + SqlParse.SqlParse.GetToday() + " and " + SqlParse.SqlParse.GetToday() + " < EB_END_DATE+1";
+            string EB_ACTION_ID_sql = "select * from EB_BI_ACTION where EB_START_DATE <= " + SqlParse.SqlParse.GetToday() + " and " + SqlParse.SqlParse.GetToday() + " < " + SqlParse.SqlParse.AddDate("EB_END_DATE", 1);
             //如果指定动作ID
             if (!string.IsNullOrEmpty(EB_ACTION_ID))
             {

@@ -5,21 +5,11 @@ using System.Data;
 using System.Linq;
 using EB_CORE;
 using EB_CORE.Transform;
-using EB_CORE.ActionResult;
-using EB_CORE.Extensions;
-using Admin;
-using AUTH;
-using FMWK.Collection;
-using ModelTypePack.TypeSet;
 using Newtonsoft.Json;
 using System.Dynamic;
 using System.Net.Mail;
 using System.Security.Cryptography;
 using System.Web;
-using ms.eb.tables;
-using EB_CORE.Utility;
-using Wilson.ORMapper;
-using AUTH.DC;
 
 namespace MibeLix
 {
