@@ -210,3 +210,27 @@ create table xf_vip (
   XF_GROUPID1 varchar(50), XF_GROUPID2 varchar(50), XF_GRADE varchar(50), XF_AMOUNT decimal(12,2) default 0
 );
 create table XF_VIPMEDIALIST (XF_VIPCODE varchar(50), EB_MEDIAID varchar(100), XF_TYPE varchar(10), XF_MEDIABUSINESSID varchar(100));
+
+-- 多维分析（DynamicOLAP、EB_BI_CUBE）与简单数据集（SimpleBI）
+create table EB_BI_CUBE (
+  EB_CUBE_ID varchar(50) not null primary key,
+  EB_SQL longtext, EB_DESC varchar(200), EB_ISMEMORY varchar(1) default '0', EB_ISSIMPLE varchar(1) default '0',
+  EB_PK varchar(100), EB_TAG_SQL longtext, EB_CREATEBY varchar(50), EB_CREATE_DATETIME datetime default current_timestamp,
+  EB_LASTMODIFY_DATETIME datetime default current_timestamp, EB_LASTMODIFYBY varchar(50),
+  EB_CYCLE varchar(10), EB_CYCLE_VECTOR int default 0, EB_CAL_ONCE int default 0,
+  EB_DATA longtext, EB_LINK_DATA longtext
+);
+create table EB_BI_DIMENSION (
+  EB_DIMENSION_ID varchar(50) not null, EB_FIELD varchar(100), EB_DESC varchar(200), EB_CUBE_ID varchar(50) not null,
+  EB_DIMENSION_SQL longtext, EB_SPECIAL varchar(1) default '0'
+);
+create table EB_BI_MEASURE (
+  EB_CUBE_ID varchar(50) not null, EB_MEASURE_ID varchar(50) not null, EB_FIELD varchar(100), EB_DESC varchar(200), EB_AG_TYPE varchar(2)
+);
+create table EB_BI_LINK (
+  EB_CUBE_ID varchar(50) not null, EB_LINK_SQL longtext, EB_FK varchar(100), EB_LINK_JSON longtext, EB_DESC varchar(200)
+);
+create table EB_BI_SIMPLEDATA (
+  EB_SIMPLEDATA_CODE varchar(50) not null primary key, EB_CYCLE varchar(10), EB_CYCLE_VECTOR int default 0,
+  EB_CAL_ONCE int default 0, EB_SQL longtext, EB_DATA longtext
+);

@@ -1,13 +1,8 @@
-using Accord.Math;
 using EB_CORE;
 using EB_CORE.Transform;
-using MibeLix.Mail;
 using MibeLix.SqlParse;
-using MibeLix.Utilities;
 using MibeLix.Validation;
 using Newtonsoft.Json;
-using ORMRoot.lib;
-using ORMRoot.lib.IKanMM;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -258,7 +253,7 @@ namespace MibeLix
                 if (!this.EB_ISMEMORY)
                 {
                     List<Dictionary<string, object>> li = null;
-                    if (HttpContext.Current.Session["EB_LINK_DATA"] == null)
+                    if (HttpContext.Current.Session["EB_LINK_DATA_" + this.EB_CUBE_ID] == null)
                     {
                         Dictionary<string, object> item = access.GetDynamicList("select EB_LINK_DATA from EB_BI_CUBE where EB_CUBE_ID = " + SqlParse.SqlParse.ToText(this.EB_CUBE_ID)).FirstOrDefault();
                         if (item != null)
@@ -314,7 +309,7 @@ namespace MibeLix
                                 {
                                     //多级维度的位置字段需要重新解析
                                     m.Operator = MOperator.InString;
-                                    at = d.EB_MUT_DIMENSION_DATA.Where(s => s[m.Field].ToString() == m.value.ToString()).GroupBy(g => g["EB_DESCI"].ToString()).Select(r => r.Key).ToList();
+                                    at = d.EB_MUT_DIMENSION_DATA.Where(s => s[m.Field].ToString() == m.value.ToString()).GroupBy(g => g["EB_DESCI"].ToString()).Select(r => r.Key).ToList().ToMCInString();
                                     m.Field = d.EB_DIMENSION_ID;
                                 }
                                 
@@ -328,7 +323,7 @@ namespace MibeLix
                 return_li.Where(ORMCommon.DynamicExp(mcli).Compile()).ToList().ForEach(o =>
                 {
 
-                    var temp = Transform.JsonToObject<List<string>>(o[fk + "_LINK"].ToString());
+                    var temp = Transform.JsonToObject<List<string>>(o[fk + "_LINK"].ObjectToJsonString());
 
                     result_li.AddRange(temp);
                 });
@@ -394,7 +389,7 @@ namespace MibeLix
                 if (!this.EB_ISMEMORY)
                 {
                     List<Dictionary<string, object>> li = null;
-                    if (HttpContext.Current.Session["EB_LINK_DATA"] == null)
+                    if (HttpContext.Current.Session["EB_LINK_DATA_" + this.EB_CUBE_ID] == null)
                     {
                         Dictionary<string, object> item = access.GetDynamicList("select EB_LINK_DATA from EB_BI_CUBE where EB_CUBE_ID = " + SqlParse.SqlParse.ToText(this.EB_CUBE_ID)).FirstOrDefault();
                         if (item != null)
@@ -441,7 +436,7 @@ namespace MibeLix
                 return_li.Where(ORMCommon.DynamicExp(mcli).Compile()).ToList().ForEach(o =>
                 {
 
-                    var temp = Transform.JsonToObject<List<string>>(o[fk + "_LINK"].ToString());
+                    var temp = Transform.JsonToObject<List<string>>(o[fk + "_LINK"].ObjectToJsonString());
 
                     result_li.AddRange(temp);
                 });

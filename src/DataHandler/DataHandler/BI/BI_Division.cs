@@ -8,12 +8,12 @@ namespace MibeLix
 {
     public class BI_Division
     {
-        string dimensionId; List<MemoryCondition> conditions; string description; object fromValue; object toValue;
+        string dimensionId; List<MemoryCondition> conditions; string description; dynamic fromValue; dynamic toValue;
         public string EB_DIMENSION_ID { get => dimensionId; set => dimensionId = value; }
         public List<MemoryCondition> EB_CONDITION { get => conditions; set => conditions = value; }
         public string EB_DESC { get => description; set => description = value; }
-        public object FromValue { get => fromValue; set => fromValue = value; }
-        public object ToValue { get => toValue; set => toValue = value; }
+        public dynamic FromValue { get => fromValue; set => fromValue = value; }
+        public dynamic ToValue { get => toValue; set => toValue = value; }
 
         public Func<Dictionary<string, object>, bool> GetFun()
         {

@@ -8,7 +8,6 @@ using System.Configuration;
 using System.Collections;
 using MibeLix.Validation;
 using MibeLix.SqlParse;
-using MibeLix.Security;
 using System.Data;
 using System.Linq.Expressions;
 
@@ -680,7 +679,7 @@ namespace MibeLix
                     }
                     #endregion
 
-                    return ds.GetDynamicList("select " + rkeys + rsummary + " from (" + sql + ") " + where + " group by " + rkeys);
+                    return ds.GetDynamicList("select " + rkeys + rsummary + " from (" + sql + ") t " + where + " group by " + rkeys);
                 }
             }
 
@@ -1076,10 +1075,10 @@ namespace MibeLix
 
                 CubeData.cube.ForEach(o =>
                 {
-                    trs_li.Add(new TransParams("delete EB_BI_CUBE where EB_CUBE_ID = " + SqlParse.SqlParse.ToText(o.EB_CUBE_ID)));
-                    trs_li.Add(new TransParams("delete EB_BI_DIMENSION where EB_CUBE_ID = " + SqlParse.SqlParse.ToText(o.EB_CUBE_ID)));
-                    trs_li.Add(new TransParams("delete EB_BI_MEASURE where EB_CUBE_ID = " + SqlParse.SqlParse.ToText(o.EB_CUBE_ID)));
-                    trs_li.Add(new TransParams("delete EB_BI_LINK where EB_CUBE_ID = " + SqlParse.SqlParse.ToText(o.EB_CUBE_ID)));
+                    trs_li.Add(new TransParams("delete from EB_BI_CUBE where EB_CUBE_ID = " + SqlParse.SqlParse.ToText(o.EB_CUBE_ID)));
+                    trs_li.Add(new TransParams("delete from EB_BI_DIMENSION where EB_CUBE_ID = " + SqlParse.SqlParse.ToText(o.EB_CUBE_ID)));
+                    trs_li.Add(new TransParams("delete from EB_BI_MEASURE where EB_CUBE_ID = " + SqlParse.SqlParse.ToText(o.EB_CUBE_ID)));
+                    trs_li.Add(new TransParams("delete from EB_BI_LINK where EB_CUBE_ID = " + SqlParse.SqlParse.ToText(o.EB_CUBE_ID)));
 
                     var para_cube = new List<dsParams>();
                     para_cube.Add(new dsParams("EB_CUBE_ID)", o.EB_CUBE_ID));
