@@ -234,3 +234,27 @@ create table EB_BI_SIMPLEDATA (
   EB_SIMPLEDATA_CODE varchar(50) not null primary key, EB_CYCLE varchar(10), EB_CYCLE_VECTOR int default 0,
   EB_CAL_ONCE int default 0, EB_SQL longtext, EB_DATA longtext
 );
+
+-- 动态报表（DynamicReport）与自定义报表（DIY_Report）
+create table EB_REPORT_DYNAMIC (EB_REPORT_ID varchar(50) not null primary key, EB_REPORT_DESC varchar(200), EB_REPORT_SQL longtext);
+create table EB_REPORT_DYNAMIC_COL (EB_REPORT_ID varchar(50) not null, EB_REPORT_COLOBJ longtext);
+create table EB_REPORT_DIY (
+  EB_REPORT_ID varchar(50) not null primary key, EB_REPORT_DESC varchar(200), EB_METHOD_ID varchar(100),
+  EB_CREATEBY varchar(50), EB_LASTMODIFYBY varchar(50), EB_COLUMN longtext
+);
+create table EB_REPORT_DIY_PARAM (
+  EB_REPORT_ID varchar(50) not null, EB_KEY varchar(100), EB_DESC varchar(200), EB_DATATYPE varchar(20),
+  EB_CONTRALTYPE varchar(20), EB_NECESSARY varchar(1), EB_SQL longtext
+);
+-- 数据权限：用户、角色、规则与条件（EB平台）；员工与门店数据权限、系统配置、菜单（61平台）
+create table eb_userinfo (str_user_code varchar(50) not null primary key, str_user_name varchar(100));
+create table eb_userrole (str_user_code varchar(50), str_role_code varchar(50));
+create table eb_datapermit_rule (eb_rule_code varchar(50), eb_permit_code varchar(100), EB_CONTRALID varchar(50));
+create table eb_condition (eb_id varchar(50) not null primary key, eb_json longtext);
+create table xf_staff (xf_staffcode varchar(50) not null primary key, xf_dataaccessid varchar(50));
+create table XF_MDDATAACCESS (XF_DATAACCESSID varchar(50) not null primary key, STORE varchar(200));
+create table xf_sysconfigdef (xf_configname varchar(100) not null primary key, xf_configvalue varchar(500));
+create table XF_MENUTREERPT (
+  XF_HANDLEPARENT varchar(100), XF_HANDLECURRENT varchar(100), XF_FUNCTIONID varchar(100), XF_FUNCTIONNAME varchar(200),
+  XF_FUNCTIONDESCI varchar(200), XF_ICONPATH varchar(200), XF_EXECLASSPATH varchar(500), XF_EXECATTRIB varchar(500), XF_REMARKS varchar(200), XF_ENABLE varchar(1)
+);

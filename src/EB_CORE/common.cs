@@ -262,6 +262,20 @@ namespace MibeLix
         }
 
         /// <summary>
+        /// 数据库类型名转为 string int float date（其他原样返回）
+        /// </summary>
+        public static string typestring(string dbType)
+        {
+            if (Text.Contains(dbType) || Clob.Contains(dbType))
+                return "string";
+            if (Int.Contains(dbType))
+                return "int";
+            if (Float.Contains(dbType))
+                return "float";
+            return Date.Contains(dbType) ? "date" : dbType;
+        }
+
+        /// <summary>
         /// 数据库类型名分类（不分大小写）
         /// </summary>
         public static readonly HashSet<string> Text = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "VARCHAR", "VARCHAR2", "NVARCHAR", "NVARCHAR2", "CHAR", "NCHAR" };

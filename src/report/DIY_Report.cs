@@ -176,8 +176,8 @@ namespace MibeLix.DIYReport
                 List<TransParams> trs_li = new List<TransParams>();
                 //先删除
                 ReportData.report.ForEach(o => {
-                    trs_li.Add(new TransParams("delete EB_REPORT_DIY where EB_REPORT_ID = " + SqlParse.SqlParse.ToText(o.EB_REPORT_ID), null, false, "", CommandType.Text));
-                    trs_li.Add(new TransParams("delete EB_REPORT_DIY_PARAM where EB_REPORT_ID = " + SqlParse.SqlParse.ToText(o.EB_REPORT_ID), null, false, "", CommandType.Text));
+                    trs_li.Add(new TransParams("delete from EB_REPORT_DIY where EB_REPORT_ID = " + SqlParse.SqlParse.ToText(o.EB_REPORT_ID), null, false, "", CommandType.Text));
+                    trs_li.Add(new TransParams("delete from EB_REPORT_DIY_PARAM where EB_REPORT_ID = " + SqlParse.SqlParse.ToText(o.EB_REPORT_ID), null, false, "", CommandType.Text));
 
                     List<dsParams> upd_report_params = new List<dsParams>();
                     upd_report_params.Add(new dsParams("EB_REPORT_ID)", o.EB_REPORT_ID));

@@ -29,7 +29,7 @@ namespace MibeLix.Tests
         {
             foreach (var t in new[] { "EB_JSONMODEL_H", "EB_JSONMODEL_D", "EB_JSONMODEL_PARAM", "EB_JSONMODEL_EXP", "EB_JSONMODEL_TABLE", "EB_MODULE_DYNAMIC", "EB_PERMITINFO" })
                 ds.RunQuery("delete from " + t);
-            ds.RunQuery("create table if not exists T_CUSTOMER(ID varchar(10) primary key comment '客户编号', NAME varchar(50) comment '客户名称', CITY varchar(50), CREATED datetime)");
+            ds.RunQuery("create table if not exists T_CUSTOMER(ID varchar(10) primary key comment '客户编号', NAME varchar(50) comment '客户名称', CITY varchar(50) comment '城市', CREATED datetime)");
             ds.RunQuery("create table if not exists T_ORDER(ORDER_NO varchar(10) primary key, CUST_ID varchar(10), AMOUNT decimal(10,2))");
             ds.RunQuery("delete from T_CUSTOMER");
             ds.RunQuery("delete from T_ORDER");

@@ -29,7 +29,7 @@ namespace MibeLix
     }
 
     #region Report附加选项
-    public enum SortOption { none, asc, desc }
+    public enum OrderByType { none, asc, desc }
     public enum FieldOption
     {
         None,

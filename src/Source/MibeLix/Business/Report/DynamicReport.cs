@@ -37,7 +37,7 @@ namespace MibeLix
         {
             using (DataAccess ds = new DataAccess())
             {
-                DataTable dt = ds.GetTable("select * from(" + sql + ") where 1 = 0 ");
+                DataTable dt = ds.GetTable("select * from(" + sql + ") t where 1 = 0 ");
                 List<ColumnsData> data_li = new List<ColumnsData>();
 
                 StringBuilder column_name = new StringBuilder("'1'");
@@ -56,7 +56,7 @@ namespace MibeLix
                     data_li.Add(data);
                 }
 
-                DataTable dt_comment = ds.GetTable("select column_name,max(comments) as comments  from user_col_comments where column_name in (" + column_name.ToString() + ") and comments is not null group by column_name");
+                DataTable dt_comment = ds.GetTable("select EB_FIELD as column_name,max(EB_DESC) as comments from (" + SqlParse.SqlParse.GetColumnByList(ds, data_li.Select(o => o.Field).ToList()) + ") t where EB_DESC is not null group by EB_FIELD");
                 for (int i = 0; i < dt_comment.Rows.Count; i++)
                 {
                     var data = data_li.Where(o => o.Field == dt_comment.Rows[i]["column_name"].ToString()).FirstOrDefault();
@@ -97,7 +97,7 @@ namespace MibeLix
                     sqls.Add(new TransParams("update EB_REPORT_DYNAMIC set EB_REPORT_DESC = " + ds.parsetext(data.EB_REPORT_DESC) + ",EB_REPORT_SQL = ? where EB_REPORT_ID = " + ds.parsetext(data.EB_REPORT_ID), column1));
                 }
                 //删除列配置信息
-                sqls.Add(new TransParams("delete EB_REPORT_DYNAMIC_COL where EB_REPORT_ID = " + ds.parsetext(data.EB_REPORT_ID)));
+                sqls.Add(new TransParams("delete from EB_REPORT_DYNAMIC_COL where EB_REPORT_ID = " + ds.parsetext(data.EB_REPORT_ID)));
 
                 data.ColData_li.ForEach(o =>
                 {
@@ -175,9 +175,9 @@ namespace MibeLix
             using (DataAccess ds = new DataAccess())
             {
                 List<TransParams> sqls = new List<TransParams>();
-                sqls.Add(new TransParams("delete EB_REPORT_DYNAMIC where EB_REPORT_ID = " + ds.parsetext(EB_REPORT_ID)));
-                sqls.Add(new TransParams("delete EB_REPORT_DYNAMIC_COL where EB_REPORT_ID = " + ds.parsetext(EB_REPORT_ID)));
-                sqls.Add(new TransParams("delete XF_MENUTREERPT where XF_FUNCTIONID = " + ds.parsetext("fid_" + EB_REPORT_ID)));
+                sqls.Add(new TransParams("delete from EB_REPORT_DYNAMIC where EB_REPORT_ID = " + ds.parsetext(EB_REPORT_ID)));
+                sqls.Add(new TransParams("delete from EB_REPORT_DYNAMIC_COL where EB_REPORT_ID = " + ds.parsetext(EB_REPORT_ID)));
+                sqls.Add(new TransParams("delete from XF_MENUTREERPT where XF_FUNCTIONID = " + ds.parsetext("fid_" + EB_REPORT_ID)));
                 ds.TransRunQuery(sqls);
             }
         }
@@ -327,7 +327,7 @@ namespace MibeLix
                 string wheresql = "";
 
                 //转换的列
-                List<ColumnsData> ConverCol = li.Where(o => o.Converge != ConvergeOption.none).ToList();
+                List<ColumnsData> ConverCol = li.Where(o => o.Converge != ConvergeOption.none && o.Option != FieldOption.CrossValue).ToList();
                 ConverCol.ForEach(o => o.Option = FieldOption.Summary);
                 //宽表查询的列
                 List<ColumnsData> Show_li = li.Where(o => o.Visable && o.Option != FieldOption.CrossColumn && o.Option != FieldOption.CrossValue && o.Option != FieldOption.Summary).ToList();
@@ -364,7 +364,7 @@ namespace MibeLix
                 //交叉表格字段查询
                 if (CrossCol != null && CrossVal != null)
                 {
-                    CrossField_li = CrossField(ds, "select distinct " + CrossCol.Field + "  from (" + data.EB_REPORT_SQL + ")" + ORMCommon.getwhere(mcli, ref wheresql), CrossCol);
+                    CrossField_li = CrossField(ds, "select distinct " + CrossCol.Field + "  from (" + data.EB_REPORT_SQL + ") t" + ORMCommon.getwhere(mcli, ref wheresql), CrossCol);
                 }
 
                 if (owner == "" || owner == "EB")
@@ -376,7 +376,7 @@ namespace MibeLix
                     mcli.AddRange(DataPermit_61(ds, EB_USERID, EB_REPORT_ID));
                 }
 
-                string showsql = @"select " + ShowSql(Show_li, ConverCol, CrossField_li, CrossCol, CrossVal) + @"  from(select * from (" + data.EB_REPORT_SQL + ")" + ORMCommon.getwhere(mcli, ref wheresql) + ")" + GetGroupBySql(GroupBy_li) + SortSql(Sort_li);
+                string showsql = @"select " + ShowSql(Show_li, ConverCol, CrossField_li, CrossCol, CrossVal) + @"  from(select * from (" + data.EB_REPORT_SQL + ") t" + ORMCommon.getwhere(mcli, ref wheresql) + ") t2" + GetGroupBySql(GroupBy_li) + SortSql(Sort_li);
 
                 var dt = ds.GetTable(showsql);
 
@@ -419,7 +419,7 @@ namespace MibeLix
             {
                 if (Show_li[i].Type == MType.Date)
                 {
-                    sql.Append((i > 0 ? "," : "") + " to_char(" + Show_li[i].Field + ",'yyyy-mm-dd') as " + Show_li[i].Desc);
+                    sql.Append((i > 0 ? "," : "") + " " + SqlParse.SqlParse.DateToChar(Show_li[i].Field, "yyyy-mm-dd") + " as " + Show_li[i].Desc);
                 }
                 else
                 {
@@ -434,7 +434,7 @@ namespace MibeLix
 
             for (int i = 0; i < CrossField.Count; i++)
             {
-                sql.Append((sql.Length > 0 ? "," : "") + CrossVal.Converge + "(decode(" + CrossCol.Field + ",'" + CrossField[i] + "',nvl(" + CrossVal.Field + ",0),0)) as " + CrossField[i]);
+                sql.Append((sql.Length > 0 ? "," : "") + CrossVal.Converge + "(case when " + CrossCol.Field + " = '" + CrossField[i] + "' then " + SqlParse.SqlParse.IsNull(CrossVal.Field) + " else 0 end) as " + CrossField[i]);
             }
 
             return sql.ToString();
