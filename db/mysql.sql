@@ -258,3 +258,23 @@ create table XF_MENUTREERPT (
   XF_HANDLEPARENT varchar(100), XF_HANDLECURRENT varchar(100), XF_FUNCTIONID varchar(100), XF_FUNCTIONNAME varchar(200),
   XF_FUNCTIONDESCI varchar(200), XF_ICONPATH varchar(200), XF_EXECLASSPATH varchar(500), XF_EXECATTRIB varchar(500), XF_REMARKS varchar(200), XF_ENABLE varchar(1)
 );
+
+-- 预测与数据挖掘：随机森林、线性回归、关联分析、推荐
+create table EB_AI_RF (
+  EB_RF_ID varchar(50) not null primary key, EB_RF_DATA longtext, EB_ACCURACY double, EB_FEATURES longtext,
+  EB_SAMPLE_DATA longtext, EB_OOBVALUE longtext, EB_FORECASTFEATURE varchar(100), EB_FORECASTFEATURE_TYPE int
+);
+create table EB_AI_RF_SQL (EB_RF_SQL_ID varchar(50), EB_RF_ID varchar(50), EB_RF_SQL_DESC varchar(200), EB_FIELDS longtext);
+create table EB_AI_REGRESSION (
+  EB_REGRESSION_ID varchar(50) not null primary key, EB_REGRESSION_DATA longtext, EB_FEATURES longtext, EB_ORG_SAMPLE_DATA longtext,
+  EB_SAMPLE_DATA longtext, EB_FORECASTFEATURE longtext, EB_ORG_FEATURE_INFO longtext, EB_FIELD_DESCI longtext, EB_SAMPLE_PK varchar(100)
+);
+create table EB_AI_REGRESSION_SQL (EB_REGRESSION_SQL_ID varchar(50), EB_REGRESSION_ID varchar(50), EB_SQL_DESC varchar(200), EB_FIELDS longtext);
+create table EB_AI_APRIORI (
+  EB_APRIORI_ID varchar(50) not null primary key, EB_APRIORI_RESULT longtext, EB_BATCH_KEY varchar(100), EB_EVENT_CODE varchar(100),
+  EB_MINSUPPORT double, EB_MINCONFIDENCE double, EB_TOTAL_FREQUENT longtext, EB_EVENT_LIST longtext, EB_EVENT_COUNT double
+);
+create table EB_BIGDATA (
+  EB_DATA longtext, EB_DIVISION_DAYS int default 0, EB_OBJECT_SQL longtext, EB_START_DAY datetime, EB_RELATED_SQL longtext, EB_SEARCH_SQL longtext
+);
+create table EB_BIGDATA_PROMO (EB_START datetime, EB_END datetime, EB_USER_CONDITION longtext, EB_ITEM_CODES varchar(2000), EB_SCORE decimal(12,2));

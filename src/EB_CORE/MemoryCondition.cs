@@ -46,17 +46,17 @@ namespace EB_CORE
         /// </summary>
         Include,
         /// <summary>
+        /// 大于等于（区间的下界）
+        /// </summary>
+        GreaterOrEqual, J4 = GreaterOrEqual,
+        /// <summary>
         /// 大于
         /// </summary>
-        J4,
+        Greater, J5 = Greater,
         /// <summary>
-        /// 大于等于
+        /// 小于（区间的上界）
         /// </summary>
-        J5,
-        /// <summary>
-        /// 小于等于
-        /// </summary>
-        J7
+        Less, J7 = Less
     }
 
     /// <summary>
@@ -188,7 +188,7 @@ namespace MibeLix
                 case MOperator.Include:
                     return c.Field + " like " + ("%" + Plain(c.value) + "%").ToText();
             }
-            return c.Field + new Dictionary<MOperator, string> { { MOperator.Equal, " = " }, { MOperator.J4, " > " }, { MOperator.J5, " >= " }, { MOperator.J7, " <= " } }[c.Operator] + Literal(c.value, c.Type);
+            return c.Field + new Dictionary<MOperator, string> { { MOperator.Equal, " = " }, { MOperator.GreaterOrEqual, " >= " }, { MOperator.Greater, " > " }, { MOperator.Less, " < " } }[c.Operator] + Literal(c.value, c.Type);
         }
 
         static string Literal(object v, MType type)
@@ -251,7 +251,7 @@ namespace MibeLix
             if (cell == null)
                 return false;
             int r = Compare(cell, c.value, c.Type);
-            return c.Operator == MOperator.J4 ? r > 0 : c.Operator == MOperator.J5 ? r >= 0 : r <= 0;
+            return c.Operator == MOperator.GreaterOrEqual ? r >= 0 : c.Operator == MOperator.Greater ? r > 0 : r < 0;
         }
 
         static int Compare(object a, object b, MType type)

@@ -102,6 +102,19 @@ namespace MibeLix
             return ObjDeepClone<T>((object)obj);
         }
 
+        public static T JsonToObj<T>(string json)
+        {
+            return JsonConvert.DeserializeObject<T>(json);
+        }
+
+        /// <summary>
+        /// 类型的默认值：值类型为其零值，字符串为空串，其他为null
+        /// </summary>
+        public static object GetDefaultFromType(Type type)
+        {
+            return type.IsValueType ? Activator.CreateInstance(type) : type == typeof(string) ? "" : null;
+        }
+
         static readonly ConcurrentDictionary<string, Tuple<DateTime, object>> cache = new ConcurrentDictionary<string, Tuple<DateTime, object>>();
 
         /// <summary>

@@ -126,7 +126,7 @@ namespace MibeLix.Tests
             Assert.Equal(6, DynamicOLAP.GetMemoryTable("ORDERS").Count);
             Assert.Throws<Exception>(() => DynamicOLAP.AddMemory(new MemoryObjConfigModel { Code = "ORDERS", MainView = "select 1" }));
 
-            var filter = new List<MemoryCondition> { new MemoryCondition { Field = "AMOUNT", Operator = MOperator.J5, Type = MType.Decimal, value = 50 } };
+            var filter = new List<MemoryCondition> { new MemoryCondition { Field = "AMOUNT", Operator = MOperator.GreaterOrEqual, Type = MType.Decimal, value = 50 } };
             var group = new MemoryGroup { Keys = new List<string> { "VIP" }, Summary = new List<BI_Measure> { new BI_Measure { EB_MEASURE_ID = "AMOUNT", EB_AG_TYPE = Aggregation.t_Sum } } };
             var rows = DynamicOLAP.GetMemoryResult("ORDERS", filter, group, null, new List<MemorySorting> { new MemorySorting { Field = "VIP", SortDirection = Direction.asc } });
             Assert.Equal("V1:250.00,V2:149.99,V3:500.00", Rows(rows, "VIP", "AMOUNT"));
@@ -230,20 +230,20 @@ namespace MibeLix.Tests
             Assert.Equal("5", match("equal", new List<MemoryCondition> { mc(MOperator.Equal, MType.String, "bc", "S") }));
             Assert.Equal("1,5", match("in list", new List<MemoryCondition> { mc(MOperator.InString, MType.String, "a,bc,z", "S") }));
             Assert.Equal("5", match("include", new List<MemoryCondition> { mc(MOperator.Include, MType.Text, "c", "S") }));
-            Assert.Equal("5,9.5|9.5|1,5", match(">", new List<MemoryCondition> { mc(MOperator.J4, MType.J3, 1, "N") }) + "|" + match(">=", new List<MemoryCondition> { mc(MOperator.J5, MType.Decimal, 9.5m, "N") }) + "|" + match("<=", new List<MemoryCondition> { mc(MOperator.J7, MType.Int, 5, "N") }));
-            Assert.Equal("", match("missing field", new List<MemoryCondition> { mc(MOperator.J4, MType.num, 0, "NOPE") }));
+            Assert.Equal("5,9.5|9.5|1", match(">=", new List<MemoryCondition> { mc(MOperator.J4, MType.J3, 5, "N") }) + "|" + match(">", new List<MemoryCondition> { mc(MOperator.J5, MType.Decimal, 5m, "N") }) + "|" + match("<", new List<MemoryCondition> { mc(MOperator.J7, MType.Int, 5, "N") }));
+            Assert.Equal("", match("missing field", new List<MemoryCondition> { mc(MOperator.Greater, MType.num, 0, "NOPE") }));
 
-            var or = new List<MemoryCondition> { mc(MOperator.Equal, MType.String, "a", "S"), mc(MOperator.J4, MType.num, 9, "N") };
+            var or = new List<MemoryCondition> { mc(MOperator.Equal, MType.String, "a", "S"), mc(MOperator.J5, MType.num, 9, "N") };
             or[1].Logic = MLogic.Or;
             Assert.Equal("1,9.5", match("or", or));
-            var grouped = new List<MemoryCondition> { mc(MOperator.J4, MType.num, 0, "N"), new MemoryCondition { Type = MType.SubCon, subCondition = new SubCondition { toParentLogic = MLogic.And, l_Condition = or } } };
+            var grouped = new List<MemoryCondition> { mc(MOperator.Greater, MType.num, 0, "N"), new MemoryCondition { Type = MType.SubCon, subCondition = new SubCondition { toParentLogic = MLogic.And, l_Condition = or } } };
             Assert.Equal("1,9.5", match("sub group", grouped));
 
             var table = new DataTable();
             table.Columns.Add("N", typeof(int));
             table.Rows.Add(3);
             table.Rows.Add(DBNull.Value);
-            Assert.Single(table.AsEnumerable().Where(ORMCommon.makeexp(new List<MemoryCondition> { mc(MOperator.J5, MType.num, 3, "N") }).Compile()));
+            Assert.Single(table.AsEnumerable().Where(ORMCommon.makeexp(new List<MemoryCondition> { mc(MOperator.GreaterOrEqual, MType.num, 3, "N") }).Compile()));
 
             // 同样的条件在SQL中选出同样的行
             string sql = "select 1 as N,'a' as S union all select 5,'bc' union all select 9.5,null";

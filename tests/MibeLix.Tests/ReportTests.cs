@@ -85,7 +85,7 @@ namespace MibeLix.Tests
             Assert.Equal("日期,S1,S2,(S1,S2)合计", string.Join(",", dt.Columns.Cast<DataColumn>().Select(c => c.ColumnName)));
             Assert.Equal("2024-01-01,100.00,30.00,130|2024-01-02,50.00,0.00,50|,,,180", Table(dt));
 
-            var filter = new List<MemoryCondition> { new MemoryCondition { Field = "AMOUNT", Operator = MOperator.J5, Type = MType.Decimal, value = 50 } };
+            var filter = new List<MemoryCondition> { new MemoryCondition { Field = "AMOUNT", Operator = MOperator.GreaterOrEqual, Type = MType.Decimal, value = 50 } };
             Assert.Equal("S1,150.00|,150", Table(DynamicReport.RanderData("R1", Grouped(), filter, "nobody")));
 
             ds.RunQuery("insert into eb_userinfo values('U1','Ann')");

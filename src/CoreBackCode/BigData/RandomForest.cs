@@ -1,15 +1,10 @@
-using EB_CORE.Data;
 using MibeLix.SqlParse;
 using EB_CORE.Transform;
 using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
-using Accord.MachineLearning.VectorMachines.Learning;
-using Accord.MachineLearning.VectorMachines;
-using Accord.Statistics.Kernels;
 using EB_CORE;
-using Accord.Math;
 namespace MibeLix.BigData
 {
     /// <summary>
@@ -113,7 +108,7 @@ namespace MibeLix.BigData
 
             if (RF != null)
             {
-                if (string.IsNullOrEmpty((string)RF["EB_RF_DATA"]))
+                if (string.IsNullOrEmpty(RF["EB_RF_DATA"] as string))
                 {
                     throw new Exception("ID:" + EB_RF_ID + " 的随机森林尚未学习");
                 }
@@ -253,7 +248,7 @@ namespace MibeLix.BigData
                 {
                     FeatureName = f.FeatureName,
 
-                    Value = oob_li.Sum(o => (double)o[f.FeatureName]) //求特征和
+                    Value = oob_li.Sum(o => Convert.ToDouble(o[f.FeatureName])) //求特征和
                 });
             });
             var SumFreatureOOB = ov_li.Sum(o => o.Value); //求所有特征和
@@ -298,7 +293,7 @@ namespace MibeLix.BigData
                     }
                     else
                     {
-                        if (fv != o[this.ForecastFeature].ToString())
+                        if (fv.ToString() != o[this.ForecastFeature].ToString())
                         {
                             value++;
                         }
@@ -314,7 +309,7 @@ namespace MibeLix.BigData
                     }
                     else
                     {
-                        value = Convert.ToDouble(value + Convert.ToDouble(Math.Abs(fv - Convert.ToDouble(o[ForecastFeature]))));
+                        value = Convert.ToDouble(value + Convert.ToDouble(Math.Abs(Convert.ToDouble(fv) - Convert.ToDouble(o[ForecastFeature]))));
                     }
                 }
             });
@@ -604,20 +599,20 @@ namespace MibeLix.BigData
         /// <returns></returns>
         public static double CART_LSE(List<Dictionary<string, object>> LeftSample, List<Dictionary<string, object>> RightSample, int total, string TargetFeature)
         {
-            var leftmean = LeftSample.Average(o => (double)o[TargetFeature]);
+            var leftmean = LeftSample.Average(o => Convert.ToDouble(o[TargetFeature]));
 
             double leftsub = 0;
             LeftSample.ForEach(o =>
             {
-                leftsub += Math.Pow((double)o[TargetFeature], 2);
+                leftsub += Math.Pow(Convert.ToDouble(o[TargetFeature]), 2);
             });
 
 
-            var rightmean = RightSample.Average(o => (double)o[TargetFeature]);
+            var rightmean = RightSample.Average(o => Convert.ToDouble(o[TargetFeature]));
             double rightsub = 0;
             RightSample.ForEach(o =>
             {
-                rightsub += Math.Pow((double)o[TargetFeature], 2);
+                rightsub += Math.Pow(Convert.ToDouble(o[TargetFeature]), 2);
             });
 
             var result = Math.Sqrt(leftsub - LeftSample.Count * Math.Pow(leftmean, 2)) + Math.Sqrt(rightsub - RightSample.Count * Math.Pow(rightmean, 2));
@@ -664,11 +659,11 @@ namespace MibeLix.BigData
             {
 
                 //方差
-                var mean = o.SampleList.Average(r => (double)r[TargetFeature]);
+                var mean = o.SampleList.Average(r => Convert.ToDouble(r[TargetFeature]));
                 double sublse = 0;
                 o.SampleList.ForEach(r =>
                 {
-                    sublse += Math.Pow((double)r[TargetFeature], 2);
+                    sublse += Math.Pow(Convert.ToDouble(r[TargetFeature]), 2);
                 });
 
                 //方差和
@@ -784,8 +779,8 @@ namespace MibeLix.BigData
                     }
                     else if ((item[key].GetType() == typeof(double)) || (item[key].GetType() == typeof(Int32)) || (item[key].GetType() == typeof(Decimal)))
                     {
-                        fv.FeatureMin = Sample.Min(o => (double)o[key]);
-                        fv.FeatureMax = Sample.Max(o => (double)o[key]);
+                        fv.FeatureMin = Sample.Min(o => Convert.ToDouble(o[key]));
+                        fv.FeatureMax = Sample.Max(o => Convert.ToDouble(o[key]));
                         fv.FeatureType = 1;         //值为数值,进行分段
                         var item2 = new { fv_li = new List<FeatureValue>() };
                         var Valueli = Discretization(Sample, key, false);
@@ -937,10 +932,10 @@ namespace MibeLix.BigData
                 var CurrentEntropy = Entropy(Sample, ForecastFeature);
                 var LastValue = ""; // 记录当前的前一个目标值
                 var LastDouble = double.MinValue; //记录当前的前一个数值
-                Sample.OrderBy(o => (double)o[FeatureName]).ThenBy(o => o[ForecastFeature].ToString()).ToList().ForEach(o =>
+                Sample.OrderBy(o => Convert.ToDouble(o[FeatureName])).ThenBy(o => o[ForecastFeature].ToString()).ToList().ForEach(o =>
                 {
                     var FValue = o[ForecastFeature].ToString();
-                    var DValue = (double)o[FeatureName];
+                    var DValue = Convert.ToDouble(o[FeatureName]);
                     if (LastValue == "")
                     {
                         LastValue = FValue;
@@ -952,8 +947,8 @@ namespace MibeLix.BigData
 
                     if (LastDouble != DValue && LastValue != FValue)
                     {
-                        var CutSet1 = Sample.Where(r => (double)r[FeatureName] < (double)o[FeatureName]).ToList();  //通过分割点产生的子集
-                        var CutSet2 = Sample.Where(r => (double)r[FeatureName] >= (double)o[FeatureName]).ToList();
+                        var CutSet1 = Sample.Where(r => Convert.ToDouble(r[FeatureName]) < Convert.ToDouble(o[FeatureName])).ToList();  //通过分割点产生的子集
+                        var CutSet2 = Sample.Where(r => Convert.ToDouble(r[FeatureName]) >= Convert.ToDouble(o[FeatureName])).ToList();
                         //子集熵
                         var sub1 = ((double)CutSet1.Count() / (double)Sample.Count()) * Entropy(CutSet1, ForecastFeature);
                         var sub2 = ((double)CutSet2.Count() / (double)Sample.Count()) * Entropy(CutSet2, ForecastFeature);
@@ -973,13 +968,13 @@ namespace MibeLix.BigData
             }
             else
             {
-                var OrderSample = Sample.OrderBy(o => (double)o[FeatureName]).ThenBy(o => (double)o[ForecastFeature]).ToList();
+                var OrderSample = Sample.OrderBy(o => Convert.ToDouble(o[FeatureName])).ThenBy(o => Convert.ToDouble(o[ForecastFeature])).ToList();
                 double SubTao = double.MinValue;//记录前一个,目标值
                 double SubTaoc = double.MinValue;//记录前一个,分类属性
                 for (int i = 0; i < OrderSample.Count; i++)
                 {
-                    var Stao = (double)OrderSample[i][ForecastFeature];
-                    var Staoc = (double)OrderSample[i][FeatureName];
+                    var Stao = Convert.ToDouble(OrderSample[i][ForecastFeature]);
+                    var Staoc = Convert.ToDouble(OrderSample[i][FeatureName]);
 
                     if (SubTao == double.MinValue)
                     {
@@ -995,18 +990,18 @@ namespace MibeLix.BigData
                     }
                     if ((SubTaoc != Staoc) && (SubTao > Stao))
                     {
-                        var CutSet1 = Sample.Where(r => (double)r[FeatureName] < (double)OrderSample[i][FeatureName]).ToList();  //通过分割点产生的子集
-                        var CutSet2 = Sample.Where(r => (double)r[FeatureName] >= (double)OrderSample[i][FeatureName]).ToList();
+                        var CutSet1 = Sample.Where(r => Convert.ToDouble(r[FeatureName]) < Convert.ToDouble(OrderSample[i][FeatureName])).ToList();  //通过分割点产生的子集
+                        var CutSet2 = Sample.Where(r => Convert.ToDouble(r[FeatureName]) >= Convert.ToDouble(OrderSample[i][FeatureName])).ToList();
 
                         var subtaotal = 0d;
 
 
                         //Threshold优化（方差）
-                        var left_avg = CutSet1.Average(r => (double)r[ForecastFeature]);
+                        var left_avg = CutSet1.Average(r => Convert.ToDouble(r[ForecastFeature]));
                         var left_sublse = 0d;
                         CutSet1.ForEach(r =>
                         {
-                            left_sublse += Math.Pow((double)r[ForecastFeature], 2);
+                            left_sublse += Math.Pow(Convert.ToDouble(r[ForecastFeature]), 2);
                         });
                         var lse_left = Math.Sqrt(left_sublse - (CutSet1.Count() * Math.Pow(left_avg, 2)));
 
@@ -1014,11 +1009,11 @@ namespace MibeLix.BigData
 
 
                         //平均值
-                        var right_avg = CutSet2.Average(r => (double)r[ForecastFeature]);
+                        var right_avg = CutSet2.Average(r => Convert.ToDouble(r[ForecastFeature]));
                         var right_sublse = 0d;
                         CutSet2.ForEach(r =>
                         {
-                            right_sublse += Math.Pow((double)r[ForecastFeature], 2);
+                            right_sublse += Math.Pow(Convert.ToDouble(r[ForecastFeature]), 2);
                         });
                         var lse_right = Math.Sqrt(right_sublse - (CutSet2.Count() * Math.Pow(right_avg, 2)));
 
@@ -1029,7 +1024,7 @@ namespace MibeLix.BigData
                         {
 
                             Value = subtaotal,
-                            CutPoint = (double)OrderSample[i][FeatureName]
+                            CutPoint = Convert.ToDouble(OrderSample[i][FeatureName])
                         });
 
                     }
@@ -1040,8 +1035,8 @@ namespace MibeLix.BigData
             var item = ForecastType == 0 ? D_li.OrderByDescending(o => o.Value).FirstOrDefault() : D_li.OrderBy(o => o.Value).FirstOrDefault();
             if (item != null)
             {
-                var cutsample1 = Sample.Where(r => (double)r[FeatureName] < item.CutPoint).ToList();
-                var cutsample2 = Sample.Where(r => (double)r[FeatureName] >= item.CutPoint).ToList();
+                var cutsample1 = Sample.Where(r => Convert.ToDouble(r[FeatureName]) < item.CutPoint).ToList();
+                var cutsample2 = Sample.Where(r => Convert.ToDouble(r[FeatureName]) >= item.CutPoint).ToList();
                 cut_li.Add(item.CutPoint);
 
                 if (!IsFinal)

@@ -102,7 +102,7 @@ namespace MibeLix.BigData
             var dic = dataaccess.GetDynamicList("select * from EB_AI_APRIORI where EB_APRIORI_ID = " + SqlParse.SqlParse.ToText(EB_APRIORI_ID), null).FirstOrDefault();
             if (dic != null)
             {
-                if (String.IsNullOrEmpty((String)dic["EB_APRIORI_RESULT"]))
+                if (String.IsNullOrEmpty(dic["EB_APRIORI_RESULT"] as String))
                     throw new Exception("ID:" + EB_APRIORI_ID + " 的关联分析尚未学习");
                 else
                 {

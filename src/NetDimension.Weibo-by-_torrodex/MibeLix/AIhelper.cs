@@ -1,14 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Accord.Statistics.Analysis;
-using Accord.Statistics.Kernels;
-using Accord.Statistics.Visualizations;
-using Accord.MachineLearning.VectorMachines.Learning;
-using Accord.MachineLearning.VectorMachines;
-using Accord.MachineLearning;
-using Accord.Statistics.Testing;
-using Accord.Statistics.Models.Regression;
 
 
 namespace MibeLix
@@ -44,7 +36,7 @@ namespace MibeLix
             {
                 main += Math.Pow(o - avg, 2);
             });
-            return Math.Sqrt(main / (avg));
+            return Math.Sqrt(main / li.Count);
         }
 
         /// <summary>

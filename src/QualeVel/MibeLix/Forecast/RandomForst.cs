@@ -2,7 +2,7 @@ using System;
 using System.Timers;
 using System.Data;
 using System.Data.SqlClient;
-using GARLAZA;
+using EB_CORE;
 using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json;

@@ -5,9 +5,6 @@ using System.Linq;
 using System.Linq.Expressions;
  
  
-using MibeLix.Interface;
-using EB_CORE.CacheBase;
-using EB_CORE.Entity.Extentions;
 using EB_CORE.Transform;
 using MibeLix.BigData;
 using MibeLix.SqlParse;
@@ -224,8 +221,9 @@ namespace MibeLix.BigData
         {
 
             DataTable userdt = new DataTable();
+            userdt.Rows.Add(userdt.NewRow());
 
-            DataTable dt = new DataTable("select * from EB_BIGDATA_PROMO where EB_START <= " + SqlParse.SqlParse.GetToday() + " and EB_END >= " + SqlParse.SqlParse.GetToday());
+            DataTable dt = DBHelper.dataaccess.GetTable("select * from EB_BIGDATA_PROMO where EB_START <= " + SqlParse.SqlParse.GetToday() + " and EB_END >= " + SqlParse.SqlParse.GetToday());
 
 
             List<promo> target = new List<promo>();

@@ -3,7 +3,6 @@ using System.Data;
 using System.Linq;
 using System.Collections.Generic;
 using Accord.Math;
-using Accord.MachineLearning;
 using Accord.Statistics.Models.Regression.Linear;
 
 namespace MibeLix.BigData
@@ -54,31 +53,31 @@ namespace MibeLix.BigData
             Dictionary<string, object> dic = ds.GetDynamicList("select * from EB_AI_REGRESSION where EB_REGRESSION_ID = " + SqlParse.SqlParse.ToText(EB_REGRESSION_ID)).FirstOrDefault();
             if (dic != null)
             {
-                if (!string.IsNullOrEmpty((string)dic["EB_REGRESSION_DATA"]))
+                if (!string.IsNullOrEmpty(dic["EB_REGRESSION_DATA"] as string))
                 {
                     EB_REGRESSION_DATA = EB_CORE.Transform.Transform.JsonToObject<List<ForecastObject>>((string)dic["EB_REGRESSION_DATA"]);
                 }
-                if (!string.IsNullOrEmpty((string)dic["EB_FEATURES"]))
+                if (!string.IsNullOrEmpty(dic["EB_FEATURES"] as string))
                 {
                     Features = EB_CORE.Transform.Transform.JsonToObject<List<string>>((string)dic["EB_FEATURES"]);
                 }
-                if (!string.IsNullOrEmpty((string)dic["EB_ORG_SAMPLE_DATA"]))
+                if (!string.IsNullOrEmpty(dic["EB_ORG_SAMPLE_DATA"] as string))
                 {
                     Org_Sample = EB_CORE.Transform.Transform.JsonToObject<List<SampleView>>((string)dic["EB_ORG_SAMPLE_DATA"]);
                 }
-                if (!string.IsNullOrEmpty((string)dic["EB_SAMPLE_DATA"]))
+                if (!string.IsNullOrEmpty(dic["EB_SAMPLE_DATA"] as string))
                 {
                     Sample = EB_CORE.Transform.Transform.JsonToObject<List<Dictionary<string, object>>>((string)dic["EB_SAMPLE_DATA"]);
                 }
-                if (!string.IsNullOrEmpty((string)dic["EB_FORECASTFEATURE"]))
+                if (!string.IsNullOrEmpty(dic["EB_FORECASTFEATURE"] as string))
                 {
                     ForecastFeature = EB_CORE.Transform.Transform.JsonToObject<List<string>>((string)dic["EB_FORECASTFEATURE"]);
                 }
-                if (!string.IsNullOrEmpty((string)dic["EB_ORG_FEATURE_INFO"]))
+                if (!string.IsNullOrEmpty(dic["EB_ORG_FEATURE_INFO"] as string))
                 {
                     Org_Feature_Info = EB_CORE.Transform.Transform.JsonToObject<List<Feature>>((string)dic["EB_ORG_FEATURE_INFO"]);
                 }
-                if (!string.IsNullOrEmpty((string)dic["EB_FIELD_DESCI"]))
+                if (!string.IsNullOrEmpty(dic["EB_FIELD_DESCI"] as string))
                 {
                     FieldDesci = EB_CORE.Transform.Transform.JsonToObject<List<Dictionary<string, object>>>((string)dic["EB_FIELD_DESCI"]);
                 }
