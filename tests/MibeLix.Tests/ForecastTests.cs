@@ -64,6 +64,14 @@ namespace MibeLix.Tests
             double low = (double)rf.Forecast(new Dictionary<string, object> { { "AGE", 25 }, { "INCOME", 1000m } });
             double high = (double)rf.Forecast(new Dictionary<string, object> { { "AGE", 55 }, { "INCOME", 9500m } });
             Assert.True(low > 500 && high < 500, low + " / " + high);
+
+            // 目标随特征上升，特征含负值
+            var weather = Enumerable.Range(-9, 30).Select(t => new Dictionary<string, object> { { "TEMP", t }, { "SALES", 100d + 3 * t } }).ToList();
+            var rising = new RandomForest(weather, "SALES", 1, 5);
+            rising.BuildTree();
+            double cold = (double)rising.Forecast(new Dictionary<string, object> { { "TEMP", -8 } });
+            double warm = (double)rising.Forecast(new Dictionary<string, object> { { "TEMP", 19 } });
+            Assert.True(warm - cold > 30, cold + " / " + warm);
             Assert.Equal("回归预测不支持概率结果", Assert.Throws<Exception>(() => rf.ProbabilityForecast(new Dictionary<string, object>())).Message);
         }
 
@@ -137,7 +145,7 @@ namespace MibeLix.Tests
             var sample = baskets.Select(b => new Dictionary<string, object> { { "BATCH", b.Split(':')[0] }, { "ITEMS", b.Split(':')[1] } }).ToList();
             var ap = new Apriori(sample, "batch", "items", 0.5, 0.7, "EBDataSet");
             var rules = ap.run();
-            Assert.Equal(new[] { "A=>B:0.75", "B=>A:0.75" }, rules.Select(r => string.Join("", r.EventA) + "=>" + string.Join("", r.EventB) + ":" + r.confidence).OrderBy(o => o));
+            Assert.Equal(new[] { "A=>B:0.75:0.9375", "B=>A:0.75:0.9375" }, rules.Select(r => string.Join("", r.EventA) + "=>" + string.Join("", r.EventB) + ":" + r.confidence + ":" + r.lift).OrderBy(o => o));
             Assert.Equal(5, ap.TotalEvent);
 
             ds.RunQuery("delete from EB_AI_APRIORI");
@@ -174,6 +182,7 @@ namespace MibeLix.Tests
             AI.currentbd = null;
             AI.BaseInit();
             Assert.Equal(2, AI.currentbd.data["MILK"].Count);
+            Assert.Equal("EGG:3.00:2", string.Join(",", new AI().GetResult("C1").Select(o => o.itemcode + ":" + o.score + ":" + o.counter)));
         }
 
         [Fact]

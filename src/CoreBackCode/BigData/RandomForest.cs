@@ -207,7 +207,7 @@ namespace MibeLix.BigData
                         randomlist.ForEach(o =>
                         {
                             var rnd = new Random();
-                            o[f.FeatureName] = Convert.ToDouble(o[f.FeatureName]) + rnd.Next(1, Convert.ToInt32(o[f.FeatureName]) + 1);
+                            o[f.FeatureName] = Convert.ToDouble(o[f.FeatureName]) + rnd.Next(1, Math.Abs(Convert.ToInt32(o[f.FeatureName])) + 1);
                         });
                     }
                 }
@@ -360,6 +360,8 @@ namespace MibeLix.BigData
             {
                 Result_li.Add(o.Forecast(obj));
             });
+            //未能判断的树（返回null）不参与投票与平均
+            Result_li.RemoveAll(o => o == null);
 
             if (ForecastType == 0)
             {
@@ -390,9 +392,9 @@ namespace MibeLix.BigData
                 {
                     Result_li.Add(o.Forecast(obj));
                 });
+                Result_li.RemoveAll(o => o == null);
 
-
-                return Result_li.GroupBy(o => o as string).Select(r => new ProbabilityResult { Value = r.Key, Probability = Math.Round((r.Count() / (double)(tree_li.Count)) * 100, 2) }).OrderByDescending(k => k.Probability).ToList();
+                return Result_li.GroupBy(o => o as string).Select(r => new ProbabilityResult { Value = r.Key, Probability = Math.Round((r.Count() / (double)(Result_li.Count)) * 100, 2) }).OrderByDescending(k => k.Probability).ToList();
             }
             else
             {
@@ -988,7 +990,7 @@ namespace MibeLix.BigData
                     {
                         continue;
                     }
-                    if ((SubTaoc != Staoc) && (SubTao > Stao))
+                    if ((SubTaoc != Staoc) && (SubTao != Stao))
                     {
                         var CutSet1 = Sample.Where(r => Convert.ToDouble(r[FeatureName]) < Convert.ToDouble(OrderSample[i][FeatureName])).ToList();  //通过分割点产生的子集
                         var CutSet2 = Sample.Where(r => Convert.ToDouble(r[FeatureName]) >= Convert.ToDouble(OrderSample[i][FeatureName])).ToList();

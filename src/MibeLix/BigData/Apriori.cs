@@ -287,7 +287,7 @@ namespace MibeLix.BigData
                             Frequent_Count = EventA_Count,
                             confidence = EventA_Count / Frequent_Count,
                             support = RootFrequent.support,
-                            lift = EventA_Count / (Frequent_Count * EventB.SetCount)
+                            lift = EventA_Count * this.TotalEvent / (Frequent_Count * EventB.SetCount)
                         });
                     if (o.ChildrenFrequent != null)//有父关联继续寻找
                         this.GetSubSet(o.ChildrenFrequent, RootFrequent, EventList);

@@ -32,6 +32,8 @@ namespace MibeLix.BigData
 
                     string jsonobj = dt.Rows[0]["EB_DATA"].ToString();
 
+                    bdcache.EB_SEARCH_SQL = dt.Rows[0]["EB_SEARCH_SQL"].ToString();
+
                     if (string.IsNullOrEmpty(jsonobj))
                     {
                         division = Convert.ToInt32(dt.Rows[0]["EB_DIVISION_DAYS"]);
@@ -49,8 +51,6 @@ namespace MibeLix.BigData
 
 
                         List<Dictionary<string, object>> list = dataAccess.GetDynamicList(dt.Rows[0]["EB_RELATED_SQL"].ToString());
-
-                        bdcache.EB_SEARCH_SQL = dt.Rows[0]["EB_SEARCH_SQL"].ToString();
 
                         var ls = list.AsParallel().GroupBy(o => RELATED_GROUP(o)).Select(r => new groupitems()
                         {
