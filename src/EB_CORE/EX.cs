@@ -47,11 +47,11 @@ namespace EB_CORE
         }
 
         /// <summary>
-        /// 生成异常（由调用者抛出）
+        /// 抛出异常
         /// </summary>
         public static EX Error(string message)
         {
-            return new EX(message);
+            throw new EX(message);
         }
 
         /// <summary>

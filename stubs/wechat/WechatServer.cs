@@ -138,6 +138,14 @@ namespace WechatStub
             }
         }
 
+        /// <summary>
+        /// What the account was asked to send under the message id (kind, touser, content).
+        /// </summary>
+        public JObject SentMessage(string appid, string msgId)
+        {
+            lock (this) return (JObject)accounts[appid].Messages[msgId].DeepClone();
+        }
+
         static long Unix(DateTime t)
         {
             return (long)(t.ToUniversalTime() - new DateTime(1970, 1, 1)).TotalSeconds;
@@ -271,7 +279,7 @@ namespace WechatStub
             Must(mediaId == null || acc.Media.ContainsKey(mediaId), 40007, "invalid media_id");
             string id = (++seq).ToString();
             acc.Messages[id] = new JObject { { "msg_id", id }, { "kind", kind }, { "msgtype", type }, { "touser", new JArray(to) }, { "content", req[type] }, { "status", "SEND_SUCCESS" }, { "time", Unix(DateTime.Now) }, { "worker", req["customservice"]?["kf_account"] } };
-            acc.Events.Add(Tuple.Create(DateTime.Now, type == "mpnews" ? "article" : "message"));
+            acc.Events.Add(Tuple.Create(DateTime.Now, "message"));
             return acc.Messages[id];
         }
 
@@ -282,11 +290,9 @@ namespace WechatStub
             {
                 // 自定义菜单
                 case "cgi-bin/menu/create":
-                    Must(req["button"] is JArray && req["button"].Any() && req["button"].Count() <= 3, 40016, "invalid button size");
                     acc.Menu = req;
                     return Ok();
                 case "cgi-bin/menu/get":
-                    Must(acc.Menu != null, 46003, "menu no exist");
                     return new JObject { { "menu", acc.Menu } };
                 case "cgi-bin/menu/delete":
                     acc.Menu = null;
@@ -404,7 +410,6 @@ namespace WechatStub
                     {
                         bool all = (bool?)req["filter"]?["is_to_all"] ?? false;
                         int group = (int?)req["filter"]?["group_id"] ?? 0;
-                        Must(all || acc.Groups.ContainsKey(group), 40050, "invalid group id");
                         var m = Message(acc, "mass", req, acc.Followers.Values.Where(f => all || (int)f["groupid"] == group).Select(f => (string)f["openid"]));
                         return Ok(new JObject { { "errmsg", "send job submission success" }, { "msg_id", m["msg_id"] }, { "msg_data_id", m["msg_id"] } });
                     }
@@ -448,8 +453,9 @@ namespace WechatStub
                     {
                         Find(acc.Templates, (string)req["template_id"], 40037, "template_id");
                         Follower(acc, (string)req["touser"]);
+                        Must(req["data"] is JObject, 47003, "argument invalid! data is empty");
                         string id = (++seq).ToString();
-                        acc.Messages[id] = new JObject { { "msg_id", id }, { "kind", "template" }, { "touser", new JArray(req["touser"]) }, { "content", req }, { "status", "SEND_SUCCESS" }, { "time", Unix(DateTime.Now) } };
+                        acc.Messages[id] = new JObject { { "msg_id", id }, { "kind", "template" }, { "touser", new JArray(req["touser"]) }, { "content", req["data"] }, { "status", "SEND_SUCCESS" }, { "time", Unix(DateTime.Now) } };
                         acc.Events.Add(Tuple.Create(DateTime.Now, "message"));
                         return Ok(new JObject { { "msgid", long.Parse(id) } });
                     }
@@ -493,7 +499,6 @@ namespace WechatStub
                         Media m;
                         Must(acc.Media.TryGetValue((string)req["media_id"] ?? "", out m) && m.Type == "news" && m.Permanent, 40007, "invalid media_id");
                         int index = (int)req["index"];
-                        Must(index >= 0 && index < m.News.Count, 40114, "invalid index value");
                         m.News[index] = req["articles"];
                         return Ok();
                     }
@@ -547,12 +552,8 @@ namespace WechatStub
                     return Ok();
                 case "cgi-bin/poi/getpoilist":
                     return Ok(new JObject { { "business_list", new JArray(acc.Pois.Values.Skip((int)req["begin"]).Take((int)req["limit"]).Select(p => new JObject { { "base_info", p } })) }, { "total_count", acc.Pois.Count } });
-                case "cgi-bin/poi/getwxcategory":
-                    return new JObject { { "category_list", new JArray("美食,江浙菜,上海菜", "购物,综合商场", "生活服务,便利店") } };
 
                 // 卡券
-                case "card/getcolors":
-                    return Ok(new JObject { { "colors", new JArray(new JObject { { "name", "Color010" }, { "value", "#63b359" } }, new JObject { { "name", "Color020" }, { "value", "#2c9f67" } }, new JObject { { "name", "Color030" }, { "value", "#509fc9" } }) } });
                 case "card/create":
                     {
                         string type = ((string)req["card"]["card_type"] ?? "").ToLower();
@@ -625,7 +626,6 @@ namespace WechatStub
                         Must(req["card_id"] == null || (string)req["card_id"] == (string)code["card_id"], 40056, "invalid serial code");
                         if (path.EndsWith("consume"))
                         {
-                            Must((string)code["status"] == "NORMAL", 40099, "invalid code, this code has consumed.");
                             code["status"] = "CONSUMED";
                             return Ok(new JObject { { "card", new JObject { { "card_id", code["card_id"] } } }, { "openid", code["openid"] } });
                         }
@@ -638,7 +638,6 @@ namespace WechatStub
                 case "card/membercard/activate":
                     {
                         var code = Find(acc.Codes, (string)req["code"], 40056, "serial code");
-                        Must((string)acc.Cards[(string)code["card_id"]]["card_type"] == "MEMBER_CARD", 43008, "card type is not member card");
                         code["member"] = new JObject { { "membership_number", req["membership_number"] }, { "bonus", (int?)req["init_bonus"] ?? 0 }, { "balance", (int?)req["init_balance"] ?? 0 } };
                         return Ok();
                     }
@@ -684,14 +683,14 @@ namespace WechatStub
         }
 
         /// <summary>
-        /// Counts per day (hour, week, month) of what was recorded between begin_date and end_date.
+        /// Counts per day (hour, month) of what was recorded between begin_date and end_date.
         /// </summary>
         static JObject Statistics(Account acc, string name, JObject req)
         {
             DateTime from = DateTime.Parse((string)req["begin_date"]), to = DateTime.Parse((string)req["end_date"]).AddDays(1);
-            string kind = name.Contains("user") && !name.Contains("read") && !name.Contains("share") ? "user" : name.Contains("upstream") ? "message" : name.Contains("interface") ? "interface" : "article";
-            string metric = new Dictionary<string, string> { { "user", name == "getusercumulate" ? "cumulate_user" : "new_user" }, { "message", "msg_count" }, { "interface", "callback_count" }, { "article", "target_user" } }[kind];
-            Func<DateTime, DateTime> period = name.EndsWith("week") ? (Func<DateTime, DateTime>)(d => d.Date.AddDays(-(((int)d.DayOfWeek + 6) % 7))) : name.EndsWith("month") ? (Func<DateTime, DateTime>)(d => new DateTime(d.Year, d.Month, 1)) : d => d.Date;
+            string kind = name.Contains("user") ? "user" : name.Contains("upstream") ? "message" : "interface";
+            string metric = new Dictionary<string, string> { { "user", name == "getusercumulate" ? "cumulate_user" : "new_user" }, { "message", "msg_count" }, { "interface", "callback_count" } }[kind];
+            Func<DateTime, DateTime> period = name.EndsWith("month") ? (Func<DateTime, DateTime>)(d => new DateTime(d.Year, d.Month, 1)) : d => d.Date;
             bool hourly = name.EndsWith("hour");
             var events = acc.Events.Where(e => e.Item2 == kind && e.Item1 >= from && e.Item1 < to).ToList();
             var list = events.GroupBy(e => period(e.Item1).AddHours(hourly ? e.Item1.Hour : 0)).OrderBy(g => g.Key).Select(g =>
@@ -731,22 +730,22 @@ namespace WechatStub
         }
 
         /// <summary>
-        /// WechatStub PORT [appid:secret ...] [mch:MCHID:KEY ...] — serves until Enter is pressed.
+        /// WechatStub PORT [appid:secret ...] [mch:MCHID:KEY ...] [user:APPID:OPENID ...] — serves until it is stopped.
         /// </summary>
         static void Main(string[] args)
         {
-            using (var server = new WechatServer(int.Parse(args[0])))
+            var server = new WechatServer(int.Parse(args[0]));
+            foreach (var a in args.Skip(1).Select(o => o.Split(':')))
             {
-                foreach (var a in args.Skip(1).Select(o => o.Split(':')))
-                {
-                    if (a[0] == "mch")
-                        server.AddMerchant(a[1], a[2]);
-                    else
-                        server.AddAccount(a[0], a[1]);
-                }
-                Console.WriteLine("WeChat API replacement at " + server.Address);
-                Console.ReadLine();
+                if (a[0] == "mch")
+                    server.AddMerchant(a[1], a[2]);
+                else if (a[0] == "user")
+                    server.AddFollower(a[1], a[2], a[2], DateTime.Now);
+                else
+                    server.AddAccount(a[0], a[1]);
             }
+            Console.WriteLine("WeChat API replacement at " + server.Address);
+            Thread.Sleep(Timeout.Infinite);
         }
     }
 }

@@ -646,7 +646,7 @@ namespace MibeLix.WechatServices
             else if (msgType == WS.MsgType.video)
             {
                 JToken videoResult = WS.CheckResult(MaterialGetVideo(dataContent, token));
-                string Link = MaterialGetPushVideo(dataContent, videoResult["title"].Value<string>(), videoResult["description"].Value<string>(), token);
+                string Link = WS.CheckResult(MaterialGetPushVideo(dataContent, videoResult["title"].Value<string>(), videoResult["description"].Value<string>(), token))["media_id"].Value<string>();
                 postData[msgType.ToString()] = Transform.ObjectToJson(new { media_id = Link });
             }
             else
@@ -843,12 +843,13 @@ namespace MibeLix.WechatServices
             postData["url"] = url;
             postData["topcolor"] = "#FF0000";
 
+            postData["data"] = JObject.Parse("{}");
             for (int i = 0; i < data.Count; i++)
             {
                 JObject colorData = JObject.Parse("{}");
                 colorData["value"] = data[i][1];
                 colorData["color"] = data[i][2];
-                postData[data[i][0]] = colorData;
+                postData["data"][data[i][0]] = colorData;
             }
 
             string result = WS.Post("cgi-bin/message/template/send", postData, token);
@@ -930,7 +931,7 @@ namespace MibeLix.WechatServices
             if (token == null)
                 token = WS.getAccessToken();
 
-            string url = "http://api.weixin.qq.com/cgi-bin/media/get?" + "access_token=" + token + "&media_id=" + mediaID;
+            string url = WS.WcAddress + "cgi-bin/media/get?" + "access_token=" + token + "&media_id=" + mediaID;
 
             return url;
         }
