@@ -97,6 +97,10 @@ namespace MibeLix
                                     transli.Add(new TransParams("delete from EB_TAG_CUSTOM where EB_PK = " + EB_PK + " and EB_TAG_DESCI = " + EB_VALUEKEY, null, false, "", CommandType.Text));
                                     transli.Add(new TransParams("insert into EB_TAG_CUSTOM(EB_PK,EB_TAG_DESCI)values(" + EB_PK + "," + EB_VALUEKEY + ")", null, false, "", CommandType.Text));
                                 }
+                                else if (TD.EB_TAGTYPE == "4") //动态标签
+                                {
+                                    transli.Add(new TransParams("insert into EB_TAG_DYNAMIC(EB_PK,EB_WEIGHTS,EB_TAG_KEY,EB_VALUE_KEY,EB_LASTMODIFY_DATETIME)values(" + EB_PK + "," + EB_WEIGHTS + "," + EB_TAGKEY + "," + EB_VALUEKEY + "," + SqlParse.SqlParse.GetToday() + ")", null, false, "", CommandType.Text));
+                                }
                             }
                         }
                     }

@@ -17,10 +17,10 @@ namespace MibeLix.Tests
 
         static void Seed()
         {
-            ds.RunQuery("create table if not exists T_RPT(ORDER_NO varchar(10) primary key comment '单号', STORE varchar(10) comment '门店', AMOUNT decimal(10,2) comment '金额', SALE_DATE datetime)");
+            ds.RunQuery("create table if not exists T_RPT(ORDER_NO varchar(10) primary key comment '单号', STORE varchar(10) comment '门店', AMOUNT decimal(10,2) comment '金额', SALE_DATE datetime, QTY int)");
             foreach (var t in new[] { "T_RPT", "EB_REPORT_DYNAMIC", "EB_REPORT_DYNAMIC_COL", "EB_PERMITINFO", "XF_MENUTREERPT", "eb_userinfo", "eb_userrole", "eb_datapermit_rule", "eb_condition", "xf_sysconfigdef" })
                 ds.RunQuery("delete from " + t);
-            ds.RunQuery("insert into T_RPT values('R1','S1',100,'2024-01-01'),('R2','S1',50,'2024-01-02'),('R3','S2',30,'2024-01-01')");
+            ds.RunQuery("insert into T_RPT values('R1','S1',100,'2024-01-01',2),('R2','S1',50,'2024-01-02',1),('R3','S2',30,'2024-01-01',1)");
             DynamicReport.SaveReportConfig(new EB_REPORT_DYNAMIC { EB_REPORT_ID = "R1", EB_REPORT_DESC = "销售报表", EB_REPORT_SQL = Sql, EB_ISNEW = true, ColData_li = DynamicReport.InitColConfig(Sql) });
         }
 
@@ -45,6 +45,7 @@ namespace MibeLix.Tests
             var cols = DynamicReport.InitColConfig(Sql).ToDictionary(o => o.Field);
             Assert.Equal("门店|金额", cols["STORE"].Desc + "|" + cols["AMOUNT"].Desc);
             Assert.Equal(new[] { MType.Int, MType.Date, MType.Text }, new[] { cols["AMOUNT"].Type, cols["SALE_DATE"].Type, cols["STORE"].Type });
+            Assert.Equal(MType.Int, DynamicReport.InitColConfig("select QTY from T_RPT").Single().Type);
 
             Assert.Equal("销售报表", DynamicReport.GetReportList(null).Single().EB_REPORT_DESC);
             Assert.Equal("DYRP_R1|CustomReport", ds.GetStringValue("select concat(STR_PERMIT_CODE,'|',STR_PARENTCODE) from EB_PERMITINFO"));
@@ -66,6 +67,8 @@ namespace MibeLix.Tests
             DynamicReport.DeleteReport("R1");
             Assert.Equal("报表编号不存在", Assert.Throws<Exception>(() => DynamicReport.GetReportConfig("R1")).Message);
             Assert.Empty(DynamicReport.GetReportList(null));
+            DynamicReport.SaveReportConfig(new EB_REPORT_DYNAMIC { EB_REPORT_ID = "R1", EB_REPORT_DESC = "新销售报表", EB_REPORT_SQL = Sql, EB_ISNEW = true, ColData_li = DynamicReport.InitColConfig(Sql) });
+            Assert.Equal("新销售报表", DynamicReport.GetReportList(null).Single().EB_REPORT_DESC);
         }
 
         [Fact]
@@ -74,6 +77,10 @@ namespace MibeLix.Tests
             Seed();
             var grouped = DynamicReport.RanderData("R1", Grouped(), new List<MemoryCondition>(), "nobody");
             Assert.Equal("S1,150.00|S2,30.00|,180", Table(grouped));
+            var bySum = Grouped();
+            bySum[0].Sort = OrderByType.none;
+            bySum[1].Sort = OrderByType.asc;
+            Assert.Equal("S2,30.00|S1,150.00|,180", Table(DynamicReport.RanderData("R1", bySum, new List<MemoryCondition>(), "nobody")));
 
             var cross = new List<ColumnsData>
             {

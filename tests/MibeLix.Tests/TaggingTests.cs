@@ -47,8 +47,10 @@ namespace MibeLix.Tests
 
             // 调用方给出分组的标签；快照重算时先清掉旧值
             ds.RunQuery("update EB_TAG_DIMENSION set EB_CAL_ONCE = 0 where EB_TAGKEY = 'T_SEX'");
-            Tagging.RunTag(ds, tag => tag.EB_TAGKEY != "T_SEX" ? null : ds.GetDynamicList("select XF_VIPCODE,2 as W,XF_SEX from xf_vip").GroupBy(o => o["XF_SEX"].ToString()).ToList());
+            var groups = new Dictionary<string, string> { { "T_SEX", "select XF_VIPCODE,2 as W,XF_SEX as G from xf_vip" }, { "T_RICH", "select XF_VIPCODE,XF_AMOUNT,'RICH' as G from xf_vip where XF_AMOUNT >= 90" } };
+            Tagging.RunTag(ds, tag => groups.ContainsKey(tag.EB_TAGKEY) ? ds.GetDynamicList(groups[tag.EB_TAGKEY]).GroupBy(o => o["G"].ToString()).ToList() : null);
             Assert.Equal("V1:2:F,V2:2:M,V3:2:F", Pairs("select EB_PK,EB_WEIGHTS,EB_VALUE_KEY from EB_TAG_SNAPSHOT where EB_TAG_KEY='T_SEX'"));
+            Assert.Equal("V1:150.00:RICH,V3:90.00:RICH", Pairs("select EB_PK,EB_WEIGHTS,EB_VALUE_KEY from EB_TAG_DYNAMIC"));
 
             Tagging.InsertTagValue(ds, new TagDimension { EB_TAGKEY = "T_LIB", EB_TAGTYPE = "3", IG = ds.GetDynamicList("select XF_VIPCODE,1 as W from xf_vip where XF_VIPCODE='V3'").GroupBy(o => "新客户").ToList() });
             Assert.Equal("V1:老客户,V2:老客户,V3:新客户", Pairs("select EB_PK,EB_TAG_DESCI from EB_TAG_CUSTOM"));

@@ -178,6 +178,7 @@ namespace MibeLix
                 sqls.Add(new TransParams("delete from EB_REPORT_DYNAMIC where EB_REPORT_ID = " + ds.parsetext(EB_REPORT_ID)));
                 sqls.Add(new TransParams("delete from EB_REPORT_DYNAMIC_COL where EB_REPORT_ID = " + ds.parsetext(EB_REPORT_ID)));
                 sqls.Add(new TransParams("delete from XF_MENUTREERPT where XF_FUNCTIONID = " + ds.parsetext("fid_" + EB_REPORT_ID)));
+                sqls.Add(new TransParams("delete from EB_PERMITINFO where STR_PERMIT_CODE = " + ds.parsetext("DYRP_" + EB_REPORT_ID)));
                 ds.TransRunQuery(sqls);
             }
         }
@@ -530,7 +531,7 @@ namespace MibeLix
                 }
                 else if (Sort_li[i].Option == FieldOption.Summary)
                 {
-                    sql = sql + (i > 0 ? "," : "") + Sort_li[i].Converge + "_" + Sort_li[i].Desc + " " + Sort_li[i].Sort;
+                    sql = sql + (i > 0 ? "," : "") + Sort_li[i].Desc + " " + Sort_li[i].Sort;
                 }
             }
             return sql == "" ? "" : "  order by  " + sql;
@@ -557,7 +558,7 @@ namespace MibeLix
         /// <returns></returns>
         public static MType GetTypeString(string type)
         {
-            if (type == "System.Double" || type == "System.Decimal")
+            if (type == "System.Double" || type == "System.Decimal" || type == "System.Int32" || type == "System.Int64")
             {
                 return MType.Int;
             }
