@@ -16,10 +16,11 @@ stop() {
     rm -rf "$tmp"
 }
 trap stop EXIT
+mkdir "$tmp/tmp"
 
-mariadb-install-db --no-defaults --datadir="$tmp/data" --user="$me" \
+mariadb-install-db --no-defaults --datadir="$tmp/data" --tmpdir="$tmp/tmp" --user="$me" \
     --auth-root-authentication-method=socket >"$tmp/install.log" 2>&1 || { cat "$tmp/install.log"; exit 1; }
-mariadbd --no-defaults --datadir="$tmp/data" --socket="$tmp/mariadb.sock" --pid-file="$tmp/mariadb.pid" \
+mariadbd --no-defaults --datadir="$tmp/data" --tmpdir="$tmp/tmp" --socket="$tmp/mariadb.sock" --pid-file="$tmp/mariadb.pid" \
     --bind-address=127.0.0.1 --port="$port" --user="$me" --lower-case-table-names=1 \
     --character-set-server=utf8mb4 --collation-server=utf8mb4_general_ci \
     --skip-log-bin --log-error="$tmp/error.log" >"$tmp/stdout.log" 2>&1 &

@@ -579,7 +579,7 @@ namespace MibeLix.SqlParse
             }
             else if (ds.DBType == "MYSQL"|| ds.DBType =="MARIADB")
             {
-                return "select upper(TABLE_NAME)  as EB_TABLE_NAME,DATA_TYPE AS EB_TYPE,IS_NULLABLE AS EB_NULLABLE,COLUMN_NAME AS EB_FIELD,COLUMN_COMMENT AS EB_DESC,ifnull(CHARACTER_OCTET_LENGTH,0) AS EB_LENGTH from information_schema.columns where table_schema=" + ds.UID.ToText();
+                return "select upper(TABLE_NAME)  as EB_TABLE_NAME,DATA_TYPE AS EB_TYPE,left(IS_NULLABLE,1) AS EB_NULLABLE,COLUMN_NAME AS EB_FIELD,COLUMN_COMMENT AS EB_DESC,ifnull(CHARACTER_OCTET_LENGTH,0) AS EB_LENGTH from information_schema.columns where table_schema=" + ds.UID.ToText();
             }
             return "";
         }

@@ -309,6 +309,11 @@ namespace MibeLix
         /// </summary>
         public string parsetext(string text)
         {
+            //MariaDB把反斜杠当作转义符
+            if (text != null && NH.IsIn(DBType, "MYSQL", "MARIADB"))
+            {
+                text = text.Replace("\\", "\\\\");
+            }
             return text == null ? "null" : "'" + text.Replace("'", "''") + "'";
         }
 

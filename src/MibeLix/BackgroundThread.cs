@@ -48,6 +48,7 @@ namespace MibeLix
                     EX ex2 = ex as EX ?? EX.Error(ex);
                     string curpath = NH.GetFilePath("Log/BgThread/");
                     common.WriteLog(curpath, thread.Name, ex2.Message + "|" + ex2.Func + "|" + ex2.Line);
+                    Thread.Sleep(RunSpan);
                 }
             }
         }

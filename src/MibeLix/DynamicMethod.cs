@@ -793,6 +793,10 @@ namespace MibeLix.DynamicContent
                         {"EB_ID",o.EB_ID}
                     }
                 };
+                if (AllowMultiVersion)
+                {
+                    data.Cols.Add("EB_VERSION", o.EB_VERSION);
+                }
                 trs_li.Add(data.getTransParam(DBRow.DBRowModel.Insert));
             });
             return trs_li;

@@ -25,6 +25,7 @@ namespace MibeLix.Tests
             Assert.Equal("1", ds.GetStringValue("select " + SqlParse.SqlParse.AddDate(SqlParse.SqlParse.GetToday(), 1) + " > " + SqlParse.SqlParse.GetToday()));
             Assert.Equal("2", ds.GetStringValue("select count(*) from (select 'a' v union select 'b' union select 'c') t where v in " + new List<string> { "a", "c" }.ToInSql()));
             Assert.Equal("('','ok')", new List<string> { "o'k" }.ToInSql());
+            Assert.Equal(@"C:\tmp\'s", ds.GetStringValue("select " + ds.parsetext(@"C:\tmp\'s")));
             Assert.Equal("null", "".ToDateTime());
             Assert.Equal("'O’Neil'", "O'Neil".ToDateTime());
         }

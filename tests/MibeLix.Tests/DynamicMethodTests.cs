@@ -171,7 +171,9 @@ namespace MibeLix.Tests
         public void ExportedMethodsAndModulesImportBack()
         {
             Seed();
-            var methods = DynamicMethod.Exp_Method(new List<string> { "cust.read" });
+            ds.RunQuery("update EB_JSONMODEL_H set EB_VERSION = 1001 where EB_ID = 'cust.save'");
+            ds.RunQuery("update EB_JSONMODEL_TABLE set EB_VERSION = 1001 where EB_ID = 'cust.save'");
+            var methods = DynamicMethod.Exp_Method(new List<string> { "cust.read", "cust.save" });
             Assert.Equal(2, methods.EB_JSONMODEL_D_LI.Count);
             var module = DynamicMethod.Exp_Module(new List<string> { "cust" });
             Assert.Equal(4, module.EB_JSONMODEL_H_LI.Count);
@@ -182,6 +184,9 @@ namespace MibeLix.Tests
             DynamicMethod.Imp_Method(methods);
             Assert.Equal("1", ds.GetStringValue("select count(*) from EB_JSONMODEL_EXP"));
             Assert.Equal("1", ds.GetStringValue("select count(*) from EB_JSONMODEL_PARAM"));
+            DynamicMethod.DyAction = null;
+            DynamicMethod.GetDynamicResult("cust.save", "{CUSTOMER_INSERT:[{ID:'C8',NAME:'Max',CITY:'GZ'}]}");
+            Assert.Equal("Max", ds.GetStringValue("select NAME from T_CUSTOMER where ID='C8'"));
             DynamicMethod.Imp_Module(module);
             Assert.Equal("4", ds.GetStringValue("select count(*) from EB_JSONMODEL_H"));
             Assert.Equal("3", ds.GetStringValue("select count(*) from EB_JSONMODEL_TABLE"));
@@ -201,6 +206,7 @@ namespace MibeLix.Tests
             Assert.Contains("@CITY", read.IN_JSON);
             Assert.Contains("<td>CITY</td>", read.IN_DOC.Single().HTML);
             Assert.Equal(new[] { "CUSTOMERS(多行)", "ORDERS(多行)" }, read.OUT_DOC.Select(o => o.NAME));
+            Assert.Contains("<td>NAME</td><td>客户名称</td><td>varchar</td><td>200</td><td>是</td>", read.OUT_DOC[0].HTML);
             Assert.Contains("<td>ORDER_NO</td>", read.OUT_DOC[1].HTML);
             Assert.Contains("{CUSTOMERS", read.OUT_JSON);
             var save = docs.Single(o => o.EB_ID == "cust.save");

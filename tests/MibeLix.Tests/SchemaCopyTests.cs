@@ -25,7 +25,7 @@ namespace MibeLix.Tests
             }
             var src = Connect("mibelix_src");
             var dst = Connect("mibelix_dst");
-            src.RunQuery("create table ORDERS(ID varchar(20) not null, AMOUNT decimal(10,2) default 0, CREATED datetime, NOTE varchar(100) comment '备注', primary key(ID))");
+            src.RunQuery("create table ORDERS(ID varchar(20) not null, AMOUNT decimal(10,2) default 0, CREATED datetime default current_timestamp, NOTE varchar(100) comment '备注', STATUS varchar(10) default 'open', BODY text, primary key(ID))");
             src.RunQuery("create index IX_ORDERS_CREATED on ORDERS(CREATED)");
 
             var info = DBInit.DBInit.GetSourceDBInfo(src);
@@ -36,9 +36,10 @@ namespace MibeLix.Tests
 
             DBInit.DBInit.RunSqlScript(dst, info);
             var cols = dst.GetDynamicList(dst.GetTableInfoByName("ORDERS")).ToDictionary(o => o["COLID"].ToString(), o => o);
-            Assert.Equal(new[] { "AMOUNT", "CREATED", "ID", "NOTE" }, cols.Keys.OrderBy(o => o));
+            Assert.Equal(new[] { "AMOUNT", "BODY", "CREATED", "ID", "NOTE", "STATUS" }, cols.Keys.OrderBy(o => o));
             Assert.Equal("double", cols["AMOUNT"]["COLTYPE"]);
             Assert.Equal("备注", cols["NOTE"]["COLDESC"]);
+            Assert.Equal("mediumtext|'open'|current_timestamp()", cols["BODY"]["COLTYPE"] + "|" + cols["STATUS"]["DATADEFAULT"] + "|" + cols["CREATED"]["DATADEFAULT"]);
             Assert.Equal("NO", cols["ID"]["NULLABLE"]);
             Assert.Equal("ID", dst.GetDynamicList(dst.GetPKByTable("ORDERS")).Single()["column_name"]);
             Assert.Equal("CREATED", dst.GetIndex("ORDERS").Single(o => o["INDEX_NAME"].ToString() == "IX_ORDERS_CREATED")["COLUMN_NAME"]);

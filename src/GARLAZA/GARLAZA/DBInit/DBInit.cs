@@ -89,11 +89,11 @@ namespace MibeLix.DBInit
             {
                 return ColType.DATETIME;
             }
-            else if (new string[] { "NUMBER", "DECIMAL", "FLOAT", "INT", "DOUBLE" }.Contains(stringtype))
+            else if (new string[] { "NUMBER", "DECIMAL", "FLOAT", "INT", "DOUBLE", "BIGINT", "SMALLINT", "TINYINT", "MEDIUMINT" }.Contains(stringtype))
             {
                 return ColType.NUMBER;
             }
-            else if (new string[] { "CLOB", "BLOB", "NCLOB", "NBLOB" }.Contains(stringtype))
+            else if (new string[] { "CLOB", "BLOB", "NCLOB", "NBLOB", "TEXT", "TINYTEXT", "MEDIUMTEXT", "LONGTEXT" }.Contains(stringtype))
             {
                 return ColType.CLOB;
             }

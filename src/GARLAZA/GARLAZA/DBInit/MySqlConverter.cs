@@ -44,12 +44,13 @@ namespace MibeLix.DBInit
         /// <returns></returns>
         public string GetDef(string str, ColType CT)
         {
+            var text = str.Trim();
             str = str.ToUpper().Trim();
             if (string.IsNullOrEmpty(str) || str == "NULL")
             {
                 return "";
             }else if(CT == ColType.DATETIME){
-                if(str == "SYSDATE") {
+                if(str == "SYSDATE" || str.StartsWith("CURRENT_TIMESTAMP")) {
                     return "CURRENT_TIMESTAMP";
                 }
                 else if(str.Contains("TO_DATE")) {
@@ -59,7 +60,7 @@ namespace MibeLix.DBInit
                     return "";
                 }
             }else{
-                return str;
+                return text;
             }
         }
     }
