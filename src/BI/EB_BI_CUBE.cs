@@ -116,7 +116,7 @@ namespace MibeLix
                     result = Transform.JsonToObject<List<Dictionary<string, object>>>(access.GetStringValue("select EB_DATA from EB_BI_CUBE where EB_CUBE_ID = " + SqlParse.SqlParse.ToText(this.EB_CUBE_ID)));
                 }
             }
-            var dimli = this.Dimension.Where(o => Groupping.Keys.Contains(o.EB_DIMENSION_ID) && o.EB_MUTI_LEVEL).ToList();
+            var dimli = this.Dimension.Where(o => Groupping != null && Groupping.Keys.Contains(o.EB_DIMENSION_ID) && o.EB_MUTI_LEVEL).ToList();
 
             if (dimli.Count > 0)
             {
@@ -253,7 +253,7 @@ namespace MibeLix
                 if (!this.EB_ISMEMORY)
                 {
                     List<Dictionary<string, object>> li = null;
-                    if (HttpContext.Current.Session["EB_LINK_DATA_" + this.EB_CUBE_ID] == null)
+                    if (HttpContext.Current.Session["EB_LINK_DATA_" + this.EB_CUBE_ID] == null || HttpRuntime.Cache[HttpContext.Current.Session["EB_LINK_DATA_" + this.EB_CUBE_ID].ToString()] == null)
                     {
                         Dictionary<string, object> item = access.GetDynamicList("select EB_LINK_DATA from EB_BI_CUBE where EB_CUBE_ID = " + SqlParse.SqlParse.ToText(this.EB_CUBE_ID)).FirstOrDefault();
                         if (item != null)
@@ -309,7 +309,7 @@ namespace MibeLix
                                 {
                                     //多级维度的位置字段需要重新解析
                                     m.Operator = MOperator.InString;
-                                    at = d.EB_MUT_DIMENSION_DATA.Where(s => s[m.Field].ToString() == m.value.ToString()).GroupBy(g => g["EB_DESCI"].ToString()).Select(r => r.Key).ToList().ToMCInString();
+                                    at = d.EB_MUT_DIMENSION_DATA.Where(s => s[m.Field].ToString() == m.value.ToString()).GroupBy(g => (g.ContainsKey("EB_PK") ? g["EB_PK"] : g["EB_DESCI"]).ToString()).Select(r => r.Key).ToList().ToMCInString();
                                     m.Field = d.EB_DIMENSION_ID;
                                 }
                                 
@@ -331,7 +331,7 @@ namespace MibeLix
                 result_li = result_li.Distinct().ToList();
                 int c = result_li.Count();
                 Paging.RecordCount = c;
-                Paging.PageCount = (c / Paging.PageSize) + 1;
+                Paging.PageCount = (c + Paging.PageSize - 1) / Paging.PageSize;
                 result_li = result_li.Skip(Paging.PageSize * Paging.PageIndex).Take(Paging.PageSize).ToList();
 
                 EB_BI_LINK link = LinkConfig.Where(o => o.EB_FK == fk).FirstOrDefault();
@@ -389,7 +389,7 @@ namespace MibeLix
                 if (!this.EB_ISMEMORY)
                 {
                     List<Dictionary<string, object>> li = null;
-                    if (HttpContext.Current.Session["EB_LINK_DATA_" + this.EB_CUBE_ID] == null)
+                    if (HttpContext.Current.Session["EB_LINK_DATA_" + this.EB_CUBE_ID] == null || HttpRuntime.Cache[HttpContext.Current.Session["EB_LINK_DATA_" + this.EB_CUBE_ID].ToString()] == null)
                     {
                         Dictionary<string, object> item = access.GetDynamicList("select EB_LINK_DATA from EB_BI_CUBE where EB_CUBE_ID = " + SqlParse.SqlParse.ToText(this.EB_CUBE_ID)).FirstOrDefault();
                         if (item != null)
@@ -427,7 +427,7 @@ namespace MibeLix
                         if ((d as Dictionary<string, object>).Keys.Contains(m.Field))
                         {
                             m.Operator = MOperator.InString;
-                            m.value = SqlParse.SqlParse.ToMCInString(o.EB_MUT_DIMENSION_DATA.Where(s => s[m.Field].ToString() == m.value.ToString()).Select(r => r["EB_DESCI"].ToString()).ToList());
+                            m.value = SqlParse.SqlParse.ToMCInString(o.EB_MUT_DIMENSION_DATA.Where(s => s[m.Field].ToString() == m.value.ToString()).Select(r => (r.ContainsKey("EB_PK") ? r["EB_PK"] : r["EB_DESCI"]).ToString()).ToList());
                             m.Field = o.EB_DIMENSION_ID;
                         }
                     });

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
+using System.Web;
 using EB_CORE;
 using EB_CORE.Transform;
 using Newtonsoft.Json.Linq;
@@ -20,13 +21,13 @@ namespace MibeLix.Tests
         /// </summary>
         internal static void Seed()
         {
-            ds.RunQuery("create table if not exists T_SALES(ORDER_NO varchar(10) primary key, STORE varchar(10), VIP varchar(10), AMOUNT decimal(10,2), QTY int)");
+            ds.RunQuery("create table if not exists T_SALES(ORDER_NO varchar(10) primary key, STORE varchar(10), VIP varchar(10), AMOUNT decimal(10,2), QTY bigint, SALE_DATE datetime)");
             foreach (var t in new[] { "T_SALES", "EB_BI_CUBE", "EB_BI_DIMENSION", "EB_BI_MEASURE", "EB_BI_LINK" })
                 ds.RunQuery("delete from " + t);
-            ds.RunQuery("insert into T_SALES values('O1','S1','V1',150,2),('O2','S1','V2',50,1),('O3','S2','V1',20,3),('O4','S2','V3',500,1),('O5','S1','V1',100,1),('O6','S2','V2',99.99,1)");
+            ds.RunQuery("insert into T_SALES values('O1','S1','V1',150,2,'2024-01-05'),('O2','S1','V2',50,1,'2024-02-10'),('O3','S2','V1',20,3,'2024-03-15'),('O4','S2','V3',500,1,'2024-01-20'),('O5','S1','V1',100,1,'2024-02-25'),('O6','S2','V2',99.99,1,'2024-01-31')");
             foreach (var cube in new[] { "SALES", "SALES_DB" })
             {
-                ds.RunQuery("insert into EB_BI_CUBE(EB_CUBE_ID,EB_SQL,EB_DESC,EB_ISMEMORY,EB_ISSIMPLE,EB_PK,EB_CYCLE,EB_CYCLE_VECTOR,EB_CAL_ONCE)values(?,'select ORDER_NO,STORE,VIP,AMOUNT,QTY from T_SALES','销售',?,'0','ORDER_NO','D',1,0)", NH.getParam(cube, cube == "SALES" ? "1" : "0"));
+                ds.RunQuery("insert into EB_BI_CUBE(EB_CUBE_ID,EB_SQL,EB_DESC,EB_ISMEMORY,EB_ISSIMPLE,EB_PK,EB_CYCLE,EB_CYCLE_VECTOR,EB_CAL_ONCE)values(?,'select ORDER_NO,STORE,VIP,AMOUNT,QTY,SALE_DATE from T_SALES','销售',?,'0','ORDER_NO','D',1,0)", NH.getParam(cube, cube == "SALES" ? "1" : "0"));
                 ds.RunQuery("insert into EB_BI_DIMENSION values('D_AMOUNT','AMOUNT','金额段',?,?,'1'),('D_VIP','VIP','会员',?,null,'0')",
                     NH.getParam(cube, "select cast(0 as decimal(10,2)) as EB_FROM,cast(99.99 as decimal(10,2)) as EB_TO,'小额' as EB_DESCI,'普通' as GRADE union all select 100,999999,'大额','重要'", cube));
                 ds.RunQuery("insert into EB_BI_MEASURE values(?,'M_AMOUNT','AMOUNT','金额','0'),(?,'M_CNT','QTY','单数','4'),(?,'M_MAXQ','QTY','最大数量','2')", NH.getParam(cube, cube, cube));
@@ -72,6 +73,9 @@ namespace MibeLix.Tests
         public void MemoryCubeBucketsRangesAndSlicesWithConditionsGroupingSortingAndPaging()
         {
             Seed();
+            ds.RunQuery("insert into EB_BI_DIMENSION values('D_QTY','QTY','件数','SALES',?,'1'),('D_MONTH','SALE_DATE','月份','SALES',?,'1')", NH.getParam(
+                "select min(QTY) as EB_FROM,min(QTY) as EB_TO,'单件' as EB_DESCI from T_SALES union all select 2,99,'多件'",
+                "select timestamp'2024-03-01 00:00:00' as EB_FROM,timestamp'2024-03-31 00:00:00' as EB_TO,'3月' as EB_DESCI union all select timestamp'2024-02-01 00:00:00',timestamp'2024-02-29 00:00:00','2月' union all select timestamp'2024-01-01 00:00:00',timestamp'2024-01-31 00:00:00','1月'"));
             DynamicOLAP.memory_cube.RemoveAll(o => o.EB_CUBE_ID == "SALES");
             DynamicOLAP.AddCube(DynamicOLAP.GetCubeConfig("SALES", ds), true);
             Assert.Equal("该内存数据立方编号已经存在！", Assert.Throws<Exception>(() => DynamicOLAP.AddCube(DynamicOLAP.GetCubeConfig("SALES", ds))).Message);
@@ -80,12 +84,16 @@ namespace MibeLix.Tests
 
             var all = cube.GetCubeResult(Groupping: ByAmount("M_AMOUNT", "M_CNT"), Sorting: new List<MemorySorting> { new MemorySorting { Field = "M_AMOUNT", SortDirection = Direction.desc } });
             Assert.Equal("大额:重要:750.00:3,小额:普通:169.99:3", Rows(all, "D_AMOUNT", "GRADE", "M_AMOUNT", "M_CNT"));
+            Assert.Equal(6, cube.GetCubeResult().Count);
+            Func<string, string> count = dim => Rows(cube.GetCubeResult(Groupping: new MemoryGroup { Keys = new List<string> { dim }, Summary = ByAmount("M_CNT").Summary }, Sorting: new List<MemorySorting> { new MemorySorting { Field = dim, SortDirection = Direction.asc } }), dim, "M_CNT");
+            Assert.Equal("单件:4,多件:2", count("D_QTY"));
+            Assert.Equal("1月:3,2月:2,3月:1", count("D_MONTH"));
 
             var v1 = new List<MemoryCondition> { new MemoryCondition { Field = "D_VIP", Operator = MOperator.Equal, Type = MType.String, value = "V1" } };
             var paging = new MemoryPaging { PageSize = 1, PageIndex = 1 };
             var page = cube.GetCubeResult(v1, ByAmount("M_AMOUNT", "M_MAXQ"), paging, new List<MemorySorting> { new MemorySorting { Field = "D_AMOUNT", SortDirection = Direction.asc } });
             Assert.Equal("小额:20.00:3", Rows(page, "D_AMOUNT", "M_AMOUNT", "M_MAXQ"));
-            Assert.Equal(2, paging.RecordCount);
+            Assert.Equal("2/2", paging.RecordCount + "/" + paging.PageCount);
 
             var vip = cube.GetCubeResult_filter("D_VIP", "V2", new MemoryGroup { Keys = new List<string> { "D_VIP" }, Summary = ByAmount("M_AMOUNT").Summary }, true);
             Assert.Equal("149.99", Rows(vip, "M_AMOUNT"));
@@ -140,11 +148,14 @@ namespace MibeLix.Tests
         public void DrillThroughAMemoryCube()
         {
             Seed();
+            ds.RunQuery("insert into EB_BI_DIMENSION values('D_STORE','STORE','门店','SALES',\"select 'S1' as EB_PK,'一店' as EB_DESCI,'浙江' as PROVINCE union all select 'S2','二店','江苏'\",'0')");
             var cube = DynamicOLAP.CalculateCube(ds, DynamicOLAP.GetCubeConfig("SALES", ds));
-            var paging = new MemoryPaging { PageSize = 10 };
+            var paging = new MemoryPaging { PageSize = 3 };
             var grade = new List<MemoryCondition> { new MemoryCondition { Field = "GRADE", Operator = MOperator.Equal, Type = MType.String, value = "重要" } };
             Assert.Equal("O1,O4,O5", string.Join(",", cube.GetLinkData(grade, paging).Select(o => o["ORDER_NO"]).OrderBy(o => o)));
-            Assert.Equal(3, paging.RecordCount);
+            Assert.Equal("3/1", paging.RecordCount + "/" + paging.PageCount);
+            var zhejiang = new List<MemoryCondition> { new MemoryCondition { Field = "PROVINCE", Operator = MOperator.Equal, Type = MType.String, value = "浙江" } };
+            Assert.Equal("O1,O2,O5", string.Join(",", cube.GetLinkData(zhejiang, "ORDER_NO", paging).Select(o => o["ORDER_NO"]).OrderBy(o => o)));
 
             var vip = new List<MemoryCondition> { new MemoryCondition { Field = "D_VIP", Operator = MOperator.Equal, Type = MType.String, value = "V2" } };
             Assert.Equal("O2,O6", string.Join(",", cube.GetLinkData(vip, "ORDER_NO", paging).Select(o => o["ORDER_NO"]).OrderBy(o => o)));
@@ -153,6 +164,8 @@ namespace MibeLix.Tests
 
             string key = cube.GetLinkData_Snapshot(new List<MemoryCondition> { new MemoryCondition { Field = "GRADE", Operator = MOperator.Equal, Type = MType.String, value = "普通" } }, "ORDER_NO", "小额订单");
             Assert.Equal("O2,O3,O6", ds.GetStringValue("select group_concat(EB_PK order by EB_PK) from EB_TAG_SNAPSHOT where EB_TAG_KEY = ?", NH.getParam(key)));
+            key = cube.GetLinkData_Snapshot(new List<MemoryCondition> { new MemoryCondition { Field = "PROVINCE", Operator = MOperator.Equal, Type = MType.String, value = "江苏" } }, "ORDER_NO", "江苏订单");
+            Assert.Equal("O3,O4,O6", ds.GetStringValue("select group_concat(EB_PK order by EB_PK) from EB_TAG_SNAPSHOT where EB_TAG_KEY = ?", NH.getParam(key)));
         }
 
         static string StoredDrillThrough()
@@ -163,7 +176,11 @@ namespace MibeLix.Tests
             var paging = new MemoryPaging { PageSize = 2 };
             var grade = new List<MemoryCondition> { new MemoryCondition { Field = "GRADE", Operator = MOperator.Equal, Type = MType.String, value = "重要" } };
             var first = cube.GetLinkData(grade, paging).Count + "/" + paging.RecordCount;
+            // 会话仍在而链接数据缓存已过期
+            Action expire = () => HttpRuntime.Cache.Remove(HttpContext.Current.Session["EB_LINK_DATA_SALES_DB"].ToString());
+            expire();
             var again = string.Join(",", cube.GetLinkData(new List<MemoryCondition> { new MemoryCondition { Field = "D_VIP", Operator = MOperator.Equal, Type = MType.String, value = "V1" } }, "ORDER_NO", new MemoryPaging { PageSize = 10 }).Select(o => o["ORDER_NO"]).OrderBy(o => o));
+            expire();
             string key = cube.GetLinkData_Snapshot(new List<MemoryCondition> { new MemoryCondition { Field = "D_VIP", Operator = MOperator.Equal, Type = MType.String, value = "V3" } }, "ORDER_NO", "V3");
             return first + "|" + again + "|" + ds.GetStringValue("select EB_PK from EB_TAG_SNAPSHOT where EB_TAG_KEY = ?", NH.getParam(key));
         }
@@ -181,8 +198,9 @@ namespace MibeLix.Tests
             Seed();
             var filter = new List<MemoryCondition> { new MemoryCondition { Field = "VIP", Operator = MOperator.InString, Type = MType.String, value = "V1,V2" } };
             var group = new MemoryGroup { Keys = new List<string> { "STORE" }, Summary = new List<BI_Measure> { new BI_Measure { EB_MEASURE_ID = "AMOUNT_SUM", EB_FIELD = "AMOUNT", EB_AG_TYPE = Aggregation.t_Sum } } };
-            var rows = DynamicOLAP.GetSqlResult("select * from T_SALES", filter, group).OrderBy(o => o["STORE"]);
-            Assert.Equal("S1:300.00,S2:119.99", Rows(rows, "STORE", "AMOUNT_SUM"));
+            var paging = new MemoryPaging { PageSize = 1, PageIndex = 1 };
+            var rows = DynamicOLAP.GetSqlResult("select * from T_SALES", filter, group, paging, new List<MemorySorting> { new MemorySorting { Field = "STORE", SortDirection = Direction.desc } });
+            Assert.Equal("S1:300.00|2", Rows(rows, "STORE", "AMOUNT_SUM") + "|" + paging.PageCount);
 
             var cube = DynamicOLAP.CalculateCube(ds, DynamicOLAP.GetCubeConfig("SALES", ds));
             var data = cube.GetCubeResult(Groupping: ByAmount("M_AMOUNT"), Sorting: new List<MemorySorting> { new MemorySorting { Field = "D_AMOUNT", SortDirection = Direction.asc } });

@@ -541,7 +541,7 @@ namespace MibeLix
         {
             //Int32 = int  ,Int64 = long
             //System.Int32  System.Double System.Decimal
-            if (type == "System.Int32")
+            if (type == "System.Int32" || type == "System.Int64" || type == "System.Int16")
             {
                 return MType.num;
             }
@@ -619,7 +619,7 @@ namespace MibeLix
                 }
 
                 //排序
-                if (o.EB_TYPE == MType.dec || o.EB_TYPE == MType.num || o.EB_TYPE == MType.boolean)
+                if (o.EB_TYPE == MType.dec || o.EB_TYPE == MType.num || o.EB_TYPE == MType.boolean || o.EB_TYPE == MType.date)
                 {
                     o.division = o.division.OrderBy(n => n.FromValue).ToList();
                 }
@@ -679,7 +679,8 @@ namespace MibeLix
                     }
                     #endregion
 
-                    return ds.GetDynamicList("select " + rkeys + rsummary + " from (" + sql + ") t " + where + " group by " + rkeys);
+                    //分组结果按内存查询器排序、分页
+                    return GetMemoryResult(ds.GetDynamicList("select " + rkeys + rsummary + " from (" + sql + ") t " + where + " group by " + rkeys), null, null, Paging, Sorting);
                 }
             }
 
@@ -844,7 +845,7 @@ namespace MibeLix
             {
                 var aa = table.Count();
                 Paging.RecordCount = aa;
-                Paging.PageCount = aa / Paging.PageSize + 1;
+                Paging.PageCount = (aa + Paging.PageSize - 1) / Paging.PageSize;
                 table = table.Skip(Paging.PageSize * Paging.PageIndex).Take(Paging.PageSize).ToList();
             }
 
