@@ -55,6 +55,7 @@ namespace MibeLix
                 if (UserList == null)
                 {
                     new_UserList.ForEach((CloudUser o) => { o.APPS_LI = app_info_li.Where(r => r.EB_USER_ID == o.EB_USER_ID).ToList(); });
+                    new_UserList.RemoveAll(o => o.EB_ISSTOP == 1);
                     UserList = new_UserList;
                 }
                 else
@@ -157,7 +158,7 @@ namespace MibeLix
                             (List<tablefield> tb_field) =>
                             {
                                 tablefield field = tb_field.Where(n => n.COLUMN_NAME == "EB_LASTMODIFY_DATETIME").FirstOrDefault();
-                                return new List<TransParams>() { new TransParams("update EB_TABLE_UPDATE set EB_LASTUPDATE = " + SqlParse.SqlParse.ToDateTime(field.VALUE) + " where EB_TABLENAME = " + SqlParse.SqlParse.ToText(o.EB_TABLENAME), null) };
+                                return new List<TransParams>() { new TransParams("update EB_TABLE_UPDATE set EB_LASTUPDATE = " + SqlParse.SqlParse.ToDateTime(o.EB_MAXTIME) + " where EB_TABLENAME = " + SqlParse.SqlParse.ToText(o.EB_TABLENAME), null) };
                             });
                     });
                 }

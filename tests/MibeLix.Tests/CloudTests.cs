@@ -30,7 +30,7 @@ namespace MibeLix.Tests
                 ds.RunQuery("delete from " + t);
             ds.RunQuery("insert into eb_app_user values('u1','k1',0),('u2','k2',1)");
             ds.RunQuery("insert into EB_APP_INFO(EB_USER_ID,EB_TT_APPID)values('u1','A'),('u1','B'),('u2','C')");
-            ds.RunQuery("insert into T_CLOUD_ITEM values('1','one','A','2024-01-01 08:00:00'),('2','two','B','2024-02-01 08:00:00'),('3','three','C','2024-03-01 08:00:00')");
+            ds.RunQuery("insert into T_CLOUD_ITEM values('1','one','A','2024-01-01 08:00:00'),('2','two','B','2024-02-01 08:00:00'),('3','three','C','2024-03-01 08:00:00'),('4','four','A','2024-01-10 08:00:00')");
         }
 
         [Fact]
@@ -115,12 +115,16 @@ namespace MibeLix.Tests
             string logs = Path.Combine(Path.GetTempPath(), "mibelix_cloud_" + Guid.NewGuid().ToString("N"));
 
             Cloud.RefreshLocalData("u1", "k1", logs, url);
-            Assert.Equal("1:one,2:two", ds.GetStringValue("select group_concat(concat(ID,':',NAME) order by ID) from T_CLOUD_ITEM"));
+            Assert.Equal("1:one,2:two,4:four", ds.GetStringValue("select group_concat(concat(ID,':',NAME) order by ID) from T_CLOUD_ITEM"));
             Assert.Equal("2024-02-01", ds.GetStringValue("select date_format(EB_LASTUPDATE,'%Y-%m-%d') from EB_TABLE_UPDATE"));
+            // 云端没有变化时不再下载
+            ds.RunQuery("update T_CLOUD_ITEM set NAME = 'local' where ID = '4'");
+            Cloud.RefreshLocalData("u1", "k1", logs, url);
+            Assert.Equal("local", ds.GetStringValue("select NAME from T_CLOUD_ITEM where ID = '4'"));
             Assert.False(Directory.Exists(logs));
 
             Cloud.RefreshLocalData("u1", "wrong", logs, url);
-            Cloud.RefreshLocalData("nobody", "k1", logs, url);
+            Cloud.RefreshLocalData("u2", "k2", logs, url);
             string log = File.ReadAllText(Path.Combine(logs, "RefreshLocalData.log"));
             Assert.Equal(2, log.Split('\n').Count(o => o.Trim() != ""));
             Assert.Contains("API用户不存在", log);
