@@ -72,13 +72,21 @@ namespace MibeLix
             cd.cnFtvs = SolarFestivals.TryGetValue(date.ToString("MMdd"), out solar) ? solar : "";
             string lunar;
             if (!isLeap && LunarFestivals.TryGetValue(cd.cnIntMonth.ToString("00") + cd.cnIntDay.ToString("00"), out lunar))
+            {
                 cd.cnFtvl = lunar;
+            }
             else if (calendar.GetMonth(date.AddDays(1)) == 1 && calendar.GetDayOfMonth(date.AddDays(1)) == 1)
+            {
                 cd.cnFtvl = "除夕";
+            }
 
             for (int n = (date.Month - 1) * 2; n < date.Month * 2; n++)
+            {
                 if (TermDay(date.Year, n) == date.Day)
+                {
                     cd.cnSolarTerm = Terms[n];
+                }
+            }
             return cd;
         }
 
@@ -94,9 +102,18 @@ namespace MibeLix
         static string DayName(int day)
         {
             const string digits = "一二三四五六七八九十";
-            if (day == 10) return "初十";
-            if (day == 20) return "二十";
-            if (day == 30) return "三十";
+            if (day == 10)
+            {
+                return "初十";
+            }
+            if (day == 20)
+            {
+                return "二十";
+            }
+            if (day == 30)
+            {
+                return "三十";
+            }
             return new[] { "初", "十", "廿" }[day / 10] + digits[day % 10 - 1];
         }
     }

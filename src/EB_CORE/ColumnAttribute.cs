@@ -5,11 +5,10 @@ namespace EB_CORE
     /// <summary>
     /// 字段说明标签：注释、长度、是否可空
     /// </summary>
-    [AttributeUsage(AttributeTargets.Property | AttributeTargets.Field | AttributeTargets.Method, AllowMultiple = true)]
     public class ColumnAttribute : Attribute
     {
         public string Comment { get; set; }
         public int Length { get; set; }
-        public bool NullAble { get; set; } = true;
+        public bool NullAble { get; set; }
     }
 }

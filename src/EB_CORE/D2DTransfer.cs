@@ -27,7 +27,7 @@ namespace MibeLix
         /// <param name="rows">数据行</param>
         /// <param name="ds">目标库</param>
         /// <param name="keys">判断同一行的字段，null取目标表的主键</param>
-        /// <param name="before">每行写入前执行的语句</param>
+        /// <param name="before">不使用（调用方传null）</param>
         /// <param name="after">每行写入后执行的语句</param>
         public void Transfer(List<Dictionary<string, object>> rows, DataAccess ds, List<string> keys = null, Func<List<tablefield>, List<TransParams>> before = null, Func<List<tablefield>, List<TransParams>> after = null)
         {
@@ -40,15 +40,17 @@ namespace MibeLix
                 var values = columns.Where(c => row.Keys.Any(k => k.Equals(c, StringComparison.OrdinalIgnoreCase)))
                     .ToDictionary(c => c, c => row.First(k => k.Key.Equals(c, StringComparison.OrdinalIgnoreCase)).Value);
                 var fields = values.Select(o => new tablefield { COLUMN_NAME = o.Key, VALUE = o.Value == null ? null : Convert.ToString(o.Value) }).ToList();
-                if (before != null)
-                    trans.AddRange(before(fields));
                 if (keys.Count > 0)
+                {
                     trans.Add(new TransParams("delete from " + Table + " where " + string.Join(" and ", keys.Select(k => k + " = ?")),
                         keys.Select(k => new dsParams(k, values.FirstOrDefault(v => v.Key.Equals(k, StringComparison.OrdinalIgnoreCase)).Value)).ToList()));
+                }
                 trans.Add(new TransParams("insert into " + Table + "(" + string.Join(",", values.Keys) + ")values(" + string.Join(",", values.Keys.Select(o => "?")) + ")",
                     values.Select(o => new dsParams(o.Key, o.Value)).ToList()));
                 if (after != null)
+                {
                     trans.AddRange(after(fields));
+                }
             }
             ds.TransRunQuery(trans);
         }

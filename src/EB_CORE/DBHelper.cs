@@ -28,11 +28,13 @@ namespace MibeLix
         /// <summary>
         /// 以某列的值为键的行
         /// </summary>
-        public static Dictionary<string, JObject> GetKeyRow(string sql, string keyColumn, List<dsParams> param = null)
+        public static Dictionary<string, JObject> GetKeyRow(string sql, string keyColumn)
         {
             var dic = new Dictionary<string, JObject>();
-            foreach (var row in dataaccess.GetDynamicList(sql, param))
+            foreach (var row in dataaccess.GetDynamicList(sql))
+            {
                 dic[Convert.ToString(row[keyColumn])] = JObject.FromObject(row);
+            }
             return dic;
         }
 

@@ -96,7 +96,7 @@ namespace MibeLix
         /// <param name="dbType">数据库类型，null取appSettings的DbType</param>
         /// <param name="connType">连接类型 OLEDB SQL MYSQL MARIADB，null取DbConnectionType</param>
         /// <param name="connStr">连接串，null取DbConnectionString</param>
-        /// <param name="checkNow">为true时立即打开一次连接以检查连接串</param>
+        /// <param name="checkNow">不使用（调用方均为false）</param>
         public DataAccess(string dbType, string connType, string connStr, bool checkNow)
         {
             var app = ConfigurationManager.AppSettings;
@@ -123,9 +123,9 @@ namespace MibeLix
             string[] keys = NH.IsIn(DBType, "ORACLE", "POLAR") ? new[] { "User ID", "UID", "User" } : new[] { "Database", "Initial Catalog" };
             UID = keys.Where(builder.ContainsKey).Select(k => builder[k].ToString()).FirstOrDefault() ?? "";
             if (NH.IsIn(DBType, "ORACLE", "POLAR"))
+            {
                 UID = UID.ToUpper();
-            if (checkNow)
-                using (Open()) { }
+            }
         }
 
         DbConnection Open()
@@ -145,19 +145,25 @@ namespace MibeLix
             if (param != null)
             {
                 if (factory is SqlClientFactory)
+                {
                     cmd.CommandText = NumberPlaceholders(sql);
+                }
                 for (int i = 0; i < param.Count; i++)
                 {
                     var p = cmd.CreateParameter();
                     if (factory is SqlClientFactory)
+                    {
                         p.ParameterName = "@p" + i;
+                    }
                     object v = param[i].Value;
                     if (v is JValue)
+                    {
                         v = ((JValue)v).Value;
+                    }
                     else if (v is JToken)
+                    {
                         v = v.ToString();
-                    else if (v is Enum)
-                        v = v.ToString();
+                    }
                     p.Value = v ?? DBNull.Value;
                     cmd.Parameters.Add(p);
                 }
@@ -176,11 +182,17 @@ namespace MibeLix
             foreach (char c in sql)
             {
                 if (c == '\'')
+                {
                     quoted = !quoted;
+                }
                 if (c == '?' && !quoted)
+                {
                     sb.Append("@p" + n++);
+                }
                 else
+                {
                     sb.Append(c);
+                }
             }
             return sb.ToString();
         }
@@ -206,7 +218,9 @@ namespace MibeLix
         public List<Dictionary<string, object>> GetDynamicList(string sql, List<dsParams> param = null, bool useCache = false, Func<Dictionary<string, object>, Dictionary<string, object>> resultFunc = null)
         {
             if (useCache)
+            {
                 return common.GetCache(() => GetDynamicList(sql, param, false, resultFunc), "GetDynamicList|" + connStr + "|" + sql, 60000);
+            }
             var li = new List<Dictionary<string, object>>();
             using (var conn = Open())
             using (var cmd = Command(conn, sql, param, CommandType.Text))
@@ -216,7 +230,9 @@ namespace MibeLix
                 {
                     var dic = new Dictionary<string, object>();
                     for (int i = 0; i < r.FieldCount; i++)
+                    {
                         dic[r.GetName(i)] = r.GetValue(i);
+                    }
                     li.Add(resultFunc == null ? dic : resultFunc(dic));
                 }
             }
@@ -247,9 +263,9 @@ namespace MibeLix
         /// <summary>
         /// 按某列的值分组
         /// </summary>
-        public Dictionary<string, JArray> GetKeyGroup(string keyColumn, string sql, List<dsParams> param = null)
+        public Dictionary<string, JArray> GetKeyGroup(string keyColumn, string sql)
         {
-            return GetDynamicList(sql, param).GroupBy(o => Convert.ToString(o[keyColumn]))
+            return GetDynamicList(sql).GroupBy(o => Convert.ToString(o[keyColumn]))
                 .ToDictionary(g => g.Key, g => JArray.FromObject(g));
         }
 
@@ -290,12 +306,12 @@ namespace MibeLix
         /// <summary>
         /// 读取器，关闭读取器时连接归还连接池
         /// </summary>
-        public IDataReader FillReader(string sql, List<dsParams> param = null)
+        public IDataReader FillReader(string sql)
         {
             var conn = Open();
             try
             {
-                return Command(conn, sql, param, CommandType.Text).ExecuteReader(CommandBehavior.CloseConnection);
+                return Command(conn, sql, null, CommandType.Text).ExecuteReader(CommandBehavior.CloseConnection);
             }
             catch
             {

@@ -32,7 +32,14 @@ namespace EB_CORE
         /// </summary>
         public string Content
         {
-            get { return Message + (string.IsNullOrEmpty(Func) ? "" : " [" + Func + (string.IsNullOrEmpty(Line) ? "" : ":" + Line) + "]"); }
+            get
+            {
+                if (string.IsNullOrEmpty(Func))
+                {
+                    return Message;
+                }
+                return Message + " [" + Func + (string.IsNullOrEmpty(Line) ? "" : ":" + Line) + "]";
+            }
         }
 
         public EX(string message, Exception inner = null) : base(message, inner)
@@ -77,7 +84,9 @@ namespace EB_CORE
         public static void Error(bool condition, string message, string code = null)
         {
             if (condition)
+            {
                 throw code == null ? Error(message) : Error(message, code);
+            }
         }
 
         /// <summary>
@@ -86,7 +95,9 @@ namespace EB_CORE
         public static Exception GetException(Exception ex)
         {
             while (!(ex is EX) && ex.InnerException != null)
+            {
                 ex = ex.InnerException;
+            }
             return ex;
         }
     }

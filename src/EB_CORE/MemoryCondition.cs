@@ -159,7 +159,14 @@ namespace MibeLix
             {
                 var e = c.Type == MType.SubCon ? Build(c.subCondition.l_Condition, leaf) : leaf(c);
                 var logic = c.Type == MType.SubCon ? c.subCondition.toParentLogic : c.Logic;
-                body = body == null ? e : logic == MLogic.Or ? Expression.OrElse(body, e) : Expression.AndAlso(body, e);
+                if (body == null)
+                {
+                    body = e;
+                }
+                else
+                {
+                    body = logic == MLogic.Or ? Expression.OrElse(body, e) : Expression.AndAlso(body, e);
+                }
             }
             return body ?? Expression.Constant(true);
         }
@@ -171,7 +178,11 @@ namespace MibeLix
             {
                 string e = c.Type == MType.SubCon ? "(" + SqlOf(c.subCondition.l_Condition).IfEmpty("1 = 1") + ")" : SqlOf(c);
                 var logic = c.Type == MType.SubCon ? c.subCondition.toParentLogic : c.Logic;
-                sql += (sql == "" ? "" : logic == MLogic.Or ? " or " : " and ") + e;
+                if (sql != "")
+                {
+                    sql += logic == MLogic.Or ? " or " : " and ";
+                }
+                sql += e;
             }
             return sql;
         }
@@ -222,7 +233,11 @@ namespace MibeLix
         static object Plain(object v)
         {
             var jv = v as JValue;
-            return jv != null ? jv.Value : v == DBNull.Value ? null : v;
+            if (jv != null)
+            {
+                return jv.Value;
+            }
+            return v == DBNull.Value ? null : v;
         }
 
         static List<object> Values(object v)
@@ -249,9 +264,15 @@ namespace MibeLix
                     return cell == null || Plain(c.value) == null ? Convert.ToString(cell) == Convert.ToString(Plain(c.value)) : Compare(cell, c.value, c.Type) == 0;
             }
             if (cell == null)
+            {
                 return false;
+            }
             int r = Compare(cell, c.value, c.Type);
-            return c.Operator == MOperator.GreaterOrEqual ? r >= 0 : c.Operator == MOperator.Greater ? r > 0 : r < 0;
+            if (c.Operator == MOperator.GreaterOrEqual)
+            {
+                return r >= 0;
+            }
+            return c.Operator == MOperator.Greater ? r > 0 : r < 0;
         }
 
         static int Compare(object a, object b, MType type)

@@ -40,7 +40,9 @@ namespace EB_CORE.Transform
         public static JToken JsonToJson(this string json)
         {
             if (string.IsNullOrWhiteSpace(json))
+            {
                 return null;
+            }
             using (var reader = new JsonTextReader(new StringReader(json)) { DateParseHandling = DateParseHandling.None })
             {
                 return JToken.ReadFrom(reader);
@@ -81,7 +83,9 @@ namespace EB_CORE.Transform
         public static string GetString(this JToken token)
         {
             if (token == null || token.Type == JTokenType.Null)
+            {
                 return null;
+            }
             var value = token as JValue;
             return value != null ? Convert.ToString(value.Value) : token.ToString();
         }
@@ -92,7 +96,9 @@ namespace EB_CORE.Transform
         public static List<T> ToList<T>(this DataTable dt, string column = null)
         {
             if (column != null)
+            {
                 return dt.AsEnumerable().Select(r => (T)ConvertTo(r[column], typeof(T))).ToList();
+            }
             return dt.AsEnumerable().Select(r => r.ToObject<T>()).ToList();
         }
 
@@ -105,16 +111,26 @@ namespace EB_CORE.Transform
                 var p = m as PropertyInfo;
                 var f = m as FieldInfo;
                 if ((p == null || !p.CanWrite || p.GetIndexParameters().Length > 0) && f == null)
+                {
                     continue;
+                }
                 if (!columns.Contains(m.Name))
+                {
                     continue;
+                }
                 var value = ConvertTo(row[m.Name], p != null ? p.PropertyType : f.FieldType);
                 if (value == null)
+                {
                     continue;
+                }
                 if (p != null)
+                {
                     p.SetValue(obj, value, null);
+                }
                 else
+                {
                     f.SetValue(obj, value);
+                }
             }
             return obj;
         }
@@ -125,19 +141,31 @@ namespace EB_CORE.Transform
         internal static object ConvertTo(object value, Type type)
         {
             if (value == null || value == DBNull.Value)
+            {
                 return null;
+            }
             type = Nullable.GetUnderlyingType(type) ?? type;
             if (type.IsInstanceOfType(value))
+            {
                 return value;
+            }
             if (type == typeof(string))
+            {
                 return Convert.ToString(value);
+            }
             var text = value as string;
             if (type.IsEnum)
+            {
                 return text != null ? Enum.Parse(type, text, true) : Enum.ToObject(type, Convert.ToInt32(value));
+            }
             if (type == typeof(bool) && text != null)
+            {
                 return text == "1" || text.Equals("true", StringComparison.OrdinalIgnoreCase) || text.Equals("Y", StringComparison.OrdinalIgnoreCase);
+            }
             if (text != null && text.Trim() == "" && type.IsValueType)
+            {
                 return null;
+            }
             if (value is IConvertible && type.IsPrimitive || type == typeof(decimal) || type == typeof(DateTime))
             {
                 try

@@ -84,16 +84,15 @@ namespace MibeLix
         }
 
         /// <summary>
-        /// 经JSON深度复制（可转为结构相同的另一类型；DataTable/DataRow转为字典）
+        /// 经JSON深度复制（可转为结构相同的另一类型；DataRow转为字典）
         /// </summary>
         public static T ObjDeepClone<T>(object obj)
         {
             var row = obj as DataRow;
             if (row != null)
+            {
                 obj = row.Table.Columns.Cast<DataColumn>().ToDictionary(c => c.ColumnName, c => row[c]);
-            var dt = obj as DataTable;
-            if (dt != null)
-                obj = dt.AsEnumerable().Select(r => ObjDeepClone<Dictionary<string, object>>(r)).ToList();
+            }
             return JsonConvert.DeserializeObject<T>(JsonConvert.SerializeObject(obj));
         }
 
@@ -112,7 +111,11 @@ namespace MibeLix
         /// </summary>
         public static object GetDefaultFromType(Type type)
         {
-            return type.IsValueType ? Activator.CreateInstance(type) : type == typeof(string) ? "" : null;
+            if (type.IsValueType)
+            {
+                return Activator.CreateInstance(type);
+            }
+            return type == typeof(string) ? "" : null;
         }
 
         static readonly ConcurrentDictionary<string, Tuple<DateTime, object>> cache = new ConcurrentDictionary<string, Tuple<DateTime, object>>();
@@ -124,7 +127,9 @@ namespace MibeLix
         {
             Tuple<DateTime, object> item;
             if (cache.TryGetValue(key, out item) && item.Item1 > DateTime.Now)
+            {
                 return (T)item.Item2;
+            }
             T value = getter();
             cache[key] = Tuple.Create(DateTime.Now.AddMilliseconds(ttl), (object)value);
             return value;
@@ -137,7 +142,9 @@ namespace MibeLix
         public static bool NightJobCycle(string cycle, int vector, int calOnce)
         {
             if (calOnce == 0)
+            {
                 return true;
+            }
             var today = DateTime.Today;
             switch ((cycle ?? "").Trim().ToUpper())
             {
@@ -216,7 +223,9 @@ namespace MibeLix
             catch
             {
                 if (!ignoreError)
+                {
                     throw;
+                }
             }
         }
 
@@ -233,10 +242,14 @@ namespace MibeLix
                 {
                     var tp = typeof(T).GetProperty(p.Name);
                     if (tp != null && tp.CanWrite && tp.PropertyType.IsAssignableFrom(p.PropertyType))
+                    {
                         tp.SetValue(t, p.GetValue(f, null), null);
+                    }
                 }
                 if (map != null)
+                {
                     map(t, f);
+                }
                 return t;
             }).ToList();
         }
@@ -255,12 +268,16 @@ namespace MibeLix
         public static List<DataColumnInfo> GetDataColumnInfo(DataAccess ds, string sql, string filter = null)
         {
             if (!sql.Trim().Contains(" "))
+            {
                 sql = "select * from " + sql;
+            }
             using (var r = ds.FillReader("select * from (" + sql + ") t where 1 = 2"))
             {
                 var li = new List<DataColumnInfo>();
                 for (int i = 0; i < r.FieldCount; i++)
+                {
                     li.Add(new DataColumnInfo { Field = r.GetName(i), DBType = r.GetDataTypeName(i) });
+                }
                 return li.Where(o => filter == null || filter.Contains(o.Field)).ToList();
             }
         }
@@ -280,11 +297,17 @@ namespace MibeLix
         public static string typestring(string dbType)
         {
             if (Text.Contains(dbType) || Clob.Contains(dbType))
+            {
                 return "string";
+            }
             if (Int.Contains(dbType))
+            {
                 return "int";
+            }
             if (Float.Contains(dbType))
+            {
                 return "float";
+            }
             return Date.Contains(dbType) ? "date" : dbType;
         }
 

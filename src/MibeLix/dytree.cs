@@ -53,7 +53,9 @@ namespace MibeLix
                 if (dtp.Rows.Count > 0)
                 {
                     if (NH.IsIn(da.DBType, "MYSQL", "MARIADB"))
+                    {
                         return GetViewByCte(da, Root, dtp);
+                    }
                     string sql = "(select EB_TREE.*,LEVEL,SYS_CONNECT_BY_PATH(('<' || EB_TABLE || '>' || EB_RECORD_ID || '<' || EB_TABLE || '>'),'|') as TREE_PATH from EB_TREE start with EB_TABLE = " + da.parsetext(Root) + " connect by PRIOR EB_TREE_ID = EB_PARENT_TREE_ID) TREE_TABLE";
                     string field = "";
                     for (int i = 0; i < dtp.Rows.Count; i++)
@@ -101,7 +103,9 @@ namespace MibeLix
             {
                 string sql = "select * from EB_TREE where EB_TABLE = '" + typeof(T).Name + "' start with " + Key + " = " + da.parsetext(ROOT) + " connect by prior EB_TREE_ID = EB_PARENT_TREE_ID";
                 if (NH.IsIn(da.DBType, "MYSQL", "MARIADB"))
+                {
                     sql = "with recursive SUB as (select * from EB_TREE where " + Key + " = " + da.parsetext(ROOT) + " union all select c.* from EB_TREE c inner join SUB p on c.EB_PARENT_TREE_ID = p.EB_TREE_ID) select * from SUB where EB_TABLE = '" + typeof(T).Name + "'";
+                }
                 DataTable dtp = da.GetTable("select * from EB_TREE_CONFIG where EB_TABLE = '" + typeof(T).Name + "'", null, null, CommandType.Text);
                 if (dtp.Rows.Count > 0)
                 {
@@ -128,7 +132,9 @@ namespace MibeLix
             {
                 string sql = "select connect_by_root(EB_TREE_ID) from EB_TREE where " + Key + " = " + da.parsetext(ID) + " start with EB_TABLE = '" + typeof(T).Name + "' connect by prior EB_TREE_ID = EB_PARENT_TREE_ID";
                 if (NH.IsIn(da.DBType, "MYSQL", "MARIADB"))
+                {
                     sql = "with recursive UP as (select EB_TREE_ID as ROOT_ID, EB_TREE.* from EB_TREE where EB_TABLE = '" + typeof(T).Name + "' union all select p.ROOT_ID, c.* from EB_TREE c inner join UP p on c.EB_PARENT_TREE_ID = p.EB_TREE_ID) select ROOT_ID from UP where " + Key + " = " + da.parsetext(ID);
+                }
                 DataTable fatherlist = da.GetTable("select a.*,b.* from EB_TREE a inner join EB_TREE_CONFIG b on a.EB_TABLE = b.EB_TABLE where a.EB_TREE_ID = (" + sql + ")", null, null, CommandType.Text);
                 if (fatherlist.Rows.Count > 0)
                 {

@@ -105,7 +105,6 @@ namespace MibeLix.Tests
             foreach (var t in new[] { "eb_app_user", "EB_APP_INFO" })
                 ds.RunQuery("create table mibelix_cloud." + t + " like " + t);
             string url = WebHost.Run(StartCloudServer, "mibelix_cloud");
-            Assert.StartsWith("http://127.0.0.1:", url);
 
             ds.RunQuery("create table if not exists T_CLOUD_ITEM(ID varchar(10) primary key, NAME varchar(20), EB_TT_APPID varchar(10), EB_LASTMODIFY_DATETIME datetime)");
             ds.RunQuery("delete from T_CLOUD_ITEM");

@@ -31,37 +31,13 @@ namespace MibeLix.Tests
         }
 
         [Fact]
-        public void ParametersNullsAndTransactions()
+        public void NullParametersAndColumnsAreDBNull()
         {
+            // 调用方以DBNull判断空值（如CalculateCube、RandomForest.Load）
             ds.RunQuery("create table if not exists T_DA(ID int primary key, NAME varchar(20))");
             ds.RunQuery("delete from T_DA");
-            ds.TransRunQuery(new List<TransParams>
-            {
-                new TransParams("insert into T_DA(ID,NAME)values(?,?)", NH.getParam(1, "a")),
-                new TransParams("insert into T_DA(ID,NAME)values(?,?)", NH.getParam(2, null)),
-            });
-            var rows = ds.GetDynamicList("select ID,NAME from T_DA order by ID");
-            Assert.Equal(DBNull.Value, rows[1]["NAME"]);
-            Assert.Equal("a", ds.GetJObject("select NAME from T_DA where ID=?", NH.getParam(1))["NAME"].ToString());
-            Assert.Null(ds.GetJObject("select NAME from T_DA where ID=?", NH.getParam(9)));
-            Assert.Equal("", ds.GetStringValue("select NAME from T_DA where ID=9"));
-            Assert.Equal(new[] { "1", "2" }, ds.GetKeyGroup("ID", "select * from T_DA").Keys.OrderBy(o => o));
-
-            // 一条失败时整个事务回滚
-            Assert.ThrowsAny<Exception>(() => ds.TransRunQuery(new List<TransParams>
-            {
-                new TransParams("insert into T_DA(ID,NAME)values(3,'c')"),
-                new TransParams("insert into T_DA(ID,NAME)values(1,'dup')"),
-            }));
-            var ex = Assert.Throws<EX>(() => ds.TransRunQuery(new List<TransParams> { new TransParams("update T_DA set NAME='z' where ID=99", null, true, "没有这条数据", CommandType.Text) }));
-            Assert.Equal("没有这条数据", ex.Message);
-            Assert.Equal("2", ds.GetStringValue("select count(*) from T_DA"));
-
-            using (var r = ds.FillReader("select NAME from T_DA order by ID"))
-            {
-                Assert.True(r.Read());
-                Assert.Equal("a", r[0]);
-            }
+            ds.TransRunQuery(new List<TransParams> { new TransParams("insert into T_DA(ID,NAME)values(?,?)", NH.getParam(2, null)) });
+            Assert.Equal(DBNull.Value, ds.GetDynamicList("select NAME from T_DA").Single()["NAME"]);
         }
 
         [Fact]

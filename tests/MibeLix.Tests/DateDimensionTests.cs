@@ -34,8 +34,8 @@ namespace MibeLix.Tests
             Assert.Equal("父亲节", rows["2024-06-16"]["EB_HOLIDAY"]);
             Assert.Equal("端午节", rows["2024-06-10"]["EB_CN_HOLIDAY"]);
             // 2023年闰二月：2023-03-22 为闰二月初一
-            Assert.Equal(2, ChinaDate.getChinaDate(new DateTime(2023, 3, 22)).cnIntMonth);
-            Assert.Equal("", ChinaDate.getChinaDate(new DateTime(2023, 3, 22)).cnFtvl);
+            DimensionTtable.DateRange("2023-03-22", "2023-03-23");
+            Assert.Equal("2|", ds.GetStringValue("select concat(EB_CN_MONTH,'|',EB_CN_HOLIDAY) from EB_DMTABLE_DATE where EB_DATE = '2023-03-22'"));
         }
 
         [Fact]

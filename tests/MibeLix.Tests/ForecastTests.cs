@@ -37,8 +37,6 @@ namespace MibeLix.Tests
             Assert.Equal("Y", rf.ProbabilityForecast(new Dictionary<string, object> { { "INCOME", 9000m } }).First().Value);
             Assert.InRange(rf.Accuracy, 50, 100);
             Assert.Equal(rf.oobvalue_li.Select(o => o.Value).OrderByDescending(o => o), rf.oobvalue_li.Select(o => o.Value));
-            double ratios = rf.oobvalue_li.Sum(o => o.Ratio);
-            Assert.True(ratios == 0 || Math.Abs(ratios - 100) < 1, ratios.ToString());
             Assert.Equal(new[] { "AGE", "GENDER", "INCOME" }, rf.GetForest().oobvalue_li.Select(o => o.FeatureName).OrderBy(o => o));
             Assert.Contains("模型特征类型与待测样本类型不一致", Assert.Throws<Exception>(() => rf.Forecast(new Dictionary<string, object> { { "AGE", "thirty" } })).Message);
 
@@ -53,6 +51,12 @@ namespace MibeLix.Tests
             Assert.Contains("尚未学习", Assert.Throws<Exception>(() => RandomForest.Load("RF2")).Message);
             Assert.Contains("结果不存在", Assert.Throws<Exception>(() => RandomForest.Load("NOPE")).Message);
             Assert.Equal("当前森林为空，请重新创建森林！", Assert.Throws<Exception>(() => new RandomForest().GetForest()).Message);
+
+            // 收入只差1元：袋外数据加噪声后必然改判，该特征的贡献为100%
+            var edge = Enumerable.Range(1, 40).Select(i => new Dictionary<string, object> { { "INCOME", i <= 30 ? 4999 : 5000 }, { "BUY", i <= 30 ? "N" : "Y" } }).ToList();
+            var sharp = new RandomForest(edge, "BUY", 0, 5);
+            sharp.BuildTree();
+            Assert.Equal(100, sharp.oobvalue_li.Single().Ratio);
         }
 
         [Fact]

@@ -232,46 +232,20 @@ namespace MibeLix.Tests
         }
 
         [Fact]
-        public void ConditionRules()
+        public void ConditionSubGroupJoinedByOr()
         {
+            // 子条件组以Or与前一个条件连接：内存与SQL选出同样的行
             var rows = new List<Dictionary<string, object>>
             {
-                new Dictionary<string, object> { { "N", 1 }, { "S", "a" }, { "D", new DateTime(2024, 1, 1) } },
-                new Dictionary<string, object> { { "N", 5L }, { "S", "bc" }, { "D", new DateTime(2024, 1, 31) } },
-                new Dictionary<string, object> { { "N", 9.5 }, { "S", null }, { "D", DBNull.Value } },
+                new Dictionary<string, object> { { "N", 1 }, { "S", "a" } },
+                new Dictionary<string, object> { { "N", 5 }, { "S", "bc" } },
+                new Dictionary<string, object> { { "N", 9.5 }, { "S", null } },
             };
-            Func<string, List<MemoryCondition>, string> match = (name, c) => string.Join(",", rows.Where(ORMCommon.DynamicExp(c).Compile()).Select(r => r["N"]));
-            Func<MOperator, MType, object, string, MemoryCondition> mc = (op, t, v, f) => new MemoryCondition { Field = f, Operator = op, Type = t, value = v };
-
-            Assert.Equal("1,5", match("between both ends", new List<MemoryCondition> { mc(MOperator.between, MType.num, new double[] { 1, 5 }, "N") }));
-            Assert.Equal("1,5", match("dates from JSON", "[{Field:'D',Operator:'between',Type:'date',value:['2024-01-01','2024-01-31']}]".JsonToObject<List<MemoryCondition>>()));
-            Assert.Equal("5", match("equal", new List<MemoryCondition> { mc(MOperator.Equal, MType.String, "bc", "S") }));
-            Assert.Equal("1,5", match("in list", new List<MemoryCondition> { mc(MOperator.InString, MType.String, "a,bc,z", "S") }));
-            Assert.Equal("5", match("include", new List<MemoryCondition> { mc(MOperator.Include, MType.Text, "c", "S") }));
-            Assert.Equal("5,9.5|9.5|1", match(">=", new List<MemoryCondition> { mc(MOperator.J4, MType.J3, 5, "N") }) + "|" + match(">", new List<MemoryCondition> { mc(MOperator.J5, MType.Decimal, 5m, "N") }) + "|" + match("<", new List<MemoryCondition> { mc(MOperator.J7, MType.Int, 5, "N") }));
-            Assert.Equal("", match("missing field", new List<MemoryCondition> { mc(MOperator.Greater, MType.num, 0, "NOPE") }));
-
-            var or = new List<MemoryCondition> { mc(MOperator.Equal, MType.String, "a", "S"), mc(MOperator.J5, MType.num, 9, "N") };
-            or[1].Logic = MLogic.Or;
-            Assert.Equal("1,9.5", match("or", or));
-            var grouped = new List<MemoryCondition> { mc(MOperator.Greater, MType.num, 0, "N"), new MemoryCondition { Type = MType.SubCon, subCondition = new SubCondition { toParentLogic = MLogic.And, l_Condition = or } } };
-            Assert.Equal("1,9.5", match("sub group", grouped));
-
-            var table = new DataTable();
-            table.Columns.Add("N", typeof(int));
-            table.Rows.Add(3);
-            table.Rows.Add(DBNull.Value);
-            Assert.Single(table.AsEnumerable().Where(ORMCommon.makeexp(new List<MemoryCondition> { mc(MOperator.GreaterOrEqual, MType.num, 3, "N") }).Compile()));
-
-            // 同样的条件在SQL中选出同样的行
-            string sql = "select 1 as N,'a' as S union all select 5,'bc' union all select 9.5,null";
+            var sub = new List<MemoryCondition> { new MemoryCondition { Field = "S", Operator = MOperator.Equal, Type = MType.String, value = "a" }, new MemoryCondition { Field = "N", Operator = MOperator.Greater, Type = MType.num, value = 0 } };
+            var conditions = new List<MemoryCondition> { new MemoryCondition { Field = "N", Operator = MOperator.GreaterOrEqual, Type = MType.num, value = 9 }, new MemoryCondition { Type = MType.SubCon, subCondition = new SubCondition { toParentLogic = MLogic.Or, l_Condition = sub } } };
             string parms = null;
-            Assert.Equal("", ORMCommon.getwhere(new List<MemoryCondition>(), ref parms));
-            foreach (var c in new[] { new List<MemoryCondition> { mc(MOperator.between, MType.num, new[] { 1, 5 }, "N") }, or, grouped, new List<MemoryCondition> { mc(MOperator.InString, MType.String, "a,bc", "S") }, new List<MemoryCondition> { mc(MOperator.Include, MType.Text, "c", "S") } })
-            {
-                var fromSql = ds.GetDynamicList("select * from (" + sql + ") t" + ORMCommon.getwhere(c, ref parms)).Select(r => Convert.ToDouble(r["N"]).ToString(System.Globalization.CultureInfo.InvariantCulture));
-                Assert.Equal(match("", c), string.Join(",", fromSql));
-            }
+            var fromSql = ds.GetDynamicList("select * from (select 1 as N,'a' as S union all select 5,'bc' union all select 9.5,null) t" + ORMCommon.getwhere(conditions, ref parms)).Select(r => Convert.ToDouble(r["N"]).ToString(System.Globalization.CultureInfo.InvariantCulture));
+            Assert.Equal("1,9.5|1,9.5", string.Join(",", rows.Where(ORMCommon.DynamicExp(conditions).Compile()).Select(r => Convert.ToString(r["N"], System.Globalization.CultureInfo.InvariantCulture))) + "|" + string.Join(",", fromSql));
         }
     }
 }

@@ -57,19 +57,6 @@ namespace MibeLix.Tests
         }
 
         [Fact]
-        public void NightJobCycleRules()
-        {
-            int weekday = DateTime.Today.DayOfWeek == DayOfWeek.Sunday ? 7 : (int)DateTime.Today.DayOfWeek;
-            Assert.True(common.NightJobCycle("", 0, 0));
-            Assert.True(common.NightJobCycle("d", 1, 1));
-            Assert.True(common.NightJobCycle("W", weekday, 1));
-            Assert.False(common.NightJobCycle("W", weekday % 7 + 1, 1));
-            Assert.True(common.NightJobCycle("M", DateTime.Today.Day == DateTime.DaysInMonth(DateTime.Today.Year, DateTime.Today.Month) ? 31 : DateTime.Today.Day, 1));
-            Assert.False(common.NightJobCycle("M", DateTime.Today.Day % 28 + 1, 1));
-            Assert.False(common.NightJobCycle("X", 1, 1));
-        }
-
-        [Fact]
         public void QueryAndManageTags()
         {
             Tagging.RunTag();

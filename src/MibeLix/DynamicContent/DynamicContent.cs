@@ -65,7 +65,9 @@ namespace MibeLix.DynamicContent
                 foreach (Match m in Regex.Matches(p.EB_SQL, "[@]{1}\\w+"))
                 {
                     if (!li.Exists(j => j.key == m.Value) && !exps.Exists(j => j.EB_EXP_KEY == m.Value) && !inner.Exists(j => j.EB_PARAM_KEY == m.Value))
+                    {
                         li.Add(new JsonParam() { key = m.Value, value = "", necessary = true });
+                    }
                 }
             });
             return li.GroupBy(o => o.key).Select(r => r.FirstOrDefault(p => p.necessary) ?? r.First()).ToList();
@@ -85,8 +87,12 @@ namespace MibeLix.DynamicContent
         {
             var values = new Dictionary<string, string>();
             if (request is JArray)
+            {
                 foreach (var item in request.OfType<JObject>())
+                {
                     values[item["key"].GetString()] = item["value"].GetString();
+                }
+            }
             InParam_li.Where(o => o.necessary).ToList().ForEach(o =>
                 EX.Error(!values.ContainsKey(o.key) || values[o.key].IsEmpty(), "接口[" + ID + "]缺少必要参数：" + o.key, "MissingCustMethodParam"));
 
@@ -105,23 +111,35 @@ namespace MibeLix.DynamicContent
             {
                 var result = Query(d, values, rows, sqlinj);
                 if (tmp is JArray)
+                {
                     return new JArray(result.Select(r => Build(tmp.FirstOrDefault() ?? new JObject(), null, sqls, values, rows.Concat(new[] { r }).ToList(), sqlinj)));
+                }
                 var first = result.FirstOrDefault();
                 if (first == null)
+                {
                     return JValue.CreateNull();
+                }
                 if (tmp is JObject)
+                {
                     return Build(tmp, null, sqls, values, rows.Concat(new[] { first }).ToList(), sqlinj);
+                }
                 return first.Properties().Select(o => o.Value).FirstOrDefault();
             }
             if (tmp is JObject)
             {
                 var obj = new JObject();
                 foreach (var p in ((JObject)tmp).Properties())
+                {
                     obj[p.Name] = Build(p.Value, p.Name, sqls, values, rows, sqlinj);
+                }
                 return obj;
             }
             var row = rows.LastOrDefault();
-            var value = row == null || tmp is JArray ? null : property == null ? row.Properties().Select(o => o.Value).FirstOrDefault() : row.GetValue(property, StringComparison.OrdinalIgnoreCase);
+            if (row == null || tmp is JArray)
+            {
+                return tmp.DeepClone();
+            }
+            var value = property == null ? row.Properties().Select(o => o.Value).FirstOrDefault() : row.GetValue(property, StringComparison.OrdinalIgnoreCase);
             return value ?? tmp.DeepClone();
         }
 
@@ -138,9 +156,13 @@ namespace MibeLix.DynamicContent
                 var inner = (d.EB_PARAMS ?? new List<InnerParam>()).FirstOrDefault(o => o.EB_PARAM_KEY == m.Value);
                 object v = null;
                 if (inner != null && rows.Count > 0)
+                {
                     v = rows[Math.Min(inner.EB_LEVEL, rows.Count - 1)].GetValue(inner.EB_PROPERTY, StringComparison.OrdinalIgnoreCase);
+                }
                 else if (values.ContainsKey(m.Value))
+                {
                     v = values[m.Value];
+                }
                 param.Add(new dsParams(m.Value, v));
                 return "?";
             });
@@ -195,7 +217,11 @@ namespace MibeLix.DynamicContent
             li_action.ForEach(o =>
             {
                 var data = o.EB_PROPERTY.IsEmpty() ? request : request?[o.EB_PROPERTY];
-                var rows = data is JArray ? data.OfType<JObject>() : data is JObject ? new[] { (JObject)data } : new JObject[0];
+                var rows = data is JArray ? data.OfType<JObject>() : new JObject[0];
+                if (data is JObject)
+                {
+                    rows = new[] { (JObject)data };
+                }
                 trans.AddRange(rows.Select(r => Statement(o, r)));
             });
             DBHelper.dataaccess.TransRunQuery(trans);

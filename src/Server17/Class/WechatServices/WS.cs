@@ -91,7 +91,9 @@ namespace MibeLix.Wechat
             {
                 Tuple<string, DateTime> t;
                 if (tokens.TryGetValue(appid + "|" + secret, out t) && t.Item2 > DateTime.Now)
+                {
                     return t.Item1;
+                }
                 var jt = CheckResult(Request(WcAddress + "cgi-bin/token?grant_type=client_credential&appid=" + appid + "&secret=" + secret, null));
                 tokens[appid + "|" + secret] = Tuple.Create(jt["access_token"].ToString(), DateTime.Now.AddSeconds(jt["expires_in"].Value<int>() - 300));
                 return jt["access_token"].ToString();
@@ -117,7 +119,9 @@ namespace MibeLix.Wechat
             string url = isPay ? PayAddress + path : WcAddress + path + "?access_token=" + (token ?? getAccessToken());
             string result = Request(url, data ?? "");
             if (say)
+            {
                 WriteLog(path, data, result);
+            }
             return result;
         }
 
@@ -133,12 +137,18 @@ namespace MibeLix.Wechat
         {
             var q = new List<string>();
             if (needToken)
+            {
                 q.Add("access_token=" + (token ?? getAccessToken()));
+            }
             if (!string.IsNullOrEmpty(query))
+            {
                 q.Add(query);
+            }
             string result = Request(WcAddress + path + (q.Count > 0 ? "?" + string.Join("&", q) : ""), null);
             if (say)
+            {
                 WriteLog(path, query, result);
+            }
             return result;
         }
 
@@ -150,7 +160,9 @@ namespace MibeLix.Wechat
             var jt = json.JsonToJson();
             var code = jt["errcode"];
             if (code != null && code.ToString() != "0")
+            {
                 EX.Error(jt["errmsg"] + "", code.ToString());
+            }
             return jt;
         }
 
@@ -170,7 +182,9 @@ namespace MibeLix.Wechat
                 var body = new MemoryStream();
                 Action<string> write = s => { var b = Encoding.UTF8.GetBytes(s); body.Write(b, 0, b.Length); };
                 if (info != null)
+                {
                     write("--" + boundary + "\r\nContent-Disposition: form-data; name=\"description\"\r\n\r\n" + info + "\r\n");
+                }
                 write("--" + boundary + "\r\nContent-Disposition: form-data; name=\"media\"; filename=\"" + fileName + "\"\r\nContent-Type: application/octet-stream\r\n\r\n");
                 stream.CopyTo(body);
                 write("\r\n--" + boundary + "--\r\n");
@@ -183,7 +197,9 @@ namespace MibeLix.Wechat
             finally
             {
                 if (autoClose)
+                {
                     stream.Dispose();
+                }
             }
         }
 
@@ -196,7 +212,9 @@ namespace MibeLix.Wechat
             {
                 var bytes = client.UploadData(WcAddress + path + "?access_token=" + (token ?? getAccessToken()), Encoding.UTF8.GetBytes(Transform.JsonToString(postData)));
                 if ((client.ResponseHeaders[HttpResponseHeader.ContentType] ?? "").Contains("json"))
+                {
                     return false;
+                }
                 Directory.CreateDirectory(dir);
                 File.WriteAllBytes(Path.Combine(dir, fileName), bytes);
                 return true;
