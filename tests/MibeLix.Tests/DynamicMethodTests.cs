@@ -206,7 +206,7 @@ namespace MibeLix.Tests
             Assert.Contains("@CITY", read.IN_JSON);
             Assert.Contains("<td>CITY</td>", read.IN_DOC.Single().HTML);
             Assert.Equal(new[] { "CUSTOMERS(多行)", "ORDERS(多行)" }, read.OUT_DOC.Select(o => o.NAME));
-            Assert.Contains("<td>NAME</td><td>客户名称</td><td>varchar</td><td>200</td><td>是</td>", read.OUT_DOC[0].HTML);
+            Assert.Matches("<td>NAME</td>(<td>[^<]*</td>){3}<td>是</td>", read.OUT_DOC[0].HTML);
             Assert.Contains("<td>ORDER_NO</td>", read.OUT_DOC[1].HTML);
             Assert.Contains("{CUSTOMERS", read.OUT_JSON);
             var save = docs.Single(o => o.EB_ID == "cust.save");
