@@ -365,7 +365,7 @@ namespace MibeLix.BigData
 
             if (ForecastType == 0)
             {
-                return Result_li.GroupBy(o => o as string).Select(r => new { key = r.Key, count = r.Count() }).OrderByDescending(k => k.count).FirstOrDefault().key;
+                return Result_li.GroupBy(o => o as string).Select(r => new { key = r.Key, count = r.Count() }).OrderByDescending(k => k.count).FirstOrDefault()?.key;
             }
             else
             {
