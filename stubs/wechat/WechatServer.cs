@@ -4,6 +4,7 @@
 // checks access tokens per appid/secret, stores what is created (menu, groups, followers' remarks,
 // service accounts, materials and uploads, templates, stores, cards and codes, QR tickets, short links),
 // records the messages it is asked to send and answers reads, lists, counts and statistics from that.
+// Store categories and card colours come from lists that the caller of this server fills.
 // The payment endpoint is a billing stand-in: it checks the request's signature and pays nothing
 // unless the caller of this server has set PayRedPacks.
 using System;
@@ -62,6 +63,7 @@ namespace WechatStub
         readonly Dictionary<string, Account> accounts = new Dictionary<string, Account>();
         readonly Dictionary<string, Tuple<Account, DateTime>> tokens = new Dictionary<string, Tuple<Account, DateTime>>();
         readonly Dictionary<string, string> merchants = new Dictionary<string, string>();
+        readonly JArray categories = new JArray(), colors = new JArray();
         long seq = 1000;
 
         /// <summary>
@@ -103,6 +105,22 @@ namespace WechatStub
         public void AddMerchant(string mchId, string key)
         {
             lock (this) merchants[mchId] = key;
+        }
+
+        /// <summary>
+        /// A store category, as getwxcategory lists it ("美食,江浙菜").
+        /// </summary>
+        public void AddCategory(string text)
+        {
+            lock (this) categories.Add(text);
+        }
+
+        /// <summary>
+        /// A card colour, as getcolors lists it.
+        /// </summary>
+        public void AddColor(string name, string value)
+        {
+            lock (this) colors.Add(new JObject { { "name", name }, { "value", value } });
         }
 
         /// <summary>
@@ -279,7 +297,7 @@ namespace WechatStub
             Must(mediaId == null || acc.Media.ContainsKey(mediaId), 40007, "invalid media_id");
             string id = (++seq).ToString();
             acc.Messages[id] = new JObject { { "msg_id", id }, { "kind", kind }, { "msgtype", type }, { "touser", new JArray(to) }, { "content", req[type] }, { "status", "SEND_SUCCESS" }, { "time", Unix(DateTime.Now) }, { "worker", req["customservice"]?["kf_account"] } };
-            acc.Events.Add(Tuple.Create(DateTime.Now, "message"));
+            acc.Events.Add(Tuple.Create(DateTime.Now, type == "mpnews" ? "article" : "message"));
             return acc.Messages[id];
         }
 
@@ -552,8 +570,12 @@ namespace WechatStub
                     return Ok();
                 case "cgi-bin/poi/getpoilist":
                     return Ok(new JObject { { "business_list", new JArray(acc.Pois.Values.Skip((int)req["begin"]).Take((int)req["limit"]).Select(p => new JObject { { "base_info", p } })) }, { "total_count", acc.Pois.Count } });
+                case "cgi-bin/poi/getwxcategory":
+                    return new JObject { { "category_list", categories.DeepClone() } };
 
                 // 卡券
+                case "card/getcolors":
+                    return Ok(new JObject { { "colors", colors.DeepClone() } });
                 case "card/create":
                     {
                         string type = ((string)req["card"]["card_type"] ?? "").ToLower();
@@ -683,14 +705,14 @@ namespace WechatStub
         }
 
         /// <summary>
-        /// Counts per day (hour, month) of what was recorded between begin_date and end_date.
+        /// Counts per day (hour, week, month) of what was recorded between begin_date and end_date.
         /// </summary>
         static JObject Statistics(Account acc, string name, JObject req)
         {
             DateTime from = DateTime.Parse((string)req["begin_date"]), to = DateTime.Parse((string)req["end_date"]).AddDays(1);
-            string kind = name.Contains("user") ? "user" : name.Contains("upstream") ? "message" : "interface";
-            string metric = new Dictionary<string, string> { { "user", name == "getusercumulate" ? "cumulate_user" : "new_user" }, { "message", "msg_count" }, { "interface", "callback_count" } }[kind];
-            Func<DateTime, DateTime> period = name.EndsWith("month") ? (Func<DateTime, DateTime>)(d => new DateTime(d.Year, d.Month, 1)) : d => d.Date;
+            string kind = name.Contains("user") && !name.Contains("read") && !name.Contains("share") ? "user" : name.Contains("upstream") ? "message" : name.Contains("interface") ? "interface" : "article";
+            string metric = new Dictionary<string, string> { { "user", name == "getusercumulate" ? "cumulate_user" : "new_user" }, { "message", "msg_count" }, { "interface", "callback_count" }, { "article", "target_user" } }[kind];
+            Func<DateTime, DateTime> period = name.EndsWith("week") ? (Func<DateTime, DateTime>)(d => d.Date.AddDays(-(((int)d.DayOfWeek + 6) % 7))) : name.EndsWith("month") ? (Func<DateTime, DateTime>)(d => new DateTime(d.Year, d.Month, 1)) : d => d.Date;
             bool hourly = name.EndsWith("hour");
             var events = acc.Events.Where(e => e.Item2 == kind && e.Item1 >= from && e.Item1 < to).ToList();
             var list = events.GroupBy(e => period(e.Item1).AddHours(hourly ? e.Item1.Hour : 0)).OrderBy(g => g.Key).Select(g =>
@@ -730,7 +752,7 @@ namespace WechatStub
         }
 
         /// <summary>
-        /// WechatStub PORT [appid:secret ...] [mch:MCHID:KEY ...] [user:APPID:OPENID ...] — serves until it is stopped.
+        /// WechatStub PORT [appid:secret ...] [mch:MCHID:KEY ...] [user:APPID:OPENID ...] [category:TEXT ...] [color:NAME:VALUE ...] — serves until it is stopped.
         /// </summary>
         static void Main(string[] args)
         {
@@ -741,6 +763,10 @@ namespace WechatStub
                     server.AddMerchant(a[1], a[2]);
                 else if (a[0] == "user")
                     server.AddFollower(a[1], a[2], a[2], DateTime.Now);
+                else if (a[0] == "category")
+                    server.AddCategory(a[1]);
+                else if (a[0] == "color")
+                    server.AddColor(a[1], a[2]);
                 else
                     server.AddAccount(a[0], a[1]);
             }
