@@ -80,6 +80,9 @@ namespace MibeLix.Tests
             Directory.CreateDirectory(dir);
             DB_Ctrl.RunCmd("/bin/sh", "-c \"sleep 0.2; echo done > " + dir + "/out.txt\"");
             Assert.Equal("done", File.ReadAllText(dir + "/out.txt").Trim());
+            // 输出多于管道缓冲区也能结束
+            var big = System.Threading.Tasks.Task.Run(() => DB_Ctrl.RunCmd("/bin/sh", "-c \"head -c 300000 /dev/zero\""));
+            Assert.True(big.Wait(30000));
 
             string saved = Environment.GetEnvironmentVariable("Path");
             try
@@ -97,6 +100,10 @@ namespace MibeLix.Tests
                 DB_Ctrl.RunCommand("u/u@ORCL file=" + dir + "/u.dmp owner=U log=" + dir + "/exp.log", "exp.exe");
                 Assert.Contains("owner=U", File.ReadAllText(dir + "/exp.log"));
                 Assert.True(File.Exists(dir + "/u.dmp"));
+                // 退出码非零（找不到导入文件）时报错
+                File.Copy(Path.Combine(Path.GetDirectoryName(stub), "imp.exe"), DB_Ctrl.GetEnvironmentPath() + "/imp.exe");
+                Process.Start("chmod", "+x \"" + DB_Ctrl.GetEnvironmentPath() + "/imp.exe\"").WaitForExit();
+                Assert.Contains("退出码：1", Assert.Throws<Exception>(() => DB_Ctrl.RunCommand("u/u@ORCL file=" + dir + "/none.dmp log=" + dir + "/imp.log", "imp.exe")).Message);
 
                 Environment.SetEnvironmentVariable("Path", "C:\\Windows;C:\\tools");
                 Assert.Equal("找不到ORACLE客户端的安装路径", Assert.Throws<Exception>(() => DB_Ctrl.GetEnvironmentPath()).Message);

@@ -56,12 +56,12 @@ namespace MibeLix.Installation
                         Site site = sm.Sites.FirstOrDefault(x => x.Name == o.SiteName);
                         if (site == null)
                         {
-                            site = sm.Sites.Add(o.SiteName, RunningFilePath, o.Port);
+                            site = sm.Sites.Add(o.SiteName, sitecongit.FileName, o.Port);
                             site.ServerAutoStart = true;
                             site.Bindings[0].EndPoint.Port = o.Port;
                             Application app = site.Applications["/"];
                             app.ApplicationPoolName = o.SiteName;
-                            app.VirtualDirectories["/"].PhysicalPath = RunningFilePath;
+                            app.VirtualDirectories["/"].PhysicalPath = sitecongit.FileName;
                             app.SetAttributeValue("preloadEnabled", true);
                         }
                         else
@@ -160,12 +160,14 @@ namespace MibeLix.Installation
         public static void WinService()
         {
             //aspnet_state
-            ServiceController serviceController = new ServiceController();
-            serviceController.ServiceName = "aspnet_state";
-            serviceController.MachineName = ".";
-            if (serviceController.Status != ServiceControllerStatus.Running)
+            using (ServiceController serviceController = new ServiceController())
             {
-                serviceController.Start();
+                serviceController.ServiceName = "aspnet_state";
+                serviceController.MachineName = ".";
+                if (serviceController.Status != ServiceControllerStatus.Running)
+                {
+                    serviceController.Start();
+                }
             }
         }
 

@@ -128,10 +128,10 @@ namespace MibeLix.Installation
                             RunCommand(bakcstr, "exp.exe");
                            
                             string sqlstr = File.ReadAllText(DownloadFilePath + o.FileName);
-                            List<string> sqls = sqlstr.Split(';').ToList();
+                            List<string> sqls = Regex.Split(sqlstr, ";(?=(?:[^']*'[^']*')*[^']*$)").ToList();
                             sqls.ForEach(r =>
                             {
-                                if (string.IsNullOrEmpty(r))
+                                if (string.IsNullOrWhiteSpace(r))
                                 {
 
                                 }
@@ -155,7 +155,19 @@ namespace MibeLix.Installation
         public static void RunCommand(string args_str,string ExeName)
         {
            
-            Thread thread_proc2 = new Thread(new ThreadStart(() => RunCmd(GetEnvironmentPath()+"\\"+ExeName, args_str)));  
+            Exception error = null;
+            Thread thread_proc2 = new Thread(new ThreadStart(() =>
+            {
+                try
+                {
+                    RunCmd(GetEnvironmentPath() + "\\" + ExeName, args_str);
+                }
+                catch (Exception ex)
+                {
+                    //线程内的异常交给调用者
+                    error = ex;
+                }
+            }));  
             
             thread_proc2.Start();
             while (thread_proc2.ThreadState != System.Threading.ThreadState.Stopped)
@@ -163,6 +175,10 @@ namespace MibeLix.Installation
                 Thread.Sleep(1000);
             }
             thread_proc2.Abort(); 
+            if (error != null)
+            {
+                throw error;
+            }
         }
 
         /// <summary>
@@ -236,7 +252,8 @@ namespace MibeLix.Installation
                 proc.StartInfo.RedirectStandardOutput = true;//将应用程序输出写入 Process.StandardOutput 流。
                 proc.StartInfo.CreateNoWindow = true; // 不显示程序窗口
                 proc.StartInfo.Arguments = Arguments;
-                proc.Start(); proc.WaitForExit();
+                proc.Start(); proc.StandardOutput.ReadToEnd(); proc.WaitForExit();
+                Validation.Validation.CheckExp(proc.ExitCode != 0, CmdPath + " 运行失败，退出码：" + proc.ExitCode);
             }
         }
 
