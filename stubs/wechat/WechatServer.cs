@@ -744,6 +744,8 @@ namespace WechatStub
             Func<string, string, string> cdata = (k, v) => "<" + k + "><![CDATA[" + v + "]]></" + k + ">";
             if (!signed)
                 return "<xml>" + cdata("return_code", "FAIL") + cdata("return_msg", "签名错误") + "</xml>";
+            if (get("total_num") != "1")
+                return "<xml>" + cdata("return_code", "SUCCESS") + cdata("result_code", "FAIL") + cdata("err_code", "PARAM_ERROR") + cdata("err_code_des", "total_num 必须为 1") + "</xml>";
             var reply = new StringBuilder("<xml>").Append(cdata("return_code", "SUCCESS")).Append(cdata("return_msg", "")).Append(PayRedPacks ? cdata("result_code", "SUCCESS") + cdata("err_code", "SUCCESS") + cdata("err_code_des", "发放成功")
                 : cdata("result_code", "FAIL") + cdata("err_code", "NOTENOUGH") + cdata("err_code_des", "帐号余额不足，请到商户平台充值后再重新发起本请求。"));
             foreach (var k in new[] { "mch_billno", "mch_id", "wxappid", "re_openid" })

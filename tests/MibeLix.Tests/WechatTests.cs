@@ -311,7 +311,7 @@ namespace MibeLix.Tests
 
         static WX.RedPack Pack(string key)
         {
-            return new WX.RedPack(key, "1900000109", "wxdefault", "商城", "o1", 100, "恭喜发财", "127.0.0.1", "新年", "备注") { total_num = 1 };
+            return new WX.RedPack(key, "1900000109", "wxdefault", "商城", "o1", 100, "恭喜发财", "127.0.0.1", "新年", "备注");
         }
 
         static string RedPacketsUnpaid()

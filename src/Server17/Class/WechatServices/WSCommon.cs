@@ -2032,7 +2032,10 @@ namespace MibeLix.WechatServices
 
             byte[] postBytes = encoding.GetBytes(redPack.GetPostData());
             newRequest.ContentLength = postBytes.Length;
-            newRequest.GetRequestStream().Write(postBytes, 0, postBytes.Length);
+            using (Stream requestStream = newRequest.GetRequestStream())
+            {
+                requestStream.Write(postBytes, 0, postBytes.Length);
+            }
 
             // 读取其反馈的数据...
             System.Net.HttpWebResponse newResponse = (System.Net.HttpWebResponse)newRequest.GetResponse();

@@ -99,7 +99,7 @@ namespace MibeLix.WechatServices
             /// <summary>
             /// 红包发放总人数
             /// </summary>
-            private int total_num_;
+            private int total_num_ = 1;
             public int total_num { get { return total_num_; } set { total_num_ = value; } }
 
             private string wishing_;
