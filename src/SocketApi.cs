@@ -29,12 +29,20 @@ namespace MibeLix
             {
                 //阻塞操作
                 Socket tempSocket = socket.Accept();
+                try
+                {
+                    string requestStr = Receive(tempSocket, 5000);
 
-                string requestStr = Receive(tempSocket, 5000);
-
-                tempSocket.Send(encode.GetBytes(ResponseFunc(requestStr)));
-
-                DestroySocket(tempSocket);
+                    tempSocket.Send(encode.GetBytes(ResponseFunc(requestStr)));
+                }
+                catch (Exception)
+                {
+                    //单个请求失败不影响后续监听
+                }
+                finally
+                {
+                    DestroySocket(tempSocket);
+                }
             }
         }
 
@@ -49,10 +57,18 @@ namespace MibeLix
         {
             string strResponse = string.Empty;
             Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-            socket.Connect(host,port);
-            socket.Send(encode.GetBytes(data));
-            strResponse = Receive(socket, 10000);
-            DestroySocket(socket);
+            try
+            {
+                socket.Connect(host,port);
+                socket.Send(encode.GetBytes(data));
+                //发送完毕，对方读到结束
+                socket.Shutdown(SocketShutdown.Send);
+                strResponse = Receive(socket, 10000);
+            }
+            finally
+            {
+                DestroySocket(socket);
+            }
             return strResponse;
         }
 
@@ -63,7 +79,7 @@ namespace MibeLix
             //设置阻塞时间
             socket.ReceiveTimeout = timeout;
 
-            //收取字符串
+            //收取字符串，直到对方关闭发送
             
             List<byte> plist = new List<byte>();
             byte[] buffer = new byte[1024];
@@ -74,10 +90,6 @@ namespace MibeLix
                 {
                     for (int j = 0; j < i; j++)
                     { plist.Add(buffer[j]); }
-                    if (i < buffer.Length)
-                    {
-                        break;
-                    }
                 }
             }
             catch { 

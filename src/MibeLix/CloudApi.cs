@@ -15,7 +15,11 @@ namespace MibeLix
         //根据CRC查询返回结果,如果有同样的字符，返回结果,没有返回空字符串
         public static string GetDataByCrc(string user, string crc, string reqdata)
         {
-            ApiCache obj = ApiCacheList.Where(o => o.user == user && o.crc == crc && o.reqdata == reqdata).FirstOrDefault();
+            ApiCache obj;
+            lock (common.GetLocker("APICACHE"))
+            {
+                obj = ApiCacheList.Where(o => o.user == user && o.crc == crc && o.reqdata == reqdata).FirstOrDefault();
+            }
             if (obj != null)
             {
                 return obj.resdata;
@@ -29,9 +33,9 @@ namespace MibeLix
         //缓存请求字符
         public static void AddDataByCrc(string user, string crc, string reqdata, string resdata)
         {
-            ApiCacheList.Add(new ApiCache() { user = user, crc = crc, reqtime = System.DateTime.Now, reqdata = reqdata, resdata = resdata });
             lock (common.GetLocker("APICACHE"))
             {
+                ApiCacheList.Add(new ApiCache() { user = user, crc = crc, reqtime = System.DateTime.Now, reqdata = reqdata, resdata = resdata });
                 ApiCacheList.RemoveAll(o => (System.DateTime.Now - o.reqtime).TotalSeconds > 60);
             }
         }
@@ -47,9 +51,16 @@ namespace MibeLix
         }
         public static void RunLogPool(DataAccess ds)
         {
-            if (LogList.Count > 0)
+            CRMLogInfo logobj = null;
+            lock (common.GetLocker("AddLogPool"))
             {
-                CRMLogInfo logobj = LogList.Dequeue();
+                if (LogList.Count > 0)
+                {
+                    logobj = LogList.Dequeue();
+                }
+            }
+            if (logobj != null)
+            {
                 common.WriteDBLog(logobj, true,null, ds);
             }
         }

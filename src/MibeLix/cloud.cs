@@ -27,13 +27,19 @@ namespace MibeLix
                 //查询用户列表（与RefreshUserListData共用"UserList"后台线程）
                 RefreshUserListData();
 
-                while (UserList == null)
+                //后台加载失败时不无限等待
+                for (int i = 0; UserList == null; i++)
                 {
+                    Validation.Validation.CheckExp(i >= 150, "API用户列表加载失败");
                     Thread.Sleep(200);
                 }
             }
 
-            CloudUser co = UserList.Where(o => o.EB_USER_ID == curuser).FirstOrDefault();
+            CloudUser co;
+            lock (common.GetLocker("UserList"))
+            {
+                co = UserList.Where(o => o.EB_USER_ID == curuser).FirstOrDefault();
+            }
             if (co != null)
             {
                 return co.EB_USER_KEY;
@@ -60,25 +66,27 @@ namespace MibeLix
                 }
                 else
                 {
-                    new_UserList.ForEach(delegate(CloudUser o)
+                    lock (common.GetLocker("UserList"))
                     {
-                        List<EB_APP_INFO> new_app_li = app_info_li.Where(r => r.EB_USER_ID == o.EB_USER_ID).ToList();
-                        CloudUser newo = UserList.Where(r => r.EB_USER_ID == o.EB_USER_ID).FirstOrDefault();
-                        if (newo == null)
+                        new_UserList.ForEach(delegate(CloudUser o)
                         {
-                            o.APPS_LI = app_info_li.Where(r => r.EB_USER_ID == o.EB_USER_ID).ToList();
-                            UserList.Add(o);
-                        }
-                        else
-                        {
-                            newo.EB_USER_KEY = o.EB_USER_KEY;
-                            newo.APPS_LI = new_app_li;
-                            newo.EB_ISSTOP = o.EB_ISSTOP;
-                        }
+                            List<EB_APP_INFO> new_app_li = app_info_li.Where(r => r.EB_USER_ID == o.EB_USER_ID).ToList();
+                            CloudUser newo = UserList.Where(r => r.EB_USER_ID == o.EB_USER_ID).FirstOrDefault();
+                            if (newo == null)
+                            {
+                                o.APPS_LI = app_info_li.Where(r => r.EB_USER_ID == o.EB_USER_ID).ToList();
+                                UserList.Add(o);
+                            }
+                            else
+                            {
+                                newo.EB_USER_KEY = o.EB_USER_KEY;
+                                newo.APPS_LI = new_app_li;
+                                newo.EB_ISSTOP = o.EB_ISSTOP;
+                            }
 
-                    });
-                    UserList.RemoveAll(o => o.EB_ISSTOP == 1);
-
+                        });
+                        UserList.RemoveAll(o => o.EB_ISSTOP == 1);
+                    }
                 }
 
 
@@ -119,7 +127,7 @@ namespace MibeLix
                 string newlastupdate = ds.GetStringValue("select max(EB_LASTMODIFY_DATETIME) from " + o.EB_TABLENAME.Replace("'", "") + @" where EB_TT_APPID in " + insql_text);
                 if (newlastupdate != "")
                 {
-                    if (Convert.ToDateTime(o.EB_LASTUPDATE) != Convert.ToDateTime(newlastupdate))
+                    if (String.IsNullOrEmpty(o.EB_LASTUPDATE) || Convert.ToDateTime(o.EB_LASTUPDATE) != Convert.ToDateTime(newlastupdate))
                     {
                         New_TS_li.Add(new TableStatus() { EB_TABLENAME = o.EB_TABLENAME, EB_LASTUPDATE = o.EB_LASTUPDATE, EB_MAXTIME = Convert.ToDateTime(newlastupdate).ToString("yyyy-MM-dd HH:mm:ss") });
                     }

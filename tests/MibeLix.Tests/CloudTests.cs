@@ -57,6 +57,20 @@ namespace MibeLix.Tests
             Assert.Equal("2024-02-01 08:00:00", item.EB_MAXTIME);
             Assert.Equal(new[] { "2" }, item.data.Select(o => o["ID"].ToString()));
             Assert.Empty(Cloud.GetServerData(new List<TableStatus> { new TableStatus { EB_TABLENAME = "T_CLOUD_ITEM", EB_LASTUPDATE = "2024-02-01 08:00:00" } }));
+            // 空的最后更新时间：全部下载
+            Assert.Equal(new[] { "1", "2", "4" }, Cloud.GetServerData(new List<TableStatus> { new TableStatus { EB_TABLENAME = "T_CLOUD_ITEM", EB_LASTUPDATE = "" } }).Single().data.Select(o => o["ID"].ToString()).OrderBy(o => o));
+
+            // 用户列表加载失败时报错而不是一直等待
+            ds.RunQuery("rename table eb_app_user to eb_app_user_off");
+            try
+            {
+                Cloud.UserList = null;
+                Assert.Equal("API用户列表加载失败", Assert.Throws<Exception>(() => Cloud.GetKeyByUser("u1")).Message);
+            }
+            finally
+            {
+                ds.RunQuery("rename table eb_app_user_off to eb_app_user");
+            }
         }
 
         /// <summary>
@@ -138,6 +152,12 @@ namespace MibeLix.Tests
             Assert.Equal("r1", CloudApi.GetDataByCrc("u", "c1", "q"));
             Assert.Equal("", CloudApi.GetDataByCrc("u", "c1", "other"));
             Assert.Equal("", CloudApi.GetDataByCrc("u", "old", "q"));
+            // 多个请求同时缓存和读取
+            System.Threading.Tasks.Parallel.For(0, 3000, i =>
+            {
+                CloudApi.AddDataByCrc("p" + i, "c", "q", "r" + i);
+                Assert.Equal("r" + i, CloudApi.GetDataByCrc("p" + i, "c", "q"));
+            });
         }
 
         [Fact]
@@ -170,6 +190,31 @@ namespace MibeLix.Tests
                 catch (SocketException) { Thread.Sleep(100); }
             }
             Assert.Equal("pong:ping 你好", reply);
+
+            // 分段到达的请求读到对方关闭发送为止
+            using (var client = new TcpClient("127.0.0.1", port))
+            {
+                var stream = client.GetStream();
+                var head = Encoding.UTF8.GetBytes("ping ");
+                stream.Write(head, 0, head.Length);
+                Thread.Sleep(300);
+                var tail = Encoding.UTF8.GetBytes(new string('x', 1019));
+                stream.Write(tail, 0, tail.Length);
+                client.Client.Shutdown(SocketShutdown.Send);
+                Assert.Equal("pong:ping " + new string('x', 1019), new StreamReader(stream).ReadToEnd());
+            }
+
+            // 处理失败的请求不影响后续请求
+            int port2 = FreePort();
+            new Thread(() => SocketApi.Listen(port2, req => req == "bad" ? req.Substring(5) : "ok:" + req)) { IsBackground = true }.Start();
+            string first = null;
+            for (int i = 0; i < 50 && first == null; i++)
+            {
+                try { first = SocketApi.Send("127.0.0.1", port2, "bad"); }
+                catch (SocketException) { Thread.Sleep(100); }
+            }
+            Assert.Equal("", first);
+            Assert.Equal("ok:good", SocketApi.Send("127.0.0.1", port2, "good"));
         }
     }
 }
