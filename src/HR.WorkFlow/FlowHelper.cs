@@ -16,17 +16,26 @@ namespace MibeLix.WorkFlow
             {
                 if (methodPool == null)
                 {
-                    methodPool = new List<Delegate>();
+                    //找全后再发布，其它线程不会读到空列表
+                    List<Delegate> pool = new List<Delegate>();
                     try
                     {
                         var Assembles = AppDomain.CurrentDomain.GetAssemblies();
                         foreach (var item in Assembles)
                         {
-                            var GlobalType = item.GetTypes().Where(s => s.Name == "Global").FirstOrDefault();
+                            Type GlobalType = null;
+                            try
+                            {
+                                GlobalType = item.GetTypes().Where(s => s.Name == "Global").FirstOrDefault();
+                            }
+                            catch (System.Reflection.ReflectionTypeLoadException)
+                            {
+                                //跳过无法加载类型的程序集
+                            }
                             if (GlobalType != null)
                             {
                                 var PropertyInfo = GlobalType.GetProperty("MethodPool");
-                                methodPool = (List<Delegate>)PropertyInfo.GetValue(null, null);
+                                pool = (List<Delegate>)PropertyInfo.GetValue(null, null);
                                 break;
                             }
                         }
@@ -34,6 +43,7 @@ namespace MibeLix.WorkFlow
                     catch
                     {
                     }
+                    methodPool = pool;
                 }
                 return methodPool;
             }
@@ -77,7 +87,8 @@ namespace MibeLix.WorkFlow
 
         public static WorkFlow<T> GetWorkFlowByID<T>(string EB_WORKFLOW_ID)
         {
-            if (System.Web.HttpRuntime.Cache["WorkFlow_" + EB_WORKFLOW_ID] == null)
+            object cached = System.Web.HttpRuntime.Cache["WorkFlow_" + EB_WORKFLOW_ID];
+            if (cached == null)
             {
                 using (DataAccess dbc = new DataAccess())
                 {
@@ -104,7 +115,7 @@ namespace MibeLix.WorkFlow
                 }
             }
             else
-                return (WorkFlow<T>)HttpRuntime.Cache["WorkFlow_" + EB_WORKFLOW_ID];
+                return (WorkFlow<T>)cached;
         }
 
         public static void bindsubmit<T>(this WorkFlow<T> flow)

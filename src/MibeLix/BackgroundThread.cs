@@ -38,17 +38,19 @@ namespace MibeLix
         {
             while (true)
             {
+                //同名线程执行最近一次触发的实例
+                BackgroundThread cur = owner_dic[thread.Name];
                 try
                 {
-                    dg.DynamicInvoke(Args);
-                    Thread.Sleep(RunSpan);
+                    cur.dg.DynamicInvoke(cur.Args);
+                    Thread.Sleep(cur.RunSpan);
                 }
                 catch (Exception ex)
                 {
                     EX ex2 = ex as EX ?? EX.Error(ex);
                     string curpath = NH.GetFilePath("Log/BgThread/");
                     common.WriteLog(curpath, thread.Name, ex2.Message + "|" + ex2.Func + "|" + ex2.Line);
-                    Thread.Sleep(RunSpan);
+                    Thread.Sleep(cur.RunSpan);
                 }
             }
         }
@@ -62,6 +64,7 @@ namespace MibeLix
         {
             if (dg != null)
             {
+                owner_dic[thread.Name] = this;
                 if (!thread.IsAlive)
                 {
                     thread.IsBackground = true;
@@ -77,6 +80,8 @@ namespace MibeLix
 
         //关联后台线程和线程名称
         static Dictionary<string, Thread> thread_dic = new Dictionary<string, Thread>();
+        //线程名称对应最近一次触发的实例
+        static Dictionary<string, BackgroundThread> owner_dic = new Dictionary<string, BackgroundThread>();
 
     }
 }

@@ -185,7 +185,7 @@ namespace MibeLix.DynamicContent
                                     EB_SQL_ID = param.Value["EB_SQL_ID"].GetString(),
                                 }).ToList();
 
-                                p.EB_EXPS = expContent.Where(exp => exp.Key.StartsWith(p.EB_SQL_ID)).Select(exp => exp.Value).ObjectToJson().JsonToList<Exp>();
+                                p.EB_EXPS = expContent.Where(exp => exp.Key.StartsWith(p.EB_SQL_ID + "|")).Select(exp => exp.Value).ObjectToJson().JsonToList<Exp>();
 
                                 #region add injectmethod param
                                 var reg = "[@]{1}\\w+";
@@ -287,7 +287,7 @@ namespace MibeLix.DynamicContent
                         catch (Exception ex)
                         {
                             EX e = EX.GetException(ex) as EX ?? EX.Error(ex);
-                            CustMethodState.Update(da.ID, d["EB_VERSION"].GetString(), false, true, e.Content);
+                            CustMethodState.Update(da.ID, da.Version, false, true, e.Content);
                         }
                     }
                     return DyAction;
@@ -402,6 +402,18 @@ namespace MibeLix.DynamicContent
                         DyAction.Add(dya);
                         CustMethodState.Update(dya.ID, dya.Version, false, false, "");
                     }
+                }
+            }
+            else
+            {
+                //已删除或停用的方法移出缓存
+                if (_DyContent != null)
+                {
+                    _DyContent.RemoveAll(o => o.ID == method_id);
+                }
+                if (_DyAction != null)
+                {
+                    _DyAction.RemoveAll(o => o.ID == method_id);
                 }
             }
         }
@@ -1003,7 +1015,7 @@ namespace MibeLix.DynamicContent
                         jt_to_html(child.Value, li, ref doc_group, custom_docli, child.Name);
                     }
                 }
-                else if (item.Type == JTokenType.Array)
+                else if (item.Type == JTokenType.Array && item.HasValues)
                 {
                     mutstr = "(多行)";
                     JToken first = item[0].DeepClone();
@@ -1230,7 +1242,7 @@ namespace MibeLix.DynamicContent
                 return DBHelper.GetOneDimArray("select col.COLUMN_NAME from user_constraints con,user_cons_columns col where con.constraint_name=col.constraint_name and con.constraint_type='P'and col.table_name=?", tablename.getParam());
             }
             else
-                return DBHelper.GetOneDimArray("SELECT COLUMN_NAME FROM INFORMATION_SCHEMA.KEY_COLUMN_USAGE WHERE TABLE_NAME=?", tablename.getParam());
+                return DBHelper.GetOneDimArray("SELECT k.COLUMN_NAME FROM INFORMATION_SCHEMA.KEY_COLUMN_USAGE k INNER JOIN INFORMATION_SCHEMA.TABLE_CONSTRAINTS c ON k.CONSTRAINT_NAME=c.CONSTRAINT_NAME AND k.TABLE_NAME=c.TABLE_NAME WHERE k.TABLE_NAME=? AND c.CONSTRAINT_TYPE='PRIMARY KEY'", tablename.getParam());
         }
 
         /// <summary>

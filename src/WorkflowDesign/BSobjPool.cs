@@ -14,7 +14,8 @@ namespace MibeLix.WorkFlow
             var mis = t.GetMethods();
             foreach (var m in mis)
             {
-                mif.Add(m.Name, m);
+                //重载方法按名称只保留一个
+                mif[m.Name] = m;
             }
             return mif;
         }

@@ -24,6 +24,7 @@ namespace MibeLix.Tests
             [PropertyConfig(false)]
             public Line Main { get; set; }
             public string Note { get; set; }
+            public Dictionary<string, Line> Extra { get; set; }
         }
 
         [Fact]
@@ -65,7 +66,7 @@ namespace MibeLix.Tests
             Assert.Contains("Order.Lines", msg);
             Assert.Contains("Order.Main", msg);
 
-            new Order { Code = "c", Date = DateTime.Now, Lines = new List<Line> { new Line { Sku = "a" } }, Main = new Line { Sku = "b" } }.CheckClassEmpty();
+            new Order { Code = "c", Date = DateTime.Now, Lines = new List<Line> { new Line { Sku = "a" } }, Main = new Line { Sku = "b" }, Extra = new Dictionary<string, Line>() }.CheckClassEmpty();
         }
     }
 }

@@ -105,7 +105,7 @@ namespace MibeLix.Tests
             }
 
             var pool = BSobjPool.GetMethodList(typeof(LeaveMethods).AssemblyQualifiedName);
-            res.Add(pool.ContainsKey("Approve") + "," + (BSobjPool.GetMethodList(typeof(LeaveMethods).AssemblyQualifiedName) == pool));
+            res.Add(pool.ContainsKey("Approve") + "," + (BSobjPool.GetMethodList(typeof(LeaveMethods).AssemblyQualifiedName) == pool) + "," + BSobjPool.GetMethodList(typeof(string).AssemblyQualifiedName).ContainsKey("Format"));
             var dic = new Dictionary<string, Delegate>();
             dic.KVP_DG(new Func<string, string>(LeaveMethods.Detail));
             res.Add(string.Join(",", dic.Keys));
@@ -115,7 +115,7 @@ namespace MibeLix.Tests
         [Fact]
         public void DelegateWorkflowRunsTheHostsMethodsInsideTheWebHost()
         {
-            Assert.Equal("L1,L2|Ben|L1->approved|Ann|True|Detail,Approve|Detail|此行为编号不存在|方法池中不存在该方法|流程名称不存在！|方法池中不存在该方法|True,True|Detail",
+            Assert.Equal("L1,L2|Ben|L1->approved|Ann|True|Detail,Approve|Detail|此行为编号不存在|方法池中不存在该方法|流程名称不存在！|方法池中不存在该方法|True,True,True|Detail",
                 WebHost.Run(DelegateFlow));
         }
     }

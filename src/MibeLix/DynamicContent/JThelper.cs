@@ -30,9 +30,9 @@ namespace MibeLix.DynamicContent
                     jArray.Remove(old);
                 }
             }
-           catch
+           catch (System.Exception ex)
             {
-                throw new System.Exception("");
+                throw new System.Exception(ex.Message, ex);
             }
         }
     }

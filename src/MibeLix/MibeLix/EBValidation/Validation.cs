@@ -213,7 +213,8 @@ namespace MibeLix.Validation
                 {
 
                   
-                    var ps = obj.GetType().GetProperties();
+                    //索引器不能无参读取，跳过
+                    var ps = Array.FindAll(obj.GetType().GetProperties(), o => o.GetIndexParameters().Length == 0);
                     foreach (var p in ps)
                     {
                         var customAttributeObj = p.GetCustomAttributes(typeof(PropertyConfig), true);
