@@ -37,7 +37,7 @@ namespace MibeLix.SqlParse
                         else if (Dbtype == "SQL")
                         {
 
-                            return "CONVERT(varchar(20),'" + temp + "',20)";
+                            return "CONVERT(datetime,'" + temp.ToString("yyyy-MM-dd HH:mm:ss") + "',20)";
 
                         }
                         else if (Dbtype == "H2")
@@ -50,7 +50,7 @@ namespace MibeLix.SqlParse
                         }
                         else if (Dbtype == "MARIADB")
                         {
-                            return "date('" + temp.ToString("yyyy-MM-dd HH:mm:ss") + "')";
+                            return "timestamp('" + temp.ToString("yyyy-MM-dd HH:mm:ss") + "')";
                         }
                     }                    
                 }
@@ -425,6 +425,10 @@ namespace MibeLix.SqlParse
             }
             else if (Dbtype == "SQL")
             {
+                if (dr.IsNull(ColumnName))
+                {
+                    return null;
+                }
                 return Convert.ToDateTime(dr.Field<string>(ColumnName));
             }
             return DateTime.MinValue;
@@ -569,13 +573,12 @@ namespace MibeLix.SqlParse
             }
             else if (ds.DBType == "SQL")
             {
-                return "select TABLE_NAME as EB_TABLE_NAME,DATA_TYPE as EB_TYPE,IS_NULLABLE as EB_NULLABLE,COLUMN_NAME as EB_FIELD,CHARACTER_MAXIMUM_LENGTH EB_LENGTH from INFORMATION_SCHEMA.COLUMNS where TABLE_NAME='EB_ADDRESS';\r\n" +
-                    "SELECT t.name EB_TABLE_NAME,b.name EB_TYPE,c.isnullable EB_NULLABLE,c.[name] as EB_FIELD,cast(ep.[value] as varchar(100)) EB_DESC,COLUMNPROPERTY(c.id,c.name,'PRECISION') as EB_LENGTH\r\n" +
+                return "SELECT t.name EB_TABLE_NAME,b.name EB_TYPE,c.isnullable EB_NULLABLE,c.[name] as EB_FIELD,cast(ep.[value] as varchar(100)) EB_DESC,COLUMNPROPERTY(c.id,c.name,'PRECISION') as EB_LENGTH\r\n" +
                     "FROM sysobjects as t\r\n" +
                     "INNER JOIN syscolumns as c ON t.id = c.id\r\n" +
                     "left join systypes b on b.xusertype=c.xtype\r\n" +
-                    "LEFT JOIN sys.extended_properties as ep ON ep.major_id = c.id AND ep.minor_id = c.colid \r\n" +
-                    "LEFT JOIN syscomments e on c.cdefault=e.id WHERE ep.class =1";
+                    "LEFT JOIN sys.extended_properties as ep ON ep.major_id = c.id AND ep.minor_id = c.colid AND ep.class =1\r\n" +
+                    "LEFT JOIN syscomments e on c.cdefault=e.id";
             }
             else if (ds.DBType == "MYSQL"|| ds.DBType =="MARIADB")
             {
@@ -694,7 +697,7 @@ namespace MibeLix.SqlParse
             }
             else if (ds.DBType == "SQL")
             {
-                return "select constraint_name,column_name from information_schema.KEY_COLUMN_USAGE where constraint_name = 'PRIMARY'  and table_name = " + tablename.ToText();
+                return "select constraint_name,column_name from information_schema.KEY_COLUMN_USAGE where OBJECTPROPERTY(OBJECT_ID(constraint_schema + '.' + constraint_name), 'IsPrimaryKey') = 1  and table_name = " + tablename.ToText();
             }
             else if (ds.DBType == "MYSQL" || ds.DBType == "MARIADB")
             {
@@ -761,11 +764,11 @@ namespace MibeLix.SqlParse
         {
             if (NH.IsIn(ds.DBType, "ORACLE", "POLAR"))
             {
-                return "CREATE SEQUENCE  " + SeqName + "  MINVALUE 1 MAXVALUE 9999999999999999999999999999 INCREMENT BY 1 START WITH 1 NOCACHE  ORDER  NOCYCLE ;";
+                return "CREATE SEQUENCE  " + SeqName + "  MINVALUE 1 MAXVALUE 9999999999999999999999999999 INCREMENT BY 1 START WITH 1 NOCACHE  ORDER  NOCYCLE";
             }
             else if (ds.DBType == "SQL")
             {
-                return "CREATE SEQUENCE  " + SeqName + "   AS TINYINT   START WITH 1  INCREMENT BY 1  MINVALUE 1   ";
+                return "CREATE SEQUENCE  " + SeqName + "   AS BIGINT   START WITH 1  INCREMENT BY 1  MINVALUE 1   ";
             }
             else if (ds.DBType == "MARIADB")
             {

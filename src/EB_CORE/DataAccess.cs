@@ -219,7 +219,9 @@ namespace MibeLix
         {
             if (useCache)
             {
-                return common.GetCache(() => GetDynamicList(sql, param, false, resultFunc), "GetDynamicList|" + connStr + "|" + sql, 60000);
+                //参数值也是缓存键的一部分
+                string paramKey = param == null ? "" : Newtonsoft.Json.JsonConvert.SerializeObject(param.Select(o => o.Value));
+                return common.GetCache(() => GetDynamicList(sql, param, false, resultFunc), "GetDynamicList|" + connStr + "|" + sql + "|" + paramKey, 60000);
             }
             var li = new List<Dictionary<string, object>>();
             using (var conn = Open())

@@ -177,6 +177,11 @@ namespace EB_CORE.Transform
                     return null;
                 }
             }
+            if (text != null && type.IsValueType)
+            {
+                //值类型（如Guid）的文本不是JSON
+                return new JValue(text).ToObject(type);
+            }
             return text != null ? JsonConvert.DeserializeObject(text, type) : null;
         }
     }

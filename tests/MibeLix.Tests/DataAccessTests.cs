@@ -40,6 +40,22 @@ namespace MibeLix.Tests
             Assert.Equal(DBNull.Value, ds.GetDynamicList("select NAME from T_DA").Single()["NAME"]);
         }
 
+        class GuidRow
+        {
+            public Guid G { get; set; }
+        }
+
+        [Fact]
+        public void CachedQueriesAndValueTypedColumns()
+        {
+            // 缓存按参数值区分
+            Assert.Equal("a", ds.GetDynamicList("select ? as V", NH.getParam("a"), true).Single()["V"]);
+            Assert.Equal("b", ds.GetDynamicList("select ? as V", NH.getParam("b"), true).Single()["V"]);
+            // 文本列映射到Guid成员
+            var g = Guid.NewGuid();
+            Assert.Equal(g, ds.GetTable("select concat(?, '') as G", NH.getParam(g.ToString())).ToList<GuidRow>().Single().G);
+        }
+
         [Fact]
         public void SchemaLookupAndDdl()
         {

@@ -55,6 +55,9 @@ namespace MibeLix.Tests
             Assert.Equal("'2020-01-01'", c.GetDef("to_date('2020-01-01','yyyy-mm-dd')", ColType.DATETIME));
             Assert.Equal("", c.GetDef("null", ColType.NUMBER));
             Assert.Equal("SYSDATE", new OracleConverter().GetDef("current_timestamp()", ColType.DATETIME));
+            // 文本默认值保持原样大小写
+            Assert.Equal("'Open'", new OracleConverter().GetDef(" 'Open'", ColType.VARCHAR));
+            Assert.Equal("'Open'", new SqlConverter().GetDef(" 'Open'", ColType.VARCHAR));
             Assert.Equal("DATETIME", DBInit.DBInit.GetConverter("mariadb").GetTypeFromCT(ColType.DATETIME));
             Assert.Throws<System.Exception>(() => DBInit.DBInit.GetColType("GEOMETRY"));
         }

@@ -41,6 +41,7 @@ namespace MibeLix.DBInit
         /// <returns></returns>
         public  string GetDef(string str, ColType CT)
         {
+            var text = str.Trim();
             str = str.ToUpper().Trim();
             if (str == "CURRENT_TIMESTAMP()")
             {
@@ -48,7 +49,7 @@ namespace MibeLix.DBInit
             }
             else
             {
-                return str;
+                return text;
             }
         }
     }

@@ -45,6 +45,7 @@ namespace MibeLix.DBInit
         /// <returns></returns>
         public string GetDef(string str, ColType CT)
         {
+            var text = str.Trim();
             str = str.ToUpper().Trim();
             if (string.IsNullOrEmpty(str) || str == "NULL")
             {
@@ -74,7 +75,7 @@ namespace MibeLix.DBInit
                 {
                     return " CONVERT(VARCHAR(10),GETDATE(),120)";
                 }
-                return str;
+                return text;
             }
         }
     }
