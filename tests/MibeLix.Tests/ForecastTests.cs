@@ -57,6 +57,11 @@ namespace MibeLix.Tests
             var sharp = new RandomForest(edge, "BUY", 0, 5);
             sharp.BuildTree();
             Assert.Equal(100, sharp.oobvalue_li.Single().Ratio);
+
+            // 袋外抽样每一行都可能被抽到，包括最后一行
+            var two = new List<Dictionary<string, object>> { new Dictionary<string, object> { { "N", 1 } }, new Dictionary<string, object> { { "N", 2 } } };
+            var drawn = Enumerable.Range(0, 200).Select(i => new RandomForest { OutBagPercent = 0.5 }.DataExtraction(two).ExtractedData.Single()["N"]).Distinct();
+            Assert.Equal(new object[] { 1, 2 }, drawn.OrderBy(o => o));
         }
 
         [Fact]
@@ -103,18 +108,21 @@ namespace MibeLix.Tests
             return Enumerable.Range(1, 12).Select(i => new Dictionary<string, object>
             {
                 { "ID", (double)i }, { "X1", i * 5 % 7 * 1.5 }, { "X2", (i * 7 % 5) + 0.5 }, { "CITY", i % 3 == 0 ? "SH" : "BJ" },
-                { "Y", 2 * (i * 5 % 7 * 1.5) + 3 * ((i * 7 % 5) + 0.5) + 0.5 * i + (i % 3 == 0 ? 10 : 0) + 1 },
+                { "Y", 2 * (i * 5 % 7 * 1.5) + 3 * ((i * 7 % 5) + 0.5) + (i % 3 == 0 ? 10 : 0) + 1 },
             }).ToList();
         }
 
         [Fact]
         public void LinearRegressionLearnsForecastsAndChecksStoredSamples()
         {
-            var lr = new LinearRegression(RegressionSample(), new List<string> { "Y" });
+            var lr = new LinearRegression(RegressionSample(), new List<string> { "Y" }) { EB_SAMPLE_PK = "ID" };
             lr.LearnRegression();
+            Assert.DoesNotContain("ID", lr.Features);
+            // 首行有空值
+            new LinearRegression(new List<Dictionary<string, object>> { new Dictionary<string, object> { { "X", null }, { "Y", 1d } } }, new List<string> { "Y" });
             var model = lr.EB_REGRESSION_DATA.Single();
             Assert.InRange(model.Accuracy, 0, 0.01);
-            double expected = 2 * 4 + 3 * 2 + 0.5 * 20 + 10 + 1;
+            double expected = 2 * 4 + 3 * 2 + 10 + 1;
             Assert.InRange(lr.Forecast(new Dictionary<string, object> { { "ID", 20d }, { "X1", 4d }, { "X2", 2d }, { "CITY", "SH" } }, "Y"), expected - 0.01, expected + 0.01);
             Assert.Contains("尚未学习特征名为：Z", Assert.Throws<Exception>(() => lr.Forecast(new Dictionary<string, object>(), "Z")).Message);
             var key = model.GetKeyfeature(2, new List<Dictionary<string, object>> { new Dictionary<string, object> { { "FIELD", "X2" }, { "DESCI", "折扣" } } });
@@ -130,7 +138,7 @@ namespace MibeLix.Tests
             ds.RunQuery("delete from EB_AI_REGRESSION_SQL");
             ds.RunQuery("insert into EB_AI_REGRESSION values('LR1',?,?,?,?,?,null,null,'ID')",
                 NH.getParam(lr.EB_REGRESSION_DATA.ObjectToJsonString(), lr.Features.ObjectToJsonString(), views.ObjectToJsonString(), RegressionSample().ObjectToJsonString(), "[\"Y\"]"));
-            ds.RunQuery("insert into EB_AI_REGRESSION_SQL values('G','LR1','基础数据','[{\"ID\":0,\"X1\":0,\"X2\":0,\"CITY\":\"BJ\"}]')");
+            ds.RunQuery("insert into EB_AI_REGRESSION_SQL values('G','LR1','基础数据','[{\"ID\":0,\"X1\":0,\"X2\":0,\"CITY\":\"BJ\"}]'),('H','LR1','空的默认数据','[]')");
             var loaded = new LinearRegression("LR1", ds);
             Assert.InRange(loaded.Forecast(new Dictionary<string, object> { { "ID", 20d }, { "X1", 4d }, { "X2", 2d }, { "CITY", "SH" } }, "Y"), expected - 0.01, expected + 0.01);
             Assert.Equal("2", loaded.GetOrgDataByPK("2").PK);
@@ -138,8 +146,8 @@ namespace MibeLix.Tests
             Assert.Throws<Exception>(() => loaded.GetOrgDataByPK("9"));
 
             var diff = loaded.CheckForecast((group, rows) => rows).ToDictionary(o => o.PK, o => string.Join(",", o.Sample_Li.Select(s => s.SampleGroup_id)));
-            Assert.Equal("ID", diff["1"]);
-            Assert.Equal("ID,X1", diff["2"]);
+            Assert.False(diff.ContainsKey("1"));
+            Assert.Equal("X1", diff["2"]);
         }
 
         [Fact]
@@ -151,6 +159,15 @@ namespace MibeLix.Tests
             var rules = ap.run();
             Assert.Equal(new[] { "A=>B:0.75:0.9375", "B=>A:0.75:0.9375" }, rules.Select(r => string.Join("", r.EventA) + "=>" + string.Join("", r.EventB) + ":" + r.confidence + ":" + r.lift).OrderBy(o => o));
             Assert.Equal(5, ap.TotalEvent);
+
+            // 各层频繁集都产生关联，前项取全部真子集且不重复
+            var deep = new[] { "T1:A|B|C", "T2:A|B|C", "T3:A|B|C", "T4:D|E", "T5:D|E", "T6:D|E" };
+            var deepRules = new Apriori(deep.Select(b => new Dictionary<string, object> { { "BATCH", b.Split(':')[0] }, { "ITEMS", b.Split(':')[1] } }).ToList(), "batch", "items", 0.4, 0.7, "EBDataSet").run()
+                .Select(r => string.Join("", r.EventA.OrderBy(o => o)) + "=>" + string.Join("", r.EventB.OrderBy(o => o))).ToList();
+            Assert.Equal(14, deepRules.Distinct().Count());
+            Assert.Equal(14, deepRules.Count);
+            Assert.Contains("BC=>A", deepRules);
+            Assert.Contains("D=>E", deepRules);
 
             ds.RunQuery("delete from EB_AI_APRIORI");
             ds.RunQuery("insert into EB_AI_APRIORI values('AP1',?,'BATCH','ITEMS',0.5,0.7,?,?,5),('AP2',null,'BATCH','ITEMS',0.5,0.7,null,null,0)",
@@ -200,6 +217,9 @@ namespace MibeLix.Tests
             var spend = new List<Dictionary<string, object>> { new Dictionary<string, object> { { "ID", "V1" }, { "AMOUNT", 12.5m }, { "LAST", new DateTime(2024, 1, 1) } } };
             var joined = AIhelper.LeftJoinData(vip, spend, "ID");
             Assert.Equal("V1:12.5:2024,V2:0:1", string.Join(",", joined.Select(o => o["ID"] + ":" + o["AMOUNT"] + ":" + ((DateTime)o["LAST"]).Year)));
+            // 主表不被改动，可以再次连接
+            Assert.Equal(2, vip[0].Count);
+            Assert.Equal("12.5", AIhelper.LeftJoinData(vip, spend, "ID")[0]["AMOUNT"].ToString());
 
             var sales = new List<Dictionary<string, object>>
             {
@@ -209,6 +229,7 @@ namespace MibeLix.Tests
             };
             var cross = sales.ConvertDic("STORE", "MONTH", new List<string> { "AMOUNT" }, false, true);
             Assert.Equal("S2|5|0", string.Join("|", cross[1].Values));
+            Assert.Empty(new List<Dictionary<string, object>>().ConvertDic("STORE", "MONTH", new List<string> { "AMOUNT" }));
             Assert.Equal("MONTH|02|AMOUNT", cross[0].Keys.Last());
             Assert.Equal(DBNull.Value, sales.ConvertDic("STORE", "MONTH", new List<string> { "AMOUNT" })[1]["02|AMOUNT"]);
 

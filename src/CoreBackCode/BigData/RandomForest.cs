@@ -34,6 +34,15 @@ namespace MibeLix.BigData
         /// 迭代用的抽样袋外数据的袋外率
         /// </summary>
         public double OutBagPercent = 0.2;
+        //每个线程一个随机数生成器，种子取自同一个生成器，连续创建也不会重复
+        static readonly Random seed = new Random();
+        static readonly System.Threading.ThreadLocal<Random> random = new System.Threading.ThreadLocal<Random>(() =>
+        {
+            lock (seed)
+            {
+                return new Random(seed.Next());
+            }
+        });
         /// <summary>
         /// 抽样后从抽取样本中采样的数据集
         /// </summary>
@@ -195,9 +204,9 @@ namespace MibeLix.BigData
                         {
                             //删除当前随机删除的值
                             var valuelist1 = f.FeatureValues.Where(r => (r.ValueDesci) != o[f.FeatureName].ToString()).ToList();
-                            var rnd = new Random();
+                            var rnd = random.Value;
                             //列添加随机的值
-                            o[f.FeatureName] = valuelist1[rnd.Next(0, valuelist1.Count - 1)].ValueDesci;
+                            o[f.FeatureName] = valuelist1[rnd.Next(0, valuelist1.Count)].ValueDesci;
 
                         });
                     }
@@ -206,7 +215,7 @@ namespace MibeLix.BigData
 
                         randomlist.ForEach(o =>
                         {
-                            var rnd = new Random();
+                            var rnd = random.Value;
                             o[f.FeatureName] = Convert.ToDouble(o[f.FeatureName]) + rnd.Next(1, Math.Abs(Convert.ToInt32(o[f.FeatureName])) + 1);
                         });
                     }
@@ -333,7 +342,7 @@ namespace MibeLix.BigData
                 {
                     if (Enumerable.Contains(obj.Keys, o.FeatureName) == false)
                     {
-                        var rnd = new Random();
+                        var rnd = random.Value;
                         var value = rnd.Next(Convert.ToInt32(o.FeatureMin), Convert.ToInt32(o.FeatureMax));
                         obj.Add(o.FeatureName, Convert.ToDouble(value));
                     }
@@ -348,7 +357,7 @@ namespace MibeLix.BigData
                     //忽略不参与预测的列
                     if (Enumerable.Contains(obj.Keys, o.FeatureName) == false)
                     {
-                        var rnd = new Random();
+                        var rnd = random.Value;
                         var value = rnd.Next(o.FeatureValues.Count);
                         obj.Add(o.FeatureName, o.FeatureValues[value].ValueDesci);
                     }
@@ -369,6 +378,10 @@ namespace MibeLix.BigData
             }
             else
             {
+                if (Result_li.Count == 0)
+                {
+                    return null;
+                }
                 return Result_li.Average(o => (double)o);
             }
 
@@ -873,9 +886,9 @@ namespace MibeLix.BigData
             var Size = Convert.ToInt32(RemainingData.Count * OutBagPercent);
             for (int i = 0; i < Size; i++)
             {
-                var rnd = new Random();
+                var rnd = random.Value;
                 //索引
-                var index = rnd.Next(RemainingData.Count - 1);
+                var index = rnd.Next(RemainingData.Count);
                 //添加到数据存储集
                 ExtractedData.Add(RemainingData[index]);
                 //从数据库剔除

@@ -44,6 +44,11 @@ namespace MibeLix.BigData
         {
             //儲存被決策的節點.
             treenode result = null;
+            //節點未初始化時無法決策
+            if (li == null)
+            {
+                return null;
+            }
             foreach (var node in li)
             {
                 //若該節點符合決策條件

@@ -195,8 +195,9 @@ namespace MibeLix.BigData
             var tmpFrequent = GetDeepFrequent(L1Frequent.Where(o => o.support >= this.MinSupport).ToList());//产生频繁集组合(已过滤支持度)
 
             List<EventSet> tmp = new List<EventSet>();
-            tmpFrequent.AsParallel().ForAll(o => GetSubSet(o.ChildrenFrequent, o, tmp));//计算可靠度
-            this.Result = tmp.Where(o => o.confidence >= this.MinConfidence).ToList();//过滤可靠度
+            //每层的频繁集都产生关联，前项取该频繁集的全部真子集
+            this.TotalFrequent.AsParallel().ForAll(o => GetSubSet(this.TotalFrequent.Where(r => r.ItemNameSet.Count < o.ItemNameSet.Count && r.ItemNameSet.All(n => o.ItemNameSet.Contains(n))).ToList(), o, tmp));//计算可靠度
+            this.Result = tmp.Where(o => o.confidence >= this.MinConfidence).GroupBy(o => string.Join("|", o.Frequent) + ">" + string.Join("|", o.EventA)).Select(g => g.First()).ToList();//过滤可靠度，去掉重复的关联
 
             return this.Result;
         }

@@ -52,6 +52,8 @@ namespace MibeLix
             var first = inner.FirstOrDefault();
             return outer.GroupJoin(inner, o => o[pk].ToString(), i => i[pk].ToString(), (dic, i) =>
             {
+                //结果是新的行，不改动主表；同名列保留主表的值
+                dic = new Dictionary<string, object>(dic);
                 var linner = i.FirstOrDefault();
                 if (linner == null)
                 {
@@ -59,7 +61,7 @@ namespace MibeLix
                     {
                         foreach (var col in first)
                         {
-                            if (col.Key == pk) { continue; }
+                            if (col.Key == pk || dic.ContainsKey(col.Key)) { continue; }
                             dic.Add(col.Key, GetDefaultValue(col.Value));
                         }
                     }
@@ -68,7 +70,7 @@ namespace MibeLix
                 {
                     foreach (var col in linner)
                     {
-                        if (col.Key == pk) { continue; }
+                        if (col.Key == pk || dic.ContainsKey(col.Key)) { continue; }
                         dic.Add(col.Key, col.Value);
                     }
                 }
@@ -93,7 +95,9 @@ namespace MibeLix
             var first = li.FirstOrDefault();
             var value_li = ValueField.Select(o =>
             {
-                return new FieldDefault<string, object>(o, common.GetDefaultFromType(first[o].GetType()));
+                //取第一个非空值的类型，没有数据时默认值为null
+                var sample = li.Select(r => r[o]).FirstOrDefault(v => v != null);
+                return new FieldDefault<string, object>(o, sample == null ? null : common.GetDefaultFromType(sample.GetType()));
 
             }).ToList();
             var plist = li.GroupBy(o => o[GroupField].ToString()).ToList();

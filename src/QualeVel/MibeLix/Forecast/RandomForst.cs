@@ -30,13 +30,13 @@ namespace MibeLix.Forecast
                 dicli.OrderBy(o => (decimal)o["id"]).ThenBy(o => (string)o["target"]).ToList();
                 Dictionary<string, object> dic = dicli.FirstOrDefault();
                 List<FC_Attribute> F_li = new List<FC_Attribute>();
-                foreach (var item in dic)
+                foreach (var item in dic ?? new Dictionary<string, object>())
                 {
                     F_li.Add(
                         new FC_Attribute()
                         {
                             Field = item.Key,
-                            Feature_li = dicli.GroupBy(o => (string)o[item.Key]).Select(r =>
+                            Feature_li = dicli.GroupBy(o => Convert.ToString(o[item.Key])).Select(r =>
                             {
                                 FC_Feature f = new FC_Feature()
                                 {

@@ -155,6 +155,11 @@ namespace MibeLix.BigData
                 dt.Columns.Remove(o);
             }
             );
+            //主键不是特征（按源数据预测时同样剔除主键）
+            if (!string.IsNullOrEmpty(EB_SAMPLE_PK) && dt.Columns.Contains(EB_SAMPLE_PK))
+            {
+                dt.Columns.Remove(EB_SAMPLE_PK);
+            }
             Features = new List<string>();
             foreach (DataColumn dc in dt.Columns)
             {
@@ -240,7 +245,7 @@ namespace MibeLix.BigData
                     {
                         continue;
                     }
-                    if (dic[key].GetType() == typeof(string))
+                    if (dic[key] is string)
                     {
                         //string类型需要进行热点编码 0：非热点编码字段，1需要热点编码的字段
                         Feature curfeature = new Feature() { FeatureName = key, F_MType = DynamicOLAP.GetTypeString(dic[key].GetType().ToString()), FeatureType = 0 };
@@ -340,7 +345,7 @@ namespace MibeLix.BigData
                     //函数加载特征数据
                     if (ss.SampleList != null && ss.SampleList.Count > 0)
                     {
-                        Dictionary<string, object> dic_one = func(ss.SampleGroup_id, ss.SampleList).FirstOrDefault();
+                        Dictionary<string, object> dic_one = func(ss.SampleGroup_id, ss.SampleList).FirstOrDefault() ?? new Dictionary<string, object>();
                         foreach (KeyValuePair<string, object> kv in dic_one)
                         {
                             //剔除主键
@@ -355,7 +360,7 @@ namespace MibeLix.BigData
                 }
                 else
                 {
-                    Dictionary<string, object> dic_one = r.SampleList.FirstOrDefault();
+                    Dictionary<string, object> dic_one = r.SampleList.FirstOrDefault() ?? new Dictionary<string, object>();
                     foreach (KeyValuePair<string, object> kv in dic_one)
                     {
                         //剔除主键
