@@ -366,9 +366,14 @@ namespace MibeLix
                     var li = access.GetDynamicList(link.EB_LINK_SQL + ss.ToString());
                     return li;
                 }
+                else if (c == 0)
+                {
+                    //没有匹配的外链数据
+                    return new List<Dictionary<string, object>>();
+                }
                 else
                 {
-                    throw new Exception("请求页数超过了最大页数" + (result_li.Count / Paging.PageSize + 1));
+                    throw new Exception("请求页数超过了最大页数" + Paging.PageCount);
                 }
             }
         }

@@ -158,11 +158,8 @@ namespace MibeLix.DynamicFormula
         /// <returns></returns>
         private static string ReplaceParam(string str, DataRow dr)
         {
-            for (int i = 0; i < dr.Table.Columns.Count; i++)
-            {
-                str = str.Replace(dr.Table.Columns[i].ColumnName, dr[dr.Table.Columns[i].ColumnName].ToString());
-            }
-            return str;
+            //按整词一次替换：列名互相包含、值中含列名时都不会误替换
+            return System.Text.RegularExpressions.Regex.Replace(str, @"\w+", m => dr.Table.Columns.Contains(m.Value) && dr.Table.Columns[m.Value].ColumnName == m.Value ? dr[m.Value].ToString() : m.Value);
         }
 
         private static string ReplaceSQL(string str, Dictionary<string, string> param)

@@ -41,6 +41,12 @@ namespace MibeLix.Tests
                 DETIAL_LI = new List<EB_FORMULA_D> { new EB_FORMULA_D { EB_FORMULA_ID = "X", EB_RULE_ID = "RX", EB_CONDITION_EXP = "AMOUNT > 1000", EB_ALGORITHM_EXP = "AMOUNT" } }
             };
             Assert.Empty(Formula.RunFormula(h, ds));
+
+            // 列名互相包含
+            h.EB_FORMULA_SQL = "select 10 as A, 2 as AB";
+            h.DETIAL_LI[0].EB_CONDITION_EXP = "A > 1";
+            h.DETIAL_LI[0].EB_ALGORITHM_EXP = "AB * A";
+            Assert.Equal("20", (string)Formula.RunFormula(h, ds).Single().DATA);
         }
 
         [Fact]

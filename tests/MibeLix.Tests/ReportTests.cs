@@ -44,7 +44,7 @@ namespace MibeLix.Tests
             Seed();
             var cols = DynamicReport.InitColConfig(Sql).ToDictionary(o => o.Field);
             Assert.Equal("门店|金额", cols["STORE"].Desc + "|" + cols["AMOUNT"].Desc);
-            Assert.Equal(new[] { MType.Int, MType.Date, MType.Text }, new[] { cols["AMOUNT"].Type, cols["SALE_DATE"].Type, cols["STORE"].Type });
+            Assert.Equal(new[] { MType.Decimal, MType.Date, MType.Text }, new[] { cols["AMOUNT"].Type, cols["SALE_DATE"].Type, cols["STORE"].Type });
             Assert.Equal(MType.Int, DynamicReport.InitColConfig("select QTY from T_RPT").Single().Type);
 
             Assert.Equal("销售报表", DynamicReport.GetReportList(null).Single().EB_REPORT_DESC);
@@ -76,11 +76,11 @@ namespace MibeLix.Tests
         {
             Seed();
             var grouped = DynamicReport.RanderData("R1", Grouped(), new List<MemoryCondition>(), "nobody");
-            Assert.Equal("S1,150.00|S2,30.00|,180", Table(grouped));
+            Assert.Equal("S1,150.00|S2,30.00|,180.00", Table(grouped));
             var bySum = Grouped();
             bySum[0].Sort = OrderByType.none;
             bySum[1].Sort = OrderByType.asc;
-            Assert.Equal("S2,30.00|S1,150.00|,180", Table(DynamicReport.RanderData("R1", bySum, new List<MemoryCondition>(), "nobody")));
+            Assert.Equal("S2,30.00|S1,150.00|,180.00", Table(DynamicReport.RanderData("R1", bySum, new List<MemoryCondition>(), "nobody")));
 
             var cross = new List<ColumnsData>
             {
@@ -90,21 +90,34 @@ namespace MibeLix.Tests
             };
             var dt = DynamicReport.RanderData("R1", cross, new List<MemoryCondition>(), "nobody");
             Assert.Equal("日期,S1,S2,(S1,S2)合计", string.Join(",", dt.Columns.Cast<DataColumn>().Select(c => c.ColumnName)));
-            Assert.Equal("2024-01-01,100.00,30.00,130|2024-01-02,50.00,0.00,50|,,,180", Table(dt));
+            Assert.Equal("2024-01-01,100.00,30.00,130.00|2024-01-02,50.00,0.00,50.00|,,,180.00", Table(dt));
 
             var filter = new List<MemoryCondition> { new MemoryCondition { Field = "AMOUNT", Operator = MOperator.GreaterOrEqual, Type = MType.Decimal, value = 50 } };
-            Assert.Equal("S1,150.00|,150", Table(DynamicReport.RanderData("R1", Grouped(), filter, "nobody")));
+            Assert.Equal("S1,150.00|,150.00", Table(DynamicReport.RanderData("R1", Grouped(), filter, "nobody")));
 
             ds.RunQuery("insert into eb_userinfo values('U1','Ann')");
             ds.RunQuery("insert into eb_userrole values('U1','STORE_S2')");
             ds.RunQuery("insert into eb_datapermit_rule values('STORE_S2','DYRP_R1','C1')");
             ds.RunQuery("insert into eb_condition values('C1',\"[{Field:'STORE',Operator:'Equal',Type:'String',value:'S2'}]\")");
-            Assert.Equal("S2,30.00|,30", Table(DynamicReport.RanderData("R1", Grouped(), new List<MemoryCondition>(), "U1")));
+            Assert.Equal("S2,30.00|,30.00", Table(DynamicReport.RanderData("R1", Grouped(), new List<MemoryCondition>(), "U1")));
 
             var bad = new List<ColumnsData> { Grouped()[0], new ColumnsData { Field = "ORDER_NO", Desc = "单号", Visable = true } };
             Assert.Contains("必须是分组或聚合", Assert.Throws<Exception>(() => DynamicReport.RanderData("R1", bad, new List<MemoryCondition>(), "")).Message);
             Assert.Contains("必须配对使用", Assert.Throws<Exception>(() => DynamicReport.RanderData("R1", cross.Take(2).ToList(), new List<MemoryCondition>(), "")).Message);
             Assert.Equal("报表编号不存在", Assert.Throws<Exception>(() => DynamicReport.RanderData("NOPE", Grouped(), new List<MemoryCondition>(), "")).Message);
+
+            // 标题只能是名称，聚合列同样检查
+            var spaced = Grouped();
+            spaced[1].Desc = "合计 金额";
+            Assert.Contains("列标题包含非法字符", Assert.Throws<Exception>(() => DynamicReport.RanderData("R1", spaced, new List<MemoryCondition>(), "")).Message);
+
+            // 带小数的金额合计不取整；交叉列的值带引号
+            ds.RunQuery("update T_RPT set AMOUNT = AMOUNT + 0.4");
+            Assert.Equal("S1,150.80|S2,30.40|,181.20", Table(DynamicReport.RanderData("R1", Grouped(), new List<MemoryCondition>(), "")));
+            ds.RunQuery("update T_RPT set STORE = 'O''K' where STORE = 'S2'");
+            var quoted = DynamicReport.RanderData("R1", cross, new List<MemoryCondition>(), "");
+            Assert.Equal("2024-01-01,100.40,30.40,130.80", Table(quoted).Split('|')[0]);
+            Assert.Contains("O'K", quoted.Columns.Cast<DataColumn>().Select(c => c.ColumnName));
 
             ds.RunQuery("insert into xf_sysconfigdef values('_6xmispath','http://localhost/61/')");
             Assert.Equal("http://localhost/61/", DynamicReport.get61domain(null));
@@ -124,7 +137,7 @@ namespace MibeLix.Tests
         public void RenderFromTheParametersKeptInTheSession()
         {
             Seed();
-            Assert.Equal("True/True/S1,150.00|S2,30.00|,180/S1,150.00|S2,30.00|,180/没有该报表ID的会话参数", WebHost.Run(SessionRender));
+            Assert.Equal("True/True/S1,150.00|S2,30.00|,180.00/S1,150.00|S2,30.00|,180.00/没有该报表ID的会话参数", WebHost.Run(SessionRender));
         }
 
         [Fact]

@@ -660,12 +660,12 @@ namespace MibeLix
                     #endregion
                     #region 分组匹配
                     String rkeys = "";
-                    for (int i = 0; i < Groupping.Keys.Count; i++)
+                    for (int i = 0; Groupping != null && i < Groupping.Keys.Count; i++)
                     {
                         rkeys += (i > 0 ? "," : "") + Groupping.Keys[i];
                     }
                     string rsummary = "";
-                    for (int i = 0; i < Groupping.Summary.Count; i++)
+                    for (int i = 0; Groupping != null && i < Groupping.Summary.Count; i++)
                     {
                         rsummary += "," + MemoryMeaToSql(Groupping.Summary[i]);
                     }
@@ -680,6 +680,11 @@ namespace MibeLix
                     #endregion
 
                     //分组结果按内存查询器排序、分页
+                    if (Groupping == null)
+                    {
+                        //不分组时直接排序、分页明细
+                        return GetMemoryResult(ds.GetDynamicList("select * from (" + sql + ") t " + where), null, null, Paging, Sorting);
+                    }
                     return GetMemoryResult(ds.GetDynamicList("select " + rkeys + rsummary + " from (" + sql + ") t " + where + " group by " + rkeys), null, null, Paging, Sorting);
                 }
             }
@@ -843,6 +848,8 @@ namespace MibeLix
 
             if (Paging != null)
             {
+                //只执行一次查询，计数与分页基于同一结果
+                table = table.ToList();
                 var aa = table.Count();
                 Paging.RecordCount = aa;
                 Paging.PageCount = (aa + Paging.PageSize - 1) / Paging.PageSize;

@@ -333,11 +333,13 @@ namespace MibeLix
                 //宽表查询的列
                 List<ColumnsData> Show_li = li.Where(o => o.Visable && o.Option != FieldOption.CrossColumn && o.Option != FieldOption.CrossValue && o.Option != FieldOption.Summary).ToList();
 
-                Show_li.ForEach(o =>
+                Show_li.Concat(ConverCol).ToList().ForEach(o =>
                 {
                     //列名特殊字符过滤
                     List<char> desc = o.Desc.Where(r => FilterChar.Contains(r.ToString())).ToList();
                     Validation.Validation.CheckExp(desc.Count > 0, o.Field + " 列标题包含非法字符");
+                    //字段与标题拼入SQL，只能是名称
+                    Validation.Validation.CheckExp(!System.Text.RegularExpressions.Regex.IsMatch(o.Field ?? "", @"^\w+$") || !System.Text.RegularExpressions.Regex.IsMatch(o.Desc, @"^\w+$"), o.Field + " 列字段或标题包含非法字符");
                 });
 
                 //分组的列
@@ -365,6 +367,7 @@ namespace MibeLix
                 //交叉表格字段查询
                 if (CrossCol != null && CrossVal != null)
                 {
+                    Validation.Validation.CheckExp(!System.Text.RegularExpressions.Regex.IsMatch(CrossCol.Field ?? "", @"^\w+$") || !System.Text.RegularExpressions.Regex.IsMatch(CrossVal.Field ?? "", @"^\w+$"), "交叉表字段包含非法字符");
                     CrossField_li = CrossField(ds, "select distinct " + CrossCol.Field + "  from (" + data.EB_REPORT_SQL + ") t" + ORMCommon.getwhere(mcli, ref wheresql), CrossCol);
                 }
 
@@ -435,7 +438,7 @@ namespace MibeLix
 
             for (int i = 0; i < CrossField.Count; i++)
             {
-                sql.Append((sql.Length > 0 ? "," : "") + CrossVal.Converge + "(case when " + CrossCol.Field + " = '" + CrossField[i] + "' then " + SqlParse.SqlParse.IsNull(CrossVal.Field) + " else 0 end) as " + CrossField[i]);
+                sql.Append((sql.Length > 0 ? "," : "") + CrossVal.Converge + "(case when " + CrossCol.Field + " = " + DBHelper.dataaccess.parsetext(CrossField[i]) + " then " + SqlParse.SqlParse.IsNull(CrossVal.Field) + " else 0 end) as \"" + CrossField[i].Replace("\"", "") + "\"");
             }
 
             return sql.ToString();
@@ -474,28 +477,28 @@ namespace MibeLix
             {
                 foreach (var item in sumli)
                 {
-                    long result = 0;
+                    decimal result = 0;
 
                     foreach (var r in item)
                     {
                         ColumnsData data = r;
-                        result += dt.Rows[i][data.Desc] == DBNull.Value ? 0 : Convert.ToInt64(dt.Rows[i][data.Desc]);
+                        result += dt.Rows[i][data.Desc] == DBNull.Value ? 0 : Convert.ToDecimal(dt.Rows[i][data.Desc]);
                     }
                     dt.Rows[i][item.Key] = result;
 
-                    botrow[item.Key] = (botrow[item.Key] == DBNull.Value ? 0 : Convert.ToInt64(botrow[item.Key])) + result;
+                    botrow[item.Key] = (botrow[item.Key] == DBNull.Value ? 0 : Convert.ToDecimal(botrow[item.Key])) + result;
                 }
 
                 //交叉表行合计
                 if (CrossField.Count > 1)
                 {
-                    long r = 0;
+                    decimal r = 0;
                     foreach (var item in CrossField)
                     {
-                        r += dt.Rows[i][item] == DBNull.Value ? 0 : Convert.ToInt64(dt.Rows[i][item]);
+                        r += dt.Rows[i][item] == DBNull.Value ? 0 : Convert.ToDecimal(dt.Rows[i][item]);
                     }
                     dt.Rows[i][ch] = r;
-                    botrow[ch] = (botrow[ch] == DBNull.Value ? 0 : Convert.ToInt64(botrow[ch])) + r;
+                    botrow[ch] = (botrow[ch] == DBNull.Value ? 0 : Convert.ToDecimal(botrow[ch])) + r;
                 }
                 //列合计
                 if (botli.Count > 0)
@@ -504,8 +507,8 @@ namespace MibeLix
                     {
                         ColumnsData data = item;
 
-                        botrow[data.Desc] = (botrow[data.Desc] == DBNull.Value ? 0 : Convert.ToInt64(botrow[data.Desc]))
-                            + (dt.Rows[i][data.Desc] == DBNull.Value ? 0 : Convert.ToInt64(dt.Rows[i][data.Desc]));
+                        botrow[data.Desc] = (botrow[data.Desc] == DBNull.Value ? 0 : Convert.ToDecimal(botrow[data.Desc]))
+                            + (dt.Rows[i][data.Desc] == DBNull.Value ? 0 : Convert.ToDecimal(dt.Rows[i][data.Desc]));
                     }
                 }
             }
@@ -558,9 +561,13 @@ namespace MibeLix
         /// <returns></returns>
         public static MType GetTypeString(string type)
         {
-            if (type == "System.Double" || type == "System.Decimal" || type == "System.Int32" || type == "System.Int64")
+            if (type == "System.Int32" || type == "System.Int64")
             {
                 return MType.Int;
+            }
+            else if (type == "System.Double" || type == "System.Decimal")
+            {
+                return MType.Decimal;
             }
             else if (type == "System.DateTime")
             {
