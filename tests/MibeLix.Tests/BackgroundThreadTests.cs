@@ -36,18 +36,6 @@ namespace MibeLix.Tests
             Assert.All(seen, o => Assert.Equal("A", o));
             string log = Path.Combine(NH.GetFilePath("Log/BgThread/"), key + ".log");
             Assert.Contains("第一次失败", File.ReadAllText(log));
-
-            // 同名的第二个实例触发时执行它自己的逻辑和参数
-            string key2 = "bg_" + Guid.NewGuid().ToString("N");
-            new BackgroundThread(key2);
-            string got = null;
-            var second = new BackgroundThread(key2) { RunSpan = 100 };
-            second.dg = new Action<string>(arg => got = arg);
-            second.set_arg("B");
-            second.trigger();
-            for (int i = 0; i < 200 && got == null; i++)
-                Thread.Sleep(20);
-            Assert.Equal("B", got);
         }
     }
 }

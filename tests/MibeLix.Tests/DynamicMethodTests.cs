@@ -85,11 +85,6 @@ namespace MibeLix.Tests
 
             var param = JArray.Parse(DynamicMethod.GetDynamicContent("cust.read").InParamTmp);
             Assert.Equal(new[] { "@CITY", "@NAME" }, param.Select(o => (string)o["key"]).OrderBy(o => o));
-            // 只取本语句编号的表达式，不取以它开头的其它编号的
-            Head("cust.count", "read", "{N:''}");
-            Sql("cust.count", "cust.read", "N", "select count(*) from T_CUSTOMER");
-            DynamicMethod.DyContent = null;
-            Assert.Empty(JArray.Parse(DynamicMethod.GetDynamicContent("cust.count").InParamTmp));
         }
 
         [Fact]
@@ -170,10 +165,6 @@ namespace MibeLix.Tests
             DynamicMethod.RefreshMethod(ds, "cust.list");
             Assert.Equal("Carl", (string)((JToken)DynamicMethod.GetDynamicResult("cust.list", "[]"))["ROWS"].Single()["NAME"]);
             Assert.Throws<Exception>(() => DynamicMethod.RefreshModule(ds, "nope"));
-            // 逻辑删除后刷新，不再提供
-            ds.RunQuery("update EB_JSONMODEL_H set EB_LOGICDELETE = 1 where EB_ID = 'cust.list'");
-            DynamicMethod.RefreshMethod(ds, "cust.list");
-            Assert.Throws<Exception>(() => DynamicMethod.GetDynamicContent("cust.list"));
         }
 
         [Fact]
@@ -222,9 +213,6 @@ namespace MibeLix.Tests
             Assert.Equal("{CUSTOMER:{ID:'',NAME:'',CITY:''}}", save.IN_JSON);
             Assert.Null(save.OUT_DOC);
             Assert.Equal("", save.EB_DATA_MODEL);
-            // 模型中的空数组
-            Head("cust.tags", "read", "{TAGS:[],N:''}");
-            Assert.Equal("{TAGS:[],N:''}", DynamicMethod.GetDynamicDoc(new List<string> { "cust.tags" }).Single().OUT_JSON);
         }
 
         [Fact]

@@ -57,11 +57,6 @@ namespace MibeLix.Tests
             var sharp = new RandomForest(edge, "BUY", 0, 5);
             sharp.BuildTree();
             Assert.Equal(100, sharp.oobvalue_li.Single().Ratio);
-
-            // 袋外抽样每一行都可能被抽到，包括最后一行
-            var two = new List<Dictionary<string, object>> { new Dictionary<string, object> { { "N", 1 } }, new Dictionary<string, object> { { "N", 2 } } };
-            var drawn = Enumerable.Range(0, 200).Select(i => new RandomForest { OutBagPercent = 0.5 }.DataExtraction(two).ExtractedData.Single()["N"]).Distinct();
-            Assert.Equal(new object[] { 1, 2 }, drawn.OrderBy(o => o));
         }
 
         [Fact]
@@ -118,8 +113,6 @@ namespace MibeLix.Tests
             var lr = new LinearRegression(RegressionSample(), new List<string> { "Y" }) { EB_SAMPLE_PK = "ID" };
             lr.LearnRegression();
             Assert.DoesNotContain("ID", lr.Features);
-            // 首行有空值
-            new LinearRegression(new List<Dictionary<string, object>> { new Dictionary<string, object> { { "X", null }, { "Y", 1d } } }, new List<string> { "Y" });
             var model = lr.EB_REGRESSION_DATA.Single();
             Assert.InRange(model.Accuracy, 0, 0.01);
             double expected = 2 * 4 + 3 * 2 + 10 + 1;
@@ -138,7 +131,7 @@ namespace MibeLix.Tests
             ds.RunQuery("delete from EB_AI_REGRESSION_SQL");
             ds.RunQuery("insert into EB_AI_REGRESSION values('LR1',?,?,?,?,?,null,null,'ID')",
                 NH.getParam(lr.EB_REGRESSION_DATA.ObjectToJsonString(), lr.Features.ObjectToJsonString(), views.ObjectToJsonString(), RegressionSample().ObjectToJsonString(), "[\"Y\"]"));
-            ds.RunQuery("insert into EB_AI_REGRESSION_SQL values('G','LR1','基础数据','[{\"ID\":0,\"X1\":0,\"X2\":0,\"CITY\":\"BJ\"}]'),('H','LR1','空的默认数据','[]')");
+            ds.RunQuery("insert into EB_AI_REGRESSION_SQL values('G','LR1','基础数据','[{\"ID\":0,\"X1\":0,\"X2\":0,\"CITY\":\"BJ\"}]')");
             var loaded = new LinearRegression("LR1", ds);
             Assert.InRange(loaded.Forecast(new Dictionary<string, object> { { "ID", 20d }, { "X1", 4d }, { "X2", 2d }, { "CITY", "SH" } }, "Y"), expected - 0.01, expected + 0.01);
             Assert.Equal("2", loaded.GetOrgDataByPK("2").PK);

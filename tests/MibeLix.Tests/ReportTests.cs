@@ -110,6 +110,9 @@ namespace MibeLix.Tests
             var spaced = Grouped();
             spaced[1].Desc = "合计 金额";
             Assert.Contains("列标题包含非法字符", Assert.Throws<Exception>(() => DynamicReport.RanderData("R1", spaced, new List<MemoryCondition>(), "")).Message);
+            spaced = Grouped();
+            spaced[0].Field = "STORE NAME";
+            Assert.Contains("列字段或标题包含非法字符", Assert.Throws<Exception>(() => DynamicReport.RanderData("R1", spaced, new List<MemoryCondition>(), "")).Message);
 
             // 带小数的金额合计不取整；交叉列的值带引号
             ds.RunQuery("update T_RPT set AMOUNT = AMOUNT + 0.4");
