@@ -92,7 +92,6 @@ namespace MibeLix
         public static List<Dictionary<string, object>> ConvertDic(this List<Dictionary<string, object>> li, string GroupField, string CrossField, List<string> ValueField, bool NullValueAble = true, bool fieldheader = false)
         {
             List<Dictionary<string, object>> newli = new List<Dictionary<string, object>>();
-            var first = li.FirstOrDefault();
             var value_li = ValueField.Select(o =>
             {
                 //取第一个非空值的类型，没有数据时默认值为null

@@ -339,7 +339,7 @@ namespace MibeLix
                     List<char> desc = o.Desc.Where(r => FilterChar.Contains(r.ToString())).ToList();
                     Validation.Validation.CheckExp(desc.Count > 0, o.Field + " 列标题包含非法字符");
                     //字段与标题拼入SQL，只能是名称
-                    Validation.Validation.CheckExp(!System.Text.RegularExpressions.Regex.IsMatch(o.Field ?? "", @"^\w+$") || !System.Text.RegularExpressions.Regex.IsMatch(o.Desc, @"^\w+$"), o.Field + " 列字段或标题包含非法字符");
+                    Validation.Validation.CheckExp(!IsName(o.Field) || !IsName(o.Desc), o.Field + " 列字段或标题包含非法字符");
                 });
 
                 //分组的列
@@ -367,7 +367,7 @@ namespace MibeLix
                 //交叉表格字段查询
                 if (CrossCol != null && CrossVal != null)
                 {
-                    Validation.Validation.CheckExp(!System.Text.RegularExpressions.Regex.IsMatch(CrossCol.Field ?? "", @"^\w+$") || !System.Text.RegularExpressions.Regex.IsMatch(CrossVal.Field ?? "", @"^\w+$"), "交叉表字段包含非法字符");
+                    Validation.Validation.CheckExp(!IsName(CrossCol.Field) || !IsName(CrossVal.Field), "交叉表字段包含非法字符");
                     CrossField_li = CrossField(ds, "select distinct " + CrossCol.Field + "  from (" + data.EB_REPORT_SQL + ") t" + ORMCommon.getwhere(mcli, ref wheresql), CrossCol);
                 }
 
@@ -390,6 +390,14 @@ namespace MibeLix
             }
 
         }
+        /// <summary>
+        /// 拼入SQL的字段名与标题只能是名称
+        /// </summary>
+        private static bool IsName(string text)
+        {
+            return text != null && System.Text.RegularExpressions.Regex.IsMatch(text, @"^\w+$");
+        }
+
         /// <summary>
         /// 获取分组SQL
         /// </summary>
