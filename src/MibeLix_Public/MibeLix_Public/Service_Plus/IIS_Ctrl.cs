@@ -37,9 +37,9 @@ namespace MibeLix.Installation
                     try
                     {
                         //创建站点
-                        SiteConfig sitecongit = Transform.JsonToObject<SiteConfig>(Transform.ObjectToJsonString(o));
-                        sitecongit.FileName = RunningFilePath + "\\" + o.SiteName + "\\";
-                        LC.Sites.Add(sitecongit);
+                        SiteConfig siteConfig = Transform.JsonToObject<SiteConfig>(Transform.ObjectToJsonString(o));
+                        siteConfig.FileName = RunningFilePath + "\\" + o.SiteName + "\\";
+                        LC.Sites.Add(siteConfig);
                         //解压站点
                         Seven_Zip.UnZip(DownloadFilePath + o.FileName, RunningFilePath + "\\" + o.SiteName + "\\");
                         //创建应用池
@@ -56,12 +56,12 @@ namespace MibeLix.Installation
                         Site site = sm.Sites.FirstOrDefault(x => x.Name == o.SiteName);
                         if (site == null)
                         {
-                            site = sm.Sites.Add(o.SiteName, sitecongit.FileName, o.Port);
+                            site = sm.Sites.Add(o.SiteName, siteConfig.FileName, o.Port);
                             site.ServerAutoStart = true;
                             site.Bindings[0].EndPoint.Port = o.Port;
                             Application app = site.Applications["/"];
                             app.ApplicationPoolName = o.SiteName;
-                            app.VirtualDirectories["/"].PhysicalPath = sitecongit.FileName;
+                            app.VirtualDirectories["/"].PhysicalPath = siteConfig.FileName;
                             app.SetAttributeValue("preloadEnabled", true);
                         }
                         else
@@ -149,7 +149,7 @@ namespace MibeLix.Installation
 
         public static void IIS_Base_Config(ServerManager sm)
         {
-            Configuration cfg = WebConfigurationManager.OpenWebConfiguration("C:\\WINDOWS\\System32\\inetsrv\\config\\applicationHost.config");
+            WebConfigurationManager.OpenWebConfiguration("C:\\WINDOWS\\System32\\inetsrv\\config\\applicationHost.config");
         }
 
         public void Recovery(string ProjectID)

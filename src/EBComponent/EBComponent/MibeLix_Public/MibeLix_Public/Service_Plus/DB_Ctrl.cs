@@ -61,10 +61,10 @@ namespace MibeLix.Installation
                     using (DataAccess dt = new DataAccess())
                     {
 
-                        DBConfig dbcongit = Transform.JsonToObject<DBConfig>(Transform.ObjectToJsonString(o));
-                        dbcongit.DBUser = o.DBUser ;
-                        dbcongit.RunningDBUser = o.DBUser ;
-                        LC.DBUsers.Add(dbcongit);
+                        DBConfig dbConfig = Transform.JsonToObject<DBConfig>(Transform.ObjectToJsonString(o));
+                        dbConfig.DBUser = o.DBUser ;
+                        dbConfig.RunningDBUser = o.DBUser ;
+                        LC.DBUsers.Add(dbConfig);
                         //装载的生产用户
                         db = dt.GetStringValue("select USERNAME from dba_users where username = " + SqlParse.SqlParse.ToText(o.DBUser.ToUpper()) + " and account_status = 'OPEN'");
                         if (db == "")
@@ -114,9 +114,9 @@ namespace MibeLix.Installation
                         CheckDBUserName(db.RunningDBUser);
                         CheckDBUserName(o.DBUser);
                         string bakcstr = "";
-                        using (DataAccess dt2 = new DataAccess("ORACLE", "OLEDB", "Provider=OraOLEDB.Oracle;Data Source=" + Sid + ";Persist Security Info=True;User ID=" + db.RunningDBUser + ";Password=" + db.RunningDBUser,false))
+                        using (DataAccess dt = new DataAccess("ORACLE", "OLEDB", "Provider=OraOLEDB.Oracle;Data Source=" + Sid + ";Persist Security Info=True;User ID=" + db.RunningDBUser + ";Password=" + db.RunningDBUser,false))
                         {
-                            var tables = dt2.GetDynamicList("SELECT TABLE_NAME FROM dba_tables where owner = " + SqlParse.SqlParse.ToText(o.DBUser.ToUpper()));
+                            var tables = dt.GetDynamicList("SELECT TABLE_NAME FROM dba_tables where owner = " + SqlParse.SqlParse.ToText(o.DBUser.ToUpper()));
                             var sb = new StringBuilder();
                             for (int i = 0; i < tables.Count; i++)
                             {
@@ -137,7 +137,7 @@ namespace MibeLix.Installation
                                 }
                                 else
                                 {
-                                    dt2.RunQuery(r);
+                                    dt.RunQuery(r);
                                 }
                             });
                         }
@@ -156,7 +156,7 @@ namespace MibeLix.Installation
         {
            
             Exception error = null;
-            Thread thread_proc2 = new Thread(new ThreadStart(() =>
+            Thread thread = new Thread(new ThreadStart(() =>
             {
                 try
                 {
@@ -169,12 +169,12 @@ namespace MibeLix.Installation
                 }
             }));  
             
-            thread_proc2.Start();
-            while (thread_proc2.ThreadState != System.Threading.ThreadState.Stopped)
+            thread.Start();
+            while (thread.ThreadState != System.Threading.ThreadState.Stopped)
             {             
                 Thread.Sleep(1000);
             }
-            thread_proc2.Abort(); 
+            thread.Abort(); 
             if (error != null)
             {
                 throw error;
@@ -195,10 +195,10 @@ namespace MibeLix.Installation
                 string dbname = DB.DBUser + "_" + DateTime.Now.ToString("yyyyMMddHHmmss");
                 dt.RunQuery("create user " + dbname + " identified by " + DB.DBUser);
                 dt.RunQuery("grant connect, resource, dba to " + dbname);
-                string i_s = dbname + "/" + DB.DBUser + "@" + Sid + " file=" + BackupFilePath + "\\" + DB.DBUser + "_struct.dmp fromuser=" + DB.RunningDBUser + " touser=" + dbname + " log="+ BackupFilePath + "\\RecoveryStruct_"+ DateTime.Now.ToString("yyyyMMddHHmmss")+ ".log";
-                RunCommand(i_s, "imp.exe");
-                 i_s = dbname + "/" + DB.DBUser + "@" + Sid + " file=" + BackupFilePath + "\\" + DB.DBUser + "_data.dmp fromuser=" + DB.RunningDBUser + " touser=" + dbname + " ignore=y log=" + BackupFilePath + "\\RecoveryData_" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".log";
-                RunCommand(i_s, "imp.exe");
+                string cstr = dbname + "/" + DB.DBUser + "@" + Sid + " file=" + BackupFilePath + "\\" + DB.DBUser + "_struct.dmp fromuser=" + DB.RunningDBUser + " touser=" + dbname + " log="+ BackupFilePath + "\\RecoveryStruct_"+ DateTime.Now.ToString("yyyyMMddHHmmss")+ ".log";
+                RunCommand(cstr, "imp.exe");
+                 cstr = dbname + "/" + DB.DBUser + "@" + Sid + " file=" + BackupFilePath + "\\" + DB.DBUser + "_data.dmp fromuser=" + DB.RunningDBUser + " touser=" + dbname + " ignore=y log=" + BackupFilePath + "\\RecoveryData_" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".log";
+                RunCommand(cstr, "imp.exe");
             }
         }
 

@@ -6,7 +6,7 @@ namespace MibeLix.Installation
     public class Web_Config
     {
         private string sitename;
-        private List<WebConfigSetting> wc_LL;
+        private List<WebConfigSetting> settings;
 
         /// <summary>
         /// 站点编号
@@ -19,8 +19,8 @@ namespace MibeLix.Installation
 
         public List<WebConfigSetting> wcs_li
         {
-            get { return wc_LL; }
-            set { wc_LL = value; }
+            get { return settings; }
+            set { settings = value; }
         }
     }
 }
