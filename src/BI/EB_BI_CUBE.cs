@@ -285,7 +285,7 @@ namespace MibeLix
                 }
                 mcli.ForEach(m =>
                 {
-                    var at = m.value.ToString();
+                    var value = m.value.ToString();
                     var d = this.Dimension.Where(o => o.EB_DIMENSION_ID.ToUpper() == m.Field.ToUpper()
                         || (o.EB_MUT_DIMENSION_DATA != null && o.EB_MUTI_LEVEL && o.EB_MUT_DIMENSION_DATA.FirstOrDefault().Keys.Contains(m.Field.ToUpper()))).FirstOrDefault();
                     if (d != null)
@@ -294,27 +294,26 @@ namespace MibeLix
                         {
 
                             var first = d.EB_MUT_DIMENSION_DATA.FirstOrDefault();
-                            if ((first as Dictionary<string, object>).Keys.Contains("EB_PK"))
+                            if (first.Keys.Contains("EB_PK"))
                             {
                                 var item = d.EB_MUT_DIMENSION_DATA.Where(s => s["EB_DESCI"].ToString() == m.value.ToString()).FirstOrDefault();
                                 if (item != null)
                                 {
-                                    at = item["EB_PK"].ToString();
+                                    value = item["EB_PK"].ToString();
                                 }
                             }
                             if (d.EB_MUTI_LEVEL)
                             {
-                                var first2 = d.EB_MUT_DIMENSION_DATA.FirstOrDefault();
-                                if ((first2 as Dictionary<string, object>).Keys.Contains(m.Field))
+                                if (first.Keys.Contains(m.Field))
                                 {
                                     //多级维度的位置字段需要重新解析
                                     m.Operator = MOperator.InString;
-                                    at = d.EB_MUT_DIMENSION_DATA.Where(s => s[m.Field].ToString() == m.value.ToString()).GroupBy(g => (g.ContainsKey("EB_PK") ? g["EB_PK"] : g["EB_DESCI"]).ToString()).Select(r => r.Key).ToList().ToMCInString();
+                                    value = d.EB_MUT_DIMENSION_DATA.Where(s => s[m.Field].ToString() == m.value.ToString()).GroupBy(g => (g.ContainsKey("EB_PK") ? g["EB_PK"] : g["EB_DESCI"]).ToString()).Select(r => r.Key).ToList().ToMCInString();
                                     m.Field = d.EB_DIMENSION_ID;
                                 }
                                 
                             }
-                            m.value = at;
+                            m.value = value;
                         }
                     }
 
@@ -429,7 +428,8 @@ namespace MibeLix
                     mut_dim.ForEach(o =>
                     {
                         var d = o.EB_MUT_DIMENSION_DATA.FirstOrDefault();
-                        if ((d as Dictionary<string, object>).Keys.Contains(m.Field))
+                        if (d.Keys.Contains(m.Field))
+
                         {
                             m.Operator = MOperator.InString;
                             m.value = SqlParse.SqlParse.ToMCInString(o.EB_MUT_DIMENSION_DATA.Where(s => s[m.Field].ToString() == m.value.ToString()).Select(r => (r.ContainsKey("EB_PK") ? r["EB_PK"] : r["EB_DESCI"]).ToString()).ToList());

@@ -19,7 +19,7 @@ namespace MibeLix
         {
             if (pFun == null)
             {
-                pFun = ((Expression<Func<Dictionary<string, object>, bool>>)ORMCommon.DynamicExp(EB_CONDITION)).Compile();
+                pFun = ORMCommon.DynamicExp(EB_CONDITION).Compile();
             }
             return pFun as Func<Dictionary<string, object>, bool>;
         }
@@ -28,7 +28,8 @@ namespace MibeLix
         {
             if (pExp == null)
             {
-                pExp = (Expression<Func<Dictionary<string, object>, bool>>)ORMCommon.DynamicExp(EB_CONDITION);
+                pExp = ORMCommon.DynamicExp(EB_CONDITION);
+
             }
             return pExp as Expression<Func<Dictionary<string, object>, bool>>;
         }

@@ -57,9 +57,6 @@ namespace MibeLix
         /// </summary>
         public static void KeepCache()
         {
-            //确保各个集合不为空
-            bool is_null = (memory_table == null);
-            bool is_null2 = (memory_cube == null);
         }
 
         /// <summary>
@@ -224,8 +221,8 @@ namespace MibeLix
             {
                 if (!obj.EB_ISSIMPLE)
                 {
-                    DataColumnInfo mac = fact.Where(k => k.Field.ToUpper() == o.EB_FIELD.ToUpper()).FirstOrDefault();
-                    if (mac == null)
+                    DataColumnInfo factColumn = fact.Where(k => k.Field.ToUpper() == o.EB_FIELD.ToUpper()).FirstOrDefault();
+                    if (factColumn == null)
                     {
                         throw new Exception("事实表的SQL结果集视图并不包含维度：" + o.EB_DESC + " 的关联字段：" + o.EB_FIELD);
                     }
@@ -237,14 +234,14 @@ namespace MibeLix
                         List<DataColumnInfo> dim = common.GetDataColumnInfo(ds, o.EB_DIMENSION_SQL);
                         if (o.EB_SPECIAL)
                         {
-                            DataColumnInfo dmmac = dim.Where(l => l.Field.ToUpper() == "EB_FROM").FirstOrDefault();
-                            if(dmmac == null)
+                            DataColumnInfo fromColumn = dim.Where(l => l.Field.ToUpper() == "EB_FROM").FirstOrDefault();
+                            if(fromColumn == null)
                             {
                                 throw new Exception("区间分割缺少 EB_FROM 字段");
                             }
-                            if (dmmac.DBType != mac.DBType)
+                            if (fromColumn.DBType != factColumn.DBType)
                             {
-                                throw new Exception("区间分割的数据类型（EB_FROM -- 当前类型：" + dmmac.DBType + "） 与 对应事实表字段 （" + o.EB_FIELD + " -- 当前类型：" + mac.DBType + "） 的数据类型不一致");
+                                throw new Exception("区间分割的数据类型（EB_FROM -- 当前类型：" + fromColumn.DBType + "） 与 对应事实表字段 （" + o.EB_FIELD + " -- 当前类型：" + factColumn.DBType + "） 的数据类型不一致");
                             }
 
                             Validation.Validation.CheckExp(!(dim.Exists(r => r.Field == "EB_FROM") && 
@@ -295,10 +292,10 @@ namespace MibeLix
                 obj.Dimension = InitDimension(ds, obj.Dimension);
 
                 obj.Measure = InitMeasure(ds, obj.Measure);
-                List<String> strli = new List<String>();
+                List<String> dimensionIds = new List<String>();
                 obj.Dimension.ForEach(o =>
                 {
-                    strli.Add(o.EB_DIMENSION_ID);
+                    dimensionIds.Add(o.EB_DIMENSION_ID);
                 });
 
                 //非 非重载 并且  非内存数据立方体
@@ -308,7 +305,7 @@ namespace MibeLix
                 }
 
                 //创建关系视图
-                var List = ds.GetDynamicList(obj.EB_SQL, useCache: false, resultFunc: dic =>
+                var rows = ds.GetDynamicList(obj.EB_SQL, useCache: false, resultFunc: dic =>
                 {
                     var newdic = new Dictionary<string, object>();
                     obj.Dimension.ForEach(o =>
@@ -324,10 +321,10 @@ namespace MibeLix
                                 dic[o.EB_FIELD] = dic[o.EB_FIELD] == DBNull.Value ? DateTime.MinValue : Convert.ToDateTime(dic[o.EB_FIELD]);
                             }
 
-                            BI_Division bisort = o.BinarySearch(dic[o.EB_FIELD]);
-                            if (bisort != null)
+                            BI_Division division = o.BinarySearch(dic[o.EB_FIELD]);
+                            if (division != null)
                             {
-                                newdic.Add(o.EB_DIMENSION_ID,bisort.EB_DESC);
+                                newdic.Add(o.EB_DIMENSION_ID,division.EB_DESC);
                             }
                             else
                             {
@@ -359,10 +356,10 @@ namespace MibeLix
                 var link_li = ds.GetDynamicList("select * from EB_BI_LINK where EB_CUBE_ID = " + SqlParse.SqlParse.ToText(obj.EB_CUBE_ID));
                 if (link_li.Count > 0)
                 {
-                    var list = List.GroupBy(o => GetGroupKey(strli, o)).Select(r => {
+                    var list = rows.GroupBy(o => GetGroupKey(dimensionIds, o)).Select(r => {
                         Dictionary<String, object> item = new Dictionary<string, object>();
                         
-                        CutGroupKey(r.FirstOrDefault(), ref item, strli);
+                        CutGroupKey(r.FirstOrDefault(), ref item, dimensionIds);
                         //这个关联条件 会处理多次
                         link_li.ForEach(l=> {
                             item.Add(l["EB_FK"].ToString()+"_LINK",r.Select(g => g[l["EB_FK"].ToString()].ToString()).GroupBy(m=>m).Select(m=>m.Key).ToList());
@@ -389,10 +386,10 @@ namespace MibeLix
                 }
 
                 //直接查询结果集
-                dt = List.GroupBy(o => GetGroupKey(strli, o)).Select(r => {
+                dt = rows.GroupBy(o => GetGroupKey(dimensionIds, o)).Select(r => {
                     var item = new Dictionary<string, object>();
                     //合并维度，生成新的结果集
-                    CutGroupKey(r.FirstOrDefault(), ref item, strli);
+                    CutGroupKey(r.FirstOrDefault(), ref item, dimensionIds);
                     GetValues(obj.Measure, r, ref item);
                     return item;
                 }).ToList();
@@ -466,7 +463,7 @@ namespace MibeLix
         /// <returns></returns>
         public static List<BI_Division> InnerDivision(BI_Dimension dim)
         {
-            List<BI_Division> dili = new List<BI_Division>();
+            List<BI_Division> divisions = new List<BI_Division>();
             //去重，获取区间
             dim.EB_DIMENSION_DATA
                 .GroupBy(g => {
@@ -492,7 +489,7 @@ namespace MibeLix
                     item.EB_DESC = o["EB_DESCI"].ToString();
 
                     item.EB_CONDITION = new List<MemoryCondition>();
-                    MemoryCondition tmpc = new MemoryCondition
+                    MemoryCondition condition = new MemoryCondition
                     {
                         Field = dim.EB_FIELD,
                         Type = type,
@@ -502,7 +499,7 @@ namespace MibeLix
                     {
                         var from = Convert.ToDouble(o["EB_FROM"]);
                         var to = Convert.ToDouble(o["EB_TO"]);
-                        tmpc.value = new double[] { from, to };
+                        condition.value = new double[] { from, to };
                         item.FromValue = from;
                         item.ToValue = to;
                     }
@@ -510,7 +507,7 @@ namespace MibeLix
                     {
                         var from = Convert.ToDecimal(o["EB_FROM"]);
                         var to = Convert.ToDecimal(o["EB_TO"]);
-                        tmpc.value = new decimal[] { from, to };
+                        condition.value = new decimal[] { from, to };
                         item.FromValue = from;
                         item.ToValue = to;
                     }
@@ -518,18 +515,18 @@ namespace MibeLix
                     {
                         var from = Convert.ToDateTime(o["EB_FROM"]);
                         var to = Convert.ToDateTime(o["EB_TO"]);
-                        tmpc.value = new DateTime[] { from, to };
+                        condition.value = new DateTime[] { from, to };
                         item.FromValue = from;
                         item.ToValue = to;
                     }
 
-                    item.EB_CONDITION.Add(tmpc);
+                    item.EB_CONDITION.Add(condition);
 
-                    dili.Add(item);
+                    divisions.Add(item);
                 });
 
           
-            return dili;
+            return divisions;
         }
 
         /// <summary>
@@ -812,7 +809,7 @@ namespace MibeLix
 
             if (Sorting != null)
             {
-                IOrderedEnumerable<Dictionary<string, object>> tp = null;
+                IOrderedEnumerable<Dictionary<string, object>> ordered = null;
                 for (int i = 0; i < Sorting.Count; i++)
                 {
                     var field = Sorting[i].Field;
@@ -820,28 +817,28 @@ namespace MibeLix
                     {
                         if (Sorting[i].SortDirection == Direction.asc)
                         {
-                            tp = table.OrderBy(o => o[field]);
+                            ordered = table.OrderBy(o => o[field]);
                         }
                         else
                         {
-                            tp = table.OrderByDescending(o => o[field]);
+                            ordered = table.OrderByDescending(o => o[field]);
                         }
                     }
                     else
                     {
                         if (Sorting[i].SortDirection == Direction.asc)
                         {
-                            tp = tp.ThenBy(o => o[field]);
+                            ordered = ordered.ThenBy(o => o[field]);
                         }
                         else
                         {
-                            tp = tp.ThenByDescending(o => o[field]);
+                            ordered = ordered.ThenByDescending(o => o[field]);
                         }
                     }
                 }
-                if (tp != null)
+                if (ordered != null)
                 {
-                    table = tp;
+                    table = ordered;
                 }
             }
             #endregion
@@ -850,9 +847,9 @@ namespace MibeLix
             {
                 //只执行一次查询，计数与分页基于同一结果
                 table = table.ToList();
-                var aa = table.Count();
-                Paging.RecordCount = aa;
-                Paging.PageCount = (aa + Paging.PageSize - 1) / Paging.PageSize;
+                var count = table.Count();
+                Paging.RecordCount = count;
+                Paging.PageCount = (count + Paging.PageSize - 1) / Paging.PageSize;
                 table = table.Skip(Paging.PageSize * Paging.PageIndex).Take(Paging.PageSize).ToList();
             }
 
@@ -925,8 +922,6 @@ namespace MibeLix
         {
             foreach (var m in ms)
             {
-                Dictionary<string, object> firstOne = data.First();
-
                 if (!isGetResult)
                 {
                     //设置量度结果集
@@ -1039,9 +1034,7 @@ namespace MibeLix
                 header = headid,
                 data = output
             };
-            string res = EB_CORE.Transform.Transform.ObjectToJsonString(renderdata);
-
-            return res;
+            return EB_CORE.Transform.Transform.ObjectToJsonString(renderdata);
         }
 
         #region 数据立方体导出包
@@ -1089,48 +1082,48 @@ namespace MibeLix
                     trs_li.Add(new TransParams("delete from EB_BI_LINK where EB_CUBE_ID = " + SqlParse.SqlParse.ToText(o.EB_CUBE_ID)));
 
                     var para_cube = new List<dsParams>();
-                    para_cube.Add(new dsParams("EB_CUBE_ID)", o.EB_CUBE_ID));
-                    para_cube.Add(new dsParams("EB_SQL)", o.EB_SQL));
-                    para_cube.Add(new dsParams("EB_DESC)", o.EB_DESC));
-                    para_cube.Add(new dsParams("EB_ISMEMORY)", o.EB_ISMEMORY));
-                    para_cube.Add(new dsParams("EB_ISSIMPLE)", o.EB_ISSIMPLE));
-                    para_cube.Add(new dsParams("EB_PK)", o.EB_PK));
-                    para_cube.Add(new dsParams("EB_TAG_SQL)", o.EB_TAG_SQL));
-                    para_cube.Add(new dsParams("EB_CYCLE)", o.EB_CYCLE));
-                    para_cube.Add(new dsParams("EB_CYCLE_VECTOR)", o.EB_CYCLE_VECTOR));
+                    para_cube.Add(new dsParams("EB_CUBE_ID", o.EB_CUBE_ID));
+                    para_cube.Add(new dsParams("EB_SQL", o.EB_SQL));
+                    para_cube.Add(new dsParams("EB_DESC", o.EB_DESC));
+                    para_cube.Add(new dsParams("EB_ISMEMORY", o.EB_ISMEMORY));
+                    para_cube.Add(new dsParams("EB_ISSIMPLE", o.EB_ISSIMPLE));
+                    para_cube.Add(new dsParams("EB_PK", o.EB_PK));
+                    para_cube.Add(new dsParams("EB_TAG_SQL", o.EB_TAG_SQL));
+                    para_cube.Add(new dsParams("EB_CYCLE", o.EB_CYCLE));
+                    para_cube.Add(new dsParams("EB_CYCLE_VECTOR", o.EB_CYCLE_VECTOR));
                     trs_li.Add(new TransParams("insert into EB_BI_CUBE(EB_CUBE_ID,EB_SQL,EB_DESC,EB_ISMEMORY,EB_ISSIMPLE,EB_PK,EB_TAG_SQL,EB_CYCLE,EB_CYCLE_VECTOR)values(?,?,?,?,?,?,?,?,?)",param: para_cube));
                 });
 
                 CubeData.dim.ForEach(o =>
                 {
                     var para_cube = new List<dsParams>();
-                    para_cube.Add(new dsParams("EB_DIMENSION_ID)", o.EB_DIMENSION_ID));
-                    para_cube.Add(new dsParams("EB_FIELD)", o.EB_FIELD));
-                    para_cube.Add(new dsParams("EB_DESC)", o.EB_DESC));
-                    para_cube.Add(new dsParams("EB_CUBE_ID)", o.EB_CUBE_ID));
-                    para_cube.Add(new dsParams("EB_DIMENSION_SQL)", o.EB_DIMENSION_SQL));
-                    para_cube.Add(new dsParams("EB_SPECIAL)", o.EB_SPECIAL));
+                    para_cube.Add(new dsParams("EB_DIMENSION_ID", o.EB_DIMENSION_ID));
+                    para_cube.Add(new dsParams("EB_FIELD", o.EB_FIELD));
+                    para_cube.Add(new dsParams("EB_DESC", o.EB_DESC));
+                    para_cube.Add(new dsParams("EB_CUBE_ID", o.EB_CUBE_ID));
+                    para_cube.Add(new dsParams("EB_DIMENSION_SQL", o.EB_DIMENSION_SQL));
+                    para_cube.Add(new dsParams("EB_SPECIAL", o.EB_SPECIAL));
                     trs_li.Add(new TransParams("insert into EB_BI_DIMENSION(EB_DIMENSION_ID,EB_FIELD,EB_DESC,EB_CUBE_ID,EB_DIMENSION_SQL,EB_SPECIAL)values(?,?,?,?,?,?)", param: para_cube));
                 });
                     
                 CubeData.mea.ForEach(o => {
                     var para_cube = new List<dsParams>();
-                    para_cube.Add(new dsParams("EB_CUBE_ID)", o.EB_CUBE_ID));
-                    para_cube.Add(new dsParams("EB_MEASURE_ID)", o.EB_MEASURE_ID));
-                    para_cube.Add(new dsParams("EB_FIELD)", o.EB_FIELD));
-                    para_cube.Add(new dsParams("EB_DESC)", o.EB_DESC));
-                    para_cube.Add(new dsParams("EB_AG_TYPE)", o.EB_AG_TYPE));
+                    para_cube.Add(new dsParams("EB_CUBE_ID", o.EB_CUBE_ID));
+                    para_cube.Add(new dsParams("EB_MEASURE_ID", o.EB_MEASURE_ID));
+                    para_cube.Add(new dsParams("EB_FIELD", o.EB_FIELD));
+                    para_cube.Add(new dsParams("EB_DESC", o.EB_DESC));
+                    para_cube.Add(new dsParams("EB_AG_TYPE", o.EB_AG_TYPE));
                     trs_li.Add(new TransParams("insert into EB_BI_MEASURE(EB_CUBE_ID,EB_MEASURE_ID,EB_FIELD,EB_DESC,EB_AG_TYPE)values(?,?,?,?,?)", param: para_cube));
                 });
                     
                 CubeData.link.ForEach(o =>
                 {
                     var para_cube = new List<dsParams>();
-                    para_cube.Add(new dsParams("EB_CUBE_ID)", o.EB_CUBE_ID));
-                    para_cube.Add(new dsParams("EB_LINK_SQL)", o.EB_LINK_SQL));
-                    para_cube.Add(new dsParams("EB_FK)", o.EB_FK));
-                    para_cube.Add(new dsParams("EB_DESC)", o.EB_DESC));
-                    para_cube.Add(new dsParams("EB_LINK_JSON)", o.EB_LINK_JSON));
+                    para_cube.Add(new dsParams("EB_CUBE_ID", o.EB_CUBE_ID));
+                    para_cube.Add(new dsParams("EB_LINK_SQL", o.EB_LINK_SQL));
+                    para_cube.Add(new dsParams("EB_FK", o.EB_FK));
+                    para_cube.Add(new dsParams("EB_DESC", o.EB_DESC));
+                    para_cube.Add(new dsParams("EB_LINK_JSON", o.EB_LINK_JSON));
                     trs_li.Add(new TransParams("insert into EB_BI_LINK(EB_CUBE_ID,EB_LINK_SQL,EB_FK,EB_DESC,EB_LINK_JSON)values(?,?,?,?,?)", param: para_cube));
                 });
 
@@ -1154,29 +1147,27 @@ namespace MibeLix
             //最后一次交易时间
             DateTime last = from;
 
-            double last_but_one = 0;//时间差乘积和
-            double last_but_minus_one = 0;//时间查和
+            double weightedDays = 0;//时间差乘积和
+            double totalDays = 0;//时间查和
 
             int id = 1;
             int times = 0;
             foreach(var item in dtlist)
             {
-                var tp = item;
-                last_but_one += (tp - last).Days * id;
-                last_but_minus_one += (tp - last).Days;
+                weightedDays += (item - last).Days * id;
+                totalDays += (item - last).Days;
                 times += id;
                 id++;
-                last = tp;
+                last = item;
             }
 
-            last_but_one += (to - last).Days * id;
-            last_but_minus_one += (to - last).Days;
+            weightedDays += (to - last).Days * id;
+            totalDays += (to - last).Days;
             times += id;
             //加权平均停留时间 - 依据日期差的权重*时间间隔的差值 / 消费次数
-            double first = last_but_one / times;
-            double second = last_but_minus_one / id;
-            double res = Math.Round(second - first, 2);
-            return res;
+            double first = weightedDays / times;
+            double second = totalDays / id;
+            return Math.Round(second - first, 2);
         }
         #endregion
     }
