@@ -186,10 +186,10 @@ namespace MibeLix
         /// <param name="fun"></param>
         public static void RunTag(DataAccess ds, Func<TagDimension, List<IGrouping<string, Dictionary<string, object>>>> fun = null)
         {
-            var to = ds.GetTable("select * from EB_TAG_DIMENSION where EB_TAGTYPE <> '2'");
-            var li = to.ToList<TagDimension>();
-            var vo = ds.GetTable("select * from EB_TAG_DIMENSION_VALUE");
-            var val_li = vo.ToList<TagDimensionValue>();
+            var tagTable = ds.GetTable("select * from EB_TAG_DIMENSION where EB_TAGTYPE <> '2'");
+            var li = tagTable.ToList<TagDimension>();
+            var valueTable = ds.GetTable("select * from EB_TAG_DIMENSION_VALUE");
+            var val_li = valueTable.ToList<TagDimensionValue>();
 
             //计算标签
             var planli = li.Where(o => common.NightJobCycle(o.EB_TAG_CYCLE, o.EB_TAG_CYCLE_VECTOR, o.EB_CAL_ONCE)).ToList();
@@ -348,31 +348,31 @@ namespace MibeLix
                     trs_li.Add(new TransParams("delete from EB_TAG_DIMENSION where EB_TAGKEY = " + o.EB_TAGKEY.ToText(), null, false, "", CommandType.Text));
                     trs_li.Add(new TransParams("delete from EB_TAG_DIMENSION_VALUE where EB_TAGKEY = " + o.EB_TAGKEY.ToText(), null, false, "", CommandType.Text));
                     List<dsParams> pall = new List<dsParams>();
-                    pall.Add(new dsParams("EB_CAL_ONCE)", o.EB_CAL_ONCE));
-                    pall.Add(new dsParams("EB_CREATEBY)", o.EB_CREATEBY));
-                    pall.Add(new dsParams("EB_INTOFIELD)", o.EB_INTOFIELD));
-                    pall.Add(new dsParams("EB_INTOKEY)", o.EB_INTOKEY));
-                    pall.Add(new dsParams("EB_INTOTABLE)", o.EB_INTOTABLE));
-                    pall.Add(new dsParams("EB_LASTMODIFYBY)", o.EB_LASTMODIFYBY));
-                    pall.Add(new dsParams("EB_TAG_CYCLE)", o.EB_TAG_CYCLE));
-                    pall.Add(new dsParams("EB_TAG_CYCLE_VECTOR)", o.EB_TAG_CYCLE_VECTOR));
-                    pall.Add(new dsParams("EB_TAGDESC)", o.EB_TAGDESC));
-                    pall.Add(new dsParams("EB_TAGKEY)", o.EB_TAGKEY));
-                    pall.Add(new dsParams("EB_TAGTYPE)", o.EB_TAGTYPE));
-                    pall.Add(new dsParams("EB_TAGVIEW)", o.EB_TAGVIEW));
-                    pall.Add(new dsParams("EB_TAGVIEW_PK)", o.EB_TAGVIEW_PK));
+                    pall.Add(new dsParams("EB_CAL_ONCE", o.EB_CAL_ONCE));
+                    pall.Add(new dsParams("EB_CREATEBY", o.EB_CREATEBY));
+                    pall.Add(new dsParams("EB_INTOFIELD", o.EB_INTOFIELD));
+                    pall.Add(new dsParams("EB_INTOKEY", o.EB_INTOKEY));
+                    pall.Add(new dsParams("EB_INTOTABLE", o.EB_INTOTABLE));
+                    pall.Add(new dsParams("EB_LASTMODIFYBY", o.EB_LASTMODIFYBY));
+                    pall.Add(new dsParams("EB_TAG_CYCLE", o.EB_TAG_CYCLE));
+                    pall.Add(new dsParams("EB_TAG_CYCLE_VECTOR", o.EB_TAG_CYCLE_VECTOR));
+                    pall.Add(new dsParams("EB_TAGDESC", o.EB_TAGDESC));
+                    pall.Add(new dsParams("EB_TAGKEY", o.EB_TAGKEY));
+                    pall.Add(new dsParams("EB_TAGTYPE", o.EB_TAGTYPE));
+                    pall.Add(new dsParams("EB_TAGVIEW", o.EB_TAGVIEW));
+                    pall.Add(new dsParams("EB_TAGVIEW_PK", o.EB_TAGVIEW_PK));
                     trs_li.Add(new TransParams("insert into EB_TAG_DIMENSION(EB_CAL_ONCE,EB_CREATEBY,EB_INTOFIELD,EB_INTOKEY,EB_INTOTABLE,EB_LASTMODIFYBY,EB_TAG_CYCLE,EB_TAG_CYCLE_VECTOR,EB_TAGDESC,EB_TAGKEY,EB_TAGTYPE,EB_TAGVIEW,EB_TAGVIEW_PK)values(?,?,?,?,?,?,?,?,?,?,?,?,?)", pall, false, "", CommandType.Text));
                 });
                 TagData.tagvalue.ForEach(delegate(EB_TAG_DIMENSION_VALUE_BASE o)
                 {
                     List<dsParams> pall = new List<dsParams>();
-                    pall.Add(new dsParams("EB_CREATEBY)", o.EB_CREATEBY));
-                    pall.Add(new dsParams("EB_LASTMODIFYBY)", o.EB_LASTMODIFYBY));
-                    pall.Add(new dsParams("EB_TAGKEY)", o.EB_TAGKEY));
-                    pall.Add(new dsParams("EB_TAGTYPE)", o.EB_TAGTYPE));
-                    pall.Add(new dsParams("EB_VALUECLAUSE)", o.EB_VALUECLAUSE));
-                    pall.Add(new dsParams("EB_VALUEDESC)", o.EB_VALUEDESC));
-                    pall.Add(new dsParams("EB_VALUEKEY)", o.EB_VALUEKEY));
+                    pall.Add(new dsParams("EB_CREATEBY", o.EB_CREATEBY));
+                    pall.Add(new dsParams("EB_LASTMODIFYBY", o.EB_LASTMODIFYBY));
+                    pall.Add(new dsParams("EB_TAGKEY", o.EB_TAGKEY));
+                    pall.Add(new dsParams("EB_TAGTYPE", o.EB_TAGTYPE));
+                    pall.Add(new dsParams("EB_VALUECLAUSE", o.EB_VALUECLAUSE));
+                    pall.Add(new dsParams("EB_VALUEDESC", o.EB_VALUEDESC));
+                    pall.Add(new dsParams("EB_VALUEKEY", o.EB_VALUEKEY));
                     trs_li.Add(new TransParams("insert into EB_TAG_DIMENSION_VALUE(EB_CREATEBY,EB_LASTMODIFYBY,EB_TAGKEY,EB_TAGTYPE,EB_VALUECLAUSE,EB_VALUEDESC,EB_VALUEKEY)values(?,?,?,?,?,?,?)", pall, false, "", CommandType.Text));
 
                 });
@@ -417,7 +417,7 @@ namespace MibeLix
                 }
 
 
-                List<IGrouping<string, Dictionary<string, object>>> EB_ATTR = ((List<Dictionary<string, object>>)ds.GetDynamicList("select * from EB_BI_ACTION_DETAIL where EB_ACTION_ID = " + o["EB_ACTION_ID"].ToString().ToText())).GroupBy(g => g["EB_ACTION_TYPE"].ToString()).ToList();
+                List<IGrouping<string, Dictionary<string, object>>> EB_ATTR = ds.GetDynamicList("select * from EB_BI_ACTION_DETAIL where EB_ACTION_ID = " + o["EB_ACTION_ID"].ToString().ToText()).GroupBy(g => g["EB_ACTION_TYPE"].ToString()).ToList();
                 EB_ATTR.ForEach(delegate(IGrouping<string, Dictionary<string, object>> r) //r 动作类型组
                 {
                     Dictionary<string, object> args = new Dictionary<string, object>();
@@ -433,13 +433,13 @@ namespace MibeLix
                             //筛选合格vipli
                             var vipcode_li = data_li.Select(k => k["XF_VIPCODE"].ToString()).ToList();
                             //筛选微信openidli
-                            List<string> openid_li = ((List<Dictionary<string, object>>)ds.GetDynamicList("select XF_VIPCODE,EB_MEDIAID from XF_VIPMEDIALIST where XF_TYPE = 'WX' and XF_MEDIABUSINESSID in (select EB_APPID from eb_wechat_services WHERE EB_ID = " + args["WECHAT_SERVICE"].ToString().ToText() + ") ")).Where(k => vipcode_li.Contains(k["XF_VIPCODE"].ToString())).Select(k => k["EB_MEDIAID"].ToString()).ToList();
+                            List<string> openid_li = ds.GetDynamicList("select XF_VIPCODE,EB_MEDIAID from XF_VIPMEDIALIST where XF_TYPE = 'WX' and XF_MEDIABUSINESSID in (select EB_APPID from eb_wechat_services WHERE EB_ID = " + args["WECHAT_SERVICE"].ToString().ToText() + ") ").Where(k => vipcode_li.Contains(k["XF_VIPCODE"].ToString())).Select(k => k["EB_MEDIAID"].ToString()).ToList();
                             if (openid_li.Count > 0)
                             {
                                 //至少两个人才能发
                                 if (openid_li.Count == 1)
                                 {
-                                    openid_li.Add(openid_li[0].ToString());
+                                    openid_li.Add(openid_li[0]);
                                 }
                                 var transli = new List<dsParams>();
                                 transli.Add(new dsParams("EB_ACTION_ID", o["EB_ACTION_ID"].ToString()));

@@ -21,9 +21,9 @@ namespace MibeLix
         /// <param name="func">当code为自定义simpledata时，触发的方法</param>
         public static void CalSimpleData(DataAccess ds, Func<string, object> func = null)
         {
-            var ts = ds.GetTable("select EB_SIMPLEDATA_CODE,EB_CYCLE,EB_CYCLE_VECTOR,EB_CAL_ONCE,EB_SQL from EB_BI_SIMPLEDATA").ToList<EB_BI_SIMPLEDATA>();
+            var simpleData = ds.GetTable("select EB_SIMPLEDATA_CODE,EB_CYCLE,EB_CYCLE_VECTOR,EB_CAL_ONCE,EB_SQL from EB_BI_SIMPLEDATA").ToList<EB_BI_SIMPLEDATA>();
 
-            var TDs = ts.Where(o =>
+            var dueData = simpleData.Where(o =>
             {
                 if (o.EB_CAL_ONCE == 0)
                 {
@@ -33,7 +33,7 @@ namespace MibeLix
                 return common.NightJobCycle(o.EB_CYCLE, o.EB_CYCLE_VECTOR, o.EB_CAL_ONCE) ? true : false;
             }).ToList();
 
-            TDs.ForEach(o =>
+            dueData.ForEach(o =>
             {
                 string jsondata = "";
                 if (func != null)
