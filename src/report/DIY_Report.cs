@@ -26,11 +26,11 @@ namespace MibeLix.DIYReport
 
                 List<DynamicContent.SUB_DOC> parli = Transform.ToList<DynamicContent.SUB_DOC>(ds.GetTable(SqlParse.SqlParse.GetColumnByList(ds, EB_FIELD_LI), null, null, CommandType.Text), null);
 
-                parli = (from o in parli group o by o.EB_FIELD into group1 select group1.FirstOrDefault()).ToList();
+                parli = (from o in parli group o by o.EB_FIELD into fieldGroup select fieldGroup.FirstOrDefault()).ToList();
 
 
                 //将查询出的参数跟系统的进行比较，确定其描述及类型
-                List<EB_REPORT_DIY_PARAM_EXT> longparam_li = new List<EB_REPORT_DIY_PARAM_EXT>();
+                List<EB_REPORT_DIY_PARAM_EXT> param_li = new List<EB_REPORT_DIY_PARAM_EXT>();
                 dynamic.InParam_li.ForEach(o =>
                 {
                     EB_REPORT_DIY_PARAM_EXT param = new EB_REPORT_DIY_PARAM_EXT()
@@ -46,10 +46,10 @@ namespace MibeLix.DIYReport
                         param.EB_DESC = doc.EB_DESC;
                     }
 
-                    longparam_li.Add(param);
+                    param_li.Add(param);
                 });
 
-                return longparam_li;
+                return param_li;
             }
         }
 
@@ -179,29 +179,29 @@ namespace MibeLix.DIYReport
                     trs_li.Add(new TransParams("delete from EB_REPORT_DIY where EB_REPORT_ID = " + SqlParse.SqlParse.ToText(o.EB_REPORT_ID), null, false, "", CommandType.Text));
                     trs_li.Add(new TransParams("delete from EB_REPORT_DIY_PARAM where EB_REPORT_ID = " + SqlParse.SqlParse.ToText(o.EB_REPORT_ID), null, false, "", CommandType.Text));
 
-                    List<dsParams> upd_report_params = new List<dsParams>();
-                    upd_report_params.Add(new dsParams("EB_REPORT_ID)", o.EB_REPORT_ID));
-                    upd_report_params.Add(new dsParams("EB_REPORT_DESC)", o.EB_REPORT_DESC));
-                    upd_report_params.Add(new dsParams("EB_METHOD_ID)", o.EB_METHOD_ID));
-                    upd_report_params.Add(new dsParams("EB_CREATEBY)", o.EB_CREATEBY));
-                    upd_report_params.Add(new dsParams("EB_LASTMODIFYBY)", o.EB_LASTMODIFYBY));
-                    upd_report_params.Add(new dsParams("EB_COLUMN)", o.EB_COLUMN));
+                    List<dsParams> report_params = new List<dsParams>();
+                    report_params.Add(new dsParams("EB_REPORT_ID", o.EB_REPORT_ID));
+                    report_params.Add(new dsParams("EB_REPORT_DESC", o.EB_REPORT_DESC));
+                    report_params.Add(new dsParams("EB_METHOD_ID", o.EB_METHOD_ID));
+                    report_params.Add(new dsParams("EB_CREATEBY", o.EB_CREATEBY));
+                    report_params.Add(new dsParams("EB_LASTMODIFYBY", o.EB_LASTMODIFYBY));
+                    report_params.Add(new dsParams("EB_COLUMN", o.EB_COLUMN));
 
                     trs_li.Add(new TransParams("insert into EB_REPORT_DIY(EB_REPORT_ID,EB_REPORT_DESC,EB_METHOD_ID,EB_CREATEBY,EB_LASTMODIFYBY,EB_COLUMN)" +
-                        "values(?,?,?,?,?,?)", upd_report_params, false, "", CommandType.Text));
+                        "values(?,?,?,?,?,?)", report_params, false, "", CommandType.Text));
 
                 });
 
                 ReportData.report_param.ForEach(o => {
                     List<dsParams> insert_params = new List<dsParams>();
 
-                    insert_params.Add(new dsParams("EB_REPORT_ID)", o.EB_REPORT_ID));
-                    insert_params.Add(new dsParams("EB_KEY)", o.EB_KEY));
-                    insert_params.Add(new dsParams("EB_DESC)", o.EB_DESC));
-                    insert_params.Add(new dsParams("EB_DATATYPE)", o.EB_DATATYPE));
-                    insert_params.Add(new dsParams("EB_CONTRALTYPE)", o.EB_CONTRALTYPE));
-                    insert_params.Add(new dsParams("EB_NECESSARY)", o.EB_NECESSARY));
-                    insert_params.Add(new dsParams("EB_SQL)", o.EB_SQL));
+                    insert_params.Add(new dsParams("EB_REPORT_ID", o.EB_REPORT_ID));
+                    insert_params.Add(new dsParams("EB_KEY", o.EB_KEY));
+                    insert_params.Add(new dsParams("EB_DESC", o.EB_DESC));
+                    insert_params.Add(new dsParams("EB_DATATYPE", o.EB_DATATYPE));
+                    insert_params.Add(new dsParams("EB_CONTRALTYPE", o.EB_CONTRALTYPE));
+                    insert_params.Add(new dsParams("EB_NECESSARY", o.EB_NECESSARY));
+                    insert_params.Add(new dsParams("EB_SQL", o.EB_SQL));
 
                     trs_li.Add(new TransParams("insert into EB_REPORT_DIY_PARAM(EB_REPORT_ID,EB_KEY,EB_DESC,EB_DATATYPE,EB_CONTRALTYPE,EB_NECESSARY,EB_SQL)" +
                         "values(?,?,?,?,?,?,?)", insert_params, false, "", CommandType.Text));

@@ -84,17 +84,17 @@ namespace MibeLix
                 string EB_REPORT_ID = ds.GetStringValue("select EB_REPORT_ID from EB_REPORT_DYNAMIC where EB_REPORT_ID = " + ds.parsetext(data.EB_REPORT_ID));
 
                 List<TransParams> sqls = new List<TransParams>();
-                List<dsParams> column1 = new List<dsParams>() { new dsParams("EB_REPORT_SQL", data.EB_REPORT_SQL) };
+                List<dsParams> sqlParam = new List<dsParams>() { new dsParams("EB_REPORT_SQL", data.EB_REPORT_SQL) };
 
                 if (data.EB_ISNEW)
                 {
                     //执行添加
-                    sqls.Add(new TransParams("insert into EB_REPORT_DYNAMIC(EB_REPORT_ID,EB_REPORT_DESC,EB_REPORT_SQL)values(" + ds.parsetext(data.EB_REPORT_ID) + "," + ds.parsetext(data.EB_REPORT_DESC) + ",?)", column1));
+                    sqls.Add(new TransParams("insert into EB_REPORT_DYNAMIC(EB_REPORT_ID,EB_REPORT_DESC,EB_REPORT_SQL)values(" + ds.parsetext(data.EB_REPORT_ID) + "," + ds.parsetext(data.EB_REPORT_DESC) + ",?)", sqlParam));
                 }
                 else
                 {
                     //执行修改
-                    sqls.Add(new TransParams("update EB_REPORT_DYNAMIC set EB_REPORT_DESC = " + ds.parsetext(data.EB_REPORT_DESC) + ",EB_REPORT_SQL = ? where EB_REPORT_ID = " + ds.parsetext(data.EB_REPORT_ID), column1));
+                    sqls.Add(new TransParams("update EB_REPORT_DYNAMIC set EB_REPORT_DESC = " + ds.parsetext(data.EB_REPORT_DESC) + ",EB_REPORT_SQL = ? where EB_REPORT_ID = " + ds.parsetext(data.EB_REPORT_ID), sqlParam));
                 }
                 //删除列配置信息
                 sqls.Add(new TransParams("delete from EB_REPORT_DYNAMIC_COL where EB_REPORT_ID = " + ds.parsetext(data.EB_REPORT_ID)));
@@ -105,8 +105,8 @@ namespace MibeLix
                     List<char> desc = o.Desc.Where(r => FilterChar.Contains(r.ToString())).ToList();
                     Validation.Validation.CheckExp(desc.Count > 0, o.Field + " 列标题包含非法字符");
 
-                    List<dsParams> column2 = new List<dsParams>() { new dsParams("EB_REPORT_ID", data.EB_REPORT_ID), new dsParams("EB_REPORT_COLOBJ", o.ObjectToJsonString()) };
-                    sqls.Add(new TransParams("insert into EB_REPORT_DYNAMIC_COL(EB_REPORT_ID,EB_REPORT_COLOBJ)values(?,?)", column2));
+                    List<dsParams> colParam = new List<dsParams>() { new dsParams("EB_REPORT_ID", data.EB_REPORT_ID), new dsParams("EB_REPORT_COLOBJ", o.ObjectToJsonString()) };
+                    sqls.Add(new TransParams("insert into EB_REPORT_DYNAMIC_COL(EB_REPORT_ID,EB_REPORT_COLOBJ)values(?,?)", colParam));
                 });
 
                 //如果是新增的报表，再添加菜单项
@@ -242,10 +242,10 @@ namespace MibeLix
                         if (!string.IsNullOrEmpty(o.DropDownSql))
                         {
                             o.DropDownList = new List<DropDownItem>();
-                            DataTable dt2 = ds.GetTable(o.DropDownSql);
-                            for (int i = 0; i < dt2.Rows.Count; i++)
+                            DataTable dropDown = ds.GetTable(o.DropDownSql);
+                            for (int i = 0; i < dropDown.Rows.Count; i++)
                             {
-                                o.DropDownList.Add(new DropDownItem() { key = dt2.Rows[i][0].ToString(), value = dt2.Rows[i][1].ToString() });
+                                o.DropDownList.Add(new DropDownItem() { key = dropDown.Rows[i][0].ToString(), value = dropDown.Rows[i][1].ToString() });
                             }
                         }
                         o.DropDownSql = "";
@@ -461,20 +461,20 @@ namespace MibeLix
         {
             var sumli = li.Where(o => o.RightSumGroup != "" && (o.Type == MType.Int || o.Type == MType.Decimal))
                 .GroupBy(o => o.RightSumGroup)
-                .Where(r => r.Count() > 1 && !string.IsNullOrEmpty(r.Key)).Select(r => r).ToList();
+                .Where(r => r.Count() > 1 && !string.IsNullOrEmpty(r.Key)).ToList();
             foreach (var item in sumli)
             {
                 dt.Columns.Add(item.Key, Type.GetType("System.String"));
             }
-            string ch = "";
+            string crossTotal = "";
             if (CrossField.Count > 1)
             {
                 foreach (var r in CrossField)
                 {
-                    ch = ch + r + ",";
+                    crossTotal = crossTotal + r + ",";
                 }
-                ch = "(" + ch.Substring(0, ch.Length - 1) + ")合计";
-                dt.Columns.Add(ch, Type.GetType("System.String"));
+                crossTotal = "(" + crossTotal.Substring(0, crossTotal.Length - 1) + ")合计";
+                dt.Columns.Add(crossTotal, Type.GetType("System.String"));
             }
 
             var botli = li.Where(o => o.BottomSum).ToList();
@@ -489,8 +489,7 @@ namespace MibeLix
 
                     foreach (var r in item)
                     {
-                        ColumnsData data = r;
-                        result += dt.Rows[i][data.Desc] == DBNull.Value ? 0 : Convert.ToDecimal(dt.Rows[i][data.Desc]);
+                        result += dt.Rows[i][r.Desc] == DBNull.Value ? 0 : Convert.ToDecimal(dt.Rows[i][r.Desc]);
                     }
                     dt.Rows[i][item.Key] = result;
 
@@ -505,18 +504,16 @@ namespace MibeLix
                     {
                         r += dt.Rows[i][item] == DBNull.Value ? 0 : Convert.ToDecimal(dt.Rows[i][item]);
                     }
-                    dt.Rows[i][ch] = r;
-                    botrow[ch] = (botrow[ch] == DBNull.Value ? 0 : Convert.ToDecimal(botrow[ch])) + r;
+                    dt.Rows[i][crossTotal] = r;
+                    botrow[crossTotal] = (botrow[crossTotal] == DBNull.Value ? 0 : Convert.ToDecimal(botrow[crossTotal])) + r;
                 }
                 //列合计
                 if (botli.Count > 0)
                 {
                     foreach (var item in botli)
                     {
-                        ColumnsData data = item;
-
-                        botrow[data.Desc] = (botrow[data.Desc] == DBNull.Value ? 0 : Convert.ToDecimal(botrow[data.Desc]))
-                            + (dt.Rows[i][data.Desc] == DBNull.Value ? 0 : Convert.ToDecimal(dt.Rows[i][data.Desc]));
+                        botrow[item.Desc] = (botrow[item.Desc] == DBNull.Value ? 0 : Convert.ToDecimal(botrow[item.Desc]))
+                            + (dt.Rows[i][item.Desc] == DBNull.Value ? 0 : Convert.ToDecimal(dt.Rows[i][item.Desc]));
                     }
                 }
             }
@@ -622,12 +619,12 @@ namespace MibeLix
             DataTable dt = ds.GetTable(@"select XF_MDDATAACCESS.* from xf_staff, XF_MDDATAACCESS where xf_staff.xf_dataaccessid = XF_MDDATAACCESS.XF_DATAACCESSID " +
                     " and xf_staff.xf_staffcode = " + ds.parsetext(staffcode));
 
-            DataTable dt1 = ds.GetTable("select * from EB_REPORT_DYNAMIC_COL where EB_REPORT_ID = " + ds.parsetext(EB_REPORT_ID));
+            DataTable colTable = ds.GetTable("select * from EB_REPORT_DYNAMIC_COL where EB_REPORT_ID = " + ds.parsetext(EB_REPORT_ID));
             //生成集合
             List<ColumnsData> ColData_li = new List<ColumnsData>();
-            for (int i = 0; i < dt1.Rows.Count; i++)
+            for (int i = 0; i < colTable.Rows.Count; i++)
             {
-                ColData_li.Add(dt1.Rows[i]["EB_REPORT_COLOBJ"].ToString().JsonToObject<ColumnsData>());
+                ColData_li.Add(colTable.Rows[i]["EB_REPORT_COLOBJ"].ToString().JsonToObject<ColumnsData>());
             }
 
             for (int j = 0; j < dt.Rows.Count; j++)
@@ -646,7 +643,7 @@ namespace MibeLix
                     }
                 }
 
-                SubCondition subCon = new SubCondition() { toParentLogic = MLogic.And, l_Condition = li as List<MemoryCondition> };
+                SubCondition subCon = new SubCondition() { toParentLogic = MLogic.And, l_Condition = li };
                 //只有添加实际查询条件时才添加实际
                 if (subCon.l_Condition.Count > 0)
                 {
@@ -673,8 +670,7 @@ namespace MibeLix
 
         private static MemoryCondition ColPermit_61(string colname, string value)
         {
-            MemoryCondition mcli = new MemoryCondition() { Field = colname, Logic = MLogic.And, Operator = MOperator.Include, Type = MType.Text, value = value };
-            return mcli;
+            return new MemoryCondition() { Field = colname, Logic = MLogic.And, Operator = MOperator.Include, Type = MType.Text, value = value };
         }
         #endregion
 
