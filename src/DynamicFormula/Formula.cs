@@ -125,7 +125,7 @@ namespace MibeLix.DynamicFormula
         /// 传入单组数据进行测算
         /// </summary>
         /// <param name="param">传入单组数据</param>
-        public static void gfgf(object param)
+        public static void Estimate(object param)
         {
             List<PromoObj> formula_obj = new List<PromoObj>();
 

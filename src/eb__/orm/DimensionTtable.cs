@@ -117,11 +117,11 @@ namespace MibeLix
             var weeklimit = 7 - (fd - 1);
             var newday = day - weeklimit;
             newday = newday > 0 ? newday : 1;
-            int WeekOfMonth = newday % 7 == 0 ? newday / 7 - 1 : newday / 7;
-            WeekOfMonth += 1;
-            WeekOfMonth += day > weeklimit ? 1 : 0;
+            int WeekOfYear = newday % 7 == 0 ? newday / 7 - 1 : newday / 7;
+            WeekOfYear += 1;
+            WeekOfYear += day > weeklimit ? 1 : 0;
 
-            return WeekOfMonth;
+            return WeekOfYear;
         }
         /// <summary>
         /// 获取周几
@@ -220,19 +220,19 @@ namespace MibeLix
         public static String GetAtomFromBirthday(DateTime birthday)
         {
 
-            float brithInt = 0.00f;
+            float birthValue = 0.00f;
 
             if (birthday.Month == 1 && birthday.Day < 20)
             {
 
-                brithInt = float.Parse(string.Format("13.{0:00}", birthday.Day));
+                birthValue = float.Parse(string.Format("13.{0:00}", birthday.Day));
 
             }
 
             else
             {
 
-                brithInt = float.Parse(string.Format("{0}.{1:00}", birthday.Month, birthday.Day));
+                birthValue = float.Parse(string.Format("{0}.{1:00}", birthday.Month, birthday.Day));
 
             }
 
@@ -253,19 +253,19 @@ namespace MibeLix
             };
 
             //默认值
-            string atom = "未知星座";
+            string constellation = "未知星座";
 
             for (int i = 0; i < days.Length - 1; i++)
             {
-                if (days[i] <= brithInt && days[i + 1] > brithInt)
+                if (days[i] <= birthValue && days[i + 1] > birthValue)
                 {
 
-                    atom = constellations[i];
+                    constellation = constellations[i];
                     break;
                 }
 
             }
-            return atom;
+            return constellation;
         }
         
     }
