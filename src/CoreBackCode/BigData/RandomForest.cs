@@ -17,7 +17,7 @@ namespace MibeLix.BigData
     /// </summary>
     public class RandomForest
     {
-        #region Atg
+        #region 属性
         /// <summary>
         /// 特征占比
         /// </summary>
@@ -93,7 +93,7 @@ namespace MibeLix.BigData
             OutOfBag = item.ExtractedData;          //超出数据
             Sample = item.RemainingData;            //补集 训练集
 
-            ForecastFeature = _ForecastFeature; ;       //预测特征
+            ForecastFeature = _ForecastFeature;       //预测特征
             ForecastType = _ForecastType;      //预测类型
             TreeCount = _TreeCount;                  //需要生成的数量
             CandidateCount = _TreeCount;             //特征数量比率，减少部分特征
@@ -203,10 +203,10 @@ namespace MibeLix.BigData
                         randomlist.ForEach(o =>
                         {
                             //删除当前随机删除的值
-                            var valuelist1 = f.FeatureValues.Where(r => (r.ValueDesci) != o[f.FeatureName].ToString()).ToList();
+                            var otherValues = f.FeatureValues.Where(r => (r.ValueDesci) != o[f.FeatureName].ToString()).ToList();
                             var rnd = random.Value;
                             //列添加随机的值
-                            o[f.FeatureName] = valuelist1[rnd.Next(0, valuelist1.Count)].ValueDesci;
+                            o[f.FeatureName] = otherValues[rnd.Next(0, otherValues.Count)].ValueDesci;
 
                         });
                     }
@@ -260,11 +260,11 @@ namespace MibeLix.BigData
                     Value = oob_li.Sum(o => Convert.ToDouble(o[f.FeatureName])) //求特征和
                 });
             });
-            var SumFreatureOOB = ov_li.Sum(o => o.Value); //求所有特征和
+            var SumFeatureOOB = ov_li.Sum(o => o.Value); //求所有特征和
             //计算特征和百分比
             ov_li.ForEach(o =>
 
-              o.Ratio = Math.Abs(Math.Round(SumFreatureOOB == 0 ? 0 : ((o.Value / SumFreatureOOB) * 100), 2))
+              o.Ratio = Math.Abs(Math.Round(SumFeatureOOB == 0 ? 0 : ((o.Value / SumFeatureOOB) * 100), 2))
             );
 
             tree_li = treeli.OrderBy(o => o.accuracy).Take(TreeCount).ToList(); //提取前N颗树
@@ -318,7 +318,7 @@ namespace MibeLix.BigData
                     }
                     else
                     {
-                        value = Convert.ToDouble(value + Convert.ToDouble(Math.Abs(Convert.ToDouble(fv) - Convert.ToDouble(o[ForecastFeature]))));
+                        value += Math.Abs(Convert.ToDouble(fv) - Convert.ToDouble(o[ForecastFeature]));
                     }
                 }
             });
@@ -332,8 +332,7 @@ namespace MibeLix.BigData
         /// <returns>预测值</returns>
         public object Forecast(Dictionary<string, object> obj)
         {
-            var item = obj;
-            CheckSample(item);
+            CheckSample(obj);
             var Result_li = new List<dynamic>();
 
             Features.ForEach(o =>
@@ -395,8 +394,7 @@ namespace MibeLix.BigData
         /// <returns>预测值</returns>
         public List<ProbabilityResult> ProbabilityForecast(Dictionary<string, object> obj)
         {
-            var item = obj;
-            CheckSample(item);
+            CheckSample(obj);
             if (ForecastType == 0)
             {
 
@@ -542,21 +540,21 @@ namespace MibeLix.BigData
                 dic.Add(o.FeatureName, t);
             });
 
-            var kp = new KeyValuePair<string, double>();
+            var best = new KeyValuePair<string, double>();
             if (ForecastType == 0)
             {
-                kp = dic.OrderByDescending(o => o.Value).FirstOrDefault();
+                best = dic.OrderByDescending(o => o.Value).FirstOrDefault();
             }
             else
             {
-                kp = dic.OrderBy(o => o.Value).FirstOrDefault();
+                best = dic.OrderBy(o => o.Value).FirstOrDefault();
             }
 
             // 当前选择特征
-            var CurFeature = CurrentFeatures.Where(o => o.FeatureName == kp.Key).FirstOrDefault();
+            var CurFeature = CurrentFeatures.Where(o => o.FeatureName == best.Key).FirstOrDefault();
 
             //剩余特征
-            var FixFeatures = CurrentFeatures.Where(o => o.FeatureName != kp.Key).ToList();
+            var FixFeatures = CurrentFeatures.Where(o => o.FeatureName != best.Key).ToList();
 
             //通过所选择值划分样
             CurFeature.FeatureValues.ForEach(o =>
@@ -651,7 +649,7 @@ namespace MibeLix.BigData
 
             GroupSubset.ForEach(o =>
             {
-                SubEntropy += ((double)o.SampleList.Count() / (double)Sample.Count()) * Entropy(o.SampleList, ForecastFeature);
+                SubEntropy += ((double)o.SampleList.Count() / Sample.Count()) * Entropy(o.SampleList, ForecastFeature);
             });
             var gain = entropy - SubEntropy;
             var info = gain / Entropy(Sample, GroupSubset);
@@ -669,7 +667,7 @@ namespace MibeLix.BigData
         public double C45_LSE(List<Dictionary<string, object>> Sample, Feature fv, string TargetFeature)
         {
             var GroupSubset = GetFeatureSet(Sample, fv);
-            double subtaotal = 0;
+            double subtotal = 0;
             GroupSubset.ForEach(o =>
             {
 
@@ -683,11 +681,11 @@ namespace MibeLix.BigData
 
                 //方差和
                 var lse = Math.Sqrt(sublse - (o.SampleList.Count() * Math.Pow(mean, 2)));
-                subtaotal += lse;
+                subtotal += lse;
 
             });
 
-            return subtaotal;
+            return subtotal;
         }
 
         /// <summary>
@@ -727,7 +725,7 @@ namespace MibeLix.BigData
             double shang = 0;
             dv.ForEach(o =>
             {
-                var shang_ql = (double)o.ValueCount / (double)(Sample.Count());
+                var shang_ql = (double)o.ValueCount / Sample.Count();
                 shang += shang_ql * Math.Log(shang_ql, 2);
             });
             var result = -shang;
@@ -746,7 +744,7 @@ namespace MibeLix.BigData
             double shang = 0;
             li.ForEach(o =>
             {
-                var shang_ql = (double)o.SampleList.Count() / (double)(Sample.Count());
+                var shang_ql = (double)o.SampleList.Count() / Sample.Count();
                 shang += shang_ql * Math.Log(shang_ql, 2);
             });
             var result = -shang;
@@ -797,9 +795,9 @@ namespace MibeLix.BigData
                         fv.FeatureMin = Sample.Min(o => Convert.ToDouble(o[key]));
                         fv.FeatureMax = Sample.Max(o => Convert.ToDouble(o[key]));
                         fv.FeatureType = 1;         //值为数值,进行分段
-                        var item2 = new { fv_li = new List<FeatureValue>() };
-                        var Valueli = Discretization(Sample, key, false);
-                        if (Valueli == null)
+                        var fv_li = new List<FeatureValue>();
+                        var cutPoints = Discretization(Sample, key, false);
+                        if (cutPoints == null)
                         {
                             var fvo = new FeatureValue();
                             var md_li = new List<MemoryCondition>();
@@ -812,12 +810,12 @@ namespace MibeLix.BigData
                             });
                             fvo.ValueDesci = "0|0";
                             fvo.md_li = md_li;
-                            item2.fv_li.Add(fvo);
+                            fv_li.Add(fvo);
                         }
                         else
                         {
                             double last = double.MinValue; //记录当前的前一个数值
-                            Valueli.ForEach(o =>
+                            cutPoints.ForEach(o =>
                             {
                                 var fvo = new FeatureValue();
                                 var md_li = new List<MemoryCondition>();
@@ -845,7 +843,7 @@ namespace MibeLix.BigData
                                     fvo.ValueDesci = "|" + o;
                                 }
                                 fvo.md_li = md_li;
-                                item2.fv_li.Add(fvo);
+                                fv_li.Add(fvo);
                                 last = o;
                             });
 
@@ -861,9 +859,9 @@ namespace MibeLix.BigData
                             });
                             lastfvo.ValueDesci = last + "|";
                             lastfvo.md_li = last_md_li;
-                            item2.fv_li.Add(lastfvo);
+                            fv_li.Add(lastfvo);
                         }
-                        fv.FeatureValues = item2.fv_li;
+                        fv.FeatureValues = fv_li;
 
                     }
                     Features.Add(fv);
@@ -880,7 +878,7 @@ namespace MibeLix.BigData
         /// <returns></returns>
         public SplitData DataExtraction(List<Dictionary<string, object>> CurrentSample)
         {
-            var RemainingData = CurrentSample.Where(o => true).ToList();
+            var RemainingData = CurrentSample.ToList();
             var ExtractedData = new List<Dictionary<string, object>>();
 
             var Size = Convert.ToInt32(RemainingData.Count * OutBagPercent);
@@ -965,8 +963,8 @@ namespace MibeLix.BigData
                         var CutSet1 = Sample.Where(r => Convert.ToDouble(r[FeatureName]) < Convert.ToDouble(o[FeatureName])).ToList();  //通过分割点产生的子集
                         var CutSet2 = Sample.Where(r => Convert.ToDouble(r[FeatureName]) >= Convert.ToDouble(o[FeatureName])).ToList();
                         //子集熵
-                        var sub1 = ((double)CutSet1.Count() / (double)Sample.Count()) * Entropy(CutSet1, ForecastFeature);
-                        var sub2 = ((double)CutSet2.Count() / (double)Sample.Count()) * Entropy(CutSet2, ForecastFeature);
+                        var sub1 = ((double)CutSet1.Count() / Sample.Count()) * Entropy(CutSet1, ForecastFeature);
+                        var sub2 = ((double)CutSet2.Count() / Sample.Count()) * Entropy(CutSet2, ForecastFeature);
 
                         var gain = CurrentEntropy - (sub1 + sub2);  //信息增益
 
@@ -984,31 +982,31 @@ namespace MibeLix.BigData
             else
             {
                 var OrderSample = Sample.OrderBy(o => Convert.ToDouble(o[FeatureName])).ThenBy(o => Convert.ToDouble(o[ForecastFeature])).ToList();
-                double SubTao = double.MinValue;//记录前一个,目标值
-                double SubTaoc = double.MinValue;//记录前一个,分类属性
+                double lastTarget = double.MinValue;//记录前一个,目标值
+                double lastCut = double.MinValue;//记录前一个,分类属性
                 for (int i = 0; i < OrderSample.Count; i++)
                 {
-                    var Stao = Convert.ToDouble(OrderSample[i][ForecastFeature]);
-                    var Staoc = Convert.ToDouble(OrderSample[i][FeatureName]);
+                    var target = Convert.ToDouble(OrderSample[i][ForecastFeature]);
+                    var cut = Convert.ToDouble(OrderSample[i][FeatureName]);
 
-                    if (SubTao == double.MinValue)
+                    if (lastTarget == double.MinValue)
                     {
-                        SubTao = Stao;
+                        lastTarget = target;
                     }
-                    if (SubTaoc == double.MinValue)
+                    if (lastCut == double.MinValue)
                     {
-                        SubTaoc = Staoc;
+                        lastCut = cut;
                     }
-                    if (SubTaoc == double.MinValue)
+                    if (lastCut == double.MinValue)
                     {
                         continue;
                     }
-                    if ((SubTaoc != Staoc) && (SubTao != Stao))
+                    if ((lastCut != cut) && (lastTarget != target))
                     {
                         var CutSet1 = Sample.Where(r => Convert.ToDouble(r[FeatureName]) < Convert.ToDouble(OrderSample[i][FeatureName])).ToList();  //通过分割点产生的子集
                         var CutSet2 = Sample.Where(r => Convert.ToDouble(r[FeatureName]) >= Convert.ToDouble(OrderSample[i][FeatureName])).ToList();
 
-                        var subtaotal = 0d;
+                        var subtotal = 0d;
 
 
                         //Threshold优化（方差）
@@ -1020,7 +1018,7 @@ namespace MibeLix.BigData
                         });
                         var lse_left = Math.Sqrt(left_sublse - (CutSet1.Count() * Math.Pow(left_avg, 2)));
 
-                        subtaotal += lse_left;
+                        subtotal += lse_left;
 
 
                         //平均值
@@ -1032,19 +1030,19 @@ namespace MibeLix.BigData
                         });
                         var lse_right = Math.Sqrt(right_sublse - (CutSet2.Count() * Math.Pow(right_avg, 2)));
 
-                        subtaotal += lse_right;
+                        subtotal += lse_right;
 
 
                         D_li.Add(new DiscretizationObj()
                         {
 
-                            Value = subtaotal,
+                            Value = subtotal,
                             CutPoint = Convert.ToDouble(OrderSample[i][FeatureName])
                         });
 
                     }
-                    SubTao = Stao;
-                    SubTaoc = Staoc;
+                    lastTarget = target;
+                    lastCut = cut;
                 }
             }
             var item = ForecastType == 0 ? D_li.OrderByDescending(o => o.Value).FirstOrDefault() : D_li.OrderBy(o => o.Value).FirstOrDefault();
@@ -1056,15 +1054,15 @@ namespace MibeLix.BigData
 
                 if (!IsFinal)
                 {
-                    var d1 = Discretization(cutsample1, FeatureName, true);
-                    var d2 = Discretization(cutsample2, FeatureName, true);
-                    if (d1 != null)
+                    var leftCuts = Discretization(cutsample1, FeatureName, true);
+                    var rightCuts = Discretization(cutsample2, FeatureName, true);
+                    if (leftCuts != null)
                     {
-                        cut_li.AddRange(d1);
+                        cut_li.AddRange(leftCuts);
                     }
-                    if (d2 != null)
+                    if (rightCuts != null)
                     {
-                        cut_li.AddRange(d2);
+                        cut_li.AddRange(rightCuts);
                     }
                 }
             }
