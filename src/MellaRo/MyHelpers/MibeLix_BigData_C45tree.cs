@@ -147,9 +147,8 @@ namespace MibeLix.BigData
                 var maxint = Convert.ToInt32(o.Range.Max);
                 var clone_oob_dic_li = common.ObjDeepClone(oob_dic_li);
                 var errcount = 0;
-                clone_oob_dic_li.ForEach(m =>
+                clone_oob_dic_li.ForEach(clone_sample =>
                 {
-                    var clone_sample = m;
                     if (o.Nature == DecisionVariableKind.Discrete)
                     {
                         var pair_li = DiscreteBook.Columns[o.Name].Mapping.Where(r => r.Key != clone_sample[o.Name].ToString()).ToList(); //把正確值之外的內容都儲存起來

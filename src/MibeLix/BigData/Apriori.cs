@@ -192,12 +192,12 @@ namespace MibeLix.BigData
                     };
                 }).ToList();
 
-            var tmpFrequent = GetDeepFrequent(L1Frequent.Where(o => o.support >= this.MinSupport).ToList());//产生频繁集组合(已过滤支持度)
+            GetDeepFrequent(L1Frequent.Where(o => o.support >= this.MinSupport).ToList());//产生频繁集组合(已过滤支持度)
 
-            List<EventSet> tmp = new List<EventSet>();
+            List<EventSet> rules = new List<EventSet>();
             //每层的频繁集都产生关联，前项取该频繁集的全部真子集
-            this.TotalFrequent.AsParallel().ForAll(o => GetSubSet(this.TotalFrequent.Where(r => r.ItemNameSet.Count < o.ItemNameSet.Count && r.ItemNameSet.All(n => o.ItemNameSet.Contains(n))).ToList(), o, tmp));//计算可靠度
-            this.Result = tmp.Where(o => o.confidence >= this.MinConfidence).GroupBy(o => string.Join("|", o.Frequent) + ">" + string.Join("|", o.EventA)).Select(g => g.First()).ToList();//过滤可靠度，去掉重复的关联
+            this.TotalFrequent.AsParallel().ForAll(o => GetSubSet(this.TotalFrequent.Where(r => r.ItemNameSet.Count < o.ItemNameSet.Count && r.ItemNameSet.All(n => o.ItemNameSet.Contains(n))).ToList(), o, rules));//计算可靠度
+            this.Result = rules.Where(o => o.confidence >= this.MinConfidence).GroupBy(o => string.Join("|", o.Frequent) + ">" + string.Join("|", o.EventA)).Select(g => g.First()).ToList();//过滤可靠度，去掉重复的关联
 
             return this.Result;
         }
@@ -255,8 +255,8 @@ namespace MibeLix.BigData
                 .Where(n => Convert.ToString(n, 2).Count(c => c == '1') == TrySet.Count - 1)
                 .Select(o => Enumerable.Range(0, TrySet.Count).Where(r => (o & (1 << r)) != 0).Select(n => TrySet[n]).ToList()//求得对应的商品 
                 ).ToList();
-            var FrequechList = Frequent.Where(o => o.ItemNameSet.All(n => TrySet.Contains(n))).ToList().Select(r => r.ItemNameSet).ToList();//获取所有包含TrySet的商品并抽出商品列
-            if (keyList.Count() == FrequechList.Count())//所有频繁集子集都包含在TrySet的集合数即为正确
+            var FrequentList = Frequent.Where(o => o.ItemNameSet.All(n => TrySet.Contains(n))).ToList().Select(r => r.ItemNameSet).ToList();//获取所有包含TrySet的商品并抽出商品列
+            if (keyList.Count() == FrequentList.Count())//所有频繁集子集都包含在TrySet的集合数即为正确
                 return true;
             else
                 return false;
@@ -272,8 +272,8 @@ namespace MibeLix.BigData
             if (Frequent != null)
                 Frequent.ForEach(o =>
                 {
-                    var EventA_Count = Convert.ToDouble(RootFrequent.SetCount);
-                    var Frequent_Count = Convert.ToDouble(o.SetCount);
+                    var frequentCount = Convert.ToDouble(RootFrequent.SetCount);
+                    var eventACount = Convert.ToDouble(o.SetCount);
                     var EventB_li = RootFrequent.ItemNameSet.Except(o.ItemNameSet).ToList();//出去频繁集的item剩下的项目产生关联
 
                     var EventB = this.TotalFrequent.Where(r => r.ItemNameSet.Count == EventB_li.Count && r.ItemNameSet.All(n => EventB_li.Contains(n))).FirstOrDefault();//取出事件B的对象
@@ -284,11 +284,11 @@ namespace MibeLix.BigData
                             Frequent = RootFrequent.ItemNameSet,//频繁项目
                             EventA = o.ItemNameSet,
                             EventB = EventB_li,
-                            EventA_Count = Frequent_Count,
-                            Frequent_Count = EventA_Count,
-                            confidence = EventA_Count / Frequent_Count,
+                            EventA_Count = eventACount,
+                            Frequent_Count = frequentCount,
+                            confidence = frequentCount / eventACount,
                             support = RootFrequent.support,
-                            lift = EventA_Count * this.TotalEvent / (Frequent_Count * EventB.SetCount)
+                            lift = frequentCount * this.TotalEvent / (eventACount * EventB.SetCount)
                         });
                     if (o.ChildrenFrequent != null)//有父关联继续寻找
                         this.GetSubSet(o.ChildrenFrequent, RootFrequent, EventList);

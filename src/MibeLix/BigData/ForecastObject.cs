@@ -69,10 +69,10 @@ namespace MibeLix.BigData
                 string newstr = "";
                 featurelist.ForEach(r =>
                 {
-                    var descidr = FieldDesci.Where(n => n["FIELD"].ToString() == r).FirstOrDefault();
-                    if (descidr != null)
+                    var descRow = FieldDesci.Where(n => n["FIELD"].ToString() == r).FirstOrDefault();
+                    if (descRow != null)
                     {
-                        newstr += descidr["DESCI"].ToString() + " ";
+                        newstr += descRow["DESCI"].ToString() + " ";
                     }
                     else
                     {

@@ -183,14 +183,14 @@ namespace MibeLix.BigData
                 o.Accuracy = Math.Round(Sample.Sum(r => Math.Abs(Convert.ToDouble(r[o.ForecastFeature].ToString()) - Forecast(r, o.ForecastFeature))) / Convert.ToDouble(Sample.Count), 2);
                 //取各个特征的重要性
                 List<OOBValue> oobvalue_li = new List<OOBValue>();
-                double sb = o.Coefficient.Sum(n => Math.Abs(n));
+                double weightSum = o.Coefficient.Sum(n => Math.Abs(n));
                 for (int i = 0; i < dt.Columns.Count; i++)
                 {
                     oobvalue_li.Add(new OOBValue()
                     {
                         FeatureName = dt.Columns[i].ColumnName,
                         Value = Math.Abs(o.Coefficient[i]),
-                        Ratio = Math.Round(Math.Abs(o.Coefficient[i] / sb), 2)
+                        Ratio = Math.Round(Math.Abs(o.Coefficient[i] / weightSum), 2)
                     });
                 }
                 o.oobvalue_li = oobvalue_li.OrderByDescending(r => r.Value).ToList();
@@ -309,11 +309,11 @@ namespace MibeLix.BigData
         {
             dic = InitSample(dic);
             List<double> dou_li = new List<double>();
-            foreach (string ss in Features)
+            foreach (string feature in Features)
             {
-                if (dic.Keys.Contains(ss))
+                if (dic.Keys.Contains(feature))
                 {
-                    dou_li.Add(Convert.ToDouble(dic[ss]));
+                    dou_li.Add(Convert.ToDouble(dic[feature]));
                 }
                 else
                 {
@@ -339,13 +339,13 @@ namespace MibeLix.BigData
             //读取默认数据列表
             EB_DEFAULT_DATA.ForEach(r =>
             {
-                SampleSet ss = SV.Sample_Li.Where(m => m.SampleGroup_id == r.SampleGroup_id).FirstOrDefault();
-                if (ss != null)
+                SampleSet sampleSet = SV.Sample_Li.Where(m => m.SampleGroup_id == r.SampleGroup_id).FirstOrDefault();
+                if (sampleSet != null)
                 {
                     //函数加载特征数据
-                    if (ss.SampleList != null && ss.SampleList.Count > 0)
+                    if (sampleSet.SampleList != null && sampleSet.SampleList.Count > 0)
                     {
-                        Dictionary<string, object> dic_one = func(ss.SampleGroup_id, ss.SampleList).FirstOrDefault() ?? new Dictionary<string, object>();
+                        Dictionary<string, object> dic_one = func(sampleSet.SampleGroup_id, sampleSet.SampleList).FirstOrDefault() ?? new Dictionary<string, object>();
                         foreach (KeyValuePair<string, object> kv in dic_one)
                         {
                             //剔除主键
@@ -388,28 +388,28 @@ namespace MibeLix.BigData
             Org_Sample.ForEach(o =>
             {
                 //通过样本数据预测相应值
-                double dou = Forecast(ForecastFeature[0], o, func);
+                double orgValue = Forecast(ForecastFeature[0], o, func);
 
                 Dictionary<string, object> dic = Sample.Where(r => r[EB_SAMPLE_PK].ToString() == o.PK).FirstOrDefault();
-                double dou2 = Forecast(dic, ForecastFeature[0]);
+                double sampleValue = Forecast(dic, ForecastFeature[0]);
 
                 //不相等时候，找出样本差别
-                if (dou != dou2)
+                if (orgValue != sampleValue)
                 {
                     SampleView sv = new SampleView();
                     sv.PK = o.PK;
                     //计算当前特征值
                     var SV_Dic = SV_TO_DIC(ForecastFeature[0], o, func);
-                    List<double> dou_li = DIC_TO_DOUBLE(SV_Dic);
-                    List<double> dou_li2 = DIC_TO_DOUBLE(dic);
+                    List<double> orgValues = DIC_TO_DOUBLE(SV_Dic);
+                    List<double> sampleValues = DIC_TO_DOUBLE(dic);
                     for (int i = 0; i < Features.Count; i++)
                     {
-                        if (dou_li[i] != dou_li2[i])
+                        if (orgValues[i] != sampleValues[i])
                         {
                             sv.Sample_Li.Add(new SampleSet()
                             {
                                 SampleGroup_id = Features[i],
-                                SampleGroup_desc = "ORG：" + dou_li[i] + " | SAMPLE：" + dou_li2[i]
+                                SampleGroup_desc = "ORG：" + orgValues[i] + " | SAMPLE：" + sampleValues[i]
                             });
                         }
                     }
