@@ -202,7 +202,7 @@ namespace MibeLix.Tests
         [Fact]
         public void AnalysisHelpers()
         {
-            Assert.Equal(0.25, AIhelper.Basedd(15, 10, 20));
+            Assert.Equal(0.25, AIhelper.MinMaxNormalize(15, 10, 20));
             Assert.Equal(2, AIhelper.Z_score(new List<double> { 2, 4, 4, 4, 5, 5, 7, 9 }), 6);
             Assert.Equal("计算标准分的数据集合数量为0", Assert.Throws<Exception>(() => AIhelper.Z_score(new List<double>())).Message);
 

@@ -7,7 +7,7 @@ namespace MibeLix
 {
     public class Z_Score
     {
-        public double Meiosis { get; set; }
+        public double Minimum { get; set; }
         public double Denominator { get; set; }
     }
 
@@ -17,12 +17,12 @@ namespace MibeLix
         /// 线性函数数据标准化
         /// </summary>
         /// <param name="CurValue"></param>
-        /// <param name="Meiosis">极小值</param>
+        /// <param name="Minimum">极小值</param>
         /// <param name="Denominator">极大值-极小值</param>
         /// <returns></returns>
-        public static double Basedd(double CurValue, double Meiosis, double Denominator)
+        public static double MinMaxNormalize(double CurValue, double Minimum, double Denominator)
         {
-            return (CurValue - Meiosis) / Denominator;
+            return (CurValue - Minimum) / Denominator;
         }
         public static double Z_score(List<double> li)
         {
@@ -31,12 +31,12 @@ namespace MibeLix
                 throw new Exception("计算标准分的数据集合数量为0");
             }
             double avg = li.Average();
-            double main = 0;
+            double squareSum = 0;
             li.ForEach(o =>
             {
-                main += Math.Pow(o - avg, 2);
+                squareSum += Math.Pow(o - avg, 2);
             });
-            return Math.Sqrt(main / li.Count);
+            return Math.Sqrt(squareSum / li.Count);
         }
 
         /// <summary>
@@ -54,8 +54,8 @@ namespace MibeLix
             {
                 //结果是新的行，不改动主表；同名列保留主表的值
                 dic = new Dictionary<string, object>(dic);
-                var linner = i.FirstOrDefault();
-                if (linner == null)
+                var innerRow = i.FirstOrDefault();
+                if (innerRow == null)
                 {
                     if (first != null)
                     {
@@ -68,7 +68,7 @@ namespace MibeLix
                 }
                 else
                 {
-                    foreach (var col in linner)
+                    foreach (var col in innerRow)
                     {
                         if (col.Key == pk || dic.ContainsKey(col.Key)) { continue; }
                         dic.Add(col.Key, col.Value);
@@ -99,13 +99,13 @@ namespace MibeLix
                 return new FieldDefault<string, object>(o, sample == null ? null : common.GetDefaultFromType(sample.GetType()));
 
             }).ToList();
-            var plist = li.GroupBy(o => o[GroupField].ToString()).ToList();
+            var groups = li.GroupBy(o => o[GroupField].ToString()).ToList();
             var crossli = li.GroupBy(o => o[CrossField].ToString()).Select(r => r.Key).ToList();
-            plist.ForEach(o =>
+            groups.ForEach(o =>
             {
                 Dictionary<string, object> row = new Dictionary<string, object>();
                 row.Add(GroupField, o.Key);
-                var grouopcross = o.ToList();
+                var groupRows = o.ToList();
                 crossli.ForEach(r =>
                 {
                     var key = r;
@@ -113,7 +113,7 @@ namespace MibeLix
                     {
                         key = CrossField + "|" + r;
                     }
-                    var matchdata = grouopcross.Where(k => k[CrossField].ToString() == r).FirstOrDefault();
+                    var matchdata = groupRows.Where(k => k[CrossField].ToString() == r).FirstOrDefault();
                     if (matchdata != null)
                     {
                         value_li.ForEach(m =>
@@ -159,15 +159,15 @@ namespace MibeLix
             }
             else if (type == typeof(double))
             {
-                return double.Parse("0");
+                return 0d;
             }
             else if (type == typeof(decimal))
             {
-                return decimal.Parse("0");
+                return 0m;
             }
             else if (type == typeof(int))
             {
-                return int.Parse("0");
+                return 0;
             }
             else if (type == typeof(DateTime))
             {

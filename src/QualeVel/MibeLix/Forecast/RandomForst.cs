@@ -22,7 +22,7 @@ namespace MibeLix.Forecast
     {
         public string Target { get; set; }
 
-        public static void fff()
+        public static void CountAttributes()
         {
             using (MibeLix.DataAccess da = new DataAccess())
             {
@@ -64,7 +64,6 @@ namespace MibeLix.Forecast
         public void Continuous(List<Dictionary<string, object>> dicli)
         {
             dicli.OrderBy(o => (decimal)o["id"]).ThenBy(o => (string)o[Target]).ToList();
-            string ttt = "";
             dicli.ForEach(o => { 
 
 
@@ -152,7 +151,6 @@ namespace MibeLix.Forecast
             for (int i = 1; i <= near; i++)
             {
                 int l_cut = i;
-                int r_cut = count - i + 1;
                 List<int> F_El = new List<int>();
                 for (int j = 0; j < count; j++)
                 {

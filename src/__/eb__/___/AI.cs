@@ -189,12 +189,12 @@ namespace MibeLix.BigData
         /// <param name="dic"></param>
         /// <param name="codes"></param>
         /// <returns></returns>
-        public List<subitem> Base_Result(BDcache dic, string[] codes)
+        public List<subitem> Base_Result(BDcache cache, string[] codes)
         {
 
             List<subitem> totalsub = new List<subitem>();
 
-            dic.data.AsParallel().Where(o => codes.Contains(o.Key)).ForAll(o =>
+            cache.data.AsParallel().Where(o => codes.Contains(o.Key)).ForAll(o =>
             {
                 var items = o.Value.Where(r => !codes.Contains(r.itemcode)).ToList();
                 lock (totalsub)
@@ -226,13 +226,13 @@ namespace MibeLix.BigData
             DataTable dt = DBHelper.dataaccess.GetTable("select * from EB_BIGDATA_PROMO where EB_START <= " + SqlParse.SqlParse.GetToday() + " and EB_END >= " + SqlParse.SqlParse.GetToday());
 
 
-            List<promo> target = new List<promo>();
+            List<promo> promos = new List<promo>();
             for (int i = 0; i < dt.Rows.Count; i++)
             {
-                target.Add(new promo() { Fun = ORMCommon.makeexp(common.JsonToObj<List<EB_CORE.MemoryCondition>>(dt.Rows[i]["EB_USER_CONDITION"].ToString())).Compile(), items = pmitems(dt.Rows[i]["EB_ITEM_CODES"].ToString(), dt.Rows[i]["EB_SCORE"].ToString()) });
+                promos.Add(new promo() { Fun = ORMCommon.makeexp(common.JsonToObj<List<EB_CORE.MemoryCondition>>(dt.Rows[i]["EB_USER_CONDITION"].ToString())).Compile(), items = GetPromoItems(dt.Rows[i]["EB_ITEM_CODES"].ToString(), dt.Rows[i]["EB_SCORE"].ToString()) });
             }
 
-            var query = target.Where(o => o.Fun.Invoke(userdt.Rows[0])).ToList();
+            var query = promos.Where(o => o.Fun.Invoke(userdt.Rows[0])).ToList();
 
             List<subitem> mid_items = new List<subitem>();
             query.ForEach(o =>
@@ -244,10 +244,10 @@ namespace MibeLix.BigData
 
             mid_items_query.ForEach(o =>
             {
-                var target2 = result.Where(p => p.itemcode == o.itemcode).FirstOrDefault();
-                if (target2 != null)
+                var match = result.Where(p => p.itemcode == o.itemcode).FirstOrDefault();
+                if (match != null)
                 {
-                    target2.score += (decimal)target2.counter * o.score;
+                    match.score += match.counter * o.score;
                 }
                 else
                 {
@@ -268,7 +268,7 @@ namespace MibeLix.BigData
             //计算出要加的分
         }
 
-        List<subitem> pmitems(string codes, string score)
+        List<subitem> GetPromoItems(string codes, string score)
         {
 
             List<subitem> items = new List<subitem>();
@@ -298,28 +298,28 @@ namespace MibeLix.BigData
     public class subitem
     {
  
-        private string sl;
+        private string _itemcode;
 
         public string itemcode
         {
-            get { return sl; }
-            set { sl = value; }
+            get { return _itemcode; }
+            set { _itemcode = value; }
         }
 
-        private decimal sn;
+        private decimal _score;
 
         public decimal score
         {
-            get { return sn; }
-            set { sn = value; }
+            get { return _score; }
+            set { _score = value; }
         }
 
-        private int so;
+        private int _counter;
 
         public int counter
         {
-            get { return so; }
-            set { so = value; }
+            get { return _counter; }
+            set { _counter = value; }
         }
 
 
