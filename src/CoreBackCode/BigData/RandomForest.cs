@@ -337,7 +337,7 @@ namespace MibeLix.BigData
 
             Features.ForEach(o =>
             {
-                if (o.F_MType == MType.J3)
+                if (o.F_MType == MType.num)
                 {
                     if (Enumerable.Contains(obj.Keys, o.FeatureName) == false)
                     {
@@ -782,8 +782,8 @@ namespace MibeLix.BigData
                             {
                                 Field = key,
                                 value = r.Key,
-                                Operator = MOperator.J2,
-                                Type = MType.J0
+                                Operator = MOperator.Equal,
+                                Type = MType.str
                             });
                             fvo.ValueDesci = r.Key;
                             fvo.md_li = md_li;
@@ -805,8 +805,8 @@ namespace MibeLix.BigData
                             {
                                 Field = key,
                                 value = double.MinValue,
-                                Operator = MOperator.J5,
-                                Type = MType.J3
+                                Operator = MOperator.Greater,
+                                Type = MType.num
                             });
                             fvo.ValueDesci = "0|0";
                             fvo.md_li = md_li;
@@ -823,8 +823,8 @@ namespace MibeLix.BigData
                                 {
                                     Field = key,
                                     value = o,
-                                    Operator = MOperator.J7,
-                                    Type = MType.J3
+                                    Operator = MOperator.Less,
+                                    Type = MType.num
                                 });
                                 if (last != double.MinValue)
                                 {
@@ -832,8 +832,8 @@ namespace MibeLix.BigData
                                     {
                                         Field = key,
                                         value = last,
-                                        Operator = MOperator.J4,
-                                        Type = MType.J3
+                                        Operator = MOperator.GreaterOrEqual,
+                                        Type = MType.num
                                     });
                                     fvo.ValueDesci = last + "|" + o;
 
@@ -854,8 +854,8 @@ namespace MibeLix.BigData
                             {
                                 Field = key,
                                 value = last,
-                                Operator = MOperator.J4,
-                                Type = MType.J3
+                                Operator = MOperator.GreaterOrEqual,
+                                Type = MType.num
                             });
                             lastfvo.ValueDesci = last + "|";
                             lastfvo.md_li = last_md_li;
