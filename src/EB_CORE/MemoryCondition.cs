@@ -16,8 +16,8 @@ namespace EB_CORE
     /// </summary>
     public enum MType
     {
-        str, String = str, Text = str, J0 = str,
-        num, Int = num, J3 = num,
+        str, String = str, Text = str,
+        num, Int = num,
         dec, Decimal = dec,
         date, DateTime = date, Date = date,
         boolean,
@@ -32,7 +32,7 @@ namespace EB_CORE
     /// </summary>
     public enum MOperator
     {
-        Equal, J2 = Equal,
+        Equal,
         /// <summary>
         /// 在两值之间（含两端），value为两个元素
         /// </summary>
@@ -48,15 +48,15 @@ namespace EB_CORE
         /// <summary>
         /// 大于等于（区间的下界）
         /// </summary>
-        GreaterOrEqual, J4 = GreaterOrEqual,
+        GreaterOrEqual,
         /// <summary>
         /// 大于
         /// </summary>
-        Greater, J5 = Greater,
+        Greater,
         /// <summary>
         /// 小于（区间的上界）
         /// </summary>
-        Less, J7 = Less
+        Less
     }
 
     /// <summary>

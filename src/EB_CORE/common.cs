@@ -151,7 +151,7 @@ namespace MibeLix
                 case "D":
                     return vector <= 1 || today.DayOfYear % vector == 0;
                 case "W":
-                    return ((int)today.DayOfWeek == 0 ? 7 : (int)today.DayOfWeek) == vector;
+                    return (today.DayOfWeek == DayOfWeek.Sunday ? 7 : (int)today.DayOfWeek) == vector;
                 case "M":
                     return today.Day == Math.Min(vector, DateTime.DaysInMonth(today.Year, today.Month));
             }
