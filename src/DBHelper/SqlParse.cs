@@ -27,30 +27,30 @@ namespace MibeLix.SqlParse
                 data = data.Trim();
                 if (data.IndexOf(".") < 0 && data.IndexOf(",") < 0)
                 {
-                    DateTime temp = DateTime.MinValue;
-                    if (DateTime.TryParse(data, out temp))
+                    DateTime parsed = DateTime.MinValue;
+                    if (DateTime.TryParse(data, out parsed))
                     {
                         if (Dbtype == "ORACLE")
                         {
-                            return "to_date('" + temp.ToString("yyyy-MM-dd HH:mm:ss") + "','yyyy-MM-dd hh24:mi:ss')";                            
+                            return "to_date('" + parsed.ToString("yyyy-MM-dd HH:mm:ss") + "','yyyy-MM-dd hh24:mi:ss')";                            
                         }
                         else if (Dbtype == "SQL")
                         {
 
-                            return "CONVERT(datetime,'" + temp.ToString("yyyy-MM-dd HH:mm:ss") + "',20)";
+                            return "CONVERT(datetime,'" + parsed.ToString("yyyy-MM-dd HH:mm:ss") + "',20)";
 
                         }
                         else if (Dbtype == "H2")
                         {
-                            return "PARSEDATETIME('" + temp.ToString("yyyy-MM-dd HH:mm:ss") + "','yyyy-MM-dd HH:mm:ss')";
+                            return "PARSEDATETIME('" + parsed.ToString("yyyy-MM-dd HH:mm:ss") + "','yyyy-MM-dd HH:mm:ss')";
                         }
                         else if (Dbtype == "MYSQL")
                         {
-                            return "str_to_date('" + temp.ToString("yyyy-MM-dd HH:mm:ss") + "','%Y-%m-%d %H:%i:%s')";
+                            return "str_to_date('" + parsed.ToString("yyyy-MM-dd HH:mm:ss") + "','%Y-%m-%d %H:%i:%s')";
                         }
                         else if (Dbtype == "MARIADB")
                         {
-                            return "timestamp('" + temp.ToString("yyyy-MM-dd HH:mm:ss") + "')";
+                            return "timestamp('" + parsed.ToString("yyyy-MM-dd HH:mm:ss") + "')";
                         }
                     }                    
                 }
@@ -73,13 +73,12 @@ namespace MibeLix.SqlParse
         /// <returns></returns>
         public static string DateToChar(string value, string format = "yyyy-MM-dd hh24:mi:ss")
         {
-            var dbtype = Dbtype;
-            if (dbtype.IsIn("ORACLE", "POLAR"))
+            if (Dbtype.IsIn("ORACLE", "POLAR"))
                 return "to_char(" + value + ",'" + format + "')";
             else if (Dbtype == "MYSQL" || Dbtype == "MARIADB")
             {
-                var patten = format.ToUpper().Replace("YYYY", "%Y").Replace("MM", "%m").Replace("DD", "%d").Replace("HH24", "%H").Replace("MI", "%i").Replace("SS", "%s");
-                return $"DATE_FORMAT({value},'{patten}')";
+                var pattern = format.ToUpper().Replace("YYYY", "%Y").Replace("MM", "%m").Replace("DD", "%d").Replace("HH24", "%H").Replace("MI", "%i").Replace("SS", "%s");
+                return $"DATE_FORMAT({value},'{pattern}')";
             }
             else if (Dbtype == "SQL")
             {
@@ -893,18 +892,15 @@ namespace MibeLix.SqlParse
         {
             if (NH.IsIn(ds.DBType, "ORACLE", "POLAR"))
             {
-                var dt = " CREATE " + (unique ? "UNIQUE" : "") + " INDEX " + indexname + " ON " + table + " (" + descend + ") ";
-                return dt;
+                return " CREATE " + (unique ? "UNIQUE" : "") + " INDEX " + indexname + " ON " + table + " (" + descend + ") ";
             }
             else if (ds.DBType == "SQL")
             {
-                var dt = " CREATE " + (unique ? "UNIQUE" : "") + " INDEX " + indexname + " ON " + table + " (" + descend + ") ";
-                return dt;
+                return " CREATE " + (unique ? "UNIQUE" : "") + " INDEX " + indexname + " ON " + table + " (" + descend + ") ";
             }
             else if (ds.DBType == "MARIADB" || ds.DBType == "MYSQL")
             {
-                var dt = "ALTER  TABLE  " + table + "  ADD " + (unique ? "UNIQUE" : "") + " INDEX " + indexname + " (" + descend + ")";
-                return dt;
+                return "ALTER  TABLE  " + table + "  ADD " + (unique ? "UNIQUE" : "") + " INDEX " + indexname + " (" + descend + ")";
             }
             return "";
         }

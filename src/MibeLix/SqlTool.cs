@@ -55,7 +55,7 @@ namespace MibeLix.SqlParse
         public bool HasColumn(string TableName, string ColumnName)
         {
             var sql = string.Format("select column_name from user_tab_columns where table_name='{0}' and column_name='{1}'", SqlTool.CheckTableOrColumnName(TableName).ToLower(), SqlTool.CheckTableOrColumnName(ColumnName).ToLower());
-            return !DBHelper.dataaccess.GetStringValue(sql, (List<dsParams>)null, CommandType.Text).IsEmpty();
+            return !DBHelper.dataaccess.GetStringValue(sql, null, CommandType.Text).IsEmpty();
         }
 
         public string ContactStr(params string[] ary)
@@ -66,7 +66,7 @@ namespace MibeLix.SqlParse
         public List<string> GetColumns(string tableName)
         {
             var sql = string.Format("select COLUMN_NAME from USER_TAB_COLUMNS where TABLE_NAME='{0}'", SqlTool.CheckTableOrColumnName(tableName).ToLower());
-            return DBHelper.GetOneDimArray(sql, (List<dsParams>)null);
+            return DBHelper.GetOneDimArray(sql, null);
         }
     }
 

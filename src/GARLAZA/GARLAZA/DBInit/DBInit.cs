@@ -51,8 +51,8 @@ namespace MibeLix.DBInit
             List<DB_Table> db_t_li = new List<DB_Table>();
             TableNames.ForEach(o =>
             {
-                DB_Table mid = new DB_Table();
-                mid.TABLE_NAME = o.ToUpper();
+                DB_Table table = new DB_Table();
+                table.TABLE_NAME = o.ToUpper();
                 List<DB_Table_Cols> col_li = new List<DB_Table_Cols>();
                 ds.GetDynamicList(SqlParse.SqlParse.GetTableInfoByName(ds, o.ToUpper())).ForEach(r =>
                 {
@@ -65,11 +65,11 @@ namespace MibeLix.DBInit
                     d_col.DATALENGTH = SqlParse.SqlParse.LengthType.Contains(r["COLTYPE"].ToString().ToUpper()) ?  Convert.ToInt32(r["DATALENGTH"]) : 0;
                     col_li.Add(d_col);
                 });
-                mid.COLS = col_li;
-                List<DB_Table_PK> db_pk_li = ds.GetTable(SqlParse.SqlParse.GetPKByTable(ds, mid.TABLE_NAME)).ToList<DB_Table_PK>();
-                mid.PK = db_pk_li;
-                mid.INDEX = common.ObjDeepClone<List<DB_Table_Index>>(SqlParse.SqlParse.GetIndex(ds, mid.TABLE_NAME));
-                db_t_li.Add(mid);
+                table.COLS = col_li;
+                List<DB_Table_PK> db_pk_li = ds.GetTable(SqlParse.SqlParse.GetPKByTable(ds, table.TABLE_NAME)).ToList<DB_Table_PK>();
+                table.PK = db_pk_li;
+                table.INDEX = common.ObjDeepClone<List<DB_Table_Index>>(SqlParse.SqlParse.GetIndex(ds, table.TABLE_NAME));
+                db_t_li.Add(table);
 
             });
             return db_t_li;
@@ -170,11 +170,10 @@ namespace MibeLix.DBInit
                                         descend_str += ","+s.COLUMN_NAME+" "+s.DESCEND;
                                     }
                                 });
-                                sql_li.Add(SqlParse.SqlParse.AddIndex(ds, tablename, (index_col.UNIQUE == "UNIQUE" ? 1 : 0)==1, index_col.INDEX_NAME, descend_str));
+                                sql_li.Add(SqlParse.SqlParse.AddIndex(ds, tablename, index_col.UNIQUE == "UNIQUE", index_col.INDEX_NAME, descend_str));
                             }
                         }
                     });
-                    var jsonstr = EB_CORE.Transform.Transform.ObjectToJsonString(sql_li);
                     ds.TransRunQuery(sql_li);
                     if (dic_col_li.Count == 0)
                     {
