@@ -336,10 +336,10 @@ namespace MibeLix.DynamicContent
             }
             else
             {
-                var u1 = DyModule.Where(p => p.EB_MODULE_CODE == module_id).FirstOrDefault();
-                if (u1 != null)
+                var oldModule = DyModule.Where(p => p.EB_MODULE_CODE == module_id).FirstOrDefault();
+                if (oldModule != null)
                 {
-                    DyModule.Remove(u1);
+                    DyModule.Remove(oldModule);
                 }
                 DyModule.Add(mod);
                 foreach (var method in chList)
@@ -363,8 +363,8 @@ namespace MibeLix.DynamicContent
 
             if (method != null)
             {
-                var curid = ((JObject)method)["EB_ID"].ToString();
-                if (((JObject)method)["EB_TYPE"].ToString() == "read")
+                var curid = method["EB_ID"].ToString();
+                if (method["EB_TYPE"].ToString() == "read")
                 {
                     if (DyContent == null)
                     {
@@ -373,10 +373,10 @@ namespace MibeLix.DynamicContent
                     }
                     else
                     {
-                        var u1 = DyContent.Where(o => o.ID == curid).FirstOrDefault();
-                        if (u1 != null)
+                        var oldContent = DyContent.Where(o => o.ID == curid).FirstOrDefault();
+                        if (oldContent != null)
                         {
-                            DyContent.Remove(u1);
+                            DyContent.Remove(oldContent);
                         }
                         var dyc = new DynamicContent(method, ds);
                         DyContent.Add(dyc);
@@ -392,10 +392,10 @@ namespace MibeLix.DynamicContent
                     }
                     else
                     {
-                        var u2 = DyAction.Where(o => o.ID == curid).FirstOrDefault();
-                        if (u2 != null)
+                        var oldAction = DyAction.Where(o => o.ID == curid).FirstOrDefault();
+                        if (oldAction != null)
                         {
-                            DyAction.Remove(u2);
+                            DyAction.Remove(oldAction);
                         }
 
                         var dya = new DynamicAction(method, ds);
@@ -479,12 +479,12 @@ namespace MibeLix.DynamicContent
                     obj.EB_MODULE_DYNAMIC_LI = ds.GetTable("select * from EB_MODULE_DYNAMIC where EB_MODULE_CODE in " + SqlParse.SqlParse.ToInSql(ModuleID)).ToList<EB_MODULE_DYNAMIC>();
                     obj.EB_MODULE_DYNAMIC_LI.ForEach(o =>
                     {
-                        var curco = o.GetCustMethodList();
-                        obj.EB_JSONMODEL_H_LI.AddRange(Exp_Method_H(ds, curco));
-                        obj.EB_JSONMODEL_D_LI.AddRange(Exp_Method_D(ds, curco));
-                        obj.EB_JSONMODEL_TABLE_LI.AddRange(Exp_Method_TB(ds, curco));
-                        obj.EB_JSONMODEL_EXP_LI.AddRange(Exp_Method_EXP(ds, curco));
-                        obj.EB_JSONMODEL_PARAM_LI.AddRange(Exp_Method_PARAM(ds, curco));
+                        var methods = o.GetCustMethodList();
+                        obj.EB_JSONMODEL_H_LI.AddRange(Exp_Method_H(ds, methods));
+                        obj.EB_JSONMODEL_D_LI.AddRange(Exp_Method_D(ds, methods));
+                        obj.EB_JSONMODEL_TABLE_LI.AddRange(Exp_Method_TB(ds, methods));
+                        obj.EB_JSONMODEL_EXP_LI.AddRange(Exp_Method_EXP(ds, methods));
+                        obj.EB_JSONMODEL_PARAM_LI.AddRange(Exp_Method_PARAM(ds, methods));
                     });
                     return obj;
                 }
@@ -925,15 +925,15 @@ namespace MibeLix.DynamicContent
                     {
                         //去除重复未描述的参数
                         List<JsonParam> tmp_li = DynamicContent.GetInParamTmp(sql_li);
-                        var finial_li = new List<SUB_DOC>();
+                        var final_li = new List<SUB_DOC>();
                         tmp_li.ForEach(n =>
                         {
                             var curkey = n.key.Replace("@", "");
-                            var curlist = custom_docli.Where(r => r.EB_FIELD == curkey).FirstOrDefault();
-                            if (curlist != null)
+                            var customDoc = custom_docli.Where(r => r.EB_FIELD == curkey).FirstOrDefault();
+                            if (customDoc != null)
                             {
-                                curlist.EB_NULLABLE = n.necessary ? "N" : "Y";
-                                finial_li.Add(curlist);
+                                customDoc.EB_NULLABLE = n.necessary ? "N" : "Y";
+                                final_li.Add(customDoc);
                             }
                             else
                             {
@@ -942,7 +942,7 @@ namespace MibeLix.DynamicContent
                                 {
                                     var curdoc = tmp_comment.First();
                                     curdoc.EB_NULLABLE = n.necessary ? "N" : "Y";
-                                    finial_li.Add(curdoc);
+                                    final_li.Add(curdoc);
                                 }
                             }
                         });
@@ -955,7 +955,7 @@ namespace MibeLix.DynamicContent
                         {
                             o.IN_JSON = o.EB_INPUT_TMP;
                         }
-                        o.IN_DOC = new List<DOC_GROUP>() { new DOC_GROUP() { NAME = "MAIN(单行)", HTML = AddDocDesc(finial_li, sql_li) } };
+                        o.IN_DOC = new List<DOC_GROUP>() { new DOC_GROUP() { NAME = "MAIN(单行)", HTML = AddDocDesc(final_li, sql_li) } };
                         o.OUT_JSON = o.EB_DATA_MODEL;
                         o.OUT_DOC = doc_group;
                     }
@@ -1040,13 +1040,13 @@ namespace MibeLix.DynamicContent
                     "</tr>");
                 doc_li.ForEach(o =>
                 {
-                    var nb = o.EB_NULLABLE == "Y" ? "是" : "否";
+                    var nullable = o.EB_NULLABLE == "Y" ? "是" : "否";
                     sb.Append("<tr>" +
                     "<td>" + o.EB_FIELD + "</td>" +
                     "<td>" + o.EB_DESC + "</td>" +
                     "<td>" + o.EB_TYPE + "</td>" +
                     "<td>" + (o.EB_LENGTH == 0 ? "" : o.EB_LENGTH.ToString()) + "</td>" +
-                    "<td>" + nb + "</td>" +
+                    "<td>" + nullable + "</td>" +
                     "</tr>");
                 });
                 sb.Append("</table>");
@@ -1133,10 +1133,10 @@ namespace MibeLix.DynamicContent
             }
             else
             {
-                var as_ = DyAction.Where(o => o.ID == ID).FirstOrDefault();
-                if (as_ != null)
+                var action = DyAction.Where(o => o.ID == ID).FirstOrDefault();
+                if (action != null)
                 {
-                    as_.ActionData(request);
+                    action.ActionData(request);
                 }
                 else
                 {
@@ -1282,10 +1282,10 @@ namespace MibeLix.DynamicContent
         /// <returns></returns>
         public static string GetListDataTmp(JToken jt)
         {
-            JArray data_ = (JArray)jt;
+            JArray columns = (JArray)jt;
             JArray new_data = new JArray();
             JObject tmp = new JObject();
-            foreach (var item in data_)
+            foreach (var item in columns)
             {
                 tmp.Add(item["ColID"].ToString(), "");
             }
@@ -1312,8 +1312,6 @@ namespace MibeLix.DynamicContent
         /// <returns></returns>
         public static string GetListDeleteTmp(JToken jt, string tablename)
         {
-            JArray data_ = (JArray)jt;
-
             return new JObject { {
                     tablename, GetListDataTmp(jt).JsonToJson()
                 } }.ToString();
@@ -1348,9 +1346,9 @@ namespace MibeLix.DynamicContent
                             if (KID["ISGRID"].ToString() == "false")
                             {
                                 JObject tmpForm = new JObject();
-                                foreach (var _j in (JArray)KData.Value)
+                                foreach (var col in (JArray)KData.Value)
                                 {
-                                    tmpForm.Add(_j["FIELD"].ToString(), "");
+                                    tmpForm.Add(col["FIELD"].ToString(), "");
                                 }
                                 new_data.Add(KData.Name, tmpForm);
                             }
@@ -1358,9 +1356,9 @@ namespace MibeLix.DynamicContent
                             {
                                 JArray tmp = new JArray();
                                 JObject tmpForm = new JObject();
-                                foreach (var _j in (JArray)KData.Value)
+                                foreach (var col in (JArray)KData.Value)
                                 {
-                                    tmpForm.Add(_j["ColID"].ToString(), "");
+                                    tmpForm.Add(col["ColID"].ToString(), "");
                                 }
                                 tmp.Add(tmpForm);
                                 new_data.Add(KData.Name, tmp);
@@ -1401,10 +1399,10 @@ namespace MibeLix.DynamicContent
                             if (KID["ISGRID"].ToString() == "false")
                             {
                                 JObject tmpForm = new JObject();
-                                foreach (var _j in (JArray)KData.Value)
+                                foreach (var col in (JArray)KData.Value)
                                 {
-                                    tmpForm.Add(_j["FIELD"].ToString(), "");
-                                    if (_j["TYPE"].ToString() == "")
+                                    tmpForm.Add(col["FIELD"].ToString(), "");
+                                    if (col["TYPE"].ToString() == "")
                                     {
                                     }
                                 }
@@ -1414,9 +1412,9 @@ namespace MibeLix.DynamicContent
                             {
                                 JArray tmp = new JArray();
                                 JObject tmpForm = new JObject();
-                                foreach (var _j in (JArray)KData.Value)
+                                foreach (var col in (JArray)KData.Value)
                                 {
-                                    tmpForm.Add(_j["ColID"].ToString(), "");
+                                    tmpForm.Add(col["ColID"].ToString(), "");
                                 }
                                 tmp.Add(tmpForm);
                                 new_data.Add(KData.Name + "_INSERT", tmp);

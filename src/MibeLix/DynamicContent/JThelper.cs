@@ -16,12 +16,12 @@ namespace MibeLix.DynamicContent
                 var newkeyList = multiKeys.Where(o => o["EB_CONTENT_KEY"].ToString().LastIndexOf(version) > 0).ToList();
                 newkeyList.ForEach(o => {
                     string[] str = o["EB_CONTENT_KEY"].ToString().Split(new string[] { "||" }, StringSplitOptions.None);
-                    var _lateModel = jr.Where(r => r["EB_CONTENT_KEY"].ToString() == str[0]).FirstOrDefault();
-                    if (_lateModel!=null)
+                    var latest = jr.Where(r => r["EB_CONTENT_KEY"].ToString() == str[0]).FirstOrDefault();
+                    if (latest!=null)
                     {
-                        _lateModel["EB_CONTENT_VALUE"] = o["EB_CONTENT_VALUE"].ToString();
-                        _lateModel["EB_CONTENT_DESC"] = o["EB_CONTENT_DESC"].ToString();
-                        _lateModel["EB_LASTMODIFY_DATETIME"] = o["EB_LASTMODIFY_DATETIME"].ToString();
+                        latest["EB_CONTENT_VALUE"] = o["EB_CONTENT_VALUE"].ToString();
+                        latest["EB_CONTENT_DESC"] = o["EB_CONTENT_DESC"].ToString();
+                        latest["EB_LASTMODIFY_DATETIME"] = o["EB_LASTMODIFY_DATETIME"].ToString();
                     }                    
                 });
                 var jArray = (JArray)jr;
