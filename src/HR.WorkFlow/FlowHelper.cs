@@ -20,8 +20,8 @@ namespace MibeLix.WorkFlow
                     List<Delegate> pool = new List<Delegate>();
                     try
                     {
-                        var Assembles = AppDomain.CurrentDomain.GetAssemblies();
-                        foreach (var item in Assembles)
+                        var Assemblies = AppDomain.CurrentDomain.GetAssemblies();
+                        foreach (var item in Assemblies)
                         {
                             Type GlobalType = null;
                             try
@@ -34,8 +34,8 @@ namespace MibeLix.WorkFlow
                             }
                             if (GlobalType != null)
                             {
-                                var PropertyInfo = GlobalType.GetProperty("MethodPool");
-                                pool = (List<Delegate>)PropertyInfo.GetValue(null, null);
+                                var poolProperty = GlobalType.GetProperty("MethodPool");
+                                pool = (List<Delegate>)poolProperty.GetValue(null, null);
                                 break;
                             }
                         }

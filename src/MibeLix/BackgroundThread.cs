@@ -47,9 +47,9 @@ namespace MibeLix
                 }
                 catch (Exception ex)
                 {
-                    EX ex2 = ex as EX ?? EX.Error(ex);
+                    EX error = ex as EX ?? EX.Error(ex);
                     string curpath = NH.GetFilePath("Log/BgThread/");
-                    common.WriteLog(curpath, thread.Name, ex2.Message + "|" + ex2.Func + "|" + ex2.Line);
+                    common.WriteLog(curpath, thread.Name, error.Message + "|" + error.Func + "|" + error.Line);
                     Thread.Sleep(cur.RunSpan);
                 }
             }

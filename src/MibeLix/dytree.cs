@@ -63,8 +63,7 @@ namespace MibeLix
                         string TABLE = dtp.Rows[i]["EB_TABLE"].ToString();
                         field = field + ",(case instr(TREE_PATH,'<" + TABLE + ">',1,1)" + "when 0 then ''" + "else" + "(substr(TREE_PATH,instr(TREE_PATH,'<" + TABLE + ">',1,1) + length('<" + TABLE + ">'),(instr(TREE_PATH,'<" + TABLE + ">',1,2) - instr(TREE_PATH,'<" + TABLE + ">',1,1) - length('<" + TABLE + ">'))))end) as " + dtp.Rows[i]["EB_ID_FIELD"].ToString();
                     }
-                    string X = "select TREE_TABLE.* " + field + " from " + sql;
-                    return X;
+                    return "select TREE_TABLE.* " + field + " from " + sql;
                 }
                 else
                 {

@@ -28,11 +28,11 @@ namespace MibeLix.WorkFlow
             //此流程步骤ID不存在，前端可能传错值了。
             if (step == "") throw new Exception("流程或步骤编号不存在");
 
-            string fw_jl_ID = ds.GetStringValue("select EB_RECORD_PK from EB_WORKFLOW_DETAIL where EB_FLOW_ID = " + obj.EB_FLOW_ID.ToText() + " and EB_RECORD_PK = " + obj.EB_RECORD_PK.ToText(),null, CommandType.Text);
+            string recordPK = ds.GetStringValue("select EB_RECORD_PK from EB_WORKFLOW_DETAIL where EB_FLOW_ID = " + obj.EB_FLOW_ID.ToText() + " and EB_RECORD_PK = " + obj.EB_RECORD_PK.ToText(),null, CommandType.Text);
 
             List<TransParams> li = new List<TransParams>();
 
-            if (string.IsNullOrEmpty(fw_jl_ID))
+            if (string.IsNullOrEmpty(recordPK))
             {
                 li.Add(new TransParams("insert into EB_WORKFLOW_DETAIL(EB_FLOW_ID,EB_RECORD_PK,EB_CURRENT_STEP)values(" + obj.EB_FLOW_ID.ToText() + "," + obj.EB_RECORD_PK.ToText() + "," + obj.EB_TARGET_STEP.ToText() + ")",null, false, "生成流程状态时失败！", CommandType.Text));
             }

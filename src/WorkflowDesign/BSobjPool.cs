@@ -9,15 +9,14 @@ namespace MibeLix.WorkFlow
     {
         private static Dictionary<string, MethodInfo> InitFlowPool(string ClassName)
         {
-            Dictionary<string, MethodInfo> mif = new Dictionary<string, MethodInfo>();
+            Dictionary<string, MethodInfo> methods = new Dictionary<string, MethodInfo>();
             Type t = Type.GetType(ClassName, true);
-            var mis = t.GetMethods();
-            foreach (var m in mis)
+            foreach (var m in t.GetMethods())
             {
                 //重载方法按名称只保留一个
-                mif[m.Name] = m;
+                methods[m.Name] = m;
             }
-            return mif;
+            return methods;
         }
 
         public static void KVP_DG(this Dictionary<string, Delegate> dic, Delegate dg)

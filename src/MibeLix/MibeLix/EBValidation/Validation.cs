@@ -221,7 +221,7 @@ namespace MibeLix.Validation
                         if (customAttributeObj.Length > 0)
                         {
 
-                            var val = p.GetValue((object)obj, null);
+                            var val = p.GetValue(obj, null);
                             PropertyConfig column = customAttributeObj[0] as PropertyConfig;
                             if (column != null)
                             {
@@ -269,7 +269,7 @@ namespace MibeLix.Validation
 
                         if (p.PropertyType.GetInterface("IList") == typeof(System.Collections.IList))
                         {
-                            var val = p.GetValue((object)obj, null);
+                            var val = p.GetValue(obj, null);
                             var value = (System.Collections.IList)val;
                             if (val != null)
                             {
@@ -283,7 +283,7 @@ namespace MibeLix.Validation
 
                         else if (p.PropertyType.IsClass && p.PropertyType != typeof(string))
                         {
-                            var val = p.GetValue((object)obj, null);
+                            var val = p.GetValue(obj, null);
                             if (val != null)
                             {
                                 val.CheckClassEmpty(depth + 1, ref msg , code,FriendlyMsg);
