@@ -81,22 +81,22 @@ namespace MibeLix
 
             //收取字符串，直到对方关闭发送
             
-            List<byte> plist = new List<byte>();
+            List<byte> received = new List<byte>();
             byte[] buffer = new byte[1024];
-            int i = 0;
+            int count = 0;
             try
             {
-                while ((i = socket.Receive(buffer)) > 0)
+                while ((count = socket.Receive(buffer)) > 0)
                 {
-                    for (int j = 0; j < i; j++)
-                    { plist.Add(buffer[j]); }
+                    for (int j = 0; j < count; j++)
+                    { received.Add(buffer[j]); }
                 }
             }
             catch { 
             }
-            if (plist.Count > 0)
+            if (received.Count > 0)
             {
-                strResponse = encode.GetString(plist.ToArray(), 0, plist.Count);
+                strResponse = encode.GetString(received.ToArray(), 0, received.Count);
             }
             return strResponse;
         }

@@ -35,14 +35,14 @@ namespace MibeLix
                 }
             }
 
-            CloudUser co;
+            CloudUser cloudUser;
             lock (common.GetLocker("UserList"))
             {
-                co = UserList.Where(o => o.EB_USER_ID == curuser).FirstOrDefault();
+                cloudUser = UserList.Where(o => o.EB_USER_ID == curuser).FirstOrDefault();
             }
-            if (co != null)
+            if (cloudUser != null)
             {
-                return co.EB_USER_KEY;
+                return cloudUser.EB_USER_KEY;
             }
             else
             {
@@ -53,7 +53,7 @@ namespace MibeLix
         //增量更新全局UserList
         public static void RefreshUserListData()
         {
-            Action<DataAccess> a = (DataAccess ds) =>
+            Action<DataAccess> load = (DataAccess ds) =>
             {
                 List<EB_APP_INFO> app_info_li = ds.GetTable("select * from EB_APP_INFO").ToList<EB_APP_INFO>();
 
@@ -71,17 +71,17 @@ namespace MibeLix
                         new_UserList.ForEach(delegate(CloudUser o)
                         {
                             List<EB_APP_INFO> new_app_li = app_info_li.Where(r => r.EB_USER_ID == o.EB_USER_ID).ToList();
-                            CloudUser newo = UserList.Where(r => r.EB_USER_ID == o.EB_USER_ID).FirstOrDefault();
-                            if (newo == null)
+                            CloudUser existing = UserList.Where(r => r.EB_USER_ID == o.EB_USER_ID).FirstOrDefault();
+                            if (existing == null)
                             {
                                 o.APPS_LI = app_info_li.Where(r => r.EB_USER_ID == o.EB_USER_ID).ToList();
                                 UserList.Add(o);
                             }
                             else
                             {
-                                newo.EB_USER_KEY = o.EB_USER_KEY;
-                                newo.APPS_LI = new_app_li;
-                                newo.EB_ISSTOP = o.EB_ISSTOP;
+                                existing.EB_USER_KEY = o.EB_USER_KEY;
+                                existing.APPS_LI = new_app_li;
+                                existing.EB_ISSTOP = o.EB_ISSTOP;
                             }
 
                         });
@@ -93,7 +93,7 @@ namespace MibeLix
             };
 
             BackgroundThread BT = new BackgroundThread("UserList");
-            BT.dg = a;
+            BT.dg = load;
 
             BT.set_arg(new DataAccess());
             
@@ -156,8 +156,8 @@ namespace MibeLix
                 {
 
                     List<TableStatus> TS_li = ds.GetTable("select * from EB_TABLE_UPDATE").ToList<TableStatus>();
-                    List<DownData> vli = cloudpost<List<DownData>>(TS_li, user, key, url);
-                    vli.ForEach(delegate(DownData o)
+                    List<DownData> downloads = cloudpost<List<DownData>>(TS_li, user, key, url);
+                    downloads.ForEach(delegate(DownData o)
                     {
                         D2DTransfer tf = new D2DTransfer();
                         tf.Table = o.EB_TABLENAME;
@@ -165,7 +165,6 @@ namespace MibeLix
                         tf.Transfer(o.data, ds, null, null,
                             (List<tablefield> tb_field) =>
                             {
-                                tablefield field = tb_field.Where(n => n.COLUMN_NAME == "EB_LASTMODIFY_DATETIME").FirstOrDefault();
                                 return new List<TransParams>() { new TransParams("update EB_TABLE_UPDATE set EB_LASTUPDATE = " + SqlParse.SqlParse.ToDateTime(o.EB_MAXTIME) + " where EB_TABLENAME = " + SqlParse.SqlParse.ToText(o.EB_TABLENAME), null) };
                             });
                     });
@@ -182,9 +181,9 @@ namespace MibeLix
         public static T cloudpost<T>(object postdata, string user, string key, string url = null)
         {
             //组装请求
-            CloudRequest cr = new CloudRequest() { crc = "", user = user, data = common.Encrypt(Transform.ObjectToJsonString(postdata), key) };
+            CloudRequest request = new CloudRequest() { crc = "", user = user, data = common.Encrypt(Transform.ObjectToJsonString(postdata), key) };
 
-            string strdata = Transform.ObjectToJsonString(cr);
+            string strdata = Transform.ObjectToJsonString(request);
             if (url == null)
             {
                 if (TTCloudUrl != "")
@@ -194,15 +193,15 @@ namespace MibeLix
             }
 
             string resstr = common.webpost(strdata, url);
-            CloudResponse cr2 = Transform.JsonToObject<CloudResponse>(resstr);
-            if (cr2.errcode == "0")
+            CloudResponse response = Transform.JsonToObject<CloudResponse>(resstr);
+            if (response.errcode == "0")
             {
-                string resdecrypt = common.Decrypt(cr2.data, key);
+                string resdecrypt = common.Decrypt(response.data, key);
                 return Transform.JsonToObject<T>(resdecrypt);
             }
             else
             {
-                throw new Exception(cr2.errmsg);
+                throw new Exception(response.errmsg);
             }
         }
 
