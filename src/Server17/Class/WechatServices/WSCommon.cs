@@ -228,7 +228,7 @@ namespace MibeLix.WechatServices
         /// <returns></returns>
         public static string UserGetLocation(string token = null)
         {
-            string jsonfake = "<xml>" +
+            string xmlSample = "<xml>" +
                    "<ToUserName><![CDATA[toUser]]></ToUserName>" +
                    "<FromUserName><![CDATA[fromUser]]></FromUserName>" +
                    "<CreateTime>123456789</CreateTime>" +
@@ -239,10 +239,10 @@ namespace MibeLix.WechatServices
                    "<Precision>119.385040</Precision>" +
                    "</xml>";
             XmlDocument xml = new XmlDocument();
-            xml.LoadXml(jsonfake);
-            string jjj = JsonConvert.SerializeXmlNode(xml);
+            xml.LoadXml(xmlSample);
+            string json = JsonConvert.SerializeXmlNode(xml);
 
-            return Transform.JsonToJson(jjj).ToString();
+            return Transform.JsonToJson(json).ToString();
         }
         #endregion
 
@@ -284,11 +284,11 @@ namespace MibeLix.WechatServices
         [Obsolete("微信客服功能调整,客服已取消密码,请使用WSCommon.KF.Create替代")]
         public static string KFAdd(string account, string nickName, string password, string token = null)
         {
-            JToken jj = Transform.JsonToJson("{kf_account:'',nickname:'',password:''}");
-            jj["kf_account"] = account;
-            jj["nickname"] = nickName;
-            jj["password"] = password;
-            string result = WS.Post("customservice/kfaccount/add", jj, token);
+            JToken postData = Transform.JsonToJson("{kf_account:'',nickname:'',password:''}");
+            postData["kf_account"] = account;
+            postData["nickname"] = nickName;
+            postData["password"] = password;
+            string result = WS.Post("customservice/kfaccount/add", postData, token);
 
             return result;
         }
@@ -304,13 +304,13 @@ namespace MibeLix.WechatServices
         [Obsolete("微信客服功能调整,客服已取消密码,请使用WSCommon.KF.Update替代")]
         public static string KFEdit(string account, string nickName, string password, string token = null)
         {
-            JObject jobj = new JObject();
-            jobj["kf_account"] = account;
-            jobj["nickname"] = nickName;
+            JObject postData = new JObject();
+            postData["kf_account"] = account;
+            postData["nickname"] = nickName;
 
             if (password != null && !String.IsNullOrWhiteSpace(password))
-                jobj["password"] = password;
-            string result = WS.Post("customservice/kfaccount/update", jobj, token);
+                postData["password"] = password;
+            string result = WS.Post("customservice/kfaccount/update", postData, token);
 
             return result;
         }
@@ -406,7 +406,6 @@ namespace MibeLix.WechatServices
         {
             int msgStart = 1;
             int number = 10000;
-            JArray jarr = new JArray();
             List<JToken> list = new List<JToken>();
 
             do
@@ -496,12 +495,12 @@ namespace MibeLix.WechatServices
             //加入图文列表
             for (int i = 0; i < newsList.Count; i++)
             {
-                JToken nli = Transform.JsonToJson("{title:'',description:'',url:'',picurl:''}");
-                nli["title"] = newsList[i]["title"];
-                nli["description"] = newsList[i]["description"];
-                nli["url"] = newsList[i]["url"];
-                nli["picurl"] = newsList[i]["picurl"];
-                articles.Add(nli);
+                JToken article = Transform.JsonToJson("{title:'',description:'',url:'',picurl:''}");
+                article["title"] = newsList[i]["title"];
+                article["description"] = newsList[i]["description"];
+                article["url"] = newsList[i]["url"];
+                article["picurl"] = newsList[i]["picurl"];
+                articles.Add(article);
             }
             postData["touser"] = toUser;
             postData["news"]["articles"] = articles;
@@ -646,8 +645,8 @@ namespace MibeLix.WechatServices
             else if (msgType == WS.MsgType.video)
             {
                 JToken videoResult = WS.CheckResult(MaterialGetVideo(dataContent, token));
-                string Link = WS.CheckResult(MaterialGetPushVideo(dataContent, videoResult["title"].Value<string>(), videoResult["description"].Value<string>(), token))["media_id"].Value<string>();
-                postData[msgType.ToString()] = Transform.ObjectToJson(new { media_id = Link });
+                string mediaId = WS.CheckResult(MaterialGetPushVideo(dataContent, videoResult["title"].Value<string>(), videoResult["description"].Value<string>(), token))["media_id"].Value<string>();
+                postData[msgType.ToString()] = Transform.ObjectToJson(new { media_id = mediaId });
             }
             else
             {
@@ -940,12 +939,12 @@ namespace MibeLix.WechatServices
         /// 新增永久素材【图文消息素材地址Limit:5000,是永久素材的总数】
         /// http://mp.WeChat.qq.com/debug/WxDoc/comm/faq_property.htm?t=180247575314
         /// </summary>
-        /// <param name="mtList"></param>
+        /// <param name="materials"></param>
         /// <param name="token"></param>
         /// <returns></returns>
-        public static string MaterialAddNews(List<WxMaterial> mtList, string token = null)
+        public static string MaterialAddNews(List<WxMaterial> materials, string token = null)
         {
-            JToken postData = Transform.ObjectToJson(new { articles = mtList });
+            JToken postData = Transform.ObjectToJson(new { articles = materials });
             string result = WS.Post("cgi-bin/material/add_news", postData, token);
 
             return result;
@@ -1049,13 +1048,13 @@ namespace MibeLix.WechatServices
         /// 获取图文素材【图文消息的具体内容，支持JSON格式】
         /// http://mp.WeChat.qq.com/wiki/?pageid=10000&lang=zh_CN#.E7.AC.AC.E4.B8.83.E6.AD.A5.EF.BC.9A.E4.BD.BF.E7.94.A8.E6.B0.B8.E4.B9.85.E7.B4.A0.E6.9D.90.E5.8F.8A.E9.80.9A.E7.94.A8.E4.B8.8A.E4.BC.A0.2F.E4.B8.8B.E8.BD.BD.E6.8E.A5.E5.8F.A3
         /// </summary>
-        /// <param name="meterialId"></param>
+        /// <param name="materialId"></param>
         /// <param name="token"></param>
         /// <returns></returns>
-        public static string MaterialGetNews(string meterialId, string token = null)
+        public static string MaterialGetNews(string materialId, string token = null)
         {
             JToken postData = Transform.JsonToJson("{}");
-            postData["media_id"] = meterialId;
+            postData["media_id"] = materialId;
             string result = WS.Post("cgi-bin/material/get_material", postData, token);
 
             return result;
@@ -1124,14 +1123,14 @@ namespace MibeLix.WechatServices
         /// </summary>
         /// <param name="media_id"></param>
         /// <param name="index"></param>
-        /// <param name="mt"></param>
+        /// <param name="material"></param>
         /// <param name="token"></param>
-        public static string MaterialEditNews(string media_id, int index, WxMaterial mt, string token = null)
+        public static string MaterialEditNews(string media_id, int index, WxMaterial material, string token = null)
         {
             JToken postData = Transform.JsonToJson("{}");
             postData["media_id"] = media_id;
             postData["index"] = index;
-            postData["articles"] = Transform.ObjectToJson(mt);
+            postData["articles"] = Transform.ObjectToJson(material);
 
             string result = WS.Post("cgi-bin/material/update_news", postData, token);
 
@@ -2043,9 +2042,9 @@ namespace MibeLix.WechatServices
             {
                 string result = sr.ReadToEnd();
 
-                JToken xd = Transform.XmlToJson(result)["xml"];
+                JToken fields = Transform.XmlToJson(result)["xml"];
 
-                return Transform.JsonToObject<Wechat.RedPackResponse>(Transform.ObjectToJson(xd.Select<JToken, JProperty>(p => p as JProperty).ToDictionary(p => p.Name, p =>
+                return Transform.JsonToObject<Wechat.RedPackResponse>(Transform.ObjectToJson(fields.Select<JToken, JProperty>(p => p as JProperty).ToDictionary(p => p.Name, p =>
                 {
                     if (p.Name.Equals("total_amount"))
                         return p.Value.Value<string>();

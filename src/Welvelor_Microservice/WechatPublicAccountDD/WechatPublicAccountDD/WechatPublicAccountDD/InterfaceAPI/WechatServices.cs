@@ -233,33 +233,33 @@ namespace MibeLix.WechatServices
             /// <returns></returns>
             public string GetPostData()
             {
-                var sign = new StringBuilder();
-                sign.Append("<xml>");
-                appendStr(sign, "act_name", this.act_name);
-                appendStr(sign, "client_ip", this.client_ip);
+                var body = new StringBuilder();
+                body.Append("<xml>");
+                appendStr(body, "act_name", this.act_name);
+                appendStr(body, "client_ip", this.client_ip);
                 if (EB_CORE.NH.notNull(this.consume_mch_id))
-                    appendStr(sign, "consume_mch_id", this.consume_mch_id);
-                appendStr(sign, "mch_billno", this.mch_billno);
-                appendStr(sign, "mch_id", this.mch_id);
-                appendStr(sign, "nonce_str", this.nonce_str);
-                appendStr(sign, "re_openid", this.re_openid);
-                appendStr(sign, "remark", this.remark);
+                    appendStr(body, "consume_mch_id", this.consume_mch_id);
+                appendStr(body, "mch_billno", this.mch_billno);
+                appendStr(body, "mch_id", this.mch_id);
+                appendStr(body, "nonce_str", this.nonce_str);
+                appendStr(body, "re_openid", this.re_openid);
+                appendStr(body, "remark", this.remark);
                 if (this.risk_info != null)
                 {
                     var risk_info_Str = this.risk_info.GetInfo();
                     if (!string.IsNullOrWhiteSpace(risk_info_Str))
-                        appendStr(sign, "risk_info", risk_info_Str);
+                        appendStr(body, "risk_info", risk_info_Str);
                 }
                 if (EB_CORE.NH.notNull(this.scene_id))
-                    appendStr(sign, "scene_id", this.scene_id);
-                appendStr(sign, "send_name", this.send_name);
-                appendStr(sign, "total_amount", this.total_amount.ToString());
-                appendStr(sign, "total_num", this.total_num.ToString());
-                appendStr(sign, "wishing", this.wishing);
-                appendStr(sign, "wxappid", this.wxappid);
-                appendStr(sign, "sign", this.GetSign());
-                sign.Append("</xml>");
-                return sign.ToString();
+                    appendStr(body, "scene_id", this.scene_id);
+                appendStr(body, "send_name", this.send_name);
+                appendStr(body, "total_amount", this.total_amount.ToString());
+                appendStr(body, "total_num", this.total_num.ToString());
+                appendStr(body, "wishing", this.wishing);
+                appendStr(body, "wxappid", this.wxappid);
+                appendStr(body, "sign", this.GetSign());
+                body.Append("</xml>");
+                return body.ToString();
             }
 
             private void appendStr(StringBuilder str, string tag, string content)
